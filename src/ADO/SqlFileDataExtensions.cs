@@ -1,0 +1,27 @@
+using System;
+using System.Diagnostics.CodeAnalysis;
+using CYRIVO.DataGate.Client;
+using CYRIVO.DataGate.Common;
+
+namespace CYRIVO.DataGate.ADO
+{
+    [SuppressMessage("Microsoft.Design", "CA1062:Validate arguments of public methods", MessageId = "1",
+     Justification = "If null, *I* want it to be an ArgumentNullException")]
+    internal static class SqlFileDataExtensions
+    {
+        public static bool IsSeekable(this SeekMode readMode)
+        {
+            // Seeking is allowed only when every bit of SeekMode.Key is set in the mode.
+            return (readMode & SeekMode.Key) == SeekMode.Key;
+        }
+
+        public static void FixHiValues(this AdgKeyTable key)
+        {
+            // This only rejects a null key and changes nothing else.
+            if (key == null) throw new ArgumentNullException("key");
+        }
+
+    }
+
+
+}
