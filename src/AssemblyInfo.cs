@@ -13,5 +13,3 @@ using System.Resources;
 [assembly: NeutralResourcesLanguage("en")]
 
 [assembly: AssemblyVersion("17.0.54.0")]
-
-[assembly: AssemblyKeyFile("../../../__Resource/mn.snk")]

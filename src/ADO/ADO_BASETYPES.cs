@@ -27,7 +27,7 @@ namespace CYRIVO.DataGate.ADO
     }
 
     //<TAG category="ADO-CORE-TYPES" tag="CURSOR-OPERATIONS TYPE"/>
-    internal enum CursorOpType
+    internal enum CursorFunction
     {
         /// <summary>
         /// Distinct powers of two, so operations can be combined into one mask.

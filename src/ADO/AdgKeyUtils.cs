@@ -32,7 +32,7 @@ namespace CYRIVO.DataGate.ADO
 
             // The key table's column order sets the key part order, and values are looked up in
             // the source row by column name.
-            var key = ds.NewKeyTable();
+            var key = ds.NewKeyTable(ds.CurrentFormatIndex);
             var dcc = key.DataTable.Columns;
             // Clamps the requested count to the key table's width, so asking for 5 parts of a
             // 3-column key yields 3.

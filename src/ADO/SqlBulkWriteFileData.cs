@@ -69,7 +69,7 @@ namespace CYRIVO.DataGate.ADO
         public override string FileName { get { return m_fileObject?.ObjectName.SsToDgFileName(m_fileObject.Source); } }
         public override string MemberName { get { return m_memberObject?.MemberName.SsToDgFileName(m_memberObject.Source); } }
         public string DatabaseName { get { return m_memberObject.DatabaseName; } }
-        public string OwnerName { get { return m_memberObject.Owner; } }
+        public string OwnerName { get { return m_memberObject.OwnerName; } }
         public string ObjectName { get { return m_memberObject.ObjectName; } }
         public AdgConnection Connection { get { return m_memberObject.Connection; } }
         public SqlConnection SqlSession { get { return m_memberObject.SqlSession; } }

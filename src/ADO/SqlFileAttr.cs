@@ -841,9 +841,9 @@ namespace CYRIVO.DataGate.ADO
 					printAttr.Rectangle = fieldTypeDef.RectangleDef.Rectangle;
 					printAttr.ApxLibType = fieldTypeDef.ClassInfo.LibraryType;
 
-					// Library types below Custom store the GUID bytes, and Guid.Parse throws if
-					// ClsidOrType is not a GUID. Custom types store the text as UTF-8.
-					if (printAttr.ApxLibType < ApxLib.Type.Custom)
+					// Library types below HostDotNet store the GUID bytes, and Guid.Parse throws if
+					// ClsidOrType is not a GUID. HostDotNet and above store the text as UTF-8.
+					if (printAttr.ApxLibType < ApxLibraryTypes.HostDotNet)
 					{
 						printAttr.ApxClassID = Guid.Parse(fieldTypeDef.ClassInfo.ClsidOrType).ToByteArray();
 					}

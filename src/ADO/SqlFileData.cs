@@ -6,8 +6,6 @@ using CYRIVO.DataGate.Client;
 using CYRIVO.DataGate.Client.Properties;
 using CYRIVO.DataGate.Common;
 
-using Core = CYRIVO.DataGate.Common.Core;
-using Providers_Consts = CYRIVO.DataGate.Providers.Consts;
 using CYRIVO.DataGate.Providers;
 using System;
 using System.IO;

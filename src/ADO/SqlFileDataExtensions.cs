@@ -11,8 +11,8 @@ namespace CYRIVO.DataGate.ADO
     {
         public static bool IsSeekable(this SeekMode readMode)
         {
-            // Seeking is allowed only when every bit of SeekMode.Key is set in the mode.
-            return (readMode & SeekMode.Key) == SeekMode.Key;
+            // Seeking is allowed only for modes that carry the WithKey bit.
+            return ((GenericReadModesBits)readMode & GenericReadModesBits.WithKey) == GenericReadModesBits.WithKey;
         }
 
         public static void FixHiValues(this AdgKeyTable key)

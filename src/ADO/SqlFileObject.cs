@@ -2544,7 +2544,7 @@ namespace CYRIVO.DataGate.ADO
 				switch (ft)
 				{
 					case FileDefElement.FileType.netPrint:
-					case FileDefElement.FileType.olePrint:
+					case FileDefElement.FileType.print:
 						SetSqlPrintFileDef(value, ft);
 						break;
 					default:

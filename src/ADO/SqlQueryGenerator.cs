@@ -123,9 +123,9 @@ namespace CYRIVO.DataGate.ADO
         {
             /* ReadFirst */ {GenericReadMode.First, 0},
             /* ReadLast  */ {GenericReadMode.Last, 5},
-            /* FLGT      */ {GenericReadMode.FirstGreaterThan, 5},
-            /* FLGE      */ {GenericReadMode.FirstGreaterThanEq, 4},
-            /* FLEQ      */ {GenericReadMode.FirstEqual, 0}
+            /* FLGT      */ {GenericReadMode.Greater, 5},
+            /* FLGE      */ {GenericReadMode.GTEQ, 4},
+            /* FLEQ      */ {GenericReadMode.Equal, 0}
         };
 
         /// <summary>

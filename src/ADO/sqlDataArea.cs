@@ -724,7 +724,7 @@ namespace CYRIVO.DataGate.ADO
             }
             if(value.m_meta.adgType == DataTypes.Char && value.m_meta.DataByteLength == 1) // Char field
             {
-                this.ObjectToParm(value, b);
+                this.ObjectToParm(value, (object)b);
                 return;
             }
             throw new ArgumentException(Props.Strings.SqlDataArea_ExpectedChar1);

@@ -1,6 +1,6 @@
 namespace CYRIVO.DataGate.Client {
 using System;
-using Common;
+using CYRIVO.DataGate.Common;
 
 /// <summary>
 /// Class that automatically manages transactions on the basis of your TransactionLevel settings.

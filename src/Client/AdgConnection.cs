@@ -618,9 +618,9 @@ namespace CYRIVO.DataGate.Client
             // The message runs as a program call over this same connection, with one
             // 3000-character input parameter carrying the text and the frames.
             using (var program = new As400Program(this, "ASNALOGTXT")) {
-                var p1 = new ProgParm(new ProgParmType("Parm1", 0, FieldType.NewChar(3000)), Common.DataDirection.Input);
+                var p1 = new ProgParm(new ProgParmType("Parm1", 0, FieldType.NewChar(3000)), DataDirection.Input);
                 program.AppendParm(p1);
-                program.ObjectToParm(p1, sb.ToString());
+                program.ObjectToParm(p1, (object)sb.ToString());
                 // A dgException from the program call is swallowed, so a logging failure does not
                 // stop Open or Dispose.
                 try {

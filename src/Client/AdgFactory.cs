@@ -5,8 +5,6 @@ using System.Data;
 using System;
 using CYRIVO.DataGate.Providers;
 using CYRIVO.DataGate.Common;
-using CYRIVO.DataGate.Server.EntryPoints;
-using CYRIVO.DataGate.Server;
 using System.Xml;
 
 namespace CYRIVO.DataGate.Client

@@ -18,6 +18,14 @@ namespace CYRIVO.DataGate.Client
         {
         }
 
+        /// <summary>
+        /// A key table that belongs to no data set, with its key row ready to fill.
+        /// </summary>
+        public AdgKeyTable(DataTable table) : base(table)
+        {
+            PrepareRow();
+        }
+
         public int KeyPartCount
         {
             get { return m_cParts;  }

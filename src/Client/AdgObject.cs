@@ -12,7 +12,7 @@ namespace CYRIVO.DataGate.Client
     using System.Xml;
     using System.Xml.Schema;
     using Properties;
-    using Common;
+    using CYRIVO.DataGate.Common;
 
     internal abstract class AdgObject : AutoCloseConnectionHandler, IAdgObject, IComparable
     {
@@ -458,7 +458,7 @@ namespace CYRIVO.DataGate.Client
         void ReadBasesDoc(XmlReader reader, ReadXmlContext ctx)
         {
             ctx.InfoDbg(this, XmlInfoMsgType.BeginReadBases);
-            reader.ReadStartElement("basesDoc", "http://schema.example/DataGate/DataGateObject");
+            reader.ReadStartElement("basesDoc", "http://schema.cyrivo.com/DataGate/DataGateObject");
 
             ReadBasesInternal(reader, ctx);
 
@@ -468,7 +468,7 @@ namespace CYRIVO.DataGate.Client
 
         internal void ReadText(XmlReader reader, ReadXmlContext ctx)
         {
-            string text = reader.ReadElementString("text", "http://schema.example/DataGate/DataGateObject");
+            string text = reader.ReadElementString("text", "http://schema.cyrivo.com/DataGate/DataGateObject");
             // An empty or missing text leaves Text unstaged, so an existing description is not
             // overwritten with empty.
             if(!String.IsNullOrEmpty(text))
@@ -483,7 +483,7 @@ namespace CYRIVO.DataGate.Client
         void WriteBasesDoc(XmlWriter writer, WriteXmlContext ctx)
         {
             ctx.InfoDbg(this, XmlInfoMsgType.BeginWriteBases);
-            writer.WriteStartElement("basesDoc", "http://schema.example/DataGate/DataGateObject");
+            writer.WriteStartElement("basesDoc", "http://schema.cyrivo.com/DataGate/DataGateObject");
 
             WriteBasesInternal(writer, ctx);
 
@@ -494,7 +494,7 @@ namespace CYRIVO.DataGate.Client
         internal void WriteText(XmlWriter writer, WriteXmlContext ctx)
         {
             ctx.InfoDbg(this, XmlInfoMsgType.BeginWriteText);
-            writer.WriteStartElement("text", "http://schema.example/DataGate/DataGateObject");
+            writer.WriteStartElement("text", "http://schema.cyrivo.com/DataGate/DataGateObject");
             writer.WriteString(Text);
             writer.WriteEndElement();
             ctx.InfoDbg(this, XmlInfoMsgType.EndWriteText);

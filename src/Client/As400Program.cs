@@ -509,7 +509,7 @@ namespace CYRIVO.DataGate.Client
                 throw new ArgumentException(Properties.MiscMessages.As400Program_WriteStateNotStart);
 
             writer.WriteStartDocument(true);
-            writer.WriteStartElement("apcml", "http://schema.vendor.example/DataGate/ProgramCall");
+            writer.WriteStartElement("apcml", "http://schema.cyrivo.com/DataGate/ProgramCall");
             writer.WriteAttributeString("version", "1.0.0");
             writer.WriteStartElement("program");
 

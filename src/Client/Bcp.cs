@@ -6,6 +6,7 @@ namespace CYRIVO.DataGate.Client
     using System.Text;
     using System.Globalization;
     using System.ComponentModel;
+    using CYRIVO.DataGate.Client.CopyData;
 
     /// <summary>
     /// Runs the external SQL Server "bcp" tool, found through the normal program search since no

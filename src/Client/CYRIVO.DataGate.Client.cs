@@ -2043,6 +2043,8 @@ namespace CYRIVO.DataGate.Common {
 		
 		PrintPreview = 256,
 		
+		VarBuffer = 512,
+		
 		/// <summary>
 		/// 96 = Write (64) | CacheWrites (32).
 		/// </summary>
@@ -2139,7 +2141,11 @@ namespace CYRIVO.DataGate.Common {
 	
 	internal enum ApxLibraryTypes : byte {
 		
+		Undefined = 0,
+		
 		CLASSES_ROOT = 1,
+		
+		COM = CLASSES_ROOT,
 		
 		CURRENT_USER = 2,
 		
@@ -2148,6 +2154,10 @@ namespace CYRIVO.DataGate.Common {
 		USERS = 4,
 		
 		ASSEMBLY = 5,
+		
+		DotNetAssemblySysWinforms = ASSEMBLY,
+		
+		HostDotNet = 6,
 		
 		DIRECT = 32,
 	}

@@ -67,7 +67,7 @@ namespace CYRIVO.DataGate.Client
             {
                 myProg.AppendParm(cmd);
                 myProg.AppendParm(commandLength);
-                myProg.ObjectToParm(cmd, commandToExecute);
+                myProg.ObjectToParm(cmd, (object)commandToExecute);
                 myProg.ObjectToParm(commandLength, commandLen);
                 myProg.Execute();
             }

@@ -1,3 +1,4 @@
+using CYRIVO.DataGate.Common;
 using CYRIVO.DataGate.Providers;
 using System;
 using System.Collections.Generic;

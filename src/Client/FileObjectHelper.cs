@@ -244,7 +244,7 @@ namespace CYRIVO.DataGate.Client {
 
         // For sql platform files we match the file type and name with the member type and names in the xml doc.
         if (HelpedObject.Connection.SourceProfile.IsSqlPlatform && DatabaseSupportsMultiMember) {
-          if (HelpedObject.AdgSubType == AdgSubTypes.Physical || HelpedObject.Connection.GetPeerVersion() < DataGatePeerVersions.SupportAttributesisMember) {
+          if (HelpedObject.AdgSubType == AdgSubTypes.Physical || HelpedObject.Connection.GetPeerVersion() < DataLink.ProtoLevel.SupportAttributesisMember) {
             var xmlDoc = HelpedObject.CreationAttributes;
             XmlNode fnode = xmlDoc == null ? null : xmlDoc.FirstChild;
             if (fnode != null) {

@@ -4,7 +4,7 @@ namespace CYRIVO.DataGate.Client
     using System;
     using System.Collections.Generic;
     using System.Globalization;
-    using Common;
+    using CYRIVO.DataGate.Common;
 
     internal class LicenseCheck
     {

@@ -1,6 +1,5 @@
 namespace CYRIVO.DataGate.Client {
     using CYRIVO.DataGate.Common;
-    using CYRIVO.DataGate.Main;
     using System;
     using System.Data;
     using System.Security.Principal;
@@ -81,7 +80,7 @@ namespace CYRIVO.DataGate.Client {
                         // the loop ends only by exception, end of file included.
                         pacer.Update = true;
                         for ( ;  pacer.Update ; ) {
-                            fa.ReadSequential(writer, pseudoHost, ReadSequentialMode.Paged, LockRequest.FileConsistency);
+                            fa.ReadSequential(writer, pseudoHost, ReadSequentialMode.Next, LockRequest.NoLock);
                             pacer.Count();
                         }
                     }

@@ -1,6 +1,5 @@
 namespace CYRIVO.DataGate.Client {
     using CYRIVO.DataGate.Common;
-    using CYRIVO.DataGate.Main;
     using System;
     using System.Security.Principal;
     using System.Security.AccessControl;

@@ -29,8 +29,8 @@ namespace CYRIVO.DataGate.Client
 
             using (var link = new ClientDataLink())
             {
-                // SQL-platform profiles connect with the ALIAS link type and all others with SQL.
-                link.Initialize(sourceProfile.Server, sourceProfile.Port, sourceProfile.IsSqlPlatform ? dgPalType.ALIAS : dgPalType.SQL);
+                // SQL-platform profiles connect with the SqlOleDb link type and all others with Atlas.
+                link.Initialize(sourceProfile.Server, sourceProfile.Port, sourceProfile.IsSqlPlatform ? dgPalType.SqlOleDb : dgPalType.Atlas);
 
                 UserPasswordCredential creds;
                 sourceProfile.Credential.ThrowIfNotUserPassword(out creds);

@@ -1,7 +1,6 @@
 namespace CYRIVO.DataGate.Client {
     using CYRIVO.DataGate.Common;
     using System;
-    using CYRIVO.DataGate.Main;
 
     /// <summary>
     /// Serialises IMember calls on the shared lock; a getter and a later setter are not atomic

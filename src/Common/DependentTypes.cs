@@ -12,6 +12,8 @@ namespace CYRIVO.DataGate.Common
         /// </summary>
         Base,
         Reference,
-        Join
+        Join,
+        Table,
+        View
     }
 }

@@ -294,7 +294,7 @@ internal class Expression : IDisposable {
 			 type == DataTypes.Packed ||
 			 type == DataTypes.Binary ||
 			 type == DataTypes.Float ||
-			 type == DataTypes.Numeric ) return true;
+			 type == DataTypes.Integer ) return true;
 
 		return false;
 	}

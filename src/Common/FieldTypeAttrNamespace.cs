@@ -7,7 +7,7 @@ namespace CYRIVO.DataGate.Common {
     /// The FieldTypeAttr xml representation uses common attribute and element names.
     /// </summary>
     internal class FieldTypeAttrNamespace : SchemaElementName {
-        public const string NSpace = "http://schema.vendor.example/DataGate/FieldTypeAttr";
+        public const string NSpace = "http://schema.cyrivo.com/DataGate/FieldTypeAttr";
 
         protected FieldTypeAttrNamespace(string element)
             : base(element, NSpace) {

@@ -7,6 +7,10 @@ namespace CYRIVO.DataGate.Common
 	public enum FileTypes
 	{
 		/// <summary>
+		/// No filter: every object passes, data areas included.
+		/// </summary>
+		None		   = -1,
+		/// <summary>
 		/// All is 0 and works as a filter value, not as a real file type.
 		/// </summary>
 		All		   = 0x00, 

@@ -1,6 +1,21 @@
 namespace CYRIVO.DataGate.Common
 {
   /// <summary>
+  /// An operand of a selection expression: a star value, a constant or a field, told apart by Type.
+  /// </summary>
+  internal abstract class Operand
+  {
+    protected Operand(OpType type)
+    {
+      Type = type;
+    }
+    public OpType Type { get; private set; }
+    public StarValue StarValue { get; protected set; }
+    public string Constant { get; protected set; }
+    public FormatField Field { get; protected set; }
+  }
+
+  /// <summary>
   /// An operand of type OpType.StarOperand carrying a StarValue.
   /// </summary>
   internal class StarOperand : Operand

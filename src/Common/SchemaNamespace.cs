@@ -8,7 +8,7 @@ namespace CYRIVO.DataGate.Common {
         /// <summary>
         /// Namespace prefix for this project's well-known namespaces.
         /// </summary>
-        public const string NsPrefix = @"http://schema.vendor.example/DataGate/";
+        public const string NsPrefix = @"http://schema.cyrivo.com/DataGate/";
 
         /// <summary>
         /// This is to ensure that all XML objects created internally are isolated from any object model it may accidentally read.

@@ -9,7 +9,7 @@ namespace CYRIVO.DataGate.Common {
       }
       public static DataTypes GetTypeFromFieldTypeElement(ISchemaElementName name) {
 
-         return FormatFieldTypeElement.GetElementType(name);
+         return FormatFieldTypeElement.GetElementType(name.LocalName);
       }
       public static DataTypes GetTypeFromFieldTypeElement(XmlElement fte) {
 

@@ -324,10 +324,7 @@ namespace CYRIVO.DataGate.Common {
                 case DataTypes.Zoned:
                     SetAttribute("precision", Precision);
                     SetAttribute("scale", Scale);
-                    // ZpRep is passed as an object, so the written text comes from SetAttribute's
-                    // handling of the enum, not the "as400"/"ascii" strings that the reader
-                    // compares against.
-                    SetAttribute("zpRep", (object)ZpRep);
+                    SetAttribute("zpRep", ZpRep == FormatDef.ZPRep.AS400 ? "as400" : "ascii");
                     break;
                 case DataTypes.Print:
                     // A Print field's child elements are written in this order: rectangle, class

@@ -48,7 +48,7 @@ namespace CYRIVO.DataGate.Common
          {
             if (m_baseObjects == null)
             {
-               XmlNodeList baseElementNodes = GetChildren("baseObject", SchemaNamespace.BaseObjects);
+               XmlNodeList baseElementNodes = GetChildren("baseObject", BaseObjectsNamespace.NSpace);
                m_baseObjects = baseElementNodes.OfType<XmlElement>().Select(x => BaseGen.Invoke(x)).ToList();
             }
             return m_baseObjects;

@@ -6,7 +6,6 @@ namespace CYRIVO.DataGate.Common
    using System.Globalization;
    using System.Xml;
 
-   using CYRIVO.DataGate.Common.MDO;
 
    internal static class XmlDataMarshaller
    {

@@ -190,8 +190,8 @@ namespace CYRIVO.DataGate.DataLink
             using (this.Lock)
             {
                 // Peers below this version only understand OpenFile; newer ones get
-                // OpenExtendedFile, whose reply carries only the handle.
-                var msgID = ((int)DataLink.PeerVersion < 67108889) ? MsgID.OpenFile : MsgID.OpenExtendedFile;
+                // OpenFileNoAttr, whose reply carries only the handle.
+                var msgID = ((int)DataLink.PeerVersion < 67108889) ? MsgID.OpenFile : MsgID.OpenFileNoAttr;
 
                 DataLink.Call(msgID, 0, delegate(DataLink dl)
                                             {

@@ -274,11 +274,12 @@ namespace CYRIVO.DataGate.DataLink {
                 dataLink.PutLong((int) ae.AuthorityType);
                
                 char[] chArray = ae.Username.ToCharArray();
-                // The length sent counts one more than the characters actually written; for "bob"
-                // the link gets 4 and then 3 characters. Read goes through PathWrap, which depends
-                // on this same layout.
+                // The length sent counts the terminating zero as well; for "bob" the link gets 4,
+                // then 3 characters and the zero. Read goes through PathWrap, which reads this same
+                // layout.
                 dataLink.PutLong(chArray.Length + 1);
                 dataLink.PutChars(chArray, 0, chArray.Length);
+                dataLink.PutChar('\0', true);
             }
         }
 

@@ -76,7 +76,7 @@ namespace CYRIVO.DataGate.DataLink
                                                                                                                 , string     serverCertName
                                                                                                                 , CancellationToken ct
                                                                                                                 )
-                                    : base ( cliEncoding: clientEncoding, exchange5250: exchange5250, ct: ct )
+                                    : base ( enc: clientEncoding, exchange: exchange5250, ct: ct )
 								{	m_sslCertName	= serverCertName;
 									m_sslOptions	= sslOpts;
 								}
@@ -454,7 +454,7 @@ namespace CYRIVO.DataGate.DataLink
 		/// </summary>
 		public				override			DataLink		Reset				() 
 								{	var ds		= new ClientDataLink ( this );
-									ResetImpl ( rleaseSockets: false );
+									ResetImpl ( closeChannel: false );
 		                            return ds;
 								}
     }

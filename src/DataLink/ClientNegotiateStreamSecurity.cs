@@ -41,7 +41,7 @@ namespace CYRIVO.DataGate.DataLink
           dl.Channel.IOStream.HardFlush();
 
           // Force encryption if SSL is on.
-          bool requireEncryption = DataLink.NegotiatedSslLevel > SslLevel.None;
+          bool requireEncryption = DataLink.NegotiatedSslLevel > ServerSslLevel.Unavailable;
 
           // Now negotiate Auth.
           DataLink.Channel.IOStream.NegotiateAuthPush(m_server, spn, ProtectionLevel.EncryptAndSign, requireEncryption);

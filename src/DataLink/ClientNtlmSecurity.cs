@@ -24,9 +24,9 @@ namespace CYRIVO.DataGate.DataLink
 
 		public override void InitContext()
 		{
-			var ClientCredential = new ClientCredential(Credential.Package.NTLM);
+			var clientCredential = new ClientCredential(Credential.Package.NTLM);
 			var contextFlags = CYRIVO.Services.Security.Client.ClientContext.ContextAttributeFlags.None;
-			this.m_clientContext = CYRIVO.Services.Security.Client.ClientContext.Create(ClientCredential, "ADB", contextFlags);
+			this.m_clientContext = CYRIVO.Services.Security.Client.ClientContext.Create(clientCredential, "ADB", contextFlags);
 
 			if(!this.m_clientContext.ContinueProcessing)
 				return;

@@ -21,7 +21,7 @@ namespace CYRIVO.DataGate.DataLink
     public static ClientSecurity NewClientSecurity(ClientDataLink dl, string serverName, string servicePrincipalName)
     {
       // Protocol levels greater than or equal to Nov 3.0 use Active Directory for security
-      if (dl.PeerVersion >= ProtocolLevel.nov3_0_base_infrastructure_a)
+      if (dl.PeerVersion >= ProtoLevel.nov3_0_base_infrastructure_a)
         return new ClientNegotiateStreamSecurity(dl, serverName, servicePrincipalName);
       
       // Otherwise, use NTLM

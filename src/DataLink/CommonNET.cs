@@ -4,6 +4,7 @@ using System.Linq;
 using System.Collections.Generic;
 
 using CYRIVO.DataGate.Common;
+using FileType = CYRIVO.DataGate.Common.FileDefElement.FileType;
 
 namespace CYRIVO.DataGate.DataLink
 {
@@ -723,7 +724,7 @@ namespace CYRIVO.DataGate.DataLink
             fdh.Write(dl);
 
             // In 1.0.3, CodePage and Sql_Statement moved from FD to FI.  However, if we have FixedRowAccessor we need to do a 1.0.2 FD
-            bool isChoppedFixedRa = (dl.PeerVersion < 0x05010005 || (0x06000000 <= dl.PeerVersion && dl.PeerVersion < 0x06020000));
+            bool isChoppedFixedRa = ((int)dl.PeerVersion < 0x05010005 || (0x06000000 <= (int)dl.PeerVersion && (int)dl.PeerVersion < 0x06020000));
             m_verno = isChoppedFixedRa ? new Version(1, 0, 2, 0) : new Version(1, 0, 3, 0);
 
 			NetVersion.Write(dl);

@@ -1,10 +1,7 @@
 using System.Net.Sockets;
 using System.Security.Cryptography;
 
-using CYRIVO.Data;
-
 using CYRIVO.DataGate.Common;
-using CYRIVO.DataGate.Compression;
 using CYRIVO.DataGate.Client;
 using CYRIVO.DataGate.Providers;
 using CYRIVO.Runtime;
@@ -123,17 +120,55 @@ namespace CYRIVO.DataGate.DataLink
           Ver8_3   = 0x08030000,
           Ver8_3_1 = 0x08030100,
           Ver8_3_2 = 0x08030200,
+          /// <summary>
+          /// Four-part 8.3 levels sit between Ver8_3 and Ver8_3_1: the last byte counts them.
+          /// </summary>
+          Ver8_3_0_2 = 0x08030002,
+          Ver8_3_0_3 = 0x08030003,
+          /// <summary>
+          /// The 3.6 to 4.0 releases are levels of the 0x06 series: release 4.0 is minor 4
+          /// (Version_4_0_v646 is 6.4.6), so 3.6 is minor 0. The third byte is the patch and the
+          /// low byte a lettered revision (d is 4, j is 10).
+          /// </summary>
+          Ver36    = 0x06000000,
+          Ver36d   = 0x06000004,
+          Ver36j   = 0x0600000A,
+          Ver37    = 0x06010000,
+          Ver38_SqlOleDb = 0x06020000,
+          Ver39    = 0x06030000,
+          Ver39_2  = 0x06030200,
+          Ver39_3  = 0x06030300,
+          Ver39_3Patch = 0x06030301,
+          Ver39_4  = 0x06030400,
+          Ver40    = 0x06040000,
+          Version_4_0_v646 = 0x06040600,
+          Version_4_0_v647 = 0x06040700,
+          /// <summary>
+          /// Named levels of single features, each equal to the level that brought it.
+          /// </summary>
+          TheOld   = Ver4,
+          v171     = Ver17,
+          CS_RIGEL_RC1 = Ver34,
+          ADG_92   = Ver34,
+          PV101_253_120 = Ver36,
+          V4_3     = Ver6_7,
+          WEB30    = Ver6_7,
+          CS_ORION_L2A1 = Version_4_0_v647,
+          ssl      = Ver8_0,
+          SupportAttributesisMember = Ver8_0,
+          nov3_0_base_infrastructure_a = Ver8_2,
     }
 
     internal delegate void ReaderDelegate(DataLink dataLink);
     internal delegate void WriterDelegate(DataLink dataLink);
 
     /// <summary>
-    /// Per-field null state; values 1 and 2 are not given a name here.
+    /// Per-field null state; value 2 is not given a name here.
     /// </summary>
     enum dgFieldStatus
     {
         dgFV_Default = 0,
+        dgFV_Valid   = 1,
         dgFV_Null    = 3,
     }
 

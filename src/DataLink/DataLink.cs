@@ -280,7 +280,7 @@ namespace CYRIVO.DataGate.DataLink
             }
         }
 
-        internal void SndRcvParms(WriterDelegate outParms, ReaderDelegate inParms, HandleExceptionDelegate eHandler)
+        internal void SndRcvParms(WriterDelegate outParms, ReaderDelegate inParms, HandleExceptionDelegate eHandler = null)
         {
             // The lock is reentrant for the same thread, so it alone cannot stop a nested call
             // from a handler. RpcSync catches that case by finding this link's context already
@@ -631,6 +631,8 @@ namespace CYRIVO.DataGate.DataLink
 
                 public override int Wait(IntPtr[] waitHandles, bool waitAll, int millisecondsTimeout)
                 {
+                    // kernel32 exists only on Windows; elsewhere (Mono) the base class does the wait.
+                    if (Environment.OSVersion.Platform != PlatformID.Win32NT) return base.Wait(waitHandles, waitAll, millisecondsTimeout);
                     return waitAll ? WaitAll(waitHandles, millisecondsTimeout) : WaitAny(waitHandles, millisecondsTimeout);
                 }
 

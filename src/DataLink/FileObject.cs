@@ -16,7 +16,7 @@ using CYRIVO.DataGate.Providers;
 
 namespace CYRIVO.DataGate.DataLink
    {
-    class FileObject : DataLinkObject, IFileObject
+    class FileObject : DataLinkObject, IFileObject, IDgInternalFileObject
         {
         FileAttr       m_fileAttr;
         IMember[]      m_aMembers;
@@ -224,7 +224,7 @@ namespace CYRIVO.DataGate.DataLink
 
                             var dl = ((DataLinkSource)Connection.SourceProvider);
 
-                            var msgId = (IsNetPrint ? MsgID.GetNetPrintCreationAttr : MsgID.GetPrintCreationAttr);
+                            var msgId = (IsNetPrint ? MsgID.GetPrintCreateAttr2 : MsgID.GetPrintCreateAttr);
                             dl.CurrentDataLink.Call(msgId, new PathWrap(m_pathname).Write, netPrintAttr.Read);
 
                             // Attributes are written to a string and reloaded into a document
@@ -550,7 +550,7 @@ namespace CYRIVO.DataGate.DataLink
                     // which works from the cached XML.
                     var attr = new NetPrintCreateAttr(PrintCreationAttr, nfd.IsNetPrintFile);
 
-                    var msgId = (nfd.IsNetPrintFile ? MsgID.CreateNetPrintFile : MsgID.CreateOlePrintFile);
+                    var msgId = (nfd.IsNetPrintFile ? MsgID.CreateNetPrintFile : MsgID.CreatePrintFile);
 
                     DataLink.CurrentDataLink.CallOutParms(msgId,
                         dl =>
@@ -719,7 +719,7 @@ namespace CYRIVO.DataGate.DataLink
 
                 var dataLink = ((DataLinkSource)Connection.SourceProvider);
 
-                MsgID msgId = (IsNetPrint ? MsgID.ResetNetPrintAttr : MsgID.ResetPrintAttr);
+                MsgID msgId = (IsNetPrint ? MsgID.ResetPrintCreateAttr2 : MsgID.ResetPrintCreateAttr);
 
                 dataLink.CurrentDataLink.CallOutParms(msgId,
                     dl =>

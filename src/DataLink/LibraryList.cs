@@ -303,7 +303,7 @@ namespace CYRIVO.DataGate.DataLink
             bool pleaseThrow = false;
             // usrLibl must not be null; the property setter swaps null for an empty array before
             // calling this.
-            if (dlsrc.CurrentDataLink.PeerVersion < DataLink.PeerVersions.PV101_253_120 && usrLibl.Length > 25)
+            if (dlsrc.CurrentDataLink.PeerVersion < ProtoLevel.PV101_253_120 && usrLibl.Length > 25)
             {
                 newLibs = new string[25];
                 Array.Copy(usrLibl, newLibs, 25);

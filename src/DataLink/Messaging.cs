@@ -47,7 +47,7 @@ namespace CYRIVO.DataGate.DataLink {
         internal  bool IsNull(byte[] aBytes, IDataLinkProps dl) {
             // Only the low two bits of the status long are compared with the null code; the other
             // bits are ignored.
-            return IsNullCapable() && (dl.ByteOrderer.GetLong(aBytes, Locator.StatusOffset) & 0x3) == (int) dgFieldStatus.Null;
+            return IsNullCapable() && (dl.ByteOrderer.GetLong(aBytes, Locator.StatusOffset) & 0x3) == (int) dgFieldStatus.dgFV_Null;
         }
 
         // *********************************************************
@@ -56,7 +56,7 @@ namespace CYRIVO.DataGate.DataLink {
             // Fields that cannot be null ignore the request rather than writing at offset -1.
             if (!IsNullCapable()) return;
             
-            var nullStatus = status ? dgFieldStatus.Null : dgFieldStatus.Valid;
+            var nullStatus = status ? dgFieldStatus.dgFV_Null : dgFieldStatus.dgFV_Valid;
             // Writes the full status long, which clears any other bits kept there.
             dl.ByteOrderer.PutLong((int)nullStatus, aBytes, Locator.StatusOffset);
         }
@@ -102,8 +102,8 @@ namespace CYRIVO.DataGate.DataLink {
             if (fieldAttr != null) {
                 // A status or varlen offset is used only when its usage flag is set; otherwise it
                 // becomes -1.
-                int oStatus = fieldAttr.fieldUsage[(int) dgField.Status] ? fieldAttr.statusOffset : -1;
-                int oVarlen = fieldAttr.fieldUsage[(int) dgField.Varlen] ? fieldAttr.varlenOffset : -1;
+                int oStatus = fieldAttr.fieldUsage[(int) FieldUsages.NULLS] ? fieldAttr.statusOffset : -1;
+                int oVarlen = fieldAttr.fieldUsage[(int) FieldUsages.VARLEN] ? fieldAttr.varlenOffset : -1;
                 // Print fields take their data type from the print attributes, so printAttr must
                 // be non-null for them.
                 var fType = fieldAttr.fieldType.DataType == DataTypes.Print ? printAttr.FieldType : fieldAttr.fieldType;

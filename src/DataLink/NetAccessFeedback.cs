@@ -35,18 +35,18 @@ namespace CYRIVO.DataGate.DataLink
 		public void Read(DataLink dl)
 		{
 			dl.GetLongs(m_buf, 0, m_buf.Length);
-			dl.GetChars(m_formatName, 0, DatabaseDefinitions.MaxNameSize);
+			dl.GetChars(m_formatName, 0, Constants.NameSize);
 			// Twelve reserved bytes are skipped to keep the stream aligned with the peer.
 			dl.GetDontCareBytes(12);
 
 			// DG v7.1 additions
 			// Seems like this should be null-terminated without the length field,
 			// but the Feedback message was reportedly left in an incomplete state, which we won't rely on
-			if(dl.PeerVersion >= DgcVersion.V7_1)
+			if(dl.PeerVersion >= ProtoLevel.Ver7_1)
 			{
                 LibraryName = GetCountedString(dl);
             }
-			if(dl.PeerVersion >= DgcVersion.V8_0)
+			if(dl.PeerVersion >= ProtoLevel.Ver8_0)
 			{
 				FileName = GetCountedString(dl);
 				MemberName = GetCountedString(dl);
@@ -63,7 +63,7 @@ namespace CYRIVO.DataGate.DataLink
 			if(len <= 0)
 				return string.Empty;
 			var sb = new StringBuilder();
-			var chunk = new char[DatabaseDefinitions.MaxNameSize];
+			var chunk = new char[Constants.NameSize];
 			for(int remaining = len; remaining > 0; )
 			{
 				int n = Math.Min(remaining, chunk.Length);

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Xml;
 using System.Text;
+using CYRIVO.DataGate.Common;
 
 namespace CYRIVO.DataGate.DataLink
 {

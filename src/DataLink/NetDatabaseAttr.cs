@@ -24,7 +24,7 @@ namespace CYRIVO.DataGate.DataLink
 			m_dbAttr.Secure = dl.GetByte() != 0;
 			// One wrapper is reused for each string; reads must stay in the order the protocol
 			// sends them.
-			DgStringWrap str = new DgStringWrap(null, DatabaseDefinitions.MaxNameSize-1);
+			DgStringWrap str = new DgStringWrap((char[])null, Constants.NameSize-1);
 			str.Read(dl);
 			m_dbAttr.Database = str.ToString();
 			str.Read(dl);
@@ -36,7 +36,7 @@ namespace CYRIVO.DataGate.DataLink
 			str.Read(dl);
 			m_dbAttr.Hardware = str.ToString();
 			// Label and seat counts only come from peers newer than 4.3.
-			if (dl.PeerVersion > DgcVersion.V4_3)
+			if (dl.PeerVersion > ProtoLevel.V4_3)
 			{
 				str.Read(dl);
 				m_dbAttr.OriginalLabel = str.ToString();

@@ -64,7 +64,7 @@ namespace CYRIVO.DataGate.DataLink
 				case DataTypes.Time:
 					var dtFormat = DateTimeFormat.ISO;
 					// Peers up to 4.3 send no format byte, so ISO is assumed.
-					if (dl.PeerVersion > DgcVersion.V4_3)
+					if (dl.PeerVersion > ProtoLevel.V4_3)
 						dtFormat = (DateTimeFormat)dl.GetByte();
 					attr.fieldType = dtype == DataTypes.Date ? FieldType.NewDate(dtFormat) : FieldType.NewTime(dtFormat);
 					break;
@@ -93,13 +93,13 @@ namespace CYRIVO.DataGate.DataLink
 				case DataTypes.Time:
 				case DataTypes.Timestamp:
 				case DataTypes.DBCS:
-					var charField = new CharField(attr.dbLength);
+					var charField = new CharField(attr.dbLength, 0);
 					// Character byte length depends on the link's encoding, not just the declared
 					// length.
 					attr.fieldLength = charField.GetByteLength(dl);
 					break;
 				case DataTypes.Zoned:
-					var zpField = new ZonedField(attr.fieldType.Precision, attr.fieldType.Scale);
+					var zpField = new ZonedField(attr.fieldType.Precision, attr.fieldType.Scale, 0);
 					attr.fieldLength = zpField.GetByteLength(dl);
 					break;
 				case DataTypes.Unicode:
@@ -145,7 +145,7 @@ namespace CYRIVO.DataGate.DataLink
 			{
 				case DataTypes.Date:
 				case DataTypes.Time:
-					if(dl.PeerVersion > DgcVersion.V4_3 )
+					if(dl.PeerVersion > ProtoLevel.V4_3 )
 						dl.PutByte((byte)attr.fieldType.DateTime);
 					break;
 				case DataTypes.DBCS:

@@ -68,7 +68,7 @@ namespace CYRIVO.DataGate.DataLink
 
 			// Only peers newer than v171 send the 20-byte FormatID. For older peers it is neither
 			// read nor written, and the field keeps whatever value it already had.
-			if (dl.PeerVersion > DataLink.ProtocolVersions.v171)
+			if (dl.PeerVersion > ProtoLevel.v171)
 			{ attr.FormatID = new byte[20]; dl.GetBytes(attr.FormatID, 0, 20); }
 
 			// Process Fields
@@ -93,7 +93,7 @@ namespace CYRIVO.DataGate.DataLink
 			{
 				FieldAttr fld = attr.Record.Fields[f];
 
-				if (fld.fieldUsage[(int)FieldUsage.StatusField])
+				if (fld.fieldUsage[(int)FieldUsages.NULLS])
 				{
 					int ordinal = statusFields.Add(fld);
 					// Each status field gets a 4-byte slot after the data portion. With 16 data
@@ -101,7 +101,7 @@ namespace CYRIVO.DataGate.DataLink
 					fld.statusOffset = (4 * ordinal) + attr.RecordDataLength;
 				}
 
-				if (fld.fieldUsage[(int)FieldUsage.VarLengthField])
+				if (fld.fieldUsage[(int)FieldUsages.VARLEN])
 				{
 					int ordinal = varyeLenFields.Add(fld);
 					// This is provisional. Variable-length slots come after all status slots, so
@@ -167,13 +167,13 @@ namespace CYRIVO.DataGate.DataLink
 
 				// This is the same slot layout as the record: key data, then 4-byte status slots,
 				// then variable-length slots.
-				if (fld.fieldUsage[(int)FieldUsage.StatusField])
+				if (fld.fieldUsage[(int)FieldUsages.NULLS])
 				{
 					int ordinal = statusFields.Add(fld);
 					fld.statusOffset = (4 * ordinal) + attr.KeyLength;
 				}
 
-				if (fld.fieldUsage[(int)FieldUsage.VarLengthField])
+				if (fld.fieldUsage[(int)FieldUsages.VARLEN])
 				{
 					int ordinal = varyeLenFields.Add(fld);
 					fld.varlenOffset = (4 * ordinal) + attr.KeyLength;
@@ -201,7 +201,7 @@ namespace CYRIVO.DataGate.DataLink
 			// Peers at v11 or older send no usage bytes, so every key field gets 0xFF instead.
 			// Externalize skips the bytes under the same condition.
 			for (int k = 0; k < attr.KeyUsages.Length; k++)
-				attr.KeyUsages[k] = (KeyUsages)(dl.PeerVersion > DataLink.ProtocolVersions.v11 ? dl.GetByte() : 0xFF);
+				attr.KeyUsages[k] = (KeyUsages)(dl.PeerVersion > ProtoLevel.Ver11 ? dl.GetByte() : 0xFF);
 		}
 
 		
@@ -224,7 +224,7 @@ namespace CYRIVO.DataGate.DataLink
 
 			// This must use the same version test as Materialize, or every byte after it is
 			// misaligned.
-			if (dl.PeerVersion > DataLink.ProtocolVersions.v171)
+			if (dl.PeerVersion > ProtoLevel.v171)
 			{ dl.PutBytes(attr.FormatID, 0, 20); }
 
 			// -- Record Field section
@@ -266,7 +266,7 @@ namespace CYRIVO.DataGate.DataLink
 
 			// -- Key/Index attribute section
 			
-			if (dl.PeerVersion > DataLink.ProtocolVersions.v11)
+			if (dl.PeerVersion > ProtoLevel.Ver11)
 			{
 				// These bytes are written only for peers above v11, mirroring the read side.
 				for (int k = 0; k < attr.KeyUsages.Length; k++)

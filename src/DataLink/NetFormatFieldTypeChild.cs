@@ -214,7 +214,7 @@ namespace CYRIVO.DataGate.DataLink
               DtFormat = (DateTimeFormat)dl.GetByte();
               // Out-of-range format bytes fall back to ISO. Timestamps are always forced to ISO,
               // since their length does not depend on format.
-              if (DtFormat < DateTimeFormat.MDCY || DtFormat > DateTimeFormat.ISO)
+              if (DtFormat < DateTimeFormat.ISO || DtFormat > DateTimeFormat.HMS)
                   DtFormat = DateTimeFormat.ISO;
               switch (FieldType)
               {

@@ -31,7 +31,7 @@ namespace CYRIVO.DataGate.DataLink
       }
 
       // Older peers on the "up-leg" know no margins
-      if (dl.PeerVersion < Defines.ProtocolVersion.OP3)
+      if (dl.PeerVersion < ProtoLevel.Ver15)
         bits[options.LEFTMARGIN | options.TOPMARGIN] = false;
 
       dl.PutLong(bits.Data);
@@ -144,7 +144,7 @@ namespace CYRIVO.DataGate.DataLink
       var bits = new BitVector32(dl.GetLong());
 
       // Older peers on the "down-leg" know no margins
-      if (dl.PeerVersion < Defines.ProtocolVersion.OP3)
+      if (dl.PeerVersion < ProtoLevel.Ver15)
         bits[options.LEFTMARGIN | options.TOPMARGIN] = false;
 
       if (bits[options.DEVICE])

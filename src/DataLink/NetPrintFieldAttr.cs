@@ -75,7 +75,7 @@ namespace CYRIVO.DataGate.DataLink
           case DataTypes.Date:
           case DataTypes.Time:
             // Newer peers get the date/time format for Date and Time native types.
-            if (dl.PeerVersion > Defines.ProtocolVersion.WEB30) dl.PutByte((byte)attr.FieldType.DateTime);
+            if (dl.PeerVersion > ProtoLevel.WEB30) dl.PutByte((byte)attr.FieldType.DateTime);
             break;
 
           default:
@@ -163,7 +163,7 @@ namespace CYRIVO.DataGate.DataLink
           case DataTypes.Date:
           case DataTypes.Time:
             DateTimeFormat format = DateTimeFormat.ISO;
-            if (dl.PeerVersion > Defines.ProtocolVersion.WEB30)
+            if (dl.PeerVersion > ProtoLevel.WEB30)
               format = (DateTimeFormat)dl.GetByte();
             attr.FieldType.DateTime = format;
             break;

@@ -114,7 +114,7 @@ namespace CYRIVO.DataGate.DataLink {
       }
 
       // Get short key length
-      if (dl.PeerVersion > ProtocolVersion.TheOld) {
+      if (dl.PeerVersion > ProtoLevel.TheOld) {
         m_attr.CommonKeyLength = dl.GetShort();
       } else {
         // Older peers do not send the common key length, so it is derived as the smallest
@@ -171,7 +171,7 @@ namespace CYRIVO.DataGate.DataLink {
       }
 
       // Transmit short key length
-      if (dl.PeerVersion > ProtocolVersion.TheOld) {
+      if (dl.PeerVersion > ProtoLevel.TheOld) {
         // This must match the version test in Read; the field only exists for peers newer than
         // TheOld.
         dl.PutShort (m_attr.CommonKeyLength);

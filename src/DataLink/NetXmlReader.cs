@@ -23,5 +23,8 @@ namespace CYRIVO.DataGate.DataLink
             int idx = dl.FormatIndex;
             m_marshaller.PutRecord(idx, m_reader);
         }
+
+        // The reader only sends; nothing is read back into it.
+        public void Read(DataLink dl) { throw new System.NotSupportedException(); }
     }
 }

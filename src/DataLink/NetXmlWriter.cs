@@ -22,5 +22,8 @@ namespace CYRIVO.DataGate.DataLink
             int idx = dl.FormatIndex;
             m_marshaller.GetRecord(idx, m_xw);
         }
+
+        // The writer only receives; nothing is sent from it.
+        public void Write(DataLink dl) { throw new System.NotSupportedException(); }
     }
 }

@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Xml;
 using CYRIVO.DataGate.Common;
-using CYRIVO.DataGate.Client.Native;
 using CYRIVO.DataGate.Client.Properties;
 
 namespace CYRIVO.DataGate.DataLink

@@ -2,7 +2,6 @@ namespace CYRIVO.DataGate.DataLink {
 	using System;
     using Common;
     using DataType = Common.DataTypes;
-    using KeyType = Common.KeyCapabilities;
 
     /**
      * These classes provide the buffering for DataGate I/O verbs.  The user provides an instance of RecordBlock

@@ -44,7 +44,7 @@ namespace CYRIVO.DataGate.DataLink {
                 var src = Connection.SourceProvider as DataLinkSource;
                 // Servers older than ADG_92 lack GetUMI, so the call is refused before any bytes
                 // are sent.
-                if (src.PeerVersion < DataLinkVersion.ADG_92) throw new dgException(dgErrorNumber.dgEOLDSERVER);
+                if (src.PeerVersion < ProtoLevel.ADG_92) throw new dgException(dgErrorNumber.dgEOLDSERVER);
                 src.CurrentDataLink.CallInParms(
                     MsgID.GetUMI,
                     (DataLink dl) => {

@@ -180,6 +180,13 @@ namespace CYRIVO.DataGate.Providers
 		Hashtable ExtendedResults { get; }
 	}
 
+	/// <summary>
+	/// Marks a file data handle that writes its records in bulk (FileAdapter.IsBulkWriter).
+	/// </summary>
+	interface IBulkWriter : IFileData
+	{
+	}
+
 	interface IDataLinkFileData : IFileData
 	{
 		Common.IMarshaller CurrentMarshaller { set; get; }

@@ -1,6 +1,5 @@
 using CYRIVO.DataGate.Common;
 using System;
-using WinSock;
 
 namespace CYRIVO.DataGate.Providers
 {

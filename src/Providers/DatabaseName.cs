@@ -40,6 +40,10 @@ namespace CYRIVO.DataGate.Providers
         private readonly static ConfigurationCache s_publicCache = new ConfigurationCache(true);
         private readonly static ConfigurationCache s_privateCache = new ConfigurationCache(false);
 
+        // The section is protected only where the platform's DPAPI configuration provider works
+        // (Mono's throws NotSupportedException); elsewhere the profiles stay protected by ProtectedDataDP.
+        private readonly static bool s_sectionProtectionAvailable = IsSectionProtectionAvailable();
+
         public static void Unregister(string dbName)
         {
             if (String.IsNullOrEmpty(dbName))
@@ -111,10 +115,16 @@ namespace CYRIVO.DataGate.Providers
         private static void SaveConfig(ConfigurationCache configCache)
         {
             // Set before every save so the type names written into the file are rewritten to the
-            // compatible strings below. Without it the file would carry the running framework's
-            // type names.
-            configCache.Get().TypeStringTransformer = SectionClassCompatibilityCheck;
+            // compatible strings below. Without it (Mono has no such property) the file carries
+            // the running framework's type names.
+            try { SetTypeStringTransformer(configCache.Get()); }
+            catch (MissingMethodException) { }
             configCache.Save();
+        }
+
+        private static void SetTypeStringTransformer(System.Configuration.Configuration cfg)
+        {
+            cfg.TypeStringTransformer = SectionClassCompatibilityCheck;
         }
 
         private static T GetConfigOfType<T>(ConfigurationCache configCache, string name) where T: ConfigurationSection, new()
@@ -136,8 +146,8 @@ namespace CYRIVO.DataGate.Providers
                 derivedSectGetter = new T();
                 cfg.Sections.Add(name, derivedSectGetter);
                 // A new section is written at once only if a file already exists. Otherwise it
-                // lives only in memory until the next save.
-                if (cfg.HasFile) SaveConfig(configCache);
+                // lives only in memory until the next save. (Mono's HasFile is true for a missing file.)
+                if (cfg.HasFile && File.Exists(cfg.FilePath)) SaveConfig(configCache);
             }
 
             return derivedSectGetter;
@@ -150,7 +160,7 @@ namespace CYRIVO.DataGate.Providers
             // Protection is applied at most once, and only when the matching DPAPI scope is
             // usable. Machine scope is used for *Public and user scope otherwise, so each file can
             // be read by the same audience that owns it.
-            if (!appSettings.SectionInformation.IsProtected
+            if (!appSettings.SectionInformation.IsProtected && s_sectionProtectionAvailable
                 && ((bIsPublic && ProtectedDataDP.IsMachineScopeAvailable)
                     || (!bIsPublic && ProtectedDataDP.IsUserScopeAvailable)))
             {
@@ -217,6 +227,13 @@ namespace CYRIVO.DataGate.Providers
             }
 
             return appSettings;
+        }
+
+        private static bool IsSectionProtectionAvailable()
+        {
+            try { new DpapiProtectedConfigurationProvider().Encrypt(new System.Xml.XmlDocument().CreateElement("probe")); }
+            catch (SystemException) { return false; }
+            return true;
         }
 
         private static string SectionClassCompatibilityCheck(string arg)
@@ -723,7 +740,8 @@ namespace CYRIVO.DataGate.Providers
 
             try
             {
-                sourceProfiles.AddRange(names.Select(n => ToSourceProfile(n)).Where(
+                // Stored profiles are read-only: the omit options change writable clones.
+                sourceProfiles.AddRange(names.Select(n => { using (var stored = ToSourceProfile(n)) return stored?.Clone() as SourceProfile; }).Where(
                     sp => sp != null));
                     
                 if (sourceProfiles.Count < 1)
@@ -950,7 +968,8 @@ namespace CYRIVO.DataGate.Providers
                     // Configuration is kept.
                     if (IsSharedLocalAppData) return;
 
-                    m_current.Save(ConfigurationSaveMode.Modified);
+                    // Full: Mono's Modified mode writes only the changed entries of a section read from the file.
+                    m_current.Save(ConfigurationSaveMode.Full);
                     // After a save the cache is cleared so that the next Get reopens the file.
                     m_current = null;
                 }
@@ -1131,6 +1150,7 @@ namespace CYRIVO.DataGate.Providers
                 {
                     if (this.Exists())
                         try { return !m_key.Handle.IsInvalid; }
+                        catch (NotImplementedException) { return true; } // Mono's emulated keys have no handle
                         catch { }
 
                     return false;

@@ -12,14 +12,6 @@ using ClrStringHelpers = CYRIVO.DataGate.Common.Util.ClrStringHelpers;
 
 namespace CYRIVO.DataGate.Providers
 {
-    /// <summary>
-    /// Defines the interface for persisting source profiles.
-    /// </summary>
-    internal interface ISourceProfilePersister : IPersister
-    {
-        string GetDbName();
-    }
-
     internal abstract class SourceProfilePersister : ISourceProfilePersister
     {
         public SourceProfilePersister(StreamingContext context) { Context = context; }

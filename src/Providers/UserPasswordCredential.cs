@@ -17,9 +17,9 @@ namespace CYRIVO.DataGate.Providers
 	public sealed class UserPasswordCredential
 		: DataGateCredential, IPersistentSourceProfile, ISimpleSerializer, IDisposable
 	{
-		internal const string UPCBLOB = nameof(SourceSettings.UpcBlob);
-		internal const string PASSWORD = nameof(SourceSettings.Password);
-		internal const string PASSWORDTYPE = nameof(SourceSettings.PasswordType);
+		internal const string UPCBLOB = "UpcBlob";
+		internal const string PASSWORD = "Password";
+		internal const string PASSWORDTYPE = "PasswordType";
 		internal const string USERID = "UserID";
 
 		#region ISourceProfile

@@ -7,7 +7,6 @@ using System.Data.SqlClient;
 using System.Globalization;
 using System.Xml;
 using MiscMessages = CYRIVO.DataGate.Client.Properties.MiscMessages;
-using ErrorMessages = CYRIVO.DataGate.Common.Properties.ErrorStrings;
 
 namespace CYRIVO.DataGate.SqlServer
 {

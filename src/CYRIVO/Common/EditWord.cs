@@ -51,7 +51,7 @@ namespace CYRIVO.Common
 
             // Special handling of numbers whose culture has a different definition of decimal point, parsing error happens.
             // so changed to Culture Invariant.
-            string valueString = numeric.ToString(CultureInfo.InvariantCulture);
+            string valueString = (numeric + new decimal(0, 0, 0, false, (byte)decimals)).ToString(CultureInfo.InvariantCulture);
             string[] valueSplit = valueString.Split(new char[] { '.' });
 
             // If number of decimal positions does not match truncate to desired decimals.

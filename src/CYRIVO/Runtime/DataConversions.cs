@@ -405,7 +405,7 @@ namespace CYRIVO.Runtime
                                                                       new decimal(1241513984, 370409800, 542101, false, 0),
                                                                       new decimal(-469762048, -590869294, 5421010, false, 0),
                                                                       new decimal(-402653184, -1613725636, 54210108, false, 0),
-                                                                      new decimal(-402653184, -1613725636, 54210108, false, 0),
+                                                                      new decimal(268435456, 1042612833, 542101086, false, 0),
                                                                      };
 
     //This value accomodates the 28 digit precision for calculation

@@ -101,7 +101,7 @@ namespace CYRIVO.Runtime {
 		private static List<Type> GetMefTypes<T>(IEnumerable<Type> assyTypes)
 		{
 			List<Type> listOfMefTypes = new List<Type>();
-			foreach (Type type in assyTypes)
+			foreach (Type type in assyTypes.Where(t => t != null))
 			{
 				// is type an MEF type?
 				ExportAttribute attrib = (ExportAttribute)type.GetCustomAttribute(typeof(ExportAttribute));

@@ -189,7 +189,7 @@ namespace CYRIVO.Runtime {
         // Builds the value big-endian by putting each low byte in front; 258 over 2 characters
         // becomes (char)1 followed by (char)2.
         retValue = System.Convert.ToChar(value & 0xff).ToString() + retValue;
-        value = value / 256;
+        value = value >> 8;
       }
       return retValue;
     }
@@ -516,7 +516,7 @@ namespace CYRIVO.Runtime {
       int numChars = (precision <= 4 ? 2 : precision <= 9 ? 4 : 8);
       string buffString = buffer.ToString(0, numChars);
       buffer.Remove(0, numChars);
-      return (decimal)ConvertStringToIntBytes(buffString);
+      return (decimal)((ConvertStringToIntBytes(buffString) << (64 - 8 * numChars)) >> (64 - 8 * numChars));
     }
 
     private static Int64 ConvertStringToIntBytes(string value) {

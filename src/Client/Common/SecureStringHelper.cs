@@ -8,6 +8,7 @@ using System.Security.Cryptography;
 namespace CYRIVO.DataGate.Client.Common
 {
 	using CYRIVO.DataGate.Common;
+	using Util = CYRIVO.DataGate.Common.Util;
 
 	/// <summary>
 	/// Extension helpers that move SecureString contents into plain buffers, streams or hashes;

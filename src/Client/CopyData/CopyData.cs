@@ -2,7 +2,6 @@ using System;
 using System.Data.Common;
 using System.Linq;
 using CYRIVO.DataGate.Common;
-using CYRIVO.DataGate.Client.ProviderInfrastructure;
 using System.Globalization;
 using System.Collections.Generic;
 

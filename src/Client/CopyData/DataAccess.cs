@@ -100,7 +100,7 @@ namespace CYRIVO.DataGate.Client.CopyData
 						writer.Formatting = Formatting.Indented;
 						// get file schema from local dg engine
 						const XmlOptions options = XmlOptions.WithMembers | XmlOptions.RelativeBasePaths;
-						file.WriteXml( writer, options, null );
+						file.WriteXml( writer, options, (XmlCancelEventHandler)null );
 					}
 				}
 				// Without a target path the file keeps its source path.
@@ -167,7 +167,7 @@ namespace CYRIVO.DataGate.Client.CopyData
 				// IgnoreDuplicates keeps existing objects from failing it.
 				using( reader = XmlReader.Create( modified_temporary_file, settings ) )
 				{
-					using( AdgFactory.ReadXml( targetConnection, @"/", AdgObjectTypes.Directory, reader, import_options, null ) )
+					using( AdgFactory.ReadXml( targetConnection, @"/", AdgObjectTypes.Directory, reader, import_options, (XmlCancelEventHandler)null ) )
 					{
 					}
 				}
@@ -246,7 +246,7 @@ namespace CYRIVO.DataGate.Client.CopyData
 					using( var file = new XmlTextWriter( temporary_file, Encoding.UTF8 ) )
 					{
 						file.Formatting = Formatting.Indented;
-						baseObject.WriteXml( file, XmlOptions.RelativeBasePaths, null );
+						baseObject.WriteXml( file, XmlOptions.RelativeBasePaths, (XmlCancelEventHandler)null );
 					}
 				}
 				string target_library, target_file;

@@ -78,7 +78,7 @@ namespace CYRIVO.DataGate.Client.CopyData
         {
             get
             {
-                using (IFileObject fileObject = CYRIVO.DataGate.Common.AdgFactory.NewFile(m_file.Connection, m_file.FileName))
+                using (IFileObject fileObject = AdgFactory.NewFile(m_file.Connection, m_file.FileName))
                     return new FormatLevel(fileObject);
             }
         }
@@ -92,7 +92,7 @@ namespace CYRIVO.DataGate.Client.CopyData
 
         public void Open(bool forWrite, string member)
         {
-            m_file.AccessMode               = forWrite ? CYRIVO.DataGate.Common.AccessMode.ReadWrite : CYRIVO.DataGate.Common.AccessMode.ReadOnly;
+            m_file.AccessMode               = forWrite ? CYRIVO.DataGate.Common.AccessMode.ReadWrite : CYRIVO.DataGate.Common.AccessMode.Read;
             // The blocking factor is set to -1 on every open, whatever the access mode.
             m_file.OpenAttributes.BlockingFactor = -1;
             OpenCommon(member);
@@ -235,11 +235,11 @@ namespace CYRIVO.DataGate.Client.CopyData
             m_dataTable.Rows.Clear();
 
             if (lockRecord)
-                m_file.ReadSequential( m_ds, CYRIVO.DataGate.Common.ReadSequentialMode.Normal, 
-                                              CYRIVO.DataGate.Common.LockRequest.Unlocked);
+                m_file.ReadSequential( m_ds, CYRIVO.DataGate.Common.ReadSequentialMode.Next, 
+                                              CYRIVO.DataGate.Common.LockRequest.Default);
             else
-                m_file.ReadSequential(m_ds, CYRIVO.DataGate.Common.ReadSequentialMode.Normal, 
-                                              CYRIVO.DataGate.Common.LockRequest.Unlocked);
+                m_file.ReadSequential(m_ds, CYRIVO.DataGate.Common.ReadSequentialMode.Next, 
+                                              CYRIVO.DataGate.Common.LockRequest.NoLock);
 
             m_activeDataRow = m_dataTable.Rows[m_dataTable.Rows.Count - 1];
             // The row is accepted so it counts as unchanged until a setter changes it.
@@ -256,8 +256,8 @@ namespace CYRIVO.DataGate.Client.CopyData
         public long RecordCount()
         {
             // The member path is built as "file/member" from the currently open member name.
-            using (CYRIVO.DataGate.Common.IMember member = 
-                   CYRIVO.DataGate.Common.AdgFactory.NewMember(m_file.Connection, m_file.FileObject.ToString() + "/" + m_file.MemberName))
+            using (IMember member = 
+                   AdgFactory.NewMember(m_file.Connection, m_file.FileObject.ToString() + "/" + m_file.MemberName))
             {
                 return member.ActiveRecords;
             }

@@ -263,11 +263,11 @@ namespace CYRIVO.DataGate.Client.DatabaseLabel
             int LabelReserve = 0;
             ClientDataLink dLink = new ClientDataLink
                 (System.Text.Encoding.Default, null, serverAndCredentials.SslOptions,
-                serverAndCredentials.SslCertificateName);
+                serverAndCredentials.SslCertificateName, System.Threading.CancellationToken.None);
             ClientSecurity security = null;
             try
             {
-                dLink.Initialize(Server, tcpPort);
+                dLink.Initialize(Server, tcpPort, dgPalType.Atlas);
                 // With the domain login, a client security context must be started on the open
                 // link before any label message is sent.
                 if (creds.IsStarDomainCredential())
@@ -280,7 +280,7 @@ namespace CYRIVO.DataGate.Client.DatabaseLabel
                 // Peers below V646 get fixed flags of 10 and a reserve of 2097152 in place of the
                 // defaults of -1 and 0. In the older-format branch below, labelFlags is then
                 // replaced again.
-                if (dLink.PeerVersion < ProtocolVersion.V646)
+                if (dLink.PeerVersion < ProtoLevel.Version_4_0_v646)
                 {
                     labelFlags = 10;
                     LabelReserve = 2097152;
@@ -291,8 +291,8 @@ namespace CYRIVO.DataGate.Client.DatabaseLabel
                 // Use the older password format when either end of the link is below version 4.0
                 // v647. Both the peer and this client must be at that level before the typed
                 // PasswordWrap can be sent.
-                if ((dLink.PeerVersion < ProtocolVersion.Version_4_0_v647) || // if this system is down-level or
-                    (DataLink.DataLink.CurrentVersion < ProtocolVersion.Version_4_0_v647)) // if this system is down-level
+                if ((dLink.PeerVersion < ProtoLevel.Version_4_0_v647) || // if this system is down-level or
+                    (DataLink.DataLink.CurrentVersion < ProtoLevel.Version_4_0_v647)) // if this system is down-level
                 {
                     // Down-level system
                     if (secPassword.Length > 32) throw new dgException(dgErrorNumber.dgEsINVALIDPASSWORDLEN);
@@ -373,11 +373,11 @@ namespace CYRIVO.DataGate.Client.DatabaseLabel
             #endregion
             ClientDataLink dLink = new ClientDataLink
                 (System.Text.Encoding.Default, null, serverAndCredentials.SslOptions,
-                serverAndCredentials.SslCertificateName);
+                serverAndCredentials.SslCertificateName, System.Threading.CancellationToken.None);
             ClientSecurity security = null;
             try
             {
-                dLink.Initialize(Server, serverAndCredentials.Port);
+                dLink.Initialize(Server, serverAndCredentials.Port, dgPalType.Atlas);
                 if (creds.IsStarDomainCredential())
                 {
                     security = ClientSecurity.NewClientSecurity(dLink, serverAndCredentials.Server,
@@ -391,8 +391,8 @@ namespace CYRIVO.DataGate.Client.DatabaseLabel
                 #region up level support
                 // The same version gate as CreateDatabase: the older password format is used if
                 // either end is below 4.0 v647.
-                if ((dLink.PeerVersion < ProtocolVersion.Version_4_0_v647) ||
-                   (DataLink.DataLink.CurrentVersion < ProtocolVersion.Version_4_0_v647))
+                if ((dLink.PeerVersion < ProtoLevel.Version_4_0_v647) ||
+                   (DataLink.DataLink.CurrentVersion < ProtoLevel.Version_4_0_v647))
                 {
                     PasswordWrap.GetCider(creds.Password, out var ciderName);
                     using (ciderName)
@@ -457,16 +457,16 @@ namespace CYRIVO.DataGate.Client.DatabaseLabel
             #endregion
             var bucket = new List<ILabel>();
             using (ClientDataLink dLink = new ClientDataLink
-                (System.Text.Encoding.Default, null, sp.SslOptions, sp.SslCertificateName))
+                (System.Text.Encoding.Default, null, sp.SslOptions, sp.SslCertificateName, System.Threading.CancellationToken.None))
             {
-                dLink.Initialize(sp.Server, sp.Port);
+                dLink.Initialize(sp.Server, sp.Port, dgPalType.Atlas);
                 ClientSecurity security = null;
                 try
                 {
                     // A security context is opened only when the peer speaks protocol version 8.0
                     // or later, a service principal name is supplied and the credential is the
                     // domain login. Otherwise the enumeration goes ahead with no context set up.
-                    if (dLink.PeerVersion >= ProtocolVersion.Version_8_0
+                    if (dLink.PeerVersion >= ProtoLevel.Ver8_0
                         && sp.ServicePrincipalName != null
                         && creds.IsStarDomainCredential())
                     {
@@ -533,11 +533,11 @@ namespace CYRIVO.DataGate.Client.DatabaseLabel
             #endregion
             ClientDataLink dLink = new ClientDataLink
                 (System.Text.Encoding.Default, null, serverAndCredentials.SslOptions,
-                serverAndCredentials.SslCertificateName);
+                serverAndCredentials.SslCertificateName, System.Threading.CancellationToken.None);
             ClientSecurity security = null;
             try
             {
-                dLink.Initialize(Server, 0);
+                dLink.Initialize(Server, 0, dgPalType.Atlas);
                 if (creds.IsStarDomainCredential())
                 {
                     security = ClientSecurity.NewClientSecurity(dLink, serverAndCredentials.Server,
@@ -546,8 +546,8 @@ namespace CYRIVO.DataGate.Client.DatabaseLabel
                 }
                 var labelReserved = 0;
                 #region up level support
-                if ((dLink.PeerVersion < ProtocolVersion.Version_4_0_v647) || // if this system is behind the prpotocol level
-                        (DataLink.DataLink.CurrentVersion < ProtocolVersion.Version_4_0_v647))
+                if ((dLink.PeerVersion < ProtoLevel.Version_4_0_v647) || // if this system is behind the prpotocol level
+                        (DataLink.DataLink.CurrentVersion < ProtoLevel.Version_4_0_v647))
                 {
                     // The older format takes the password as the name field produced by GetCider,
                     // and that value is disposed after the call.
@@ -587,7 +587,7 @@ namespace CYRIVO.DataGate.Client.DatabaseLabel
                 var exists = true;
                 // Peers at v646 or later send back a byte that says whether the label already
                 // existed. Older peers send nothing, and the result is then assumed to be true.
-                if (dLink.PeerVersion >= ProtocolVersion.Version_4_0_v646)
+                if (dLink.PeerVersion >= ProtoLevel.Version_4_0_v646)
                     exists = (dLink.GetByte() != 0);
                 // bExists is set only after a successful call. If an exception is thrown, the
                 // caller's value is left as it was.
@@ -625,11 +625,11 @@ namespace CYRIVO.DataGate.Client.DatabaseLabel
             #endregion
             ClientDataLink dLink = new ClientDataLink
                 (System.Text.Encoding.Default, null, source.SslOptions,
-                source.SslCertificateName);
+                source.SslCertificateName, System.Threading.CancellationToken.None);
             ClientSecurity security = null;
             try
             {
-                dLink.Initialize(Server, source.Port);
+                dLink.Initialize(Server, source.Port, dgPalType.Atlas);
                 if (creds.IsStarDomainCredential())
                 {
                     security = ClientSecurity.NewClientSecurity(dLink, source.Server,
@@ -637,8 +637,8 @@ namespace CYRIVO.DataGate.Client.DatabaseLabel
                     security.InitContext();
                 }
                 var LabelName = source.Label;
-                if ((dLink.PeerVersion < ProtocolVersion.Version_4_0_v647) || // if this system is down-level or
-                    (DataLink.DataLink.CurrentVersion < ProtocolVersion.Version_4_0_v647)) // if this system is down-level
+                if ((dLink.PeerVersion < ProtoLevel.Version_4_0_v647) || // if this system is down-level or
+                    (DataLink.DataLink.CurrentVersion < ProtoLevel.Version_4_0_v647)) // if this system is down-level
                 {
                     PasswordWrap.GetCider(creds.Password, out var ciderName);
                     using (ciderName)
@@ -693,11 +693,11 @@ namespace CYRIVO.DataGate.Client.DatabaseLabel
 
             ClientDataLink dLink = new ClientDataLink
                 (System.Text.Encoding.Default, null, sp.SslOptions,
-                sp.SslCertificateName);
+                sp.SslCertificateName, System.Threading.CancellationToken.None);
             ClientSecurity security = null;
             try
             {
-                dLink.Initialize(Server, sp.Port);
+                dLink.Initialize(Server, sp.Port, dgPalType.Atlas);
                 if (creds.IsStarDomainCredential())
                 {
                     security = ClientSecurity.NewClientSecurity(dLink, sp.Server,
@@ -705,8 +705,8 @@ namespace CYRIVO.DataGate.Client.DatabaseLabel
                     security.InitContext();
                 }
                 #region Down Level Suopport
-                if ((dLink.PeerVersion < ProtocolVersion.Version_4_0_v647) || // if this system is down-level or
-                    (DataLink.DataLink.CurrentVersion < ProtocolVersion.Version_4_0_v647)) // if this system is down-level
+                if ((dLink.PeerVersion < ProtoLevel.Version_4_0_v647) || // if this system is down-level or
+                    (DataLink.DataLink.CurrentVersion < ProtoLevel.Version_4_0_v647)) // if this system is down-level
                 {
                     PasswordWrap.GetCider(creds.Password, out var ciderName);
                     using (ciderName)

@@ -13,6 +13,11 @@ namespace CYRIVO.DataGate.Client.DatabaseLabel
     internal static class NativeMethods
     {
         /// <summary>
+        /// The NetAPI return code for success.
+        /// </summary>
+        internal const int NERR_Success = 0;
+
+        /// <summary>
         /// On success the API allocates pBuf, and the caller has to release it with
         /// NetApiBufferFree.
         /// </summary>

@@ -91,7 +91,7 @@ namespace CYRIVO.DataGate.Client.Properties {
                 applicationSettingsSectionGroup.Sections.Add(typeof(PrintingProps).FullName, clientSettingsSection);
             }
             if (clientSettingsSection.ElementInformation.IsLocked) {
-                throw new CYRIVO.DataGate.Common.dgException(Common.dgErrorNumber.dgEdbREGDENIED, new System.AccessViolationException(MiscMessages.PrintingProps_SectionLocked));
+                throw new CYRIVO.DataGate.Common.dgException(CYRIVO.DataGate.Common.dgErrorNumber.dgEdbREGDENIED, new System.AccessViolationException(MiscMessages.PrintingProps_SectionLocked));
             }
             if (string.IsNullOrEmpty(appSettingsSectionGroupName)) {
                 appSettingsSectionGroupName = clientSettingsSection.SectionInformation.SectionName;
@@ -103,14 +103,14 @@ namespace CYRIVO.DataGate.Client.Properties {
                 clientSettingsSection.Settings.Add(settingElement);
             }
             if (settingElement.IsReadOnly()) {
-                throw new CYRIVO.DataGate.Common.dgException(Common.dgErrorNumber.dgEdbREGDENIED, new System.AccessViolationException(MiscMessages.PrintingProps_RendererElementReadOnly));
+                throw new CYRIVO.DataGate.Common.dgException(CYRIVO.DataGate.Common.dgErrorNumber.dgEdbREGDENIED, new System.AccessViolationException(MiscMessages.PrintingProps_RendererElementReadOnly));
             }
             if (settingElement.Value == null) {
                 settingElement.Value = new System.Configuration.SettingValueElement();
                 settingElement.Value.LockItem = true;   // avoids check against MinRequiredRuntimeVersion attribute (Runtime version missing or default)
             }
             if (settingElement.Value.IsReadOnly()) {
-                throw new CYRIVO.DataGate.Common.dgException(Common.dgErrorNumber.dgEdbREGDENIED, new System.AccessViolationException(MiscMessages.PrintingProps_RendererSettingReadOnly));
+                throw new CYRIVO.DataGate.Common.dgException(CYRIVO.DataGate.Common.dgErrorNumber.dgEdbREGDENIED, new System.AccessViolationException(MiscMessages.PrintingProps_RendererSettingReadOnly));
             }   
             if (settingElement.Value.ValueXml == null) {
                 settingElement.Value.ValueXml = new System.Xml.XmlDocument().CreateElement("value");

@@ -1,0 +1,248 @@
+// Tests of the data movement jobs against the stand-in server: export of a member to CSV and XML
+// and import back (Export.With, Import.With), CopyFromImportFile of a delimited file, and a copy
+// of a file from one database to another (CopyData.Agent). Each test works in libraries of its own.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Xml;
+using CYRIVO.DataGate.Client.CopyData;
+using CYRIVO.DataGate.Common;
+using Xunit;
+
+namespace CYRIVO.DataGate.Client.Tests
+{
+    public sealed class CopyDataTests : IClassFixture<StandIn>, IDisposable
+    {
+        readonly StandIn m_server;
+        readonly string m_dir = Path.Combine(Path.GetTempPath(), "dgcopy-" + Guid.NewGuid().ToString("N"));
+
+        public CopyDataTests(StandIn server) { m_server = server; Directory.CreateDirectory(m_dir); }
+        public void Dispose() { try { Directory.Delete(m_dir, true); } catch (IOException) { } }
+
+        const string Definition =
+@"<fileDef xmlns='http://schema.cyrivo.com/DataGate/FileDef' fileType='physical' dupKeys='allowed'>
+  <format xmlns='http://schema.cyrivo.com/DataGate/Format' name='CUSTREC'>
+    <fields>
+      <field xmlns='http://schema.cyrivo.com/DataGate/Field'>
+        <fieldAttr xmlns='http://schema.cyrivo.com/DataGate/FieldTypeAttr' name='CUSTNO'>
+          <fieldType><zoned precision='5' scale='0'/></fieldType>
+        </fieldAttr>
+      </field>
+      <field xmlns='http://schema.cyrivo.com/DataGate/Field'>
+        <fieldAttr xmlns='http://schema.cyrivo.com/DataGate/FieldTypeAttr' name='NAME'>
+          <fieldType><char byteLength='20'/></fieldType>
+        </fieldAttr>
+      </field>
+      <field xmlns='http://schema.cyrivo.com/DataGate/Field'>
+        <fieldAttr xmlns='http://schema.cyrivo.com/DataGate/FieldTypeAttr' name='BALANCE'>
+          <fieldType><packed precision='7' scale='2'/></fieldType>
+        </fieldAttr>
+      </field>
+    </fields>
+    <keys><keyInfo name='CUSTNO'/></keys>
+  </format>
+</fileDef>";
+
+        static readonly string[] s_customers = { "1|Berg, Anna|120.50", "2|Okafor|-75.25", "3|Diaz|0.00" };
+
+        /// <summary>Creates the library (if new) and the file with its first member, holding the given records.</summary>
+        static void NewFile(AdgConnection cn, string lib, string file, params string[] records)
+        {
+            using (var d = AdgFactory.NewDirectory(cn, "/" + lib))
+                try { d.Create(); } catch (dgException e) when (e.Error == dgErrorNumber.dgEmDUPOBJ) { }
+            using (var f = AdgFactory.NewFile(cn, "/" + lib + "/" + file))
+            {
+                var def = new XmlDocument(); def.LoadXml(Definition);
+                var attr = new XmlDocument(); attr.LoadXml("<fileCreateAttr xmlns='http://schema.cyrivo.com/DataGate/FileCreateAttr' maxMembers='5'/>");
+                f.Definition = def;
+                f.CreationAttributes = attr;
+                f.Create();
+            }
+            using (var fa = new FileAdapter(cn, "/" + lib + "/" + file))
+            {
+                fa.AccessMode = AccessMode.RWCD;
+                fa.OpenNewAdgDataSet(out AdgDataSet ds);
+                foreach (var r in records)
+                {
+                    var v = r.Split('|');
+                    var row = ds.PrepareRow(ds.GetFormatName(0));
+                    row["CUSTNO"] = decimal.Parse(v[0]);
+                    row["NAME"] = v[1];
+                    row["BALANCE"] = decimal.Parse(v[2], System.Globalization.CultureInfo.InvariantCulture);
+                    fa.AddRecord(ds);
+                }
+            }
+        }
+
+        /// <summary>The records of a file's first member in arrival order, as "CUSTNO|NAME|BALANCE".</summary>
+        static string[] Records(AdgConnection cn, string path)
+        {
+            var list = new List<string>();
+            using (var fa = new FileAdapter(cn, path))
+            {
+                fa.AccessMode = AccessMode.Read | AccessMode.Arrival;
+                fa.OpenNewAdgDataSet(out AdgDataSet ds);
+                try
+                {
+                    for (fa.ReadSequential(ds, ReadSequentialMode.First, LockRequest.NoLock); ;
+                         fa.ReadSequential(ds, ReadSequentialMode.Next, LockRequest.NoLock))
+                        list.Add(string.Join("|", ds.ActiveRow["CUSTNO"], ds.ActiveRow["NAME"].ToString().TrimEnd(),
+                            ((decimal)ds.ActiveRow["BALANCE"]).ToString("0.00", System.Globalization.CultureInfo.InvariantCulture)));
+                }
+                catch (dgException e) when (e.Error == dgErrorNumber.dgEaEOF) { }
+            }
+            return list.ToArray();
+        }
+
+        static IMember Member(AdgConnection cn, string path) => AdgFactory.NewMember(cn, path);
+
+        static void Run(Task task) { task.Start(); task.Wait(); }
+
+        [Fact]
+        public void A_member_exported_to_CSV_and_to_XML_imports_back_with_the_same_records()
+        {
+            using (var cn = m_server.Open())
+            {
+                NewFile(cn, "EXP", "CUST", s_customers);
+                NewFile(cn, "EXP", "BACK", "9|Old record|1.00");
+                string csv = Path.Combine(m_dir, "cust.csv"), xml = Path.Combine(m_dir, "cust.xml");
+                var messages = new List<string>();
+                using (var source = Member(cn, "/EXP/CUST/CUST"))
+                using (var target = Member(cn, "/EXP/BACK/BACK"))
+                {
+                    var export = new ExportToCsvOptions(source, csv);
+                    export.LogMessageEvent += (s, e) => messages.Add(e.Message);
+                    Run(Export.With(export));
+                    Assert.Equal(new[] { "1,\"Berg, Anna\",120.5", "2,\"Okafor\",-75.25", "3,\"Diaz\",0" },
+                        File.ReadAllLines(csv).Select(l => l.Replace("\"  ", "\"").TrimEnd(',')).Select(Squeeze).ToArray());
+                    Assert.Contains(messages, m => m.Contains("3"));
+
+                    // The import clears the member first: the old record goes.
+                    Run(Import.With(new ImportFromCsvOptions(target, csv)));
+                    Assert.Equal(s_customers, Records(cn, "/EXP/BACK"));
+
+                    Run(Export.With(new ExportToXmlOptions(source, xml, true)));
+                    var doc = new XmlDocument(); doc.Load(xml);
+                    Assert.Equal(3, doc.DocumentElement.SelectNodes("CUSTREC").Count);
+                    Assert.NotNull(doc.DocumentElement.SelectSingleNode("schema"));
+
+                    target.Clear();
+                    Run(Import.With(new ImportOptions(target, xml, true, true)));
+                    Assert.Equal(s_customers, Records(cn, "/EXP/BACK"));
+                }
+            }
+        }
+
+        /// <summary>Drops the blanks that pad a text value inside its quotes.</summary>
+        static string Squeeze(string line) => System.Text.RegularExpressions.Regex.Replace(line, " +\"", "\"");
+
+        [Fact]
+        public void A_malformed_CSV_line_or_a_cancel_stops_the_import()
+        {
+            using (var cn = m_server.Open())
+            {
+                NewFile(cn, "BAD", "CUST");
+                string csv = Path.Combine(m_dir, "bad.csv");
+                File.WriteAllText(csv, "1,\"Anna\",1.00\n2,\"Ben\",not a number\n3,\"Carl\",3.00\n");
+                using (var target = Member(cn, "/BAD/CUST/CUST"))
+                {
+                    var failed = Assert.Throws<AggregateException>(() => Run(Import.With(new ImportFromCsvOptions(target, csv))));
+                    Assert.IsNotType<OperationCanceledException>(failed.InnerException);
+                    Assert.Equal(new[] { "1|Anna|1.00" }, Records(cn, "/BAD/CUST"));
+
+                    File.WriteAllText(csv, "4,\"Dora\",4.00\n");
+                    using (var cancel = new CancellationTokenSource())
+                    {
+                        var import = Import.With(new ImportFromCsvOptions(target, csv), cancel.Token);
+                        cancel.Cancel();
+                        Assert.Throws<InvalidOperationException>(() => import.Start());
+                        Assert.True(import.IsCanceled);
+                    }
+                    var options = new ImportFromCsvOptions(target, csv);
+                    using (var cancel = new CancellationTokenSource())
+                    {
+                        // Cancelled from its first log message, before any record is added.
+                        options.LogMessageEvent += (s, e) => cancel.Cancel();
+                        var import = Import.With(options, cancel.Token);
+                        import.Start();
+                        Assert.Throws<AggregateException>(() => import.Wait());
+                        Assert.True(import.IsCanceled);
+                    }
+                    Assert.Equal(new[] { "1|Anna|1.00" }, Records(cn, "/BAD/CUST"));
+                }
+            }
+        }
+
+        [Fact]
+        public void CopyFromImportFile_adds_or_replaces_the_records_of_a_delimited_file()
+        {
+            using (var cn = m_server.Open())
+            {
+                NewFile(cn, "CFI", "CUST", "9|Old|9.00");
+                string path = Path.Combine(m_dir, "import.txt");
+                File.WriteAllText(path, "1,\"Berg, Anna\",120.50\r\n2,\"Okafor\",-75.25\r\n");
+                using (var file = AdgFactory.NewFile(cn, "/CFI/CUST"))
+                {
+                    file.CopyFromImportFile(path, CopyFromImportFileOptions.NewOptions);
+                    Assert.Equal(new[] { "9|Old|9.00", "1|Berg, Anna|120.50", "2|Okafor|-75.25" }, Records(cn, "/CFI/CUST"));
+
+                    var replace = CopyFromImportFileOptions.NewOptions;
+                    replace.MemberOptions = CopyMemberOptions.Replace;
+                    File.WriteAllText(path, "3;Diaz;0.5");
+                    replace.StringDelimiter = Delimiter.None;
+                    replace.FieldDelimiter = (Delimiter)';';
+                    file.CopyFromImportFile(path, replace);
+                    Assert.Equal(new[] { "3|Diaz|0.50" }, Records(cn, "/CFI/CUST"));
+
+                    File.WriteAllText(path, "4,\"Unclosed,1.00");
+                    Assert.Throws<Exception>(() => file.CopyFromImportFile(path, CopyFromImportFileOptions.NewOptions));
+                    Assert.Equal(dgErrorNumber.dgEaNOFILE,
+                        Assert.Throws<dgException>(() => file.CopyFromImportFile(path + ".none", CopyFromImportFileOptions.NewOptions)).Error);
+                }
+            }
+        }
+
+        [Fact]
+        public void The_agent_copies_a_file_to_another_database_and_adds_to_or_replaces_an_existing_one()
+        {
+            using (var src = new AdgConnection(m_server.Profile("COPYSRC")))
+            {
+                src.Open();
+                NewFile(src, "AGT", "CUST", s_customers);
+            }
+            var messages = new List<string>();
+            void Copy(DataCopierParms parms)
+            {
+                using (var agent = new Agent(parms))
+                {
+                    agent.LogMessageEvent += (s, e) => messages.Add(e.Message);
+                    agent.Run(m_server.Profile("COPYSRC"), m_server.Profile("COPYTGT"));
+                }
+            }
+
+            // The target library and file do not exist yet: the agent creates them.
+            Copy(new DataCopierParms(new[] { "-o", "COPYSRC", "-d", "COPYTGT", "-f", "AGT/CUST" }));
+            using (var tgt = new AdgConnection(m_server.Profile("COPYTGT")))
+            {
+                tgt.Open();
+                Assert.Equal(s_customers, Records(tgt, "/AGT/CUST"));
+
+                // The target exists: without the replace option the records are added to it.
+                Copy(new DataCopierParms(new[] { "-o", "COPYSRC", "-d", "COPYTGT", "-f", "AGT/CUST" }));
+                Assert.Equal(s_customers.Concat(s_customers), Records(tgt, "/AGT/CUST"));
+                Assert.Contains(messages, m => m.Contains("already has records"));
+
+                // With it, they replace its records; arrival access "2-" leaves out the first two.
+                Copy(new DataCopierParms(new Dictionary<DataCopierParms.Option, object> {
+                    [DataCopierParms.Option.o] = "COPYSRC", [DataCopierParms.Option.d] = "COPYTGT",
+                    [DataCopierParms.Option.f] = "AGT/CUST", [DataCopierParms.Option.r] = true, [DataCopierParms.Option.a] = "2-" }));
+                Assert.Equal(s_customers.Skip(2), Records(tgt, "/AGT/CUST"));
+            }
+            Assert.Throws<DataCopierParmException>(() => new DataCopierParms(new[] { "o", "COPYSRC" }));
+            Assert.Throws<AgentException>(() => new Agent(new DataCopierParms(new string[0])).Run());
+        }
+    }
+}
