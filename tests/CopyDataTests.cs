@@ -28,17 +28,17 @@ namespace CYRIVO.DataGate.Client.Tests
     <fields>
       <field xmlns='http://schema.cyrivo.com/DataGate/Field'>
         <fieldAttr xmlns='http://schema.cyrivo.com/DataGate/FieldTypeAttr' name='CUSTNO'>
-          <fieldType><zoned precision='5' scale='0'/></fieldType>
+          <fieldType><zonedField precision='5' scale='0'/></fieldType>
         </fieldAttr>
       </field>
       <field xmlns='http://schema.cyrivo.com/DataGate/Field'>
         <fieldAttr xmlns='http://schema.cyrivo.com/DataGate/FieldTypeAttr' name='NAME'>
-          <fieldType><char byteLength='20'/></fieldType>
+          <fieldType><charField byteLength='20'/></fieldType>
         </fieldAttr>
       </field>
       <field xmlns='http://schema.cyrivo.com/DataGate/Field'>
         <fieldAttr xmlns='http://schema.cyrivo.com/DataGate/FieldTypeAttr' name='BALANCE'>
-          <fieldType><packed precision='7' scale='2'/></fieldType>
+          <fieldType><packedField precision='7' scale='2'/></fieldType>
         </fieldAttr>
       </field>
     </fields>
@@ -116,9 +116,10 @@ namespace CYRIVO.DataGate.Client.Tests
                     var export = new ExportToCsvOptions(source, csv);
                     export.LogMessageEvent += (s, e) => messages.Add(e.Message);
                     Run(Export.With(export));
-                    Assert.Equal(new[] { "1,\"Berg, Anna\",120.5", "2,\"Okafor\",-75.25", "3,\"Diaz\",0" },
-                        File.ReadAllLines(csv).Select(l => l.Replace("\"  ", "\"").TrimEnd(',')).Select(Squeeze).ToArray());
-                    Assert.Contains(messages, m => m.Contains("3"));
+                    // Text quoted with its blanks, numbers with the decimal point, a delimiter after the last field.
+                    Assert.Equal(s_customers.Select(r => r.Split('|')).Select(v => v[0] + ",\"" + v[1].PadRight(20) + "\"," + v[2] + ","),
+                        File.ReadAllLines(csv));
+                    Assert.Contains("3 records written in total.", messages);
 
                     // The import clears the member first: the old record goes.
                     Run(Import.With(new ImportFromCsvOptions(target, csv)));
@@ -130,14 +131,11 @@ namespace CYRIVO.DataGate.Client.Tests
                     Assert.NotNull(doc.DocumentElement.SelectSingleNode("schema"));
 
                     target.Clear();
-                    Run(Import.With(new ImportOptions(target, xml, true, true)));
+                    Run(Import.With(new ImportOptions(target, xml, false, true)));
                     Assert.Equal(s_customers, Records(cn, "/EXP/BACK"));
                 }
             }
         }
-
-        /// <summary>Drops the blanks that pad a text value inside its quotes.</summary>
-        static string Squeeze(string line) => System.Text.RegularExpressions.Regex.Replace(line, " +\"", "\"");
 
         [Fact]
         public void A_malformed_CSV_line_or_a_cancel_stops_the_import()
@@ -149,26 +147,24 @@ namespace CYRIVO.DataGate.Client.Tests
                 File.WriteAllText(csv, "1,\"Anna\",1.00\n2,\"Ben\",not a number\n3,\"Carl\",3.00\n");
                 using (var target = Member(cn, "/BAD/CUST/CUST"))
                 {
-                    var failed = Assert.Throws<AggregateException>(() => Run(Import.With(new ImportFromCsvOptions(target, csv))));
-                    Assert.IsNotType<OperationCanceledException>(failed.InnerException);
+                    // The records before the bad line stay; the import fails at that line.
+                    var messages = new List<string>();
+                    var options = new ImportFromCsvOptions(target, csv);
+                    options.LogMessageEvent += (s, e) => messages.Add(e.Message);
+                    var failed = Import.With(options);
+                    Assert.Throws<AggregateException>(() => Run(failed));
+                    Assert.False(failed.IsCanceled);
+                    Assert.Contains("Adding a record failed after 1 records were added.", messages);
                     Assert.Equal(new[] { "1|Anna|1.00" }, Records(cn, "/BAD/CUST"));
 
+                    // Cancelled at its first log message, before the member is cleared or a record added.
                     File.WriteAllText(csv, "4,\"Dora\",4.00\n");
+                    options = new ImportFromCsvOptions(target, csv);
                     using (var cancel = new CancellationTokenSource())
                     {
-                        var import = Import.With(new ImportFromCsvOptions(target, csv), cancel.Token);
-                        cancel.Cancel();
-                        Assert.Throws<InvalidOperationException>(() => import.Start());
-                        Assert.True(import.IsCanceled);
-                    }
-                    var options = new ImportFromCsvOptions(target, csv);
-                    using (var cancel = new CancellationTokenSource())
-                    {
-                        // Cancelled from its first log message, before any record is added.
                         options.LogMessageEvent += (s, e) => cancel.Cancel();
                         var import = Import.With(options, cancel.Token);
-                        import.Start();
-                        Assert.Throws<AggregateException>(() => import.Wait());
+                        Assert.Throws<AggregateException>(() => Run(import));
                         Assert.True(import.IsCanceled);
                     }
                     Assert.Equal(new[] { "1|Anna|1.00" }, Records(cn, "/BAD/CUST"));

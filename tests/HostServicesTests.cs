@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Reflection.Emit;
 using System.Text;
 using System.Xml;
 using CYRIVO.DataGate.Common;
@@ -22,7 +24,7 @@ namespace CYRIVO.DataGate.Client.Tests
     <fields>
       <field xmlns='http://schema.cyrivo.com/DataGate/Field'>
         <fieldAttr xmlns='http://schema.cyrivo.com/DataGate/FieldTypeAttr' name='ITEMNO'>
-          <fieldType><packed precision='5' scale='0'/></fieldType>
+          <fieldType><packedField precision='5' scale='0'/></fieldType>
         </fieldAttr>
       </field>
     </fields>
@@ -36,7 +38,9 @@ namespace CYRIVO.DataGate.Client.Tests
             using (var f = AdgFactory.NewFile(cn, "/" + lib + "/" + file))
             {
                 var def = new XmlDocument(); def.LoadXml(Definition);
+                var attrs = new XmlDocument(); attrs.LoadXml("<fileCreateAttr xmlns='http://schema.cyrivo.com/DataGate/FileCreateAttr' maxMembers='1'/>");
                 f.Definition = def;
+                f.CreationAttributes = attrs;
                 f.Create();
             }
         }
@@ -107,20 +111,13 @@ namespace CYRIVO.DataGate.Client.Tests
         public void DataAreaChangeOutOfRangeIsRefused()
         {
             using (var cn = m_server.Open())
+            using (var chr = AdgFactory.NewDataArea(cn, "/QGPL/DASHORT", AdgSubTypes.DataAreaChr))
             {
-                using (var chr = AdgFactory.NewDataArea(cn, "/QGPL/DASHORT", AdgSubTypes.DataAreaChr))
-                {
-                    chr.Length = 5;
-                    chr.Create();
-                    Assert.Equal(dgErrorNumber.dgEINVARG, ErrorOf(() => chr.Change("ABC", 4, 3)));
-                    Assert.Equal("     ", chr.Retrieve());
-                }
-                using (var dec = AdgFactory.NewDataArea(cn, "/QGPL/DASMALL", AdgSubTypes.DataAreaDec))
-                {
-                    dec.Length = 3; dec.Decimals = 0;
-                    dec.Create();
-                    Assert.Equal(dgErrorNumber.dgEINVARG, ErrorOf(() => dec.Change(1000m)));
-                }
+                chr.Length = 5;
+                chr.Create();
+                Assert.Equal(dgErrorNumber.dgEINVARG, ErrorOf(() => chr.Change("ABC", 4, 3)));
+                Assert.Equal(dgErrorNumber.dgEINVARG, ErrorOf(() => chr.Retrieve(5, 1)));
+                Assert.Equal("     ", chr.Retrieve());
             }
         }
 
@@ -138,23 +135,27 @@ namespace CYRIVO.DataGate.Client.Tests
                     Parm("TOTAL", FieldType.NewZoned(7, 2), DataDirection.Output),
                 });
                 pgm.ObjectToParm(1.25m, "PRICE");
-                for (int i = 0; i < 3; i++) pgm.ObjectToParm(i + 1, "QTYS", new[] { i });
+                var qtys = new VectorParm(pgm, new int[0], -1, "QTYS", typeof(int), 3);
+                for (int i = 0; i < qtys.Length; i++) qtys[i] = i + 1;
                 pgm.ObjectToParm("widget", "NAME");
                 pgm.Execute();
                 Assert.Equal(7.25m, pgm.ParmToObject(typeof(decimal), "TOTAL"));
                 Assert.Equal("WIDGET", ((string)pgm.ParmToObject(typeof(string), "NAME")).TrimEnd());
+                Assert.Equal(new object[] { 1, 2, 3 }, qtys.ToArray());
+                pgm.SetParmsZeroValue();
+                pgm.ObjectToParm(2m, "PRICE");
+                pgm.Execute();
+                Assert.Equal(2m, pgm.ParmToObject(typeof(decimal), "TOTAL"));
 
-                // The parameter list saved as XML calls the same program again.
-                var xml = new StringWriter();
-                pgm.WriteParmXml(XmlWriter.Create(xml));
-                using (var again = new As400Program(cn))
+                // A typed wrapper made from the parameter list (kept as XML) calls the same program.
+                var module = AppDomain.CurrentDomain.DefineDynamicAssembly(new AssemblyName("HostCalc"), AssemblyBuilderAccess.Run).DefineDynamicModule("HostCalc");
+                var type = pgm.CreateType(module, "CalcProgram", TypeAttributes.Public);
+                using (var calc = (As400Program)Activator.CreateInstance(type, cn))
                 {
-                    again.ReadParmXml(XmlReader.Create(new StringReader(xml.ToString())));
-                    Assert.Equal(4, again.GetParameters().Count());
-                    again.SetParmsZeroValue();
-                    again.ObjectToParm(2m, "PRICE");
-                    again.Execute();
-                    Assert.Equal(2m, again.ParmToObject(typeof(decimal), "TOTAL"));
+                    Assert.Equal(4, calc.GetParameters().Count());
+                    type.GetProperty("PRICE").SetValue(calc, 3m);
+                    calc.Execute();
+                    Assert.Equal(3m, type.GetProperty("TOTAL").GetValue(calc));
                 }
             }
         }

@@ -173,7 +173,11 @@ namespace CYRIVO.DataGate.Client.Tests
         {
             const string logical =
 @"<fileDef xmlns='http://schema.cyrivo.com/DataGate/FileDef' fileType='simple' dupKeys='allowed'>
-  <baseFiles><baseFile name='/LGL/CUST'/></baseFiles>
+  <baseFiles>
+    <baseFile name='/LGL/CUST'>
+      <format xmlns='http://schema.cyrivo.com/DataGate/Format' name='CUSTREC'>" + Fields + @"</format>
+    </baseFile>
+  </baseFiles>
   <format xmlns='http://schema.cyrivo.com/DataGate/Format' name='CUSTREC'>
     " + Fields + @"
     <keys><keyInfo name='NAME'/></keys>
@@ -194,6 +198,30 @@ namespace CYRIVO.DataGate.Client.Tests
                 {
                     Assert.Equal(AdgSubTypes.Simple, lf.AdgSubType);
                     Assert.Equal(new[] { "/LGL/CUST" }, lf.BaseObjects.ToArray());
+                }
+                using (var pf = new FileAdapter(cn, "/LGL/CUST"))
+                {
+                    pf.AccessMode = AccessMode.RWCD;
+                    pf.OpenNewAdgDataSet(out AdgDataSet ds);
+                    foreach (var (no, name) in new[] { (1m, "CARL"), (2m, "ANNA"), (3m, "BEN") })
+                    {
+                        var row = ds.PrepareRow(ds.GetFormatName(0));
+                        row["CUSTNO"] = no; row["NAME"] = name;
+                        pf.AddRecord(ds);
+                    }
+                }
+                using (var lf = new FileAdapter(cn, "/LGL/BYNAME"))
+                {
+                    lf.AccessMode = AccessMode.Read;
+                    lf.OpenNewAdgDataSet(out AdgDataSet ds);
+                    var names = new List<string>();
+                    try
+                    {
+                        for (lf.ReadSequential(ds, ReadSequentialMode.First, LockRequest.Default); ; lf.ReadSequential(ds, ReadSequentialMode.Next, LockRequest.Default))
+                            names.Add(ds.ActiveRow["NAME"].ToString().Trim());
+                    }
+                    catch (dgException e) when (e.Error == dgErrorNumber.dgEaEOF) { }
+                    Assert.Equal(new[] { "ANNA", "BEN", "CARL" }, names);
                 }
                 using (var pf = AdgFactory.NewFile(cn, "/LGL/CUST"))
                 {
@@ -272,24 +300,25 @@ namespace CYRIVO.DataGate.Client.Tests
                     using (var xw = XmlWriter.Create(text)) lib.WriteXml(xw, options, (XmlCancelEventHandler)null);
                     return text.ToString();
                 }
-                string withData = Export(XmlOptions.WithSubObjects | XmlOptions.WithMembers | XmlOptions.WithData);
-                string bare = Export(XmlOptions.WithSubObjects);
+                string withData = Export(XmlOptions.WithSubObjects);
+                string bare = Export(XmlOptions.WithFiles);
                 Assert.Contains("CUSTREC", withData);
 
                 var reports = new List<XmlCancelEventArgs>();
                 using (var xr = XmlReader.Create(new StringReader(withData)))
                     AdgFactory.ReadXml(cn, "/XIN", AdgObjectTypes.Directory, "FULL", xr,
-                        XmlOptions.WithSubObjects | XmlOptions.WithMembers | XmlOptions.WithData | XmlOptions.CreateObjects,
+                        XmlOptions.WithSubObjects | XmlOptions.CreateObjects | XmlOptions.IgnoreDuplicates,
                         (o, e) => reports.Add(e)).Dispose();
                 using (var xr = XmlReader.Create(new StringReader(bare)))
                     AdgFactory.ReadXml(cn, "/XIN", AdgObjectTypes.Directory, "BARE", xr,
-                        XmlOptions.WithSubObjects | XmlOptions.CreateObjects).Dispose();
+                        XmlOptions.WithFiles | XmlOptions.CreateObjects).Dispose();
                 Assert.Equal(2, Active(cn, "/XIN/FULL/CUST/CUST"));
                 Assert.Equal(new[] { "CUST" }, Names(cn, "/XIN/BARE"));
-                Assert.NotEmpty(reports);
+                Assert.Equal(0, Active(cn, "/XIN/BARE/CUST/CUST"));
+                Assert.Contains(reports, e => e.MessageID == XmlInfoMsgType.ObjectCreated);
                 using (var xr = XmlReader.Create(new StringReader(bare)))
                     Assert.Equal(dgErrorNumber.dgEmDUPOBJ, Error(() => AdgFactory.ReadXml(cn, "/XIN", AdgObjectTypes.Directory, "BARE", xr,
-                        XmlOptions.WithSubObjects | XmlOptions.CreateObjects)));
+                        XmlOptions.WithFiles | XmlOptions.CreateObjects)));
             }
         }
 
@@ -327,14 +356,17 @@ namespace CYRIVO.DataGate.Client.Tests
             using (var two = m_server.Open())
             {
                 Library(one, "/LOCKS");
-                using (var mine = AdgFactory.NewDirectory(one, "/LOCKS"))
-                using (var theirs = AdgFactory.NewDirectory(two, "/LOCKS"))
+                NewFile(one, "/LOCKS/CUST").Dispose();
+                using (var mine = AdgFactory.NewFile(one, "/LOCKS/CUST"))
+                using (var theirs = AdgFactory.NewFile(two, "/LOCKS/CUST"))
                 {
                     mine.Lock(ShareTypes.Exclusive, WaitOptions.Immediate, 0);
                     Assert.True(mine.HasLock(ShareTypes.Exclusive));
                     Assert.False(theirs.HasLock(ShareTypes.Exclusive));
                     Assert.Equal(dgErrorNumber.dgEmBUSYOBJ, Error(() => theirs.Lock(ShareTypes.ShareRead, WaitOptions.Immediate, 0)));
                     Assert.Equal(dgErrorNumber.dgEmBUSYOBJ, Error(() => theirs.Remove()));
+                    using (var adapter = new FileAdapter(two, "/LOCKS/CUST"))
+                        Assert.Equal(dgErrorNumber.dgEmBUSYOBJ, Error(() => adapter.OpenNewAdgDataSet(out _)));
 
                     var release = new Thread(() => { Thread.Sleep(300); mine.Unlock(ShareTypes.Exclusive); });
                     release.Start();

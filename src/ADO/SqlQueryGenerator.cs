@@ -292,9 +292,8 @@ namespace CYRIVO.DataGate.ADO
                         }
                         else
                         {
-                            // If bit 1 of the field usage data is set, the field compares with <
-                            // instead of >.
-                            if ((keyAttr.fieldUsage.Data & 1) == 1)
+                            // A descending key field compares with < instead of >.
+                            if ((FormatAttr.KeyUsages[j] & KeyUsages.DESCEND) == KeyUsages.DESCEND)
                                 clause.Append('<');
                             else
                                 clause.Append('>');

@@ -14,7 +14,7 @@ namespace CYRIVO.DataGate.Client
     using Properties;
     using CYRIVO.DataGate.Common;
 
-    internal abstract class AdgObject : AutoCloseConnectionHandler, IAdgObject, IComparable
+    internal abstract class AdgObject : AutoCloseConnectionHandler, IAdgObject, IComparable, IXmlObjectStreamer
     {
         #region Object Model (abstract)
 

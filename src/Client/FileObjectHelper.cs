@@ -85,7 +85,7 @@ namespace CYRIVO.DataGate.Client {
           }
           var cmd = new CopyFromImportFileSql{
             DataFile = filePath,
-            File = ToString(),
+            File = HelpedObject.ToString(),
             Options = options
           };
 
@@ -101,7 +101,7 @@ namespace CYRIVO.DataGate.Client {
         } else {
           var copy = new CopyFromImportFile();
           copy.DataFile = filePath;
-          copy.File = ToString();
+          copy.File = HelpedObject.ToString();
           // *FIRST sends the data to the file's first member, matching the member that was cleared
           // above.
           copy.Member = "*FIRST";

@@ -564,7 +564,7 @@ namespace CYRIVO.DataGate.Common {
 			Type[] serializeParams = { m_serializationInfoType, m_streamingContextType };
 			// This serialization constructor is required for ISerializable-style deserialization
 			// of the [Serializable] type.
-			ConstructorInfo serializeCtor = m_dgDataSetType.GetConstructor(serializeParams);
+			ConstructorInfo serializeCtor = m_dgDataSetType.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, serializeParams, null);
 
 			il = new ILGenHelper(
 				dataSetTB.DefineConstructor(MethodAttributes.Family, CallingConventions.Standard,

@@ -49,6 +49,7 @@ namespace CYRIVO.DataGate.Common {
 		private string m_libraryName;
 		private string m_fileName;
 		private string m_memberName;
+		private AccessMode m_mode;
 		private int m_recordCount;
 
 		private List<List<PrintItem>> m_pages;
@@ -88,6 +89,7 @@ namespace CYRIVO.DataGate.Common {
 			m_libraryName = libName.ToString();
 			m_fileName = fileName.ToString();
 			m_memberName = memberName;
+			m_mode = mode;
 
 			m_formatState = new FormatState(m_fileAttr.FormatAttrs.Length);
 			m_formats = m_fileAttr.FormatAttrs.Select(NewPrintFormat).ToArray();
@@ -218,11 +220,13 @@ namespace CYRIVO.DataGate.Common {
 
 		/// <summary>
 		/// Lays out the active row of the current write format: fields whose print condition is
-		/// false under appIndicators are left out.
+		/// false under appIndicators are left out. A file opened without Write takes no record.
 		/// </summary>
 		public void AddRecord(AdgDataSet ds, char[] appIndicators) {
 			if (m_fileAttr == null)
 				throw new dgException(dgErrorNumber.dgEaINVBFOPEN);
+			if ((m_mode & AccessMode.Write) == 0)
+				throw new dgException(dgErrorNumber.dgEaBADACCESS);
 			m_formatState.SetContextForWrite();
 			int iFormat = m_formatState.CurrentFormatIndex;
 			ds.NewFormatIndex = iFormat;

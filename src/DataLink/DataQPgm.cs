@@ -65,7 +65,7 @@ namespace CYRIVO.DataGate.DataLink
     public class VectorParm : TypedParmHelper, System.Collections.IList, System.Collections.Generic.IList<object>
     {
         public VectorParm(As400Program pg, int[] inds, int myIndex, string myName, Type myType, int myLength)
-            : base(pg, inds, myIndex)
+            : base(pg, inds, myIndex, true)
         {
             Length = myLength;
             Name = myName;

@@ -73,7 +73,7 @@ namespace CYRIVO.DataGate.DataLink
             {
                 var fmt = m_fa.FormatAttrs[iFormat];
                 var buf = Receive(fmt.FullRecordLength);
-                XmlDataMarshaller.ToXml(Columns(fmt.Record.Fields, RecordFields(iFormat), buf), xw, fmt.Name);
+                XmlDataMarshaller.ToXml(Columns(fmt.Record.Fields, RecordFields(iFormat), buf), xw, "fmt" + iFormat.ToString(System.Globalization.CultureInfo.InvariantCulture));
             }
 
             public void GetKey(int iFormat, DataRow dr, int cKeyParts)

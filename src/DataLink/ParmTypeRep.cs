@@ -549,10 +549,10 @@ namespace CYRIVO.DataGate.DataLink
                 set
                 {
                     // Without a UCS-2 translator on a peer at or above MinUcs2PeerVersion, zoned
-                    // data takes one byte per digit. Otherwise the length set in the constructor
-                    // stays.
-                    if ((int)value.PeerVersion < MinUcs2PeerVersion || !(value.Translator is Ucs2Translator))
-                        m_byteLen = m_prec;
+                    // data takes one byte per digit. Otherwise it takes the UCS-2 length, worked
+                    // out again here because a precision read from XML comes after the constructor.
+                    m_byteLen = (int)value.PeerVersion < MinUcs2PeerVersion || !(value.Translator is Ucs2Translator)
+                        ? m_prec : ((m_prec - 1) * 2) + 1;
                 }
             }
         }

@@ -1,8 +1,9 @@
 // Stands in for the DataGate server: the host services of a connection. Data areas (character,
 // decimal, logical) kept in the catalog, calls of the programs this server hosts itself (QCMDEXC
-// for the commands the client library sends, CALC as a sample, ASNALOGTXT for the open/close log),
-// the library list of each connection and the configured lists of each database, and commitment
-// control with a per-connection log that commit keeps and rollback undoes.
+// for the commands the client library sends, CALC as a sample, ASNALOGTXT for the open/close log,
+// OAECHO and DSPPMT that call back the client's Open Access handler and 5250 terminal), the library
+// list of each connection and the configured lists of each database, and commitment control with a
+// per-connection log that commit keeps and rollback undoes.
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -107,7 +107,7 @@ namespace DataGateServer
 
         readonly int m_number = Interlocked.Increment(ref s_clientNumbers);
         readonly DateTime m_started = DateTime.Now;
-        string m_pcName = "", m_pcUser = "", m_clientInfo = "";
+        string m_pcUser = "", m_clientInfo = "";
         readonly Dictionary<int, List<(byte type, byte dep, string path)>> m_depLists = new Dictionary<int, List<(byte, byte, string)>>();
         int m_nextList;
 
@@ -464,6 +464,9 @@ namespace DataGateServer
                         }
                     return c;
                 }
+                case DataAreaObj a:
+                    return new DataAreaObj(m_db, name, dir, a.SubType)
+                        { Text = a.Text, Length = a.Length, Decimals = a.Decimals, Image = a.Image, Value = a.Value };
                 case Dir d:
                 {
                     var c = new Dir(m_db, name, dir) { Text = d.Text };
@@ -503,12 +506,16 @@ namespace DataGateServer
             else
                 tm = tf.Members.FirstOrDefault(x => x.Name.Equals(toMember, StringComparison.OrdinalIgnoreCase)) ?? tf.AddMember(toMember);
             Busy(tm);
-            int copied = 0;
-            for (int rrn = Math.Max(1, fromRrn); rrn <= sm.Recs.Count && (toRrn <= 0 || rrn <= toRrn); rrn++)
+            // The bounds are relative record numbers with ByRRN, else positions among the active records.
+            bool byRrn = (options & 2) != 0;
+            int copied = 0, position = 0;
+            for (int rrn = 1; rrn <= sm.Recs.Count && (count <= 0 || copied < count); rrn++)
             {
-                if (count > 0 && copied == count) break;
                 var rec = sm.Rec(rrn);
                 if (rec == null) continue;
+                int at = byRrn ? rrn : ++position;
+                if (at < fromRrn) continue;
+                if (toRrn > 0 && at > toRrn) break;
                 tm.Add((byte[])rec.Clone());
                 copied++;
             }
@@ -534,6 +541,29 @@ namespace DataGateServer
             if (o is MemberObj mo) return mo.M.Bases.Select(PathOf).ToList();
             if (o is DbFile f && s_fileBases.TryGetValue(f, out var files)) return files.Select(x => x.Path).ToList();
             return new List<string>();
+        }
+
+        /// <summary>
+        /// What an open of a member works on. The open takes a share lock on the member and its
+        /// file (update when it writes, read otherwise), so a conflicting lock of another
+        /// connection refuses it. A physical member opens as it is; a logical member opens as a
+        /// view built from the records of its base members, in the logical file's key order. The
+        /// view is read-only, and its format must lay records out as the base formats do.
+        /// </summary>
+        Member Opening(Member m, int mode)
+        {
+            int share = (mode & (64 | 4 | 8)) != 0 ? 2 : 4;
+            if (s_objLocks.Any(l => (l.Key == m || l.Key == m.File) && l.Owner != this && !Compatible(l.Share, share)))
+                throw new DgError(Err.BUSYOBJ, "Member " + m.Name + " is locked by another job.");
+            if (m.Bases.Count == 0) return m;
+            if ((mode & (64 | 4 | 8)) != 0) throw new DgError(Err.NOTIMPL, "Logical member " + m.Name + " can only be read on this server.");
+            var view = new Member(m.File, m.Name);
+            foreach (var b in m.Bases)
+            {
+                if (!SameLayout(b.Fmt, view.Fmt)) throw new DgError(Err.NOTIMPL, "Logical member " + m.Name + " maps fields of its base; this server reads only same-layout logical files.");
+                foreach (var rec in b.Recs.Where(r => r != null)) view.Add((byte[])rec.Clone());
+            }
+            return view;
         }
 
         static List<(byte, byte, string)> Dependents(Obj o)

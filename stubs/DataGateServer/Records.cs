@@ -424,7 +424,7 @@ namespace DataGateServer
                     w.I32();                                                          // print flags
                     var file = m_db.FindFile(path, m_libl);
                     if ((mode & 16) != 0 && m_tx == null) throw new DgError(COMMITCTL, "Commitment control is not started.");
-                    var f = new OpenFile(this, file.Member(member), mode);
+                    var f = new OpenFile(this, Opening(file.Member(member), mode), mode);
                     m_open.Add(f.Id, f);
                     w.Begin(); w.PutBytes(f.Handle());
                     if (id == 41) file.Def.WriteAttr(w);

@@ -289,7 +289,7 @@ namespace DataGateServer
                 {
                     var f = m_db.FindFile(w.Str(), m_libl);
                     w.U8();
-                    w.Begin(); w.PutBytes(new byte[16]); f.Def.WriteDef(w); Reply(id);
+                    w.Begin(); w.PutBytes(new byte[16]); if (!WritePrintDef(f)) f.Def.WriteDef(w); Reply(id);
                     break;
                 }
                 case 109:                                                             // CloseFileDef
@@ -307,11 +307,11 @@ namespace DataGateServer
                 {
                     var f = m_db.FindFile(w.Str(), m_libl);
                     w.U8();
-                    w.Begin(); f.Def.WriteAttr(w); Reply(id);
+                    w.Begin(); if (!WritePrintAttr(f)) f.Def.WriteAttr(w); Reply(id);
                     break;
                 }
                 default:
-                    if (!Record(id, fmt) && !Host(id) && !Objects(id, fmt)) throw new DgError(Err.NOTIMPL, "Message " + id + " is not supported by this server.");
+                    if (!Record(id, fmt) && !Host(id) && !Objects(id, fmt) && !Print(id)) throw new DgError(Err.NOTIMPL, "Message " + id + " is not supported by this server.");
                     break;
             }
         }
@@ -321,7 +321,7 @@ namespace DataGateServer
             string label = w.Str(), user = w.Str();
             w.U8();
             string password = Unscramble(w.Chars(w.I32()));
-            m_pcName = w.Str(); m_pcUser = w.Str(); m_clientInfo = w.Str(); m_openOptions = w.I32();   // PC name, PC user, client info, open options
+            w.Str(); m_pcUser = w.Str(); m_clientInfo = w.Str(); m_openOptions = w.I32();   // PC name, PC user, client info, open options
             w.Str(); w.Str(); w.Str(); w.Str();              // open info, 5250 device serial, client, server
             if (!user.Equals(m_user, StringComparison.OrdinalIgnoreCase) || (m_password != null && password != m_password))
                 throw new DgError(Err.INVALIDCREDS, "The user name or password is not valid.");

@@ -196,7 +196,7 @@ namespace CYRIVO.DataGate.Client.CopyData
         string GetQuotedFieldValue(StreamReader reader, int fieldLength)
         {
             char fieldDelimiter = (char)Options.FieldDelimiter;
-            char stringDelimiter = (char)Options.StringDelimiter;
+            char stringDelimiter = Options.StringDelimiter.IsStarNone ? default(char) : (char)Options.StringDelimiter;
 
             // With a string delimiter, the field must open with it. Inside the field, a doubled
             // delimiter stands for one literal delimiter, and the field ends at a single
@@ -220,7 +220,7 @@ namespace CYRIVO.DataGate.Client.CopyData
                 {
                     if (peek < 0) break;
                     ch = (char)peek;
-                    if (ch == fieldDelimiter) break;
+                    if (ch == fieldDelimiter || ch == '\r' || ch == '\n') break;
                     ch = (char)reader.Read();
                 }
                 else
@@ -252,12 +252,11 @@ namespace CYRIVO.DataGate.Client.CopyData
             while (true)
             {
                 int peek = reader.Peek();
-                // Unquoted values run to the next field delimiter or the end of the stream. A line
-                // break is not a stop, so the last field on a line depends on Peek-level
-                // end-of-stream handling.
+                // Unquoted values run to the next field delimiter, the line break or the end of
+                // the stream.
                 if (peek < 0) break;
                 char ch = (char)peek;
-                if (ch == fieldDelimiter) break;
+                if (ch == fieldDelimiter || ch == '\r' || ch == '\n') break;
                 ch = (char)reader.Read();
                 sbValue.Append(ch);
             }

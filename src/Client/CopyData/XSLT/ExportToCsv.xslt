@@ -26,7 +26,8 @@
   <xsl:param name="doFieldNamesLine" select="false()" />
   <xsl:param name="trailingDelim" select="false()" />
 
-  <!-- The record formats of the file; a record element fmtN belongs to the (N+1)th of them. -->
+  <!-- The record formats of the file; a record element is named after its format, or fmtN for
+       the (N+1)th of them. -->
   <xsl:variable name="formats" select="/file:file/file:fileDefDoc/fd:fileDef/fmt:format" />
 
   <xsl:template match="/">
@@ -44,7 +45,7 @@
 
   <xsl:template match="mbr:data/*">
     <xsl:variable name="record" select="." />
-    <xsl:variable name="format" select="$formats[position() = number(substring(local-name($record), 4)) + 1]" />
+    <xsl:variable name="format" select="$formats[@name = local-name($record)] | $formats[position() = number(substring(local-name($record), 4)) + 1]" />
     <xsl:value-of select="lc:ProduceAndCountValue($record)" />
     <xsl:for-each select="$format/fmt:fields/fld:field">
       <xsl:variable name="attrName" select="concat('f', position() - 1)" />
@@ -52,10 +53,10 @@
       <xsl:variable name="type" select="local-name(fta:fieldAttr/fta:fieldType/*[1])" />
       <xsl:if test="$value">
         <xsl:choose>
-          <xsl:when test="$type = 'packed' or $type = 'zoned' or $type = 'binary' or $type = 'integer'">
+          <xsl:when test="$type = 'packedField' or $type = 'zonedField' or $type = 'binaryField' or $type = 'integerField'">
             <xsl:value-of select="dec:FormatDecimal($value)" />
           </xsl:when>
-          <xsl:when test="$type = 'float' or $type = 'boolean'">
+          <xsl:when test="$type = 'floatField' or $type = 'booleanField'">
             <xsl:value-of select="$value" />
           </xsl:when>
           <xsl:otherwise>

@@ -22,7 +22,8 @@
 
   <xsl:param name="withSchema" select="false()" />
 
-  <!-- The record formats of the file; a record element fmtN belongs to the (N+1)th of them. -->
+  <!-- The record formats of the file; a record element is named after its format, or fmtN for
+       the (N+1)th of them. -->
   <xsl:variable name="formats" select="/file:file/file:fileDefDoc/fd:fileDef/fmt:format" />
 
   <xsl:template match="/">
@@ -42,7 +43,7 @@
 
   <xsl:template match="mbr:data/*">
     <xsl:variable name="record" select="." />
-    <xsl:variable name="format" select="$formats[position() = number(substring(local-name($record), 4)) + 1]" />
+    <xsl:variable name="format" select="$formats[@name = local-name($record)] | $formats[position() = number(substring(local-name($record), 4)) + 1]" />
     <xsl:element name="{dbx:Encode($record, string($format/@name))}">
       <xsl:for-each select="$format/fmt:fields/fld:field">
         <xsl:variable name="attrName" select="concat('f', position() - 1)" />
