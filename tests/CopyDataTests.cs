@@ -22,10 +22,8 @@ namespace CYRIVO.DataGate.Client.Tests
         public CopyDataTests(StandIn server) { m_server = server; Directory.CreateDirectory(m_dir); }
         public void Dispose() { try { Directory.Delete(m_dir, true); } catch (IOException) { } }
 
-        const string Definition =
-@"<fileDef xmlns='http://schema.cyrivo.com/DataGate/FileDef' fileType='physical' dupKeys='allowed'>
-  <format xmlns='http://schema.cyrivo.com/DataGate/Format' name='CUSTREC'>
-    <fields>
+        const string Fields =
+@"<fields>
       <field xmlns='http://schema.cyrivo.com/DataGate/Field'>
         <fieldAttr xmlns='http://schema.cyrivo.com/DataGate/FieldTypeAttr' name='CUSTNO'>
           <fieldType><zonedField precision='5' scale='0'/></fieldType>
@@ -41,9 +39,17 @@ namespace CYRIVO.DataGate.Client.Tests
           <fieldType><packedField precision='7' scale='2'/></fieldType>
         </fieldAttr>
       </field>
-    </fields>
-    <keys><keyInfo name='CUSTNO'/></keys>
-  </format>
+    </fields>";
+
+        static readonly string s_physical =
+@"<fileDef xmlns='http://schema.cyrivo.com/DataGate/FileDef' fileType='physical' dupKeys='allowed'>
+  <format xmlns='http://schema.cyrivo.com/DataGate/Format' name='CUSTREC'>" + Fields + @"<keys><keyInfo name='CUSTNO'/></keys></format>
+</fileDef>";
+
+        static readonly string s_logical =
+@"<fileDef xmlns='http://schema.cyrivo.com/DataGate/FileDef' fileType='simple' dupKeys='allowed'>
+  <baseFiles><baseFile name='/LGL/CUST'><format xmlns='http://schema.cyrivo.com/DataGate/Format' name='CUSTREC'>" + Fields + @"</format></baseFile></baseFiles>
+  <format xmlns='http://schema.cyrivo.com/DataGate/Format' name='CUSTREC'>" + Fields + @"<keys><keyInfo name='NAME'/></keys></format>
 </fileDef>";
 
         static readonly string[] s_customers = { "1|Berg, Anna|120.50", "2|Okafor|-75.25", "3|Diaz|0.00" };
@@ -53,14 +59,7 @@ namespace CYRIVO.DataGate.Client.Tests
         {
             using (var d = AdgFactory.NewDirectory(cn, "/" + lib))
                 try { d.Create(); } catch (dgException e) when (e.Error == dgErrorNumber.dgEmDUPOBJ) { }
-            using (var f = AdgFactory.NewFile(cn, "/" + lib + "/" + file))
-            {
-                var def = new XmlDocument(); def.LoadXml(Definition);
-                var attr = new XmlDocument(); attr.LoadXml("<fileCreateAttr xmlns='http://schema.cyrivo.com/DataGate/FileCreateAttr' maxMembers='5'/>");
-                f.Definition = def;
-                f.CreationAttributes = attr;
-                f.Create();
-            }
+            Create(cn, "/" + lib + "/" + file, s_physical);
             using (var fa = new FileAdapter(cn, "/" + lib + "/" + file))
             {
                 fa.AccessMode = AccessMode.RWCD;
@@ -95,6 +94,19 @@ namespace CYRIVO.DataGate.Client.Tests
                 catch (dgException e) when (e.Error == dgErrorNumber.dgEaEOF) { }
             }
             return list.ToArray();
+        }
+
+        static void Create(AdgConnection cn, string path, string definition, params string[] bases)
+        {
+            using (var f = AdgFactory.NewFile(cn, path))
+            {
+                var def = new XmlDocument(); def.LoadXml(definition);
+                var attr = new XmlDocument(); attr.LoadXml("<fileCreateAttr xmlns='http://schema.cyrivo.com/DataGate/FileCreateAttr' maxMembers='5'/>");
+                f.Definition = def;
+                f.CreationAttributes = attr;
+                if (bases.Length > 0) f.BaseObjects = bases;
+                f.Create();
+            }
         }
 
         static IMember Member(AdgConnection cn, string path) => AdgFactory.NewMember(cn, path);
@@ -239,6 +251,39 @@ namespace CYRIVO.DataGate.Client.Tests
             }
             Assert.Throws<DataCopierParmException>(() => new DataCopierParms(new[] { "o", "COPYSRC" }));
             Assert.Throws<AgentException>(() => new Agent(new DataCopierParms(new string[0])).Run());
+        }
+
+        [Fact]
+        public void The_logical_agent_copies_a_logical_file_with_its_base_file_to_another_database()
+        {
+            var source = m_server.Profile("LGLSRC");
+            using (var src = new AdgConnection(source))
+            {
+                src.Open();
+                NewFile(src, "LGL", "CUST", s_customers);
+                Create(src, "/LGL/BYNAME", s_logical, "/LGL/CUST");
+            }
+            // The copy names the base file relative to its library, which the library list finds, and
+            // writes its documents to the desktop folder, which must exist (here a temporary one).
+            source.InitialLibl = new[] { "LGL" };
+            string desktop = Environment.GetEnvironmentVariable("XDG_DESKTOP_DIR");
+            Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", m_dir);
+            try
+            {
+                using (var agent = new LogicalAgent(new CopyLogicalParms("-sf", "/LGL/BYNAME", "-df", "/LGL/*SAME"), source, m_server.Profile("LGLTGT")))
+                    agent.Run();
+            }
+            finally { Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", desktop); }
+            using (var tgt = new AdgConnection(m_server.Profile("LGLTGT")))
+            {
+                tgt.Open();
+                using (var lf = AdgFactory.NewFile(tgt, "/LGL/BYNAME"))
+                {
+                    Assert.Equal(AdgSubTypes.Simple, lf.AdgSubType);
+                    Assert.Equal(new[] { "/LGL/CUST" }, lf.BaseObjects.ToArray());
+                }
+                using (var pf = AdgFactory.NewFile(tgt, "/LGL/CUST")) Assert.Equal(AdgSubTypes.Physical, pf.AdgSubType);
+            }
         }
     }
 }

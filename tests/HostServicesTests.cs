@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Reflection.Emit;
@@ -12,7 +11,7 @@ using Xunit;
 
 namespace CYRIVO.DataGate.Client.Tests
 {
-    /// <summary>Host services against the stand-in server: data areas, program calls, library list, transactions, CCSID.</summary>
+    /// <summary>Host services against the stand-in server: data areas, program calls, library list, transactions, CCSID, 5250 and Open Access callbacks.</summary>
     public sealed class HostServicesTests : IClassFixture<StandIn>
     {
         readonly StandIn m_server;
@@ -68,7 +67,6 @@ namespace CYRIVO.DataGate.Client.Tests
                 {
                     dec.Length = 7; dec.Decimals = 2;
                     dec.Create();
-                    dec.Change(-12345.67m);
                 }
                 using (var lgl = AdgFactory.NewDataArea(cn, "/QGPL/DALGL", AdgSubTypes.DataAreaLgl))
                 {
@@ -80,6 +78,7 @@ namespace CYRIVO.DataGate.Client.Tests
                 // A new proxy learns type, length and decimals from the server.
                 using (var dec = AdgFactory.NewDataArea(cn, "*LIBL/DADEC"))
                 {
+                    dec.Change(-12345.67m);
                     Assert.Equal(-12345.67m, (decimal)dec.Retrieve());
                     Assert.Equal((AdgSubTypes.DataAreaDec, 7, 2), (dec.AdgSubType, dec.Length, dec.Decimals));
                 }
@@ -328,6 +327,7 @@ namespace CYRIVO.DataGate.Client.Tests
             var terminal = new Terminal();
             using (var cn = new AdgConnection(m_server.Profile(), terminal))
             {
+                cn.TerminalDeviceName = "QPADEV0042";
                 cn.Open();
                 using (var pgm = new As400Program(cn, "DSPPMT"))
                 {
@@ -336,6 +336,7 @@ namespace CYRIVO.DataGate.Client.Tests
                     pgm.ObjectToParm("Continue?", "PROMPT");
                     pgm.Execute();
                     Assert.Contains("Continue?", terminal.Screen);
+                    Assert.Contains("QPADEV0042", terminal.Screen);
                     Assert.Equal("yes", ((string)pgm.ParmToObject(typeof(string), "REPLY")).TrimEnd());
                 }
             }

@@ -59,7 +59,7 @@ namespace CYRIVO.DataGate.DataLink
 
 		public void Change(bool Value) { m_helper.Change(Value); }
 
-		public void Change(decimal Value) { m_helper.Change(Value); }
+		public void Change(decimal Value) { EnsureDefinition(); m_helper.Change(Value); }
 
 		public void Change(string Value) { Change(Value, -1, -1); }
 

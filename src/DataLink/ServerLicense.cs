@@ -49,8 +49,8 @@ namespace CYRIVO.DataGate.DataLink {
                     MsgID.GetUMI,
                     (DataLink dl) => {
                         // These were here to have a cheap way of verify that we are talking to Gateway
-                        NameWrap.Get(dl); // Server Product Name: DataGate
-                        NameWrap.Get(dl); // Server Version: 4.2
+                        this.ProductName = NameWrap.Get(dl); // Server Product Name: DataGate
+                        this.Version = NameWrap.Get(dl); // Server Version: 4.2
                         // This is the License Block...
                         this.ProductInfo = PathWrap.Get(dl);
                         this.Customer = PathWrap.Get(dl);

@@ -7,11 +7,11 @@ using System.Linq;
 
 namespace DataGateServer
 {
-    sealed class Database
+    sealed partial class Database
     {
         static readonly Dictionary<string, Database> s_all = new Dictionary<string, Database>(StringComparer.OrdinalIgnoreCase);
         public readonly object Gate = new object();
-        public readonly string Name;
+        public string Name;
         public readonly Dir Root;
         int m_nextId;
 
@@ -37,7 +37,7 @@ namespace DataGateServer
         static string[] Parts(string path) =>
             (path ?? "").Split(new[] { '/', '\\' }, StringSplitOptions.RemoveEmptyEntries);
 
-        /// <summary>Finds an object by path: the last part in its directory, "*LIBL/x" through the library list.</summary>
+        /// <summary>Finds an object by path: the last part in its directory, "*LIBL/x" or an unqualified name through the library list.</summary>
         public Obj FindObj(string path, IList<string> libl, bool must = true)
         {
             var parts = Parts(path);
@@ -53,6 +53,7 @@ namespace DataGateServer
             {
                 o = Root;
                 for (int i = 0; i < parts.Length && o != null; i++) o = (o as Dir)?.Find(parts[i]);
+                if (o == null && parts.Length == 1) return FindObj("*LIBL/" + parts[0], libl, must);   // an unqualified name goes through the library list
             }
             if (o == null && must) throw new DgError(Err.OBJNOTFND, "Object " + path + " not found.");
             return o;

@@ -250,6 +250,7 @@ namespace DataGateServer
 
         Transaction m_tx;
         int m_openOptions;        // OpenDatabase options; 0x08 is an interactive (5250) connection
+        string m_deviceName;      // the terminal device name the connection asked for
         int m_nSysLibl;           // m_libl holds the system part first, then the user part
 
         static readonly Dictionary<string, Action<Session, List<Parm>>> s_programs =
@@ -288,7 +289,7 @@ namespace DataGateServer
                     int start = w.I32(), length = w.I32();
                     var p = Parm.Read(w);
                     if (a.IsDecimal) PutValue(p, a.Value);
-                    else p.FromImage(Slice(a, start, length, p.ImageLength).Item3);
+                    else { var (at, len) = Slice(a, start, length, p.ImageLength); p.FromImage(a.Image.Substring(at, len)); }
                     w.Begin();
                     if ((p.Direction & 2) != 0) w.PutBytes(p.Data);
                     Reply(id);
@@ -393,7 +394,8 @@ namespace DataGateServer
         {
             int cut = path.TrimEnd('/', '\\').LastIndexOfAny(new[] { '/', '\\' });
             string lib = cut < 0 ? "*LIBL" : path.Substring(0, cut).Trim('/', '\\');
-            var dir = lib.StartsWith("*") ? m_db.Root.Find(m_libl.Skip(m_nSysLibl).FirstOrDefault() ?? "QGPL") as Dir : (Dir)Find((byte)'D', lib);
+            var dir = lib.StartsWith("*") ? m_db.Root.Find(m_libl.Skip(m_nSysLibl).FirstOrDefault() ?? "QGPL") as Dir ?? throw new DgError(Err.DNOTFND, "No current library.")
+                : (Dir)Find((byte)'D', lib);
             init = init ?? "";
             switch (sub)
             {
@@ -424,13 +426,13 @@ namespace DataGateServer
         }
 
         /// <summary>Start and length of a substring of a character area; one outside the area is an error.</summary>
-        static (int, int, string) Slice(DataAreaObj a, int start, int length, int given)
+        static (int at, int len) Slice(DataAreaObj a, int start, int length, int given)
         {
             start = Math.Max(start, 0);
             if (length < 0) length = Math.Min(given, a.Length - start);
             if (start >= a.Length || length < 1 || start + length > a.Length)
                 throw new DgError(Err.INVARG, "Substring start " + (start + 1) + " and length " + length + " lie outside data area " + a.Name + " of length " + a.Length + ".");
-            return (start, length, a.Image.Substring(start, length));
+            return (start, length);
         }
 
         void ChangeDataArea(DataAreaObj a, int start, int length, Parm p)
@@ -444,7 +446,7 @@ namespace DataGateServer
             else
             {
                 string image = p.ToImage();
-                var (at, len, _) = Slice(a, start, length, image.Length);
+                var (at, len) = Slice(a, start, length, image.Length);
                 image = image.Length >= len ? image.Substring(0, len) : image.PadRight(len);
                 if (a.SubType == 'B' && image != "0" && image != "1") throw new DgError(Err.INVARG, "A logical data area holds '0' or '1'.");
                 a.Image = a.Image.Substring(0, at) + image + a.Image.Substring(at + len);
@@ -512,8 +514,9 @@ namespace DataGateServer
         }
 
         /// <summary>
-        /// DSPPMT, an interactive program: it writes its input text to the 5250 display of the
-        /// connection (one EBCDIC record with Put/Get) and returns what the user typed.
+        /// DSPPMT, an interactive program: it writes its input text and the terminal's device name
+        /// to the 5250 display of the connection (one EBCDIC record with Put/Get) and returns what
+        /// the user typed.
         /// </summary>
         void Prompt5250(List<Parm> parms)
         {
@@ -522,6 +525,8 @@ namespace DataGateServer
             var ebcdic = Encoding.GetEncoding(37);
             var ds = new List<byte> { 0x04, 0x11, 0x00, 0x18, 0x11, 0x01, 0x02 };      // ESC WTD, SBA row 1 col 2
             ds.AddRange(ebcdic.GetBytes(input.GetText(input.Data, 0).TrimEnd()));
+            ds.AddRange(new byte[] { 0x11, 0x01, 0x46 });                                 // SBA row 1 col 70
+            ds.AddRange(ebcdic.GetBytes(string.IsNullOrEmpty(m_deviceName) ? "QPADEV0001" : m_deviceName));
             ds.AddRange(new byte[] { 0x11, 0x02, 0x02, 0x1D, 0x40, 0x00, 0x24, 0x00, 0x20, 0x04, 0x52, 0x00, 0x00 });   // 32-char input field on row 2, ESC Read MDT
             w.Begin();
             int len = 7 + ds.Count + 2;

@@ -50,7 +50,7 @@ namespace DataGateServer
                     {
                         lock (s_gate)
                         {
-                            if (id != 6 && id != 137 && m_db == null) throw new DgError(Err.UNKNOWN, "No database is open.");
+                            if (id != 6 && id != 137 && !IsLabelMessage(id) && m_db == null) throw new DgError(Err.UNKNOWN, "No database is open.");
                             Member.Journal = null;
                             Handle(id, fmt);
                         }
@@ -127,6 +127,7 @@ namespace DataGateServer
             {
                 case 6: OpenDatabase(); break;
                 case 2: CloseAll(); w.Begin(); Reply(id); break;                       // CloseDatabase
+                case 188: CloseAll(); InitLibl(); w.Begin(); Reply(id); break;         // ResetConnection: a pooled session starts afresh
                 case 22:                                                              // EnumDirectoryObjects
                 {
                     string path = w.Str();
@@ -311,7 +312,7 @@ namespace DataGateServer
                     break;
                 }
                 default:
-                    if (!Record(id, fmt) && !Host(id) && !Objects(id, fmt) && !Print(id)) throw new DgError(Err.NOTIMPL, "Message " + id + " is not supported by this server.");
+                    if (!Record(id, fmt) && !Host(id) && !Objects(id, fmt) && !Print(id) && !Labels(id)) throw new DgError(Err.NOTIMPL, "Message " + id + " is not supported by this server.");
                     break;
             }
         }
@@ -322,7 +323,7 @@ namespace DataGateServer
             w.U8();
             string password = Unscramble(w.Chars(w.I32()));
             w.Str(); m_pcUser = w.Str(); m_clientInfo = w.Str(); m_openOptions = w.I32();   // PC name, PC user, client info, open options
-            w.Str(); w.Str(); w.Str(); w.Str();              // open info, 5250 device serial, client, server
+            m_deviceName = w.Str(); w.Str(); w.Str(); w.Str();   // open info (terminal device name), 5250 device serial, client, server
             if (!user.Equals(m_user, StringComparison.OrdinalIgnoreCase) || (m_password != null && password != m_password))
                 throw new DgError(Err.INVALIDCREDS, "The user name or password is not valid.");
             m_db = Database.Open(label.Length == 0 ? "*DEFAULT" : label);
@@ -330,7 +331,7 @@ namespace DataGateServer
             w.Begin();
             w.PutU8(0);                                      // no SSL renegotiation
             w.PutU8(1);                                      // supports multiple members
-            w.PutI32(0); w.PutI32(0);                        // alternate and device code pages
+            w.PutI32(1252); w.PutI32(37);                    // alternate (PC) and device (5250) code pages
             Reply(6);
             if (!w.Next()) throw new IOException();          // the follow-up: file separators, alternate encoding flag
             int id = w.MsgId;

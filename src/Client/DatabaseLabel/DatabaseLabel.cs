@@ -226,7 +226,7 @@ namespace CYRIVO.DataGate.Client.DatabaseLabel
         /// <param name="label">"ILabel" interface class that holds arguments.</param>
         /// <exception cref="dgException">Error description that is applicable to this method.</exception>
         public static void CreateDatabase(SourceProfile serverAndCredentials, bool bIsSecured, ILabel label)
-            => CreateDatabase(serverAndCredentials, bIsSecured, label, DefaultDgPort);
+            => CreateDatabase(serverAndCredentials, bIsSecured, label, -1);
 
         /// <summary>
         /// Create a Database labels on the host server.  
@@ -257,8 +257,8 @@ namespace CYRIVO.DataGate.Client.DatabaseLabel
             // Name and RootPath must not be empty. A null value in either one throws a
             // NullReferenceException here, not dgEINVARG.
             if ((pLabel.Name.Length < 1) || (pLabel.RootPath.Length < 1)) throw new dgException(dgErrorNumber.dgEINVARG);
-            // A negative port means the port is taken from the source profile. The profile-based
-            // overload always passes DefaultDgPort, so it never reaches this fallback.
+            // A negative port means the port is taken from the source profile, as the
+            // profile-based overload asks.
             if (tcpPort < 0) tcpPort = serverAndCredentials.Port;             // get port from supplied server profile
             int LabelReserve = 0;
             ClientDataLink dLink = new ClientDataLink
@@ -537,7 +537,7 @@ namespace CYRIVO.DataGate.Client.DatabaseLabel
             ClientSecurity security = null;
             try
             {
-                dLink.Initialize(Server, 0, dgPalType.Atlas);
+                dLink.Initialize(Server, serverAndCredentials.Port, dgPalType.Atlas);
                 if (creds.IsStarDomainCredential())
                 {
                     security = ClientSecurity.NewClientSecurity(dLink, serverAndCredentials.Server,

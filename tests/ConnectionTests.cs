@@ -1,0 +1,255 @@
+// Tests of the connection jobs through AdgConnection and AdgFactory against the stand-in server:
+// open and close (pooled or not), session and server properties, cancelling, the synchronized
+// wrappers, server licence information, browsing libraries, files, members and data areas, and
+// creating and removing a library and a physical file from an XML definition.
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Linq;
+using System.Threading;
+using System.Xml;
+using CYRIVO.DataGate.Common;
+using CYRIVO.DataGate.DataLink;
+using CYRIVO.DataGate.Providers;
+using Xunit;
+
+namespace CYRIVO.DataGate.Client.Tests
+{
+    public sealed class ConnectionTests : IClassFixture<StandIn>
+    {
+        readonly StandIn m_server;
+        public ConnectionTests(StandIn server) { m_server = server; }
+
+        const string Definition =
+@"<fileDef xmlns='http://schema.cyrivo.com/DataGate/FileDef' fileType='physical' dupKeys='none'>
+  <format xmlns='http://schema.cyrivo.com/DataGate/Format' name='CUSTREC'>
+    <fields>
+      <field xmlns='http://schema.cyrivo.com/DataGate/Field'>
+        <fieldAttr xmlns='http://schema.cyrivo.com/DataGate/FieldTypeAttr' name='CUSTNO'>
+          <fieldType><zonedField precision='5' scale='0'/></fieldType>
+        </fieldAttr>
+      </field>
+    </fields>
+    <keys><keyInfo name='CUSTNO'/></keys>
+  </format>
+</fileDef>";
+
+        static XmlDocument Xml(string text) { var d = new XmlDocument(); d.LoadXml(text); return d; }
+
+        static dgErrorNumber Error(Action a) => Assert.Throws<dgException>(a).Error;
+
+        static AdgConnection Open(SourceProfile sp)
+        {
+            var cn = new AdgConnection(sp);
+            cn.Open();
+            return cn;
+        }
+
+        /// <summary>Sessions on the database besides the asking one, polled until the stand-in has ended those closed.</summary>
+        static int SettledSeats(AdgConnection cn, int expected)
+        {
+            int seats = -1;
+            for (int i = 0; i < 50 && (seats = cn.GetDatabaseAttributes().BusySeats - 1) != expected; i++) Thread.Sleep(100);
+            return seats;
+        }
+
+        [Fact]
+        public void A_connection_opens_on_its_database_closes_and_opens_again()
+        {
+            var cn = new AdgConnection(m_server.Profile("OPENDB"));
+            Assert.Equal(ConnectionState.Closed, cn.State);
+            cn.Open();
+            Assert.Equal(ConnectionState.Open, cn.State);
+            Assert.Equal("OPENDB", cn.GetDatabaseAttributes().Database);
+            cn.Close();
+            Assert.Equal(ConnectionState.Closed, cn.State);
+            cn.Open();
+            Assert.Equal("OPENDB", cn.GetDatabaseAttributes().Database);
+            cn.Dispose();
+        }
+
+        [Fact]
+        public void A_pooled_connection_keeps_its_session_for_the_next_open_of_the_same_profile()
+        {
+            var pooled = m_server.Profile("POOLDB");
+            pooled.PoolingTimeout = 1;
+            Open(pooled).Close();
+            using (var other = Open(m_server.Profile("POOLDB"))) Assert.Equal(1, SettledSeats(other, 1));
+            using (var cn = Open(pooled)) Assert.Equal(0, SettledSeats(cn, 0));
+
+            Open(m_server.Profile("PLAINDB")).Close();
+            using (var other = Open(m_server.Profile("PLAINDB"))) Assert.Equal(0, SettledSeats(other, 0));
+        }
+
+        [Fact]
+        public void An_unknown_user_is_refused_and_the_connection_stays_closed()
+        {
+            var sp = m_server.Profile();
+            sp.User = "INTRUDER";
+            var cn = new AdgConnection(sp);
+            Assert.Equal(dgErrorNumber.dgEsINVALIDCREDS, Error(() => cn.Open()));
+            Assert.Equal(ConnectionState.Closed, cn.State);
+        }
+
+        [Fact]
+        public void Session_and_server_properties_come_from_the_server()
+        {
+            using (var cn = m_server.Open())
+            {
+                Assert.Equal((ProtoLevel)0x08030200, cn.GetPeerVersion());
+                var attrs = cn.GetDatabaseAttributes();
+                Assert.Equal(new object[] { "*DEFAULT", "8.3.2", false }, new object[] { attrs.Database, attrs.ProxyVersion, attrs.Secure });
+                var channel = cn.ChannelInfo;
+                Assert.Equal(new object[] { false, true, AuthenticationType.UserPassword },
+                             new object[] { channel.IsEncrypted, channel.IsAuthenticated, channel.AuthenticationType });
+                Assert.Equal(37, cn.GetDeviceCodePageID());
+                Assert.Equal(1252, cn.GetPeerAltCodePageID());
+            }
+        }
+
+        [Fact]
+        public void Server_calls_on_a_closed_connection_are_refused()
+        {
+            var cn = m_server.Open();
+            cn.Close();
+            Assert.Throws<ApplicationException>(() => cn.GetPeerVersion());
+            Assert.Throws<ApplicationException>(() => cn.GetDatabaseAttributes());
+            Assert.Throws<ApplicationException>(() => cn.GetDeviceCodePageID());
+            Assert.Throws<ApplicationException>(() => cn.GetPeerAltCodePageID());
+            Assert.Null(cn.ChannelInfo);
+            Assert.Throws<InvalidOperationException>(() => cn.Canceler = new CancellationTokenSource().Token);
+        }
+
+        [Fact]
+        public void A_cancelled_token_stops_the_open_and_the_calls_of_a_connection()
+        {
+            var cts = new CancellationTokenSource();
+            cts.Cancel();
+            var cn = new AdgConnection(m_server.Profile());
+            Assert.ThrowsAny<OperationCanceledException>(() => cn.Open(cts.Token));
+            Assert.NotEqual(ConnectionState.Open, cn.State);
+
+            using (var open = m_server.Open())
+            {
+                open.Canceler = cts.Token;
+                var e = Assert.ThrowsAny<Exception>(() => open.GetDatabaseAttributes());
+                Assert.True(open.IsCanceledException(e));
+                Assert.False(open.IsCanceledException(new OperationCanceledException(new CancellationTokenSource().Token)));
+            }
+        }
+
+        [Fact]
+        public void Synchronized_wrappers_serve_several_threads()
+        {
+            using (var cn = m_server.Open())
+            {
+                using (var lib = AdgFactory.NewDirectory(cn, "/SYNC")) lib.Create();
+                using (var sync = AdgConnection.Synchronized(cn))
+                {
+                    Assert.NotSame(cn, sync);
+                    Assert.Same(sync, AdgConnection.Synchronized(sync));
+                    Assert.Equal(ConnectionState.Open, sync.State);
+                    using (var dir = (IDirectory)AdgFactory.Synchronized(AdgFactory.NewDirectory(sync, "/")))
+                    {
+                        var names = Enumerable.Range(0, 8).AsParallel().WithDegreeOfParallelism(4)
+                            .Select(_ => dir.ChildObjects.Select(o => o.Basename).ToArray()).ToArray();
+                        Assert.All(names, n => Assert.Contains("SYNC", n));
+                    }
+                }
+                Assert.Equal(ConnectionState.Open, cn.State);
+                Assert.Equal(dgErrorNumber.dgEINVARG, Error(() => AdgConnection.Synchronized(null)));
+            }
+        }
+
+        [Fact]
+        public void The_server_licence_reports_that_the_stand_in_holds_none()
+        {
+            using (var cn = m_server.Open())
+            using (var licence = AdgFactory.ServerLicense(cn))
+            {
+                Assert.False(licence.IsValid);
+                Assert.Equal("DataGate", licence.ProductName);
+                Assert.Equal(DateTime.MinValue, licence.Expiration);
+                Assert.Equal(m_server.Port, licence.Source.Port);
+            }
+        }
+
+        [Fact]
+        public void A_library_and_a_file_from_an_XML_definition_are_created_browsed_and_removed()
+        {
+            using (var cn = m_server.Open())
+            {
+                using (var lib = AdgFactory.NewDirectory(cn, "/BROWSE")) lib.Create();
+                using (var f = AdgFactory.NewFile(cn, "/BROWSE/CUST"))
+                {
+                    f.Definition = Xml(Definition);
+                    f.CreationAttributes = Xml("<fileCreateAttr xmlns='http://schema.cyrivo.com/DataGate/FileCreateAttr' maxMembers='2'/>");
+                    f.Create();
+                    f.Text = "customers";
+                }
+                using (var m = AdgFactory.NewMember(cn, "/BROWSE/CUST/MORE")) m.Create();
+                using (var da = AdgFactory.NewDataArea(cn, "/BROWSE/SETTINGS", AdgSubTypes.DataAreaChr)) { da.Length = 4; da.Create(); }
+                using (var lib = AdgFactory.NewDirectory(cn, "/BROWSE")) lib.CreateSubDirectory("SUB").Dispose();
+
+                using (var lib = AdgFactory.NewDirectory(cn, "/BROWSE"))
+                {
+                    var seen = new List<IAdgObject>();
+                    lib.Enumerate(seen.Add);    // a server call inside the callback would cut the listing short
+                    Assert.Equal(new[] { "CUST:File/Physical", "SETTINGS:DataArea/DataAreaChr", "SUB:Directory/Local" },
+                                 seen.Select(o => o.Basename + ":" + o.AdgObjectType + "/" + o.AdgSubType).OrderBy(n => n));
+                    Assert.Equal(3, lib.ItemList.Count);
+                    Assert.Equal(seen.Count, lib.ChildObjects.Count());
+                }
+                string[] Filtered(FileTypes type)
+                {
+                    var names = new List<string>();
+                    using (var lib = AdgFactory.NewDirectory(cn, "/BROWSE")) lib.Enumerate(o => names.Add(o.Basename), type, false);
+                    return names.OrderBy(n => n).ToArray();
+                }
+                Assert.Equal(new[] { "CUST", "SUB" }, Filtered(FileTypes.Physical));
+                Assert.Equal(new[] { "SETTINGS", "SUB" }, Filtered(FileTypes.DataArea));
+                using (var f = AdgFactory.NewFile(cn, "/BROWSE/CUST"))
+                {
+                    Assert.Equal(2, f.MemberCount);
+                    Assert.Equal(new[] { "CUST", "MORE" }, f.MemberObjects.Select(m => m.Basename).ToArray());
+                    Assert.Equal("customers", f.Text);
+                    using (var lib = AdgFactory.NewDirectory(cn, "/BROWSE")) Assert.Equal(lib.ObjectID, f.ParentID);
+                }
+                using (var o = AdgFactory.NewObject(cn, AdgObjectTypes.DataArea, "/BROWSE/SETTINGS"))
+                    Assert.Equal(AdgSubTypes.DataAreaChr, o.AdgSubType);
+
+                using (var f = AdgFactory.NewFile(cn, "/BROWSE/CUST")) f.Remove();
+                using (var lib = AdgFactory.NewDirectory(cn, "/BROWSE"))
+                {
+                    Assert.DoesNotContain("CUST", lib.ChildObjects.Select(o => o.Basename));
+                    lib.Remove();
+                }
+                using (var root = AdgFactory.NewDirectory(cn, "/"))
+                    Assert.DoesNotContain("BROWSE", root.ChildObjects.Select(o => o.Basename));
+            }
+        }
+
+        [Fact]
+        public void Browsing_an_unknown_object_is_refused()
+        {
+            using (var cn = m_server.Open())
+            {
+                using (var dir = AdgFactory.NewDirectory(cn, "/NOLIB"))
+                    Assert.Equal(dgErrorNumber.dgEmDNOTFND, Error(() => dir.ChildObjects.ToArray()));
+                using (var f = AdgFactory.NewFile(cn, "/QGPL/NOFILE"))
+                    Assert.Equal(dgErrorNumber.dgEmFNOTFND, Error(() => { var n = f.MemberCount; }));
+                using (var o = AdgFactory.NewObject(cn, AdgObjectTypes.File, "/QGPL/NOFILE"))
+                    Assert.Equal(dgErrorNumber.dgEmFNOTFND, Error(() => { var t = o.Text; }));
+            }
+        }
+
+        [Fact]
+        public void Objects_of_a_closed_connection_open_it_for_each_call_and_close_it_again()
+        {
+            var cn = new AdgConnection(m_server.Profile());
+            using (var root = AdgFactory.NewDirectory(cn, "/"))
+                Assert.Contains("QGPL", root.ChildObjects.Select(o => o.Basename));
+            Assert.Equal(ConnectionState.Closed, cn.State);
+        }
+    }
+}
