@@ -10,8 +10,11 @@ using Xunit;
 
 namespace CYRIVO.DataGate.Client.Tests
 {
-    public class LocalTraceTests
+    public class LocalTraceTests : IClassFixture<StandIn>
     {
+        readonly StandIn m_server;
+        public LocalTraceTests(StandIn server) { m_server = server; }
+
         [Fact]
         public void TraceWritesLinesToTheConfiguredSinks()
         {
@@ -25,13 +28,14 @@ namespace CYRIVO.DataGate.Client.Tests
             {
                 // the file sinks name relative paths
                 Environment.CurrentDirectory = dir;
-                domain.DoCallBack(OpenAConnectionObject);
+                domain.SetData("port", m_server.Port);
+                domain.DoCallBack(OpenAConnection);
                 string system = (string)domain.GetData("system");
                 string[] text = File.ReadAllLines(Directory.GetFiles(dir, "dgtrace-*.txt").Single());
                 string[] csv = File.ReadAllLines(Directory.GetFiles(dir, "dgtrace-*.csv").Single());
 
                 Assert.StartsWith(Process.GetCurrentProcess().Id + "(", text[0]);
-                Assert.Contains(text, l => l.Contains("AdgConnection"));
+                Assert.Contains(text, l => l.Contains("AdgConnection.Open"));
                 Assert.Contains(csv, l => l.StartsWith("LineTrace,", StringComparison.Ordinal) && l.Contains("AdgConnection"));
                 Assert.Contains("DG8TRC> ", system);
             }
@@ -43,11 +47,18 @@ namespace CYRIVO.DataGate.Client.Tests
             }
         }
 
-        static void OpenAConnectionObject()
+        static void OpenAConnection()
         {
             var system = new StringWriter();
             Trace.Listeners.Add(new TextWriterTraceListener(system));
-            new AdgConnection(new SourceProfile()).Dispose();
+#pragma warning disable CS0618
+            var sp = new SourceProfile { Server = "127.0.0.1", Port = (int)AppDomain.CurrentDomain.GetData("port"), User = StandIn.User, Password = "secret" };
+#pragma warning restore CS0618
+            using (var cn = new AdgConnection(sp))
+            {
+                cn.Open();
+                cn.Close();
+            }
             Trace.Flush();
             AppDomain.CurrentDomain.SetData("system", system.ToString());
         }
