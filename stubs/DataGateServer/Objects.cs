@@ -560,8 +560,9 @@ namespace DataGateServer
             var view = new Member(m.File, m.Name);
             foreach (var b in m.Bases)
             {
-                if (!SameLayout(b.Fmt, view.Fmt)) throw new DgError(Err.NOTIMPL, "Logical member " + m.Name + " maps fields of its base; this server reads only same-layout logical files.");
-                foreach (var rec in b.Recs.Where(r => r != null)) view.Add((byte[])rec.Clone());
+                int format = Math.Min(m.Bases.IndexOf(b), view.File.Def.Formats.Count - 1);   // a multi-format file's base i has its format i
+                if (!SameLayout(b.Fmt, view.File.Def.Formats[format])) throw new DgError(Err.NOTIMPL, "Logical member " + m.Name + " maps fields of its base; this server reads only same-layout logical files.");
+                foreach (var rec in b.Recs.Where(r => r != null)) view.Add((byte[])rec.Clone(), format);
             }
             return view;
         }

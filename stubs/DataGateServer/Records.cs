@@ -1,5 +1,6 @@
 // Stands in for the DataGate server: record storage of a member (relative record numbers in
-// arrival order, an access path in key order), typed key comparison, cursors and record locks.
+// arrival order, an access path in key order), typed key comparison, cursors, ranges, record
+// locks, multi-format views and simple queries.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -25,6 +26,7 @@ namespace DataGateServer
         public readonly List<byte[]> Recs = new List<byte[]>();     // RRN = index + 1, null once deleted
         readonly List<byte[]> m_keys = new List<byte[]>();
         readonly List<int> m_order = new List<int>();              // active RRNs in key order
+        readonly Dictionary<int, int> m_formats = new Dictionary<int, int>();   // format of a record of a multi-format view, when not the first
         public readonly Dictionary<int, OpenFile> Locks = new Dictionary<int, OpenFile>();
 
         public Member(DbFile file, string name) { File = file; Name = name; }
@@ -36,6 +38,7 @@ namespace DataGateServer
         public int Active => m_order.Count;
         public int Deleted => Recs.Count - m_order.Count;
         public byte[] Rec(int rrn) => rrn >= 1 && rrn <= Recs.Count ? Recs[rrn - 1] : null;
+        public int FormatOf(int rrn) => m_formats.TryGetValue(rrn, out int i) ? i : 0;
 
         long PosOf(int rrn) => File.Lifo ? -2L * rrn : 2L * rrn;
         public Pos On(int rrn) => new Pos { Key = m_keys[rrn - 1], Parts = Fmt.KeyFields.Count, P = PosOf(rrn) };
@@ -85,12 +88,17 @@ namespace DataGateServer
             if (r != 0 && r != self && KeyEquals(r, key, Fmt.KeyFields.Count)) throw new DgError(Err.DUPKEY, "Duplicate key.");
         }
 
-        public int Add(byte[] rec)
+        /// <summary>
+        /// Adds a record; the record of a multi-format view gives its format (whose key layout
+        /// must be the first format's).
+        /// </summary>
+        public int Add(byte[] rec, int format = 0)
         {
-            var key = Fmt.KeyOf(rec);
+            var key = File.Def.Formats[format].KeyOf(rec);
             CheckUnique(key, 0);
             Recs.Add(rec); m_keys.Add(key);
             int rrn = Recs.Count;
+            if (format != 0) m_formats[rrn] = format;
             Journal?.Invoke(this, rrn, null);
             m_order.Insert(Bound(On(rrn), true), rrn);
             return rrn;
@@ -102,6 +110,16 @@ namespace DataGateServer
             CheckUnique(key, rrn);
             Journal?.Invoke(this, rrn, Recs[rrn - 1]);
             m_order.RemoveAt(Bound(On(rrn), true));
+            Recs[rrn - 1] = rec; m_keys[rrn - 1] = key;
+            m_order.Insert(Bound(On(rrn), true), rrn);
+        }
+
+        /// <summary>Writes a record into the place of a deleted one (ReuseRRN).</summary>
+        public void Reuse(int rrn, byte[] rec)
+        {
+            var key = Fmt.KeyOf(rec);
+            CheckUnique(key, rrn);
+            Journal?.Invoke(this, rrn, null);
             Recs[rrn - 1] = rec; m_keys[rrn - 1] = key;
             m_order.Insert(Bound(On(rrn), true), rrn);
         }
@@ -124,7 +142,7 @@ namespace DataGateServer
             m_order.Insert(Bound(On(rrn), true), rrn);
         }
 
-        public void Clear() { Recs.Clear(); m_keys.Clear(); m_order.Clear(); Locks.Clear(); }
+        public void Clear() { Recs.Clear(); m_keys.Clear(); m_order.Clear(); m_formats.Clear(); Locks.Clear(); }
     }
 
     /// <summary>An open member: its cursor, current record and record lock, owned by one connection.</summary>
@@ -137,7 +155,9 @@ namespace DataGateServer
         public readonly int Mode;
         public Pos Cur = Pos.Bof;
         public int CurRrn, LockRrn;
+        public int Want = -1;                                       // the format a request reads, -1 for any
         public bool ExactSeek;
+        public Pos RangeLo, RangeHi;                                // the range that ReadRange or SeekRange set; null when none
 
         public OpenFile(Session owner, Member m, int mode) { Owner = owner; M = m; Mode = mode; }
 
@@ -153,6 +173,26 @@ namespace DataGateServer
         }
 
         Pos PosOf(int rrn) => Arrival ? new Pos { P = 2L * rrn } : M.On(rrn);
+
+        /// <summary>The next (forward) or previous record from p of the format asked for; 0 when there is none.</summary>
+        public int Step(Pos p, bool forward, bool arrival)
+        {
+            int rrn = M.Step(p, forward, arrival);
+            while (rrn != 0 && Want >= 0 && M.FormatOf(rrn) != Want)
+                rrn = M.Step(arrival ? new Pos { P = 2L * rrn } : M.On(rrn), forward, arrival);
+            return rrn;
+        }
+
+        /// <summary>
+        /// Refuses a write, change or delete on a member opened for reading only: any of the
+        /// Write, Change and Delete modes opens it for output, as the open's share lock counts it.
+        /// </summary>
+        public void NeedOutput()
+        {
+            if ((Mode & (64 | 4 | 8)) == 0) throw new DgError(BADACCESS, "The member is not open for output.");
+        }
+
+        const int BADACCESS = 110;
 
         void Busy(int rrn)
         {
@@ -186,18 +226,22 @@ namespace DataGateServer
             if (LockRrn == rrn) LockRrn = 0;
         }
 
-        /// <summary>ReadSeq modes: Next 1, Previous 2, Current 3, First 5, Last 6.</summary>
+        /// <summary>
+        /// ReadSeq modes: Next 1, Previous 2, Current 3, First 5, Last 6. Next and Previous stay
+        /// within the range that a range read or seek set; First and Last end it.
+        /// </summary>
         public int Seq(int mode)
         {
             int rrn;
             switch (mode)
             {
                 case 3: rrn = CurRrn != 0 && M.Rec(CurRrn) != null ? CurRrn : throw new DgError(Err.NOCURR, "No current record."); break;
-                case 5: rrn = M.Step(Pos.Bof, true, Arrival); break;
-                case 6: rrn = M.Step(Pos.Eof, false, Arrival); break;
-                case 2: rrn = M.Step(Cur, false, Arrival); break;
-                default: rrn = M.Step(Cur, true, Arrival); break;
+                case 5: RangeLo = RangeHi = null; rrn = Step(Pos.Bof, true, Arrival); break;
+                case 6: RangeLo = RangeHi = null; rrn = Step(Pos.Eof, false, Arrival); break;
+                case 2: rrn = Step(Cur, false, Arrival); break;
+                default: rrn = Step(Cur, true, Arrival); break;
             }
+            if (rrn != 0 && !Within(rrn)) rrn = 0;
             if (rrn == 0)
             {
                 Release(); CurRrn = 0;
@@ -212,7 +256,7 @@ namespace DataGateServer
         {
             if (Fmt.KeyFields.Count == 0) throw new DgError(Err.INVARG, "The file has no key.");
             bool after = mode == 0x0e || mode == 0x2e;
-            int rrn = M.Step(M.Probe(key, parts, after), true, false);
+            int rrn = Step(M.Probe(key, parts, after), true, false);
             if (mode == 0x0d && rrn != 0 && !M.KeyEquals(rrn, key, parts)) rrn = 0;
             return rrn;
         }
@@ -220,7 +264,7 @@ namespace DataGateServer
         /// <summary>Positions without reading; the next ReadSeq Next reads the record found.</summary>
         public void Seek(int mode, byte[] key, int parts)
         {
-            Release(); CurRrn = 0;
+            Release(); CurRrn = 0; RangeLo = RangeHi = null;
             if (mode == 5) { Cur = Pos.Bof; return; }
             if (mode == 6) { Cur = Pos.Eof; return; }
             int rrn = Find(mode, key, parts);
@@ -233,7 +277,7 @@ namespace DataGateServer
 
         public void SeekRrn(int mode, int rrn)
         {
-            Release(); CurRrn = 0;
+            Release(); CurRrn = 0; RangeLo = RangeHi = null;
             if (mode == 5) { Cur = Pos.Bof; return; }
             if (mode == 6) { Cur = Pos.Eof; return; }
             if (M.Rec(rrn) == null) throw new DgError(Err.NOTFND, "Record " + rrn + " not found.");
@@ -250,16 +294,30 @@ namespace DataGateServer
             else if (Arrival) Cur = new Pos { P = 2L * syncRrn };
         }
 
-        /// <summary>First or last record whose key lies in the range [first, last] as the range flags say.</summary>
+        /// <summary>
+        /// Sets the range [first, last] as the range flags say, for this and the following reads;
+        /// returns its first or last record, 0 when it is empty.
+        /// </summary>
         public int Range(int mode, byte[] k1, int parts1, int rangeFirst, byte[] k2, int parts2, int rangeLast)
         {
-            var lo = rangeFirst == 2 ? Pos.Bof : M.Probe(k1, parts1, rangeFirst == 0);
-            var hi = rangeLast == 4 ? Pos.Eof : M.Probe(k2, parts2, rangeLast != 0);
-            int rrn = mode == 6 ? M.Step(hi, false, false) : M.Step(lo, true, false);
-            if (rrn == 0) return 0;
-            var at = M.On(rrn);
-            bool inside = Compare(at, lo) > 0 && Compare(at, hi) < 0;
-            return inside ? rrn : 0;
+            (RangeLo, RangeHi) = Bounds(k1, parts1, rangeFirst, k2, parts2, rangeLast);
+            int rrn = mode == 6 ? Step(RangeHi, false, false) : Step(RangeLo, true, false);
+            return rrn != 0 && Within(rrn) ? rrn : 0;
+        }
+
+        public (Pos, Pos) Bounds(byte[] k1, int parts1, int rangeFirst, byte[] k2, int parts2, int rangeLast) =>
+            (rangeFirst == 2 ? Pos.Bof : M.Probe(k1, parts1, rangeFirst == 0), rangeLast == 4 ? Pos.Eof : M.Probe(k2, parts2, rangeLast != 0));
+
+        public bool Within(int rrn) => Within(rrn, RangeLo, RangeHi);
+
+        bool Within(int rrn, Pos lo, Pos hi) => lo == null || (Compare(M.On(rrn), lo) > 0 && Compare(M.On(rrn), hi) < 0);
+
+        /// <summary>The records whose keys lie between lo and hi, in key order.</summary>
+        public List<int> Between(Pos lo, Pos hi)
+        {
+            var rrns = new List<int>();
+            for (int r = Step(lo, true, false); r != 0 && Within(r, lo, hi); r = Step(M.On(r), true, false)) rrns.Add(r);
+            return rrns;
         }
 
         int Compare(Pos a, Pos b)
@@ -318,6 +376,21 @@ namespace DataGateServer
             }
         }
 
+        /// <summary>A field's value in a record buffer: its text, or its number.</summary>
+        public static object Value(Field f, byte[] buf)
+        {
+            switch (f.Type)
+            {
+                case 2: case 3:
+                    var d = decimal.Parse(Digits(f, buf, out bool negative), System.Globalization.CultureInfo.InvariantCulture);
+                    for (int i = 0; i < f.Scale; i++) d /= 10;
+                    return negative ? -d : d;
+                case 4: case 6: return (decimal)Int(buf, f.Offset, f.WireLength);
+                case 5: return (decimal)(f.WireLength == 4 ? BitConverter.ToSingle(buf, f.Offset) : BitConverter.ToDouble(buf, f.Offset));
+                default: return Text(f, buf);
+            }
+        }
+
         static string Text(Field f, byte[] buf)
         {
             int chars = f.WireLength / 2;
@@ -366,28 +439,118 @@ namespace DataGateServer
 
 namespace DataGateServer
 {
+    /// <summary>
+    /// A simple query over a member: the file definition with the query's keys, and the selection
+    /// "FIELD op value" joined by AND and OR (AND binds closer), op one of = &lt;&gt; &lt; &gt; &lt;= &gt;=
+    /// or *EQ *NE *LT *GT *LE *GE, value a number or a 'quoted' text; an empty query or *ALL selects all.
+    /// </summary>
+    static class Query
+    {
+        public static FileDef Def(FileDef file, List<(string name, byte usage)> keys)
+        {
+            var o = file.Formats[0];
+            var q = new Format { Name = o.Name, Text = o.Text, FormatId = o.FormatId, DefFieldsLength = o.DefFieldsLength };
+            q.Fields.AddRange(o.Fields);
+            foreach (var (name, usage) in keys)
+            {
+                int ix = o.Fields.FindIndex(x => x.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
+                if (ix < 0) throw new DgError(Err.INVARG, "The query key " + name + " is not a field of " + o.Name + ".");
+                q.KeyIndex.Add(ix); q.KeyUsage.Add(usage);
+            }
+            if (keys.Count == 0) { q.KeyIndex.AddRange(o.KeyIndex); q.KeyUsage.AddRange(o.KeyUsage); }
+            q.Layout();
+            var d = new FileDef { FileType = file.FileType, FileUsage = (byte)(file.FileUsage & 0xF0), CodePage = file.CodePage, Text = file.Text };
+            d.Formats.Add(q);
+            return d;
+        }
+
+        public static Func<byte[], bool> Selection(string query, Format f)
+        {
+            var t = System.Text.RegularExpressions.Regex.Matches(query ?? "", @"'(?:[^']|'')*'|<=|>=|<>|[=<>]|-?\d+(?:\.\d+)?|\*?\w+")
+                .Cast<System.Text.RegularExpressions.Match>().Select(m => m.Value).ToList();
+            if (t.Count == 0 || (t.Count == 1 && t[0].Equals("*ALL", StringComparison.OrdinalIgnoreCase))) return r => true;
+            var any = new List<List<Func<byte[], bool>>> { new List<Func<byte[], bool>>() };
+            for (int i = 0; i < t.Count; i += 4)
+            {
+                if (i + 2 >= t.Count) throw new DgError(Err.INVARG, "The query '" + query + "' is not valid.");
+                any[any.Count - 1].Add(Condition(f, t[i], t[i + 1], t[i + 2], query));
+                if (i + 3 < t.Count)
+                {
+                    string join = t[i + 3].TrimStart('*').ToUpperInvariant();
+                    if (join == "OR") any.Add(new List<Func<byte[], bool>>());
+                    else if (join != "AND") throw new DgError(Err.INVARG, "The query '" + query + "' is not valid.");
+                }
+            }
+            return r => any.Any(all => all.All(c => c(r)));
+        }
+
+        static Func<byte[], bool> Condition(Format f, string name, string op, string value, string query)
+        {
+            var field = f.Fields.FirstOrDefault(x => x.Name.Equals(name, StringComparison.OrdinalIgnoreCase))
+                ?? throw new DgError(Err.INVARG, "The query field " + name + " is not a field of " + f.Name + ".");
+            Func<int, bool> test;
+            switch (op.TrimStart('*').ToUpperInvariant())
+            {
+                case "=": case "EQ": test = c => c == 0; break;
+                case "<>": case "NE": test = c => c != 0; break;
+                case "<": case "LT": test = c => c < 0; break;
+                case ">": case "GT": test = c => c > 0; break;
+                case "<=": case "LE": test = c => c <= 0; break;
+                case ">=": case "GE": test = c => c >= 0; break;
+                default: throw new DgError(Err.INVARG, "The query '" + query + "' is not valid.");
+            }
+            if (value.StartsWith("'"))
+            {
+                string text = value.Substring(1, value.Length - 2).Replace("''", "'");
+                return r => test(string.CompareOrdinal(Keys.Value(field, r).ToString().TrimEnd(), text));
+            }
+            decimal number = decimal.Parse(value, System.Globalization.CultureInfo.InvariantCulture);
+            return r => test(Convert.ToDecimal(Keys.Value(field, r)).CompareTo(number));
+        }
+    }
+
     /// <summary>The record messages of an open member (all start with the 16-byte handle).</summary>
     sealed partial class Session
     {
+        int m_format;                                                             // the format index of the request
+
+        /// <summary>Reads past the open attributes of an open request (OpenAttr.Write).</summary>
+        void SkipOpenAttr()
+        {
+            int given = w.I32();
+            if ((given & 0x01) != 0) w.U8();
+            if ((given & 0x02) != 0) w.U8();
+            if ((given & 0x04) != 0) w.U8();
+            if ((given & 0x100) != 0) w.U8();
+            if ((given & 0x08) != 0) w.I32();
+            if ((given & 0x10) != 0) w.I16();
+            if ((given & 0x20) != 0) w.I16();
+            if ((given & 0x40) != 0) w.I16();
+            if ((given & 0x80) != 0) w.Skip(20 * w.I16());
+            if ((given & 0x1000) != 0) w.Chars(32);
+            w.I32();                                                              // print flags
+        }
+
         OpenFile Open()
         {
             var h = w.Bytes(16);
             var f = m_open.TryGetValue(BitConverter.ToInt32(h, 0), out var o) ? o : throw new DgError(6, "Invalid file handle.");
+            f.Want = m_format < f.M.File.Def.Formats.Count ? m_format : -1;
             if ((f.Mode & 16) != 0 && m_tx != null) Member.Journal = m_tx.Record;
             return f;
         }
 
         void PutRecord(OpenFile f, int rrn, int id)
         {
-            w.Begin(); w.PutBytes(f.M.Rec(rrn)); Reply(id, 0);
+            w.Begin(); w.PutBytes(f.M.Rec(rrn)); Reply(id, f.M.FormatOf(rrn));
         }
 
         /// <summary>Reads a block of records (ReadSeqEx, ReadRange) and replies with count, first key, records and RRNs.</summary>
-        void Block(OpenFile f, int id, int first, bool forward, int lockRequest, int bytes, int capacity, Func<int, bool> inside)
+        void Block(OpenFile f, int id, int first, bool forward, int lockRequest, int bytes, int capacity)
         {
             var rrns = new List<int>();
-            for (int rrn = first; rrn != 0 && inside(rrn) && rrns.Count < capacity && (rrns.Count + 1) * f.Fmt.FullLength <= bytes;
-                 rrn = f.M.Step(f.Cur, forward, f.Arrival))
+            for (int rrn = first; rrn != 0 && f.Within(rrn) && f.M.FormatOf(rrn) == f.M.FormatOf(first) && rrns.Count < capacity && (rrns.Count + 1) * f.Fmt.FullLength <= bytes;
+                 rrn = f.Step(f.Cur, forward, f.Arrival))
             {
                 f.Take(rrn, lockRequest);
                 rrns.Add(rrn);
@@ -399,35 +562,47 @@ namespace DataGateServer
             w.PutBytes(f.Fmt.KeyOf(f.M.Rec(rrns[0])));
             foreach (int r in rrns) w.PutBytes(f.M.Rec(r));
             foreach (int r in rrns) w.PutI32(r);
-            Reply(id, 0);
+            Reply(id, f.M.FormatOf(first));
         }
 
         bool Record(int id, int fmt)
         {
+            m_format = fmt;
             switch (id)
             {
                 case 174: case 41:                                                    // OpenFileNoAttr, OpenFile
                 {
                     string path = w.Str(), member = w.Str();
                     int mode = w.U8();
-                    int given = w.I32();
-                    if ((given & 0x01) != 0) w.U8();
-                    if ((given & 0x02) != 0) w.U8();
-                    if ((given & 0x04) != 0) w.U8();
-                    if ((given & 0x100) != 0) w.U8();
-                    if ((given & 0x08) != 0) w.I32();
-                    if ((given & 0x10) != 0) w.I16();
-                    if ((given & 0x20) != 0) w.I16();
-                    if ((given & 0x40) != 0) w.I16();
-                    if ((given & 0x80) != 0) w.Skip(20 * w.I16());
-                    if ((given & 0x1000) != 0) w.Chars(32);
-                    w.I32();                                                          // print flags
+                    SkipOpenAttr();
                     var file = m_db.FindFile(path, m_libl);
                     if ((mode & 16) != 0 && m_tx == null) throw new DgError(COMMITCTL, "Commitment control is not started.");
                     var f = new OpenFile(this, Opening(file.Member(member), mode), mode);
                     m_open.Add(f.Id, f);
                     w.Begin(); w.PutBytes(f.Handle());
                     if (id == 41) file.Def.WriteAttr(w);
+                    Reply(id);
+                    return true;
+                }
+                case 139:                                                             // OpenSimpleQueryFile
+                {
+                    string path = w.Str(), member = w.Str();
+                    int mode = w.U8();
+                    SkipOpenAttr();
+                    w.Str();                                                          // the query file's name
+                    string query = w.Str();
+                    var keys = new List<(string, byte)>();
+                    for (int n = w.I32(), i = 0; i < n; i++) keys.Add((w.Str(), (byte)w.U8()));
+                    var file = m_db.FindFile(path, m_libl);
+                    if ((mode & (64 | 4 | 8)) != 0) throw new DgError(Err.NOTIMPL, "A query file can only be read on this server.");
+                    var source = Opening(file.Member(member), mode);
+                    var def = Query.Def(file.Def, keys);
+                    var view = new Member(new DbFile(m_db, file.Name, null, new byte[0], def), source.Name);
+                    var selected = Query.Selection(query, def.Formats[0]);
+                    foreach (var rec in source.Recs.Where(r => r != null && selected(r))) view.Add((byte[])rec.Clone());
+                    var f = new OpenFile(this, view, mode);
+                    m_open.Add(f.Id, f);
+                    w.Begin(); w.PutBytes(f.Handle()); def.WriteAttr(w);
                     Reply(id);
                     return true;
                 }
@@ -441,6 +616,7 @@ namespace DataGateServer
                 case 27:                                                              // AddRecord
                 {
                     var f = Open();
+                    f.NeedOutput();
                     f.M.Add(w.Bytes(f.Fmt.FullLength));
                     w.Begin(); Reply(id, 0);
                     return true;
@@ -448,6 +624,7 @@ namespace DataGateServer
                 case 180:                                                             // AddRecordArray
                 {
                     var f = Open();
+                    f.NeedOutput();
                     w.I32();
                     int n = w.I16();
                     var recs = new List<byte[]>();
@@ -470,6 +647,7 @@ namespace DataGateServer
                     var f = Open();
                     int mode = w.U8(), lr = w.U8();
                     var key = w.Bytes(f.Fmt.FullKeyLength);
+                    f.RangeLo = f.RangeHi = null;
                     int rrn = f.Find(mode, key, f.Fmt.PartsOf(w.I16()));
                     if (rrn == 0) throw new DgError(Err.NOTFND, "Record not found.");
                     f.Take(rrn, lr);
@@ -481,6 +659,7 @@ namespace DataGateServer
                     var f = Open();
                     w.U8();
                     int lr = w.U8(), rrn = w.I32();
+                    f.RangeLo = f.RangeHi = null;
                     if (f.M.Rec(rrn) == null)
                         throw rrn >= 1 && rrn <= f.M.Recs.Count ? new DgError(Err.RECDEL, "Record " + rrn + " is deleted.") : new DgError(Err.NOTFND, "Record " + rrn + " not found.");
                     f.Take(rrn, lr);
@@ -496,7 +675,7 @@ namespace DataGateServer
                     var syncKey = w.Bytes(f.Fmt.FullKeyLength);
                     int syncLength = w.I16(), syncRrn = w.I32();
                     if (syncLength > 0 || syncRrn > 0) f.Sync(syncKey, syncLength, syncRrn);
-                    int rrn = f.M.Step(f.Cur, mode != 0x12, false);
+                    int rrn = f.Step(f.Cur, mode != 0x12, false);
                     if (rrn == 0 || !f.M.KeyEquals(rrn, key, parts)) throw new DgError(Err.NOTFND, "Record not found.");
                     f.Take(rrn, lr);
                     PutRecord(f, rrn, id);
@@ -519,7 +698,7 @@ namespace DataGateServer
                     else
                     {
                         int bytes = w.I32(), capacity = w.I16();
-                        Block(f, id, rrn, mode != 6, lr, bytes, capacity, r => InRange(f, r, k1, p1, rf, k2, p2, rl));
+                        Block(f, id, rrn, mode != 6, lr, bytes, capacity);
                     }
                     return true;
                 }
@@ -532,13 +711,14 @@ namespace DataGateServer
                     int syncLength = w.I16(), syncRrn = w.I32();
                     if (sync) f.Sync(syncKey, syncLength, syncRrn);
                     int first = f.Seq(mode);
-                    Block(f, id, first, mode != 2 && mode != 6, lr, bytes, capacity, r => true);
+                    Block(f, id, first, mode != 2 && mode != 6, lr, bytes, capacity);
                     return true;
                 }
                 case 29:                                                              // ChangeCurrent
                 {
                     var f = Open();
                     var rec = w.Bytes(f.Fmt.FullLength);
+                    f.NeedOutput();
                     if (f.CurRrn == 0 || f.M.Rec(f.CurRrn) == null) throw new DgError(Err.NOCURR, "No current record.");
                     f.CheckWrite(f.CurRrn);
                     f.M.Change(f.CurRrn, rec);
@@ -551,6 +731,7 @@ namespace DataGateServer
                     var f = Open();
                     int rrn = w.I32();
                     var rec = w.Bytes(f.Fmt.FullLength);
+                    f.NeedOutput();
                     f.CheckWrite(rrn);
                     f.M.Change(rrn, rec);
                     f.ReleaseRrn(rrn);
@@ -560,6 +741,7 @@ namespace DataGateServer
                 case 32:                                                              // DeleteCurrent
                 {
                     var f = Open();
+                    f.NeedOutput();
                     if (f.CurRrn == 0 || f.M.Rec(f.CurRrn) == null) throw new DgError(Err.NOCURR, "No current record.");
                     f.CheckWrite(f.CurRrn);
                     f.Release();
@@ -571,6 +753,7 @@ namespace DataGateServer
                 {
                     var f = Open();
                     var key = w.Bytes(f.Fmt.FullKeyLength);
+                    f.NeedOutput();
                     int rrn = f.Find(0x0d, key, f.Fmt.KeyFields.Count);
                     if (rrn == 0) throw new DgError(Err.NOTFND, "Record not found.");
                     f.CheckWrite(rrn);
@@ -583,6 +766,7 @@ namespace DataGateServer
                 {
                     var f = Open();
                     int rrn = w.I32();
+                    f.NeedOutput();
                     f.CheckWrite(rrn);
                     f.ReleaseRrn(rrn);
                     f.M.Delete(rrn);
@@ -592,9 +776,51 @@ namespace DataGateServer
                 case 31:                                                              // DeleteAllRecords
                 {
                     var f = Open();
+                    f.NeedOutput();
                     if (f.M.Locks.Values.Any(x => x != f)) throw new DgError(Err.BUSYREC, "Records are locked by another job.");
                     f.M.Clear(); f.LockRrn = 0; f.CurRrn = 0; f.Cur = Pos.Bof;
                     w.Begin(); Reply(id, 0);
+                    return true;
+                }
+                case 49:                                                              // ReuseRRN
+                {
+                    var f = Open();
+                    int rrn = w.I32();
+                    var rec = w.Bytes(f.Fmt.FullLength);
+                    f.NeedOutput();
+                    if (rrn < 1 || rrn > f.M.Recs.Count) throw new DgError(Err.NOTFND, "Record " + rrn + " not found.");
+                    if (f.M.Rec(rrn) != null) throw new DgError(Err.INVARG, "Record " + rrn + " is not deleted.");
+                    f.M.Reuse(rrn, rec);
+                    w.Begin(); Reply(id, 0);
+                    return true;
+                }
+                case 178: case 179:                                                   // SeekRange, DeleteRange
+                {
+                    var f = Open();
+                    int mode = id == 178 ? w.U8() : 0;
+                    var k1 = w.Bytes(f.Fmt.FullKeyLength); int p1 = w.I16(), rf = w.U8();
+                    var k2 = w.Bytes(f.Fmt.FullKeyLength); int p2 = w.I16(), rl = w.U8();
+                    if (id == 178)
+                    {
+                        f.Release(); f.CurRrn = 0;
+                        f.ExactSeek = f.Range(mode, k1, p1, rf, k2, p2, rl) != 0;
+                        f.Cur = mode == 6 ? f.RangeHi : f.RangeLo;
+                    }
+                    else
+                    {
+                        f.NeedOutput();
+                        var (lo, hi) = f.Bounds(k1, p1, rf, k2, p2, rl);
+                        var rrns = f.Between(lo, hi);
+                        foreach (int r in rrns) f.CheckWrite(r);
+                        foreach (int r in rrns) { f.ReleaseRrn(r); f.M.Delete(r); }
+                    }
+                    w.Begin(); Reply(id, 0);
+                    return true;
+                }
+                case 36:                                                              // GetFileLength
+                {
+                    var f = Open();
+                    w.Begin(); w.PutI32(f.M.Recs.Count); Reply(id, 0);
                     return true;
                 }
                 case 38:                                                              // GetRecordCount
@@ -608,7 +834,7 @@ namespace DataGateServer
                     var f = Open();
                     w.Begin();
                     w.PutI32(f.CurRrn); w.PutI32(f.ExactSeek ? 1 : 0);
-                    w.PutFixed(f.Fmt.Name, 32); w.PutBytes(new byte[12]);
+                    w.PutFixed(f.M.File.Def.Formats[f.M.FormatOf(f.CurRrn)].Name, 32); w.PutBytes(new byte[12]);
                     foreach (var s in new[] { f.M.File.Parent?.Name ?? "", f.M.File.Name, f.M.Name }) { w.PutI32(s.Length + 1); w.PutChars(s + "\0"); }
                     Reply(id, 0);
                     return true;
@@ -654,13 +880,6 @@ namespace DataGateServer
                     return true;
             }
             return false;
-        }
-
-        static bool InRange(OpenFile f, int rrn, byte[] k1, int p1, int rf, byte[] k2, int p2, int rl)
-        {
-            var at = f.M.On(rrn);
-            int lo = rf == 2 ? 1 : Keys.Compare(f.Fmt, at.Key, k1, p1), hi = rl == 4 ? -1 : Keys.Compare(f.Fmt, at.Key, k2, p2);
-            return (lo > 0 || (lo == 0 && rf == 1)) && (hi < 0 || (hi == 0 && rl == 1));
         }
     }
 }
