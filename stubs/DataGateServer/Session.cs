@@ -299,8 +299,8 @@ namespace DataGateServer
                 case 123:                                                             // QueryDatabase
                     w.Begin();
                     w.PutU8(m_password != null ? 1 : 0);
-                    w.PutStr(m_db.Name, 31); w.PutStr("", 31); w.PutStr("8.3.2", 31);
-                    w.PutStr(Environment.OSVersion.Platform.ToString(), 31); w.PutStr("", 31);
+                    w.PutStr(m_db.Name, 31); w.PutStr("DataGate stand-in", 31); w.PutStr("8.3.2", 31);
+                    w.PutStr(Environment.OSVersion.Platform.ToString(), 31); w.PutStr(Environment.Is64BitOperatingSystem ? "x64" : "x86", 31);
                     w.PutStr(m_db.Name, 31); w.PutI32(0); w.PutI32(s_sessions.Count(x => x.m_db == m_db));
                     Reply(id);
                     break;
