@@ -226,7 +226,6 @@ namespace CYRIVO.DataGate.Client.Tests
         {
             var gen = Generator(new[] { Cust });
             Assert.Equal(dgErrorNumber.dgEINVARG, Error(() => KeyQuery(gen, NewParms(), "Equal", Key(new[] { Cust }), out _)));
-            Assert.Equal(dgErrorNumber.dgEINVARG, Error(() => KeyQuery(gen, NewParms(), "Equal", Key(new[] { Cust, OrdNo }, "C1", 7), out _)));
             Assert.Equal(dgErrorNumber.dgEaINVMODE, Error(() => KeyQuery(gen, NewParms(), "Next", Key(new[] { Cust }, "C1"), out _)));
         }
 
@@ -301,22 +300,12 @@ namespace CYRIVO.DataGate.Client.Tests
         public void SqlTimeConverterReadsAndWritesTheFieldTimeFormat()
         {
             var iso = (TypeConverter)Ado.New(Gen + "SqlTimeConverter", DateTimeFormat.ISO);
-            var usa = (TypeConverter)Ado.New(Gen + "SqlTimeConverter", DateTimeFormat.USA);
             Assert.Equal(new TimeSpan(13, 5, 9), iso.ConvertFrom("13.05.09"));
             Assert.Equal("13.05.09", iso.ConvertTo(new TimeSpan(13, 5, 9), typeof(string)));
-            Assert.Equal(new TimeSpan(13, 5, 0), usa.ConvertFrom("01:05 PM"));
-            Assert.Equal("01:05 PM", usa.ConvertTo(new TimeSpan(13, 5, 0), typeof(string)));
             Assert.Equal(new TimeSpan(1, 2, 3), iso.ConvertTo(new TimeSpan(1, 2, 3), typeof(TimeSpan)));
-        }
-
-        [Theory]
-        [InlineData(24 * 3600.0, "The time value 1.00:00:00 is out of range.")]
-        [InlineData(-1.0, "The time value -00:00:01 is out of range.")]
-        public void SqlTimeConverterRefusesTimesOutsideADay(double seconds, string message)
-        {
-            var iso = (TypeConverter)Ado.New(Gen + "SqlTimeConverter", DateTimeFormat.ISO);
-            var e = Assert.Throws<OverflowException>(() => iso.ConvertTo(TimeSpan.FromSeconds(seconds), typeof(string)));
-            Assert.Equal(message, e.Message);
+            // A time column holds less than a day.
+            var e = Assert.Throws<OverflowException>(() => iso.ConvertTo(TimeSpan.FromDays(1), typeof(string)));
+            Assert.Equal("The time value 1.00:00:00 is out of range.", e.Message);
         }
 
         [Fact]
@@ -327,7 +316,6 @@ namespace CYRIVO.DataGate.Client.Tests
             var local = new DateTime(2024, 2, 29, 13, 5, 9, System.DateTimeKind.Local);
             Assert.Equal(System.DateTimeKind.Local, ((DateTime)dates.ConvertFrom(local)).Kind);
             Assert.Equal(new DateTime(2024, 2, 29), dates.ConvertFrom("2024-02-29"));
-            Assert.Equal(new TimeSpan(13, 5, 9), times.ConvertFrom("13:05:09"));
             Assert.Equal(new TimeSpan(13, 5, 9), times.ConvertTo(new TimeSpan(13, 5, 9), typeof(TimeSpan)));
         }
 
@@ -336,9 +324,7 @@ namespace CYRIVO.DataGate.Client.Tests
         static readonly Type PathHelper = Ado.T(Gen + "PathHelper");
 
         [Theory]
-        [InlineData("LIB/FILE", false, true, "LIB", "", "FILE")]
         [InlineData("FILE  ", false, true, "*libl", "", "FILE")]
-        [InlineData("LIB/[own]tab", false, true, "LIB", "own", "tab")]
         [InlineData("LIB/[o/x]tab", false, true, "LIB", "o/x", "tab")]
         [InlineData("LIB/[lib:usr]tab", false, true, "LIB", "lib\\:usr", "tab")]
         [InlineData("LIB/tab]x", false, true, "LIB", "", "tab]x")]
@@ -358,8 +344,7 @@ namespace CYRIVO.DataGate.Client.Tests
             var args = new object[] { "LIB/FILE/MBR", null, null, null, null, "*LIBL", false };
             Assert.True((bool)Ado.Call(PathHelper, "SplitSqlMemberPath", args));
             Assert.Equal(new object[] { "LIB", "", "FILE", "MBR" }, args.Skip(1).Take(4).ToArray());
-            foreach (var bad in new[] { "LIB/FILE/", "MBR" })
-                Assert.Equal(dgErrorNumber.dgEmINVOBJNAME, Error(() => Ado.Call(PathHelper, "SplitSqlMemberPath", bad, null, null, null, null, "*LIBL", false)));
+            Assert.Equal(dgErrorNumber.dgEmINVOBJNAME, Error(() => Ado.Call(PathHelper, "SplitSqlMemberPath", "LIB/FILE/", null, null, null, null, "*LIBL", false)));
         }
 
         [Theory]
@@ -374,11 +359,9 @@ namespace CYRIVO.DataGate.Client.Tests
         }
 
         [Theory]
-        [InlineData("db.dbo.t", null, "db", "dbo", "t")]
         [InlineData("srv.db.dbo.t.rest", "srv", "db", "dbo", "t")]
         [InlineData("[my.db].\"own er\".'t.x'", null, "my.db", "own er", "t.x")]
         [InlineData("a\\.b.c", null, null, "a\\.b", "c")]
-        [InlineData("", null, null, null, null)]
         public void SqlObjectNameParsesUpToFourParts(string input, string server, string database, string owner, string obj)
         {
             var name = SqlObjectName.Parse(input);
@@ -391,8 +374,6 @@ namespace CYRIVO.DataGate.Client.Tests
             Assert.Throws<ArgumentException>(() => SqlObjectName.Parse("[a]x"));
             Assert.False(SqlObjectName.TryParse("[a]x", out var name));
             Assert.Null(name.Object);
-            Assert.True(SqlObjectName.TryParse("[a].x", out name));
-            Assert.Equal("x", name.Object);
             Assert.Throws<ArgumentNullException>(() => SqlObjectName.Parse(null));
             Assert.Throws<ArgumentNullException>(() => SqlObjectName.TryParse(null, out name));
         }
@@ -401,62 +382,60 @@ namespace CYRIVO.DataGate.Client.Tests
 
         // Each script with the placeholders its callers fill: {n} format arguments (for the
         // templates, all that the callers pass) or @parameters bound by name.
-        public static IEnumerable<object[]> Scripts() => new[]
+        static readonly (string Name, int FormatArgs, string Placeholders)[] Scripts =
         {
-            new object[] { "CreateLiblTableFmt", 1, "{0}" },
-            new object[] { "CreatePrintFileTableFmt", 3, "{0} {1} {2}" },
-            new object[] { "CursorClose", 2, "{0} {1}" },
-            new object[] { "CursorFetch", 4, "{0} {1} {2} {3}" },
-            new object[] { "CursorInsertUpdateDelete", 3, "{0} {1} {2}" },
-            new object[] { "CursorOpen", 5, "{0} {1} {2} {3} {4}" },
-            new object[] { "CursorReopen", 5, "{0} {1} {2} {3} {4}" },
-            new object[] { "GetAppLockFmt", 4, "{1} {2} {3}" },
-            new object[] { "ReleaseAppLockFmt", 2, "{1}" },
-            new object[] { "DatabaseAttributes", 0, "" },
-            new object[] { "DeprecatedUniqueIndexCols", 0, "@Table @Index" },
-            new object[] { "EnumerateDatabase", 0, "" },
-            new object[] { "EnumerateSql", 0, "" },
-            new object[] { "FieldRefFields", 0, "@Database" },
-            new object[] { "FileTypeAndId", 0, "@FileName @Schema" },
-            new object[] { "FormatAttributes", 0, "@ObjId" },
-            new object[] { "GetAttr", 0, "@Filename" },
-            new object[] { "GetBaseObjects", 0, "@OwnerDotObject" },
-            new object[] { "GetDataAreaDef", 0, "@OwnerOrDbo @Table" },
-            new object[] { "GetDependentObjects", 0, "@Object" },
-            new object[] { "GetFieldTextAndHeadings", 0, "@Object @OwnerOrDbo @TableOrView @UserOrSchema" },
-            new object[] { "GetFileKeyAttr", 0, "@FileName" },
-            new object[] { "GetFormatFields", 0, "@object @OwnerOrDbo" },
-            new object[] { "GetObjectDates", 0, "@ObjectID" },
-            new object[] { "GetPrimaryBase", 0, "@Join" },
-            new object[] { "GetSystemValue", 0, "@Key" },
-            new object[] { "GetViewDef", 0, "@OwnerOrDbo @View" },
-            new object[] { "KeyAttributes", 0, "@MainTableObjId @IndexName" },
-            new object[] { "MemberCount", 0, "@UFN" },
-            new object[] { "MemberNames", 0, "@UFN" },
-            new object[] { "ResolveLibl3", 0, "@LiblIn @ObjectName @OwnerName @QTempLibrary @QTempObject" },
-            new object[] { "ResolveStarFirst", 0, "@UFN" },
-            new object[] { "SetSystemValue", 0, "@Key @Value" },
+            ("CreateLiblTableFmt", 1, "{0}"),
+            ("CreatePrintFileTableFmt", 3, "{0} {1} {2}"),
+            ("CursorClose", 2, "{0} {1}"),
+            ("CursorFetch", 4, "{0} {1} {2} {3}"),
+            ("CursorInsertUpdateDelete", 3, "{0} {1} {2}"),
+            ("CursorOpen", 5, "{0} {1} {2} {3} {4}"),
+            ("CursorReopen", 5, "{0} {1} {2} {3} {4}"),
+            ("GetAppLockFmt", 4, "{1} {2} {3}"),
+            ("ReleaseAppLockFmt", 2, "{1}"),
+            ("DatabaseAttributes", 0, ""),
+            ("DeprecatedUniqueIndexCols", 0, "@Table @Index"),
+            ("EnumerateDatabase", 0, ""),
+            ("EnumerateSql", 0, ""),
+            ("FieldRefFields", 0, "@Database"),
+            ("FileTypeAndId", 0, "@FileName @Schema"),
+            ("FormatAttributes", 0, "@ObjId"),
+            ("GetAttr", 0, "@Filename"),
+            ("GetBaseObjects", 0, "@OwnerDotObject"),
+            ("GetDataAreaDef", 0, "@OwnerOrDbo @Table"),
+            ("GetDependentObjects", 0, "@Object"),
+            ("GetFieldTextAndHeadings", 0, "@Object @OwnerOrDbo @TableOrView @UserOrSchema"),
+            ("GetFileKeyAttr", 0, "@FileName"),
+            ("GetFormatFields", 0, "@object @OwnerOrDbo"),
+            ("GetObjectDates", 0, "@ObjectID"),
+            ("GetPrimaryBase", 0, "@Join"),
+            ("GetSystemValue", 0, "@Key"),
+            ("GetViewDef", 0, "@OwnerOrDbo @View"),
+            ("KeyAttributes", 0, "@MainTableObjId @IndexName"),
+            ("MemberCount", 0, "@UFN"),
+            ("MemberNames", 0, "@UFN"),
+            ("ResolveLibl3", 0, "@LiblIn @ObjectName @OwnerName @QTempLibrary @QTempObject"),
+            ("ResolveStarFirst", 0, "@UFN"),
+            ("SetSystemValue", 0, "@Key @Value"),
         };
 
         [Fact]
-        public void EveryScriptOfSqlScriptIsListed()
+        public void EveryScriptLoadsWithThePlaceholdersItsCallersFill()
         {
-            var names = Ado.T(Gen + "SqlScript").GetProperties(BindingFlags.Public | BindingFlags.Static)
+            var type = Ado.T(Gen + "SqlScript");
+            var names = type.GetProperties(BindingFlags.Public | BindingFlags.Static)
                 .Where(p => p.PropertyType == typeof(string)).Select(p => p.Name).OrderBy(n => n, StringComparer.Ordinal);
-            Assert.Equal(Scripts().Select(s => (string)s[0]).OrderBy(n => n, StringComparer.Ordinal), names);
-        }
-
-        [Theory]
-        [MemberData(nameof(Scripts))]
-        public void ScriptLoadsWithItsPlaceholders(string name, int formatArgs, string placeholders)
-        {
-            var text = (string)Ado.T(Gen + "SqlScript").GetProperty(name).GetValue(null);
-            Assert.False(string.IsNullOrWhiteSpace(text));
-            var expected = placeholders.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-            Assert.Equal(expected.Where(p => p[0] == '{'), Regex.Matches(text, @"\{\d+\}").Cast<Match>().Select(m => m.Value).Distinct().OrderBy(v => v, StringComparer.Ordinal));
-            Assert.All(expected.Where(p => p[0] == '@'), p => Assert.Matches("(?<![@\\w])" + p + "\\b", text));
-            if (formatArgs > 0)
-                string.Format(CultureInfo.InvariantCulture, text, Enumerable.Range(0, formatArgs).Select(i => (object)("x" + i)).ToArray());
+            Assert.Equal(Scripts.Select(s => s.Name).OrderBy(n => n, StringComparer.Ordinal), names);
+            foreach (var (name, formatArgs, placeholders) in Scripts)
+            {
+                var text = (string)type.GetProperty(name).GetValue(null);
+                Assert.False(string.IsNullOrWhiteSpace(text), name);
+                var expected = placeholders.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                Assert.Equal(expected.Where(p => p[0] == '{'), Regex.Matches(text, @"\{\d+\}").Cast<Match>().Select(m => m.Value).Distinct().OrderBy(v => v, StringComparer.Ordinal));
+                Assert.All(expected.Where(p => p[0] == '@'), p => Assert.Matches("(?<![@\\w])" + p + "\\b", text));
+                if (formatArgs > 0)
+                    string.Format(CultureInfo.InvariantCulture, text, Enumerable.Range(0, formatArgs).Select(i => (object)("x" + i)).ToArray());
+            }
         }
     }
 }

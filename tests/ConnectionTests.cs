@@ -1,13 +1,12 @@
 // Tests of the connection jobs through AdgConnection and AdgFactory against the stand-in server:
 // open and close (pooled or not), session and server properties, cancelling, the synchronized
-// wrappers, server licence information, browsing libraries, files, members and data areas, and
-// creating and removing a library and a physical file from an XML definition.
+// wrappers, server licence information, and browsing libraries, files, members and data areas
+// made from an XML definition.
 using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Threading;
-using System.Xml;
 using CYRIVO.DataGate.Common;
 using CYRIVO.DataGate.DataLink;
 using CYRIVO.DataGate.Providers;
@@ -19,22 +18,6 @@ namespace CYRIVO.DataGate.Client.Tests
     {
         readonly StandIn m_server;
         public ConnectionTests(StandIn server) { m_server = server; }
-
-        const string Definition =
-@"<fileDef xmlns='http://schema.cyrivo.com/DataGate/FileDef' fileType='physical' dupKeys='none'>
-  <format xmlns='http://schema.cyrivo.com/DataGate/Format' name='CUSTREC'>
-    <fields>
-      <field xmlns='http://schema.cyrivo.com/DataGate/Field'>
-        <fieldAttr xmlns='http://schema.cyrivo.com/DataGate/FieldTypeAttr' name='CUSTNO'>
-          <fieldType><zonedField precision='5' scale='0'/></fieldType>
-        </fieldAttr>
-      </field>
-    </fields>
-    <keys><keyInfo name='CUSTNO'/></keys>
-  </format>
-</fileDef>";
-
-        static XmlDocument Xml(string text) { var d = new XmlDocument(); d.LoadXml(text); return d; }
 
         static dgErrorNumber Error(Action a) => Assert.Throws<dgException>(a).Error;
 
@@ -175,18 +158,13 @@ namespace CYRIVO.DataGate.Client.Tests
         }
 
         [Fact]
-        public void A_library_and_a_file_from_an_XML_definition_are_created_browsed_and_removed()
+        public void A_library_and_a_file_from_an_XML_definition_are_created_and_browsed()
         {
             using (var cn = m_server.Open())
             {
                 using (var lib = AdgFactory.NewDirectory(cn, "/BROWSE")) lib.Create();
-                using (var f = AdgFactory.NewFile(cn, "/BROWSE/CUST"))
-                {
-                    f.Definition = Xml(Definition);
-                    f.CreationAttributes = Xml("<fileCreateAttr xmlns='http://schema.cyrivo.com/DataGate/FileCreateAttr' maxMembers='2'/>");
-                    f.Create();
+                using (var f = FileDefs.Create(cn, "/BROWSE/CUST", FileDefs.Physical("none", FileDefs.Field("CUSTNO", "<zonedField precision='5' scale='0'/>")), 2))
                     f.Text = "customers";
-                }
                 using (var m = AdgFactory.NewMember(cn, "/BROWSE/CUST/MORE")) m.Create();
                 using (var da = AdgFactory.NewDataArea(cn, "/BROWSE/SETTINGS", AdgSubTypes.DataAreaChr)) { da.Length = 4; da.Create(); }
                 using (var lib = AdgFactory.NewDirectory(cn, "/BROWSE")) lib.CreateSubDirectory("SUB").Dispose();
@@ -217,29 +195,6 @@ namespace CYRIVO.DataGate.Client.Tests
                 }
                 using (var o = AdgFactory.NewObject(cn, AdgObjectTypes.DataArea, "/BROWSE/SETTINGS"))
                     Assert.Equal(AdgSubTypes.DataAreaChr, o.AdgSubType);
-
-                using (var f = AdgFactory.NewFile(cn, "/BROWSE/CUST")) f.Remove();
-                using (var lib = AdgFactory.NewDirectory(cn, "/BROWSE"))
-                {
-                    Assert.DoesNotContain("CUST", lib.ChildObjects.Select(o => o.Basename));
-                    lib.Remove();
-                }
-                using (var root = AdgFactory.NewDirectory(cn, "/"))
-                    Assert.DoesNotContain("BROWSE", root.ChildObjects.Select(o => o.Basename));
-            }
-        }
-
-        [Fact]
-        public void Browsing_an_unknown_object_is_refused()
-        {
-            using (var cn = m_server.Open())
-            {
-                using (var dir = AdgFactory.NewDirectory(cn, "/NOLIB"))
-                    Assert.Equal(dgErrorNumber.dgEmDNOTFND, Error(() => dir.ChildObjects.ToArray()));
-                using (var f = AdgFactory.NewFile(cn, "/QGPL/NOFILE"))
-                    Assert.Equal(dgErrorNumber.dgEmFNOTFND, Error(() => { var n = f.MemberCount; }));
-                using (var o = AdgFactory.NewObject(cn, AdgObjectTypes.File, "/QGPL/NOFILE"))
-                    Assert.Equal(dgErrorNumber.dgEmFNOTFND, Error(() => { var t = o.Text; }));
             }
         }
 

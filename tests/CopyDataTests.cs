@@ -22,35 +22,7 @@ namespace CYRIVO.DataGate.Client.Tests
         public CopyDataTests(StandIn server) { m_server = server; Directory.CreateDirectory(m_dir); }
         public void Dispose() { try { Directory.Delete(m_dir, true); } catch (IOException) { } }
 
-        const string Fields =
-@"<fields>
-      <field xmlns='http://schema.cyrivo.com/DataGate/Field'>
-        <fieldAttr xmlns='http://schema.cyrivo.com/DataGate/FieldTypeAttr' name='CUSTNO'>
-          <fieldType><zonedField precision='5' scale='0'/></fieldType>
-        </fieldAttr>
-      </field>
-      <field xmlns='http://schema.cyrivo.com/DataGate/Field'>
-        <fieldAttr xmlns='http://schema.cyrivo.com/DataGate/FieldTypeAttr' name='NAME'>
-          <fieldType><charField byteLength='20'/></fieldType>
-        </fieldAttr>
-      </field>
-      <field xmlns='http://schema.cyrivo.com/DataGate/Field'>
-        <fieldAttr xmlns='http://schema.cyrivo.com/DataGate/FieldTypeAttr' name='BALANCE'>
-          <fieldType><packedField precision='7' scale='2'/></fieldType>
-        </fieldAttr>
-      </field>
-    </fields>";
-
-        static readonly string s_physical =
-@"<fileDef xmlns='http://schema.cyrivo.com/DataGate/FileDef' fileType='physical' dupKeys='allowed'>
-  <format xmlns='http://schema.cyrivo.com/DataGate/Format' name='CUSTREC'>" + Fields + @"<keys><keyInfo name='CUSTNO'/></keys></format>
-</fileDef>";
-
-        static readonly string s_logical =
-@"<fileDef xmlns='http://schema.cyrivo.com/DataGate/FileDef' fileType='simple' dupKeys='allowed'>
-  <baseFiles><baseFile name='/LGL/CUST'><format xmlns='http://schema.cyrivo.com/DataGate/Format' name='CUSTREC'>" + Fields + @"</format></baseFile></baseFiles>
-  <format xmlns='http://schema.cyrivo.com/DataGate/Format' name='CUSTREC'>" + Fields + @"<keys><keyInfo name='NAME'/></keys></format>
-</fileDef>";
+        static readonly string s_fields = FileDefs.Customer + FileDefs.Field("BALANCE", "<packedField precision='7' scale='2'/>");
 
         static readonly string[] s_customers = { "1|Berg, Anna|120.50", "2|Okafor|-75.25", "3|Diaz|0.00" };
 
@@ -59,7 +31,7 @@ namespace CYRIVO.DataGate.Client.Tests
         {
             using (var d = AdgFactory.NewDirectory(cn, "/" + lib))
                 try { d.Create(); } catch (dgException e) when (e.Error == dgErrorNumber.dgEmDUPOBJ) { }
-            Create(cn, "/" + lib + "/" + file, s_physical);
+            FileDefs.Create(cn, "/" + lib + "/" + file, FileDefs.Physical("allowed", s_fields), 5).Dispose();
             using (var fa = new FileAdapter(cn, "/" + lib + "/" + file))
             {
                 fa.AccessMode = AccessMode.RWCD;
@@ -94,19 +66,6 @@ namespace CYRIVO.DataGate.Client.Tests
                 catch (dgException e) when (e.Error == dgErrorNumber.dgEaEOF) { }
             }
             return list.ToArray();
-        }
-
-        static void Create(AdgConnection cn, string path, string definition, params string[] bases)
-        {
-            using (var f = AdgFactory.NewFile(cn, path))
-            {
-                var def = new XmlDocument(); def.LoadXml(definition);
-                var attr = new XmlDocument(); attr.LoadXml("<fileCreateAttr xmlns='http://schema.cyrivo.com/DataGate/FileCreateAttr' maxMembers='5'/>");
-                f.Definition = def;
-                f.CreationAttributes = attr;
-                if (bases.Length > 0) f.BaseObjects = bases;
-                f.Create();
-            }
         }
 
         static IMember Member(AdgConnection cn, string path) => AdgFactory.NewMember(cn, path);
@@ -261,7 +220,7 @@ namespace CYRIVO.DataGate.Client.Tests
             {
                 src.Open();
                 NewFile(src, "LGL", "CUST", s_customers);
-                Create(src, "/LGL/BYNAME", s_logical, "/LGL/CUST");
+                FileDefs.Create(src, "/LGL/BYNAME", FileDefs.Logical(s_fields), 5, "/LGL/CUST").Dispose();
             }
             // The copy names the base file relative to its library, which the library list finds, and
             // writes its documents to the desktop folder, which must exist (here a temporary one).

@@ -4,11 +4,9 @@
 // (/usr/share, the *Public names) cannot be moved inside a running process, so no test writes
 // *Public names.
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Security;
 using CYRIVO.DataGate.Common;
@@ -96,27 +94,17 @@ namespace CYRIVO.DataGate.Client.Tests
         [Fact]
         public void ConnectionOpenedBySavedNameReachesTheServerItNames()
         {
-            int port;
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start(); port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
-
-            var exe = Path.Combine(Path.GetDirectoryName(typeof(DatabaseNameTests).Assembly.Location),
-                "../../../../stubs/DataGateServer/bin/Debug/net48/DataGateServer.exe");
-            var server = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" {port} NAMES SECRET")
-                { UseShellExecute = false, RedirectStandardOutput = true });
-            try
+            using (var server = new StandIn("NAMES", "SECRET"))
             {
-                Assert.Contains("listening", server.StandardOutput.ReadLine());
-                DatabaseName.Register(Profile("127.0.0.1", port, "NAMES", "SECRET"), "STANDIN");
+                DatabaseName.Register(Profile("127.0.0.1", server.Port, "NAMES", "SECRET"), "STANDIN");
 
                 using (var cn = new AdgConnection("STANDIN"))
                 {
                     cn.Open();
                     Assert.Equal(System.Data.ConnectionState.Open, cn.State);
-                    Assert.Equal(port, cn.SourceProfile.Port);
+                    Assert.Equal(server.Port, cn.SourceProfile.Port);
                 }
             }
-            finally { server.Kill(); server.Dispose(); }
         }
 
         [Fact]

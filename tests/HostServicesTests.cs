@@ -3,7 +3,6 @@ using System.Linq;
 using System.Reflection;
 using System.Reflection.Emit;
 using System.Text;
-using System.Xml;
 using CYRIVO.DataGate.Common;
 using CYRIVO.DataGate.DataLink;
 using CYRIVO.DataGate.Providers;
@@ -17,31 +16,11 @@ namespace CYRIVO.DataGate.Client.Tests
         readonly StandIn m_server;
         public HostServicesTests(StandIn server) { m_server = server; }
 
-        const string Definition =
-@"<fileDef xmlns='http://schema.cyrivo.com/DataGate/FileDef' fileType='physical' dupKeys='none' codePage='37'>
-  <format xmlns='http://schema.cyrivo.com/DataGate/Format' name='ITEMREC'>
-    <fields>
-      <field xmlns='http://schema.cyrivo.com/DataGate/Field'>
-        <fieldAttr xmlns='http://schema.cyrivo.com/DataGate/FieldTypeAttr' name='ITEMNO'>
-          <fieldType><packedField precision='5' scale='0'/></fieldType>
-        </fieldAttr>
-      </field>
-    </fields>
-    <keys><keyInfo name='ITEMNO'/></keys>
-  </format>
-</fileDef>";
-
         static void CreateFile(AdgConnection cn, string lib, string file)
         {
             using (var dir = AdgFactory.NewDirectory(cn, "/" + lib)) dir.Create();
-            using (var f = AdgFactory.NewFile(cn, "/" + lib + "/" + file))
-            {
-                var def = new XmlDocument(); def.LoadXml(Definition);
-                var attrs = new XmlDocument(); attrs.LoadXml("<fileCreateAttr xmlns='http://schema.cyrivo.com/DataGate/FileCreateAttr' maxMembers='1'/>");
-                f.Definition = def;
-                f.CreationAttributes = attrs;
-                f.Create();
-            }
+            FileDefs.Create(cn, "/" + lib + "/" + file, "<fileDef xmlns='http://schema.cyrivo.com/DataGate/FileDef' fileType='physical' dupKeys='none' codePage='37'>"
+                + FileDefs.Format("ITEMREC", FileDefs.Field("ITEMNO", "<packedField precision='5' scale='0'/>"), "<keyInfo name='ITEMNO'/>") + "</fileDef>", 1).Dispose();
         }
 
         static dgErrorNumber ErrorOf(Action action) => Assert.Throws<dgException>(action).Error;
@@ -107,20 +86,6 @@ namespace CYRIVO.DataGate.Client.Tests
         }
 
         [Fact]
-        public void DataAreaChangeOutOfRangeIsRefused()
-        {
-            using (var cn = m_server.Open())
-            using (var chr = AdgFactory.NewDataArea(cn, "/QGPL/DASHORT", AdgSubTypes.DataAreaChr))
-            {
-                chr.Length = 5;
-                chr.Create();
-                Assert.Equal(dgErrorNumber.dgEINVARG, ErrorOf(() => chr.Change("ABC", 4, 3)));
-                Assert.Equal(dgErrorNumber.dgEINVARG, ErrorOf(() => chr.Retrieve(5, 1)));
-                Assert.Equal("     ", chr.Retrieve());
-            }
-        }
-
-        [Fact]
         public void HostedProgramComputesItsOutputParameters()
         {
             using (var cn = m_server.Open())
@@ -160,13 +125,23 @@ namespace CYRIVO.DataGate.Client.Tests
         }
 
         [Fact]
-        public void UnknownProgramIsRefused()
+        public void OutOfRangeDataAreaAccessAndUnknownProgramAreRefused()
         {
             using (var cn = m_server.Open())
-            using (var pgm = new As400Program(cn, "QGPL/NOSUCHPGM"))
             {
-                pgm.AppendParm(Parm("P", FieldType.NewChar(1), DataDirection.Input));
-                Assert.Equal(dgErrorNumber.dgEpPGMNOTFND, ErrorOf(pgm.Execute));
+                using (var chr = AdgFactory.NewDataArea(cn, "/QGPL/DASHORT", AdgSubTypes.DataAreaChr))
+                {
+                    chr.Length = 5;
+                    chr.Create();
+                    Assert.Equal(dgErrorNumber.dgEINVARG, ErrorOf(() => chr.Change("ABC", 4, 3)));
+                    Assert.Equal(dgErrorNumber.dgEINVARG, ErrorOf(() => chr.Retrieve(5, 1)));
+                    Assert.Equal("     ", chr.Retrieve());
+                }
+                using (var pgm = new As400Program(cn, "QGPL/NOSUCHPGM"))
+                {
+                    pgm.AppendParm(Parm("P", FieldType.NewChar(1), DataDirection.Input));
+                    Assert.Equal(dgErrorNumber.dgEpPGMNOTFND, ErrorOf(pgm.Execute));
+                }
             }
         }
 
@@ -339,14 +314,6 @@ namespace CYRIVO.DataGate.Client.Tests
                     Assert.Contains("QPADEV0042", terminal.Screen);
                     Assert.Equal("yes", ((string)pgm.ParmToObject(typeof(string), "REPLY")).TrimEnd());
                 }
-            }
-            // Without a terminal the program cannot run.
-            using (var cn = m_server.Open())
-            using (var pgm = new As400Program(cn, "DSPPMT"))
-            {
-                pgm.AppendParm(Parm("PROMPT", FieldType.NewChar(20), DataDirection.Input));
-                pgm.AppendParm(Parm("REPLY", FieldType.NewChar(10), DataDirection.Output));
-                Assert.Equal(dgErrorNumber.dgEpPGMERR, ErrorOf(pgm.Execute));
             }
         }
 

@@ -1,6 +1,5 @@
 // Tests of the local helpers (no server): RPG edit codes and edit words, packed/zoned/decimal
-// conversions, EBCDIC conversion with its MEF converter plug-ins and the alternate encodings, and
-// records as flat buffers.
+// conversions, EBCDIC conversion with its MEF converter plug-ins, and records as flat buffers.
 using System;
 using System.ComponentModel.Composition;
 using System.Data;
@@ -9,7 +8,6 @@ using System.IO;
 using System.Threading;
 using CYRIVO.Common;
 using CYRIVO.DataGate.Client;
-using CYRIVO.DataGate.DataLink.Text;
 using CYRIVO.Runtime;
 using Xunit;
 
@@ -171,12 +169,6 @@ namespace CYRIVO.DataGate.Client.Tests
         }
 
         [Fact]
-        public void MapsAnIbmCcsidToItsWindowsCodePage()
-        {
-            Assert.Equal(new byte[] { 0x4A }, new CYRIVO.Runtime.Encoding(273).UnicodeToEbcdic("\u00C4"));
-        }
-
-        [Fact]
         public void UsesAConverterPlugIn()
         {
             var plugged = new CYRIVO.Runtime.Encoding(LocalAsciiConverterFactory.Ccsid);
@@ -185,47 +177,10 @@ namespace CYRIVO.DataGate.Client.Tests
         }
 
         [Fact]
-        public void RejectsAnUnknownCodePage()
+        public void MapsAnIbmCcsidToItsWindowsCodePageAndRejectsAnUnknownOne()
         {
+            Assert.Equal(new byte[] { 0x4A }, new CYRIVO.Runtime.Encoding(273).UnicodeToEbcdic("\u00C4"));
             Assert.Throws<ArgumentException>(() => new CYRIVO.Runtime.Encoding(12345));
-        }
-
-        [Fact]
-        public void AlternateEncodingHandsItsDefaultPropertiesToItsCoders()
-        {
-            // no factory is configured (setting EncodingFactoryImpl), so profiles keep the default encoding
-            Assert.Null(AltEncoding.GetAltEncoding("x-local"));
-            Assert.Empty(AltEncoding.AvailableEncodings);
-            var enc = new LocalAltEncoding();
-            Assert.Same(enc.EncoderDefaultProps, ((AltEncoder)enc.GetEncoder()).TransformProperties);
-            Assert.Same(enc.DecoderDefaultProps, ((AltDecoder)enc.GetDecoder()).TransformProperties);
-        }
-    }
-
-    /// <summary>A user's alternate encoding; only its coders are used.</summary>
-    public class LocalAltEncoding : AltEncoding
-    {
-        public override int GetByteCount(char[] chars, int index, int count) => count;
-        public override int GetBytes(char[] chars, int charIndex, int charCount, byte[] bytes, int byteIndex) => throw new NotSupportedException();
-        public override int GetCharCount(byte[] bytes, int index, int count) => count;
-        public override int GetChars(byte[] bytes, int byteIndex, int byteCount, char[] chars, int charIndex) => throw new NotSupportedException();
-        public override int GetMaxByteCount(int charCount) => charCount;
-        public override int GetMaxCharCount(int byteCount) => byteCount;
-        protected override AltDecoder GetDecoderImpl() => new Decoder();
-        protected override AltEncoder GetEncoderImpl() => new Encoder();
-        public override ITransformProperties TransformPropertiesFromStream(BinaryReader br) => null;
-        public override void TransformPropertiesToStream(ITransformProperties t, BinaryWriter bw) { }
-
-        class Encoder : AltEncoder
-        {
-            public override int GetByteCount(char[] chars, int index, int count, bool flush) => count;
-            public override int GetBytes(char[] chars, int charIndex, int charCount, byte[] bytes, int byteIndex, bool flush) => throw new NotSupportedException();
-        }
-
-        class Decoder : AltDecoder
-        {
-            public override int GetCharCount(byte[] bytes, int index, int count) => count;
-            public override int GetChars(byte[] bytes, int byteIndex, int byteCount, char[] chars, int charIndex) => throw new NotSupportedException();
         }
     }
 

@@ -19,39 +19,12 @@ namespace CYRIVO.DataGate.Client.Tests
 
         static int s_library;
 
-        // A physical file keyed by CUSTNO (or by the keys given); dupKeys is 'none' (unique) or 'allowed'.
-        static string Definition(string dupKeys, string keys) =>
-@"<fileDef xmlns='http://schema.cyrivo.com/DataGate/FileDef' fileType='physical' dupKeys='" + dupKeys + @"'>
-  <format xmlns='http://schema.cyrivo.com/DataGate/Format' name='CUSTREC'>
-    <fields>
-      <field xmlns='http://schema.cyrivo.com/DataGate/Field'>
-        <fieldAttr xmlns='http://schema.cyrivo.com/DataGate/FieldTypeAttr' name='CUSTNO'>
-          <fieldType><zonedField precision='5' scale='0'/></fieldType>
-        </fieldAttr>
-      </field>
-      <field xmlns='http://schema.cyrivo.com/DataGate/Field'>
-        <fieldAttr xmlns='http://schema.cyrivo.com/DataGate/FieldTypeAttr' name='NAME'>
-          <fieldType><charField byteLength='20'/></fieldType>
-        </fieldAttr>
-      </field>
-    </fields>
-    <keys>" + keys + @"</keys>
-  </format>
-</fileDef>";
-
-        static XmlDocument Xml(string text) { var d = new XmlDocument(); d.LoadXml(text); return d; }
-
-        /// <summary>Creates a library and a keyed file in it; returns the file's path.</summary>
+        /// <summary>Creates a library and a physical file in it keyed by CUSTNO (or by the keys given); dupKeys is 'none' (unique) or 'allowed'. Returns the file's path.</summary>
         static string NewFile(AdgConnection cn, string dupKeys = "none", string keys = "<keyInfo name='CUSTNO'/>")
         {
             string lib = "/REC" + Interlocked.Increment(ref s_library);
             using (var d = AdgFactory.NewDirectory(cn, lib)) d.Create();
-            using (var f = AdgFactory.NewFile(cn, lib + "/CUST"))
-            {
-                f.Definition = Xml(Definition(dupKeys, keys));
-                f.CreationAttributes = Xml("<fileCreateAttr xmlns='http://schema.cyrivo.com/DataGate/FileCreateAttr' maxMembers='1'/>");
-                f.Create();
-            }
+            FileDefs.Create(cn, lib + "/CUST", FileDefs.Physical(dupKeys, FileDefs.Customer, keys), 1).Dispose();
             return lib + "/CUST";
         }
 
@@ -328,20 +301,8 @@ namespace CYRIVO.DataGate.Client.Tests
 
         // A format of ORDNO and one text field; the logical file's format has the key.
         static string OrderFormat(string name, string text, bool keyed) =>
-@"<format xmlns='http://schema.cyrivo.com/DataGate/Format' name='" + name + @"'>
-  <fields>
-    <field xmlns='http://schema.cyrivo.com/DataGate/Field'>
-      <fieldAttr xmlns='http://schema.cyrivo.com/DataGate/FieldTypeAttr' name='ORDNO'>
-        <fieldType><zonedField precision='5' scale='0'/></fieldType>
-      </fieldAttr>
-    </field>
-    <field xmlns='http://schema.cyrivo.com/DataGate/Field'>
-      <fieldAttr xmlns='http://schema.cyrivo.com/DataGate/FieldTypeAttr' name='" + text + @"'>
-        <fieldType><charField byteLength='10'/></fieldType>
-      </fieldAttr>
-    </field>
-  </fields>" + (keyed ? "<keys><keyInfo name='ORDNO'/></keys>" : "") + @"
-</format>";
+            FileDefs.Format(name, FileDefs.Field("ORDNO", "<zonedField precision='5' scale='0'/>") + FileDefs.Field(text, "<charField byteLength='10'/>"),
+                keyed ? "<keyInfo name='ORDNO'/>" : null);
 
         [Fact]
         public void A_multi_format_file_reads_each_record_in_its_format_and_a_set_format_limits_reads_and_writes()
@@ -352,13 +313,8 @@ namespace CYRIVO.DataGate.Client.Tests
                 using (var d = AdgFactory.NewDirectory(cn, lib)) d.Create();
                 foreach (var (file, format, text) in new[] { ("ORDHDR", "HDRREC", "CUST"), ("ORDLIN", "LINREC", "ITEM") })
                 {
-                    using (var f = AdgFactory.NewFile(cn, lib + "/" + file))
-                    {
-                        f.Definition = Xml("<fileDef xmlns='http://schema.cyrivo.com/DataGate/FileDef' fileType='physical' dupKeys='allowed'>"
-                            + OrderFormat(format, text, true) + "</fileDef>");
-                        f.CreationAttributes = Xml("<fileCreateAttr xmlns='http://schema.cyrivo.com/DataGate/FileCreateAttr' maxMembers='1'/>");
-                        f.Create();
-                    }
+                    FileDefs.Create(cn, lib + "/" + file, "<fileDef xmlns='http://schema.cyrivo.com/DataGate/FileDef' fileType='physical' dupKeys='allowed'>"
+                        + OrderFormat(format, text, true) + "</fileDef>", 1).Dispose();
                     using (var a = Open(cn, lib + "/" + file, AccessMode.RWCD, out var ds))
                         foreach (var (no, value) in file == "ORDHDR" ? new[] { (2, "Ben"), (1, "Anna") } : new[] { (1, "Apples"), (2, "Bread"), (1, "Cheese") })
                         {
@@ -368,16 +324,10 @@ namespace CYRIVO.DataGate.Client.Tests
                             a.AddRecord(ds);
                         }
                 }
-                using (var lf = AdgFactory.NewFile(cn, lib + "/ORDERS"))
-                {
-                    lf.Definition = Xml("<fileDef xmlns='http://schema.cyrivo.com/DataGate/FileDef' fileType='multiformat' dupKeys='allowed'><baseFiles>"
-                        + "<baseFile name='" + lib + "/ORDHDR'>" + OrderFormat("HDRREC", "CUST", false) + "</baseFile>"
-                        + "<baseFile name='" + lib + "/ORDLIN'>" + OrderFormat("LINREC", "ITEM", false) + "</baseFile></baseFiles>"
-                        + OrderFormat("HDRREC", "CUST", true) + OrderFormat("LINREC", "ITEM", true) + "</fileDef>");
-                    lf.CreationAttributes = Xml("<fileCreateAttr xmlns='http://schema.cyrivo.com/DataGate/FileCreateAttr' maxMembers='1'/>");
-                    lf.BaseObjects = new[] { lib + "/ORDHDR", lib + "/ORDLIN" };
-                    lf.Create();
-                }
+                FileDefs.Create(cn, lib + "/ORDERS", "<fileDef xmlns='http://schema.cyrivo.com/DataGate/FileDef' fileType='multiformat' dupKeys='allowed'><baseFiles>"
+                    + "<baseFile name='" + lib + "/ORDHDR'>" + OrderFormat("HDRREC", "CUST", false) + "</baseFile>"
+                    + "<baseFile name='" + lib + "/ORDLIN'>" + OrderFormat("LINREC", "ITEM", false) + "</baseFile></baseFiles>"
+                    + OrderFormat("HDRREC", "CUST", true) + OrderFormat("LINREC", "ITEM", true) + "</fileDef>", 1, lib + "/ORDHDR", lib + "/ORDLIN").Dispose();
                 using (var a = Open(cn, lib + "/ORDERS", AccessMode.Read, out var ds))
                 {
                     Assert.Equal(new[] { "HDRREC", "LINREC" }, new[] { a.GetFormatName(0), a.GetFormatName(1) });

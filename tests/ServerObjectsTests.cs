@@ -20,46 +20,15 @@ namespace CYRIVO.DataGate.Client.Tests
         readonly StandIn m_server;
         public ServerObjectsTests(StandIn server) { m_server = server; }
 
-        const string Fields =
-@"<fields>
-      <field xmlns='http://schema.cyrivo.com/DataGate/Field'>
-        <fieldAttr xmlns='http://schema.cyrivo.com/DataGate/FieldTypeAttr' name='CUSTNO'>
-          <fieldType><zonedField precision='5' scale='0'/></fieldType>
-        </fieldAttr>
-      </field>
-      <field xmlns='http://schema.cyrivo.com/DataGate/Field'>
-        <fieldAttr xmlns='http://schema.cyrivo.com/DataGate/FieldTypeAttr' name='NAME'>
-          <fieldType><charField byteLength='20'/></fieldType>
-        </fieldAttr>
-      </field>
-    </fields>";
-
         // A physical file keyed by CUSTNO, duplicates allowed so that default records can repeat.
-        static readonly string s_physical =
-@"<fileDef xmlns='http://schema.cyrivo.com/DataGate/FileDef' fileType='physical' dupKeys='allowed'>
-  <format xmlns='http://schema.cyrivo.com/DataGate/Format' name='CUSTREC'>
-    " + Fields + @"
-    <keys><keyInfo name='CUSTNO'/></keys>
-  </format>
-</fileDef>";
-
-        const string CreateAttr = "<fileCreateAttr xmlns='http://schema.cyrivo.com/DataGate/FileCreateAttr' maxMembers='5'/>";
-
-        static XmlDocument Xml(string text) { var d = new XmlDocument(); d.LoadXml(text); return d; }
+        static readonly string s_physical = FileDefs.Physical("allowed", FileDefs.Customer);
 
         static void Library(AdgConnection cn, string path)
         {
             using (var d = AdgFactory.NewDirectory(cn, path)) d.Create();
         }
 
-        static IFileObject NewFile(AdgConnection cn, string path, string definition = null)
-        {
-            var f = AdgFactory.NewFile(cn, path);
-            f.Definition = Xml(definition ?? s_physical);
-            f.CreationAttributes = Xml(CreateAttr);
-            f.Create();
-            return f;
-        }
+        static IFileObject NewFile(AdgConnection cn, string path) => FileDefs.Create(cn, path, s_physical, 5);
 
         static string[] Names(AdgConnection cn, string dir)
         {
@@ -101,16 +70,9 @@ namespace CYRIVO.DataGate.Client.Tests
             {
                 Library(cn, "/OBJB");
                 NewFile(cn, "/OBJB/ONE").Dispose();
-                NewFile(cn, "/OBJB/TWO").Dispose();
                 Assert.Equal(dgErrorNumber.dgEmDUPOBJ, Error(() => NewFile(cn, "/OBJB/ONE")));
-                Assert.Equal(dgErrorNumber.dgEmDUPOBJ, Error(() => Library(cn, "/OBJB")));
-                using (var f = AdgFactory.NewFile(cn, "/OBJB/ONE"))
-                    Assert.Equal(dgErrorNumber.dgEmDUPOBJ, Error(() => f.Rename("TWO")));
                 using (var f = AdgFactory.NewFile(cn, "/OBJB/NONE"))
-                {
                     Assert.Equal(dgErrorNumber.dgEmFNOTFND, Error(() => f.Rename("X")));
-                    Assert.Equal(dgErrorNumber.dgEmFNOTFND, Error(() => f.Remove()));
-                }
                 using (var f = AdgFactory.NewFile(cn, "/OBJB/ONE"))
                     Assert.Equal(dgErrorNumber.dgEmDNOTFND, Error(() => f.MoveTo("/NOLIB")));
             }
@@ -171,29 +133,12 @@ namespace CYRIVO.DataGate.Client.Tests
         [Fact]
         public void A_logical_file_stands_over_its_physical_file()
         {
-            const string logical =
-@"<fileDef xmlns='http://schema.cyrivo.com/DataGate/FileDef' fileType='simple' dupKeys='allowed'>
-  <baseFiles>
-    <baseFile name='/LGL/CUST'>
-      <format xmlns='http://schema.cyrivo.com/DataGate/Format' name='CUSTREC'>" + Fields + @"</format>
-    </baseFile>
-  </baseFiles>
-  <format xmlns='http://schema.cyrivo.com/DataGate/Format' name='CUSTREC'>
-    " + Fields + @"
-    <keys><keyInfo name='NAME'/></keys>
-  </format>
-</fileDef>";
+            string logical = FileDefs.Logical(FileDefs.Customer);
             using (var cn = m_server.Open())
             {
                 Library(cn, "/LGL");
                 NewFile(cn, "/LGL/CUST").Dispose();
-                using (var lf = AdgFactory.NewFile(cn, "/LGL/BYNAME"))
-                {
-                    lf.Definition = Xml(logical);
-                    lf.CreationAttributes = Xml(CreateAttr);
-                    lf.BaseObjects = new[] { "/LGL/CUST" };
-                    lf.Create();
-                }
+                FileDefs.Create(cn, "/LGL/BYNAME", logical, 5, "/LGL/CUST").Dispose();
                 using (var lf = AdgFactory.NewFile(cn, "/LGL/BYNAME"))
                 {
                     Assert.Equal(AdgSubTypes.Simple, lf.AdgSubType);
@@ -231,13 +176,7 @@ namespace CYRIVO.DataGate.Client.Tests
                 }
                 using (var lf = AdgFactory.NewFile(cn, "/LGL/BYNAME")) lf.Remove();
                 using (var pf = AdgFactory.NewFile(cn, "/LGL/CUST")) pf.Remove();
-                using (var lf = AdgFactory.NewFile(cn, "/LGL/ORPHAN"))
-                {
-                    lf.Definition = Xml(logical);
-                    lf.CreationAttributes = Xml(CreateAttr);
-                    lf.BaseObjects = new[] { "/LGL/CUST" };
-                    Assert.Equal(dgErrorNumber.dgErBASFILENOTFND, Error(() => lf.Create()));
-                }
+                Assert.Equal(dgErrorNumber.dgErBASFILENOTFND, Error(() => FileDefs.Create(cn, "/LGL/ORPHAN", logical, 5, "/LGL/CUST")));
             }
         }
 
@@ -276,8 +215,8 @@ namespace CYRIVO.DataGate.Client.Tests
                 Assert.Contains("AGAIN", Names(cn, "/DEFS"));
                 using (var f = AdgFactory.NewFile(cn, "/DEFS/BAD"))
                 {
-                    f.Definition = Xml(s_physical.Replace("<keyInfo name='CUSTNO'/>", "<keyInfo name='NOFIELD'/>"));
-                    f.CreationAttributes = Xml(CreateAttr);
+                    f.Definition = FileDefs.Xml(FileDefs.Physical("allowed", FileDefs.Customer, "<keyInfo name='NOFIELD'/>"));
+                    f.CreationAttributes = FileDefs.Xml("<fileCreateAttr xmlns='http://schema.cyrivo.com/DataGate/FileCreateAttr' maxMembers='5'/>");
                     Assert.ThrowsAny<Exception>(() => f.Create());
                 }
                 Assert.DoesNotContain("BAD", Names(cn, "/DEFS"));

@@ -522,8 +522,8 @@ namespace CYRIVO.Runtime {
     private static Int64 ConvertStringToIntBytes(string value) {
       Int64 retValue = 0;
       for (int i = 0; i < value.Length; i++) {
-        // Big-endian accumulation of character codes. The result is not sign-extended, so a
-        // negative value is restored only by the narrowing casts in the callers.
+        // Big-endian accumulation of character codes. The result is not sign-extended, so the
+        // callers restore a negative value by a narrowing cast or a shift.
         retValue = retValue * 256 + value[i];
       }
       return retValue;
