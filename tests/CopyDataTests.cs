@@ -24,7 +24,7 @@ namespace CYRIVO.DataGate.Client.Tests
 
         static readonly string s_fields = FileDefs.Customer + FileDefs.Field("BALANCE", "<packedField precision='7' scale='2'/>");
 
-        static readonly string[] s_customers = { "1|Berg, Anna|120.50", "2|Okafor|-75.25", "3|Diaz|0.00" };
+        static readonly string[] s_customers = { "1|Berg, Anna|120.50", "2|Okafor \"Ben\"|-75.25", "3|Diaz|0.00" };
 
         /// <summary>Creates the library (if new) and the file with its first member, holding the given records.</summary>
         static void NewFile(AdgConnection cn, string lib, string file, params string[] records)
@@ -87,8 +87,8 @@ namespace CYRIVO.DataGate.Client.Tests
                     var export = new ExportToCsvOptions(source, csv);
                     export.LogMessageEvent += (s, e) => messages.Add(e.Message);
                     Run(Export.With(export));
-                    // Text quoted with its blanks, numbers with the decimal point, a delimiter after the last field.
-                    Assert.Equal(s_customers.Select(r => r.Split('|')).Select(v => v[0] + ",\"" + v[1].PadRight(20) + "\"," + v[2] + ","),
+                    // Text quoted with its blanks and its quotes doubled, numbers with the decimal point, a delimiter after the last field.
+                    Assert.Equal(s_customers.Select(r => r.Split('|')).Select(v => v[0] + ",\"" + v[1].PadRight(20).Replace("\"", "\"\"") + "\"," + v[2] + ","),
                         File.ReadAllLines(csv));
                     Assert.Contains("3 records written in total.", messages);
 
@@ -105,6 +105,20 @@ namespace CYRIVO.DataGate.Client.Tests
                     Run(Import.With(new ImportOptions(target, xml, false, true)));
                     Assert.Equal(s_customers, Records(cn, "/EXP/BACK"));
                 }
+            }
+        }
+
+        [Fact]
+        public void A_CSV_import_reads_the_field_and_text_delimiters_and_the_decimal_point_given()
+        {
+            using (var cn = m_server.Open())
+            {
+                NewFile(cn, "OPT", "CUST");
+                string csv = Path.Combine(m_dir, "semi.csv");
+                File.WriteAllText(csv, "12;'Gear ''big'', ok';-0,75\n");
+                using (var target = Member(cn, "/OPT/CUST/CUST"))
+                    Run(Import.With(new ImportFromCsvOptions(target, csv, true, true, false, '\'', ';', ',')));
+                Assert.Equal(new[] { "12|Gear 'big', ok|-0.75" }, Records(cn, "/OPT/CUST"));
             }
         }
 
@@ -178,7 +192,7 @@ namespace CYRIVO.DataGate.Client.Tests
             using (var src = new AdgConnection(m_server.Profile("COPYSRC")))
             {
                 src.Open();
-                NewFile(src, "AGT", "CUST", s_customers);
+                NewFile(src, "AGT", "CUST", s_customers.Reverse().ToArray());
             }
             var messages = new List<string>();
             void Copy(DataCopierParms parms)
@@ -200,13 +214,14 @@ namespace CYRIVO.DataGate.Client.Tests
                 // The target exists: without the replace option the records are added to it.
                 Copy(new DataCopierParms(new[] { "-o", "COPYSRC", "-d", "COPYTGT", "-f", "AGT/CUST" }));
                 Assert.Equal(s_customers.Concat(s_customers), Records(tgt, "/AGT/CUST"));
+                Assert.Contains(messages, m => m.Contains("already exists"));
                 Assert.Contains(messages, m => m.Contains("already has records"));
 
-                // With it, they replace its records; arrival access "2-" leaves out the first two.
+                // With it, they replace its records; arrival access "2-" leaves out the first two that arrived.
                 Copy(new DataCopierParms(new Dictionary<DataCopierParms.Option, object> {
                     [DataCopierParms.Option.o] = "COPYSRC", [DataCopierParms.Option.d] = "COPYTGT",
                     [DataCopierParms.Option.f] = "AGT/CUST", [DataCopierParms.Option.r] = true, [DataCopierParms.Option.a] = "2-" }));
-                Assert.Equal(s_customers.Skip(2), Records(tgt, "/AGT/CUST"));
+                Assert.Equal(s_customers.Take(1), Records(tgt, "/AGT/CUST"));
             }
             Assert.Throws<DataCopierParmException>(() => new DataCopierParms(new[] { "o", "COPYSRC" }));
             Assert.Throws<AgentException>(() => new Agent(new DataCopierParms(new string[0])).Run());
@@ -222,9 +237,8 @@ namespace CYRIVO.DataGate.Client.Tests
                 NewFile(src, "LGL", "CUST", s_customers);
                 FileDefs.Create(src, "/LGL/BYNAME", FileDefs.Logical(s_fields), 5, "/LGL/CUST").Dispose();
             }
-            // The copy names the base file relative to its library, which the library list finds, and
+            // The copy finds the base file, named relative to its library, without a library list, and
             // writes its documents to the desktop folder, which must exist (here a temporary one).
-            source.InitialLibl = new[] { "LGL" };
             string desktop = Environment.GetEnvironmentVariable("XDG_DESKTOP_DIR");
             Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", m_dir);
             try

@@ -79,7 +79,8 @@ namespace CYRIVO.DataGate.Client.CopyData
           else {
             // A failed open for write is taken to mean the target member is not usable, so the
             // library and file are created from the source.
-            var IsFileInvalid = m_tgtFile.TryOpenForWrite(m_parms.destinationMemberName) != dgErrorNumber.dgEOK;
+            var IsFileInvalid = m_tgtFile.TryOpenForWrite(string.Equals(m_parms.destinationMemberName, "*SAME", StringComparison.OrdinalIgnoreCase)
+                                                          ? m_parms.sourceMemberName : m_parms.destinationMemberName) != dgErrorNumber.dgEOK;
             if (IsFileInvalid) {
               // Since file was not initially OK:
               // Destination Library doesn't exist, so we create it.

@@ -285,10 +285,15 @@ namespace CYRIVO.DataGate.Client.CopyData
 							{
 								string name = node.Attributes[ "name" ].Value;
 								// Base names may be rooted; the leading '/' is dropped for the
-								// copier's source name.
+								// copier's source name. A relative name lies in the logical
+								// file's own library.
 								if( name[ 0 ] == '/' )
 								{
 									name = name.Substring( 1 );
+								}
+								else
+								{
+									name = ( GetLibrary( baseFile.PathName ) + "/" + name ).TrimStart( '/' );
 								}
 								sources[ DataCopierParms.Option.f ] = name;
 								// Each base is copied into the target library under its own file

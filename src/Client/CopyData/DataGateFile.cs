@@ -92,7 +92,10 @@ namespace CYRIVO.DataGate.Client.CopyData
 
         public void Open(bool forWrite, string member)
         {
-            m_file.AccessMode               = forWrite ? CYRIVO.DataGate.Common.AccessMode.ReadWrite : CYRIVO.DataGate.Common.AccessMode.Read;
+            // A read open keeps the arrival order it was given. A write open stays plain ReadWrite,
+            // under which the target's records can still be deleted one by one.
+            m_file.AccessMode               = forWrite ? CYRIVO.DataGate.Common.AccessMode.ReadWrite
+                                                       : CYRIVO.DataGate.Common.AccessMode.Read | (m_file.AccessMode & CYRIVO.DataGate.Common.AccessMode.Arrival);
             // The blocking factor is set to -1 on every open, whatever the access mode.
             m_file.OpenAttributes.BlockingFactor = -1;
             OpenCommon(member);

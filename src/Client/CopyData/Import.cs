@@ -208,7 +208,8 @@ namespace CYRIVO.DataGate.Client.CopyData
                 opts.TargetMember.Basename,             // Element name for the output reader
                 baseUri,
                 false,
-                opts.SkipFirstLine
+                opts.SkipFirstLine,
+                opts.TextDelimiter, opts.FieldDelimiter, opts.DecimalPoint
                 );
 
             FromCsvXmlReader( xsrc, cx, opts, cancellationToken );
@@ -327,24 +328,31 @@ namespace CYRIVO.DataGate.Client.CopyData
             private readonly string m_member;
             private readonly Func<string, string> m_trimmer;
             private string[] m_items;
+            private readonly char m_text, m_decimalPoint;
+            private readonly Regex m_lineRegex;
 
-            private static string KeepSpacesOf( string s )
+            private string KeepSpacesOf( string s )
             {
-                // Strips a quote, a comma, then a quote from each end. For example the match ,"a
-                // b" becomes a b. Quotes doubled inside a field stay doubled.
-                return s.Trim('"').Trim(',').Trim('"');
+                // A field between text delimiters loses them, and each doubled delimiter inside
+                // becomes one. Any other field that reads as a number with the decimal point
+                // given is passed on with '.'.
+                if (s.Length > 1 && s[0] == m_text && s[s.Length - 1] == m_text)
+                    return s.Substring( 1, s.Length - 2 ).Replace( new string( m_text, 2 ), m_text.ToString() );
+                string number = s.Replace( m_decimalPoint, '.' );
+                return decimal.TryParse( number, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out _ ) ? number : s;
             }
 
-            private static string TrimSpacesOf( string s )
+            private string TrimSpacesOf( string s )
             {
                 return KeepSpacesOf( s ).Trim();
             }
 
-            private static readonly object s_refLock = new object();
-            private static readonly WeakReference<Regex> s_rlRegexRef = new WeakReference<Regex>(null);
-
-            public CsvToXmlReader( Stream instream, string member, string baseURI, bool bTrimRightSpaces, bool bSkipFirstLine )
+            public CsvToXmlReader( Stream instream, string member, string baseURI, bool bTrimRightSpaces, bool bSkipFirstLine, char? textDelim, char? fieldDelim, char decimalPoint )
             {
+                // A null delimiter is none: '\n', which no line read holds, stands in for it.
+                m_text = textDelim ?? '\n';
+                m_decimalPoint = decimalPoint;
+                m_lineRegex = ReadLineRegex( m_text, fieldDelim ?? '\n' );
                 // Encoding comes from a byte order mark when one exists, otherwise UTF-8.
                 m_in = new StreamReader( instream, /* detectEncoding: */ true );
                 m_baseURI = baseURI;
@@ -395,29 +403,14 @@ namespace CYRIVO.DataGate.Client.CopyData
                 return element;
             }
 
-            private static Regex ReadLineRegex
+            private static Regex ReadLineRegex( char text, char field )
             {
-                get
-                {
-                    // 'tis Regex is used to grossly divide a line of text read from CSV stream into columns, counted from left-to-right
-                    const string regex = @"(?:^|,)(\""(?:[^\""]+|\""\"")*\""|[^,]*)";
-                    const RegexOptions options = RegexOptions.Multiline | RegexOptions.IgnoreCase | RegexOptions.IgnorePatternWhitespace;
+                // 'tis Regex is used to grossly divide a line of text read from CSV stream into columns, counted from left-to-right
+                string t = @"\u" + ((int)text).ToString( "X4" ), f = @"\u" + ((int)field).ToString( "X4" );
+                string regex = $@"(?:^|{f})({t}(?:[^{t}]+|{t}{t})*{t}|[^{f}]*)";
+                const RegexOptions options = RegexOptions.Multiline | RegexOptions.IgnoreCase | RegexOptions.IgnorePatternWhitespace;
 
-                    if (!s_rlRegexRef.TryGetTarget( out Regex re ))
-                    {
-                        lock (s_refLock)
-                        {
-                            if (!s_rlRegexRef.TryGetTarget( out re ))
-                            {
-                                re = new Regex( regex, options );
-                                s_rlRegexRef.SetTarget( re );
-                            }
-                        }
-                    }
-
-                    return re;
-                }
-
+                return new Regex( regex, options );
             }
             /// <summary>
             /// Returns false at end of input or once the reader is disposed, leaving m_items null
@@ -434,15 +427,14 @@ namespace CYRIVO.DataGate.Client.CopyData
                     if (line == null)
                         return false;
 
-                    MatchCollection matches = ReadLineRegex.Matches( line );
+                    MatchCollection matches = m_lineRegex.Matches( line );
 
                     m_items = new string[matches.Count];
                     int index = 0;
                     foreach (Match mCol in matches)
                     {
-                        // Group 0 is the whole match with its leading comma; the trimmer removes
-                        // it.
-                        m_items[index++] = m_trimmer( mCol.Groups[0].Value );
+                        // Group 1 is the field without its leading field delimiter.
+                        m_items[index++] = m_trimmer( mCol.Groups[1].Value );
                     }
                 }
 
