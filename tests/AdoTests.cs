@@ -102,6 +102,41 @@ namespace CYRIVO.DataGate.Client.Tests
             }
         }
 
+        // ---- Libraries and record locks -----------------------------------------------------
+
+        static AdgConnection SqlClient() => new AdgConnection(new SourceProfile { PlatformAttribute = "*SQLCLIENT", Server = "127.0.0.1", Label = "SALES" });
+
+        // A library is a database: the rename goes to the server (whose open stops at the licence
+        // check here), and the path changes only once the server has renamed it.
+        [Fact]
+        public void RenamingALibraryRenamesItsDatabaseOnTheServer()
+        {
+            using (var cn = SqlClient())
+            {
+                var dir = AdgFactory.NewDirectory(cn, "/SALES");
+                Assert.Equal(dgErrorNumber.dgEsADOPCODE, Error(() => dir.Rename("SALES2")));
+                Assert.Equal("/SALES", dir.ToString());
+            }
+        }
+
+        // A record read with a lock holds a scroll lock until the cursor moves; releasing it
+        // refetches the row on the file-data session (here one that is not open).
+        [Fact]
+        public void ReleasingTheCurrentRecordRefetchesItOnTheSession()
+        {
+            var cn = SqlClient();
+            cn.GetType().GetProperty("SourceProvider", BindingFlags.NonPublic | BindingFlags.Instance)
+                .SetValue(cn, Ado.Bare(Gen + "SqlSource", "m_sqlFileAccess", new SqlConnection()));
+            var file = Ado.Bare(Gen + "SqlFileData", "m_fileObj", AdgFactory.NewFile(cn, "/SALES/ORDERS"));
+            var cursor = Ado.New(Gen + "SqlCursorManager", file, ServerCursors.Dynamic, AccessMode.RWCD, LockRequest.Write);
+            Ado.Set(cursor, "ActualConcurrency", Ado.Enum(Gen + "ConcurrencyControl", "ScrollLocks"), "m_cursorHandle", 1, "m_prepHandle", 1);
+            Ado.Set(file, "CursorManager", cursor);
+            var adapter = (FileAdapter)Ado.Bare("CYRIVO.DataGate.Client.FileAdapter", "m_file", file);
+            var e = Assert.Throws<dgException>(() => adapter.ReleaseCurrent());
+            Assert.Equal(dgErrorNumber.dgEqSQLUNKNOWN, e.Error);
+            Assert.StartsWith("BeginExecuteReader requires an open", e.Message);
+        }
+
         // ---- Query generation ---------------------------------------------------------------
 
         /// <summary>The open DataSet of a member; its table is added by the test.</summary>
@@ -391,8 +426,8 @@ namespace CYRIVO.DataGate.Client.Tests
             ("CursorInsertUpdateDelete", 3, "{0} {1} {2}"),
             ("CursorOpen", 5, "{0} {1} {2} {3} {4}"),
             ("CursorReopen", 5, "{0} {1} {2} {3} {4}"),
-            ("GetAppLockFmt", 4, "{1} {2} {3}"),
-            ("ReleaseAppLockFmt", 2, "{1}"),
+            ("GetAppLockFmt", 0, "@LockName @LockMode @LockTimeout"),
+            ("ReleaseAppLockFmt", 0, "@LockName"),
             ("DatabaseAttributes", 0, ""),
             ("DeprecatedUniqueIndexCols", 0, "@Table @Index"),
             ("EnumerateDatabase", 0, ""),

@@ -697,7 +697,7 @@ namespace CYRIVO.DataGate.ADO
         {
             // Only these directions are passed through. Absolute and relative positioning are
             // rejected.
-            switch (mode)
+            switch (mode & ~FetchType.SkipUpdateConcurrency)
             {
                 case FetchType.First:
                 case FetchType.Last:

@@ -98,6 +98,17 @@ namespace CYRIVO.DataGate.ADO
             ExecInMaster("DROP DATABASE " + PathHelper.Bracketed(DatabaseName));
         }
 
+        public override void Rename(string newName)
+        {
+            if (IsRoot)
+                throw new dgException(dgErrorNumber.dgEmINVOBJNAME);
+            string database = PathHelper.DgToSsName(newName);
+            ExecInMaster("ALTER DATABASE " + PathHelper.Bracketed(DatabaseName) + " MODIFY NAME = " + PathHelper.Bracketed(database));
+            DatabaseName = database;
+            ObjectName = database;
+            base.Rename(newName);
+        }
+
         protected override string[] GetBasesInternal()
         {
             return new string[0];

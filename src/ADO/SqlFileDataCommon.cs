@@ -480,12 +480,14 @@ namespace CYRIVO.DataGate.ADO
         }
 
         /// <summary>
-        /// A scroll lock is held on the row the cursor stands on and ends when the cursor moves to
-        /// another row or closes, so there is nothing to release before that.
+        /// A scroll lock is held on the row the cursor stands on until the cursor moves or closes;
+        /// refetching the row without update concurrency releases it and keeps the position.
         /// </summary>
         public void ReleaseCurrent()
         {
             EnsureOpen();
+            if (CursorManager.IsLockingRecords && CursorManager.HasFetchBuffer)
+                CursorManager.FetchRow(FetchType.Refresh | FetchType.SkipUpdateConcurrency, rdr => true);
         }
 
         public void ForceEOD(string memberName, FileOpenAttr openAttr)

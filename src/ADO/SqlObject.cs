@@ -945,10 +945,11 @@ namespace CYRIVO.DataGate.ADO
     {
       UseConnection(cn =>
       {
-        string cmd = string.Format(SqlScript.Culture, SqlScript.GetAppLockFmt,
-          DatabaseName, LockName, GetLockMode(ShareType),
-          GetLockTimeout(WaitOption, WaitTime));
-        var internalCmd = new ObjectCommand(this, cmd);
+        var internalCmd = new ObjectCommand(this, SqlScript.GetAppLockFmt);
+        internalCmd.AddInputParameter("@LockName", LockName);
+        internalCmd.AddInputParameter("@LockMode", GetLockMode(ShareType));
+        internalCmd.AddInputParameter("@LockTimeout", int.Parse(
+          GetLockTimeout(WaitOption, WaitTime), CultureInfo.InvariantCulture));
 
         internalCmd.Exec(rdr =>
         {
@@ -971,9 +972,9 @@ namespace CYRIVO.DataGate.ADO
     {
       UseConnection(cn =>
                     {
-                      string cmd = string.Format(SqlScript.Culture,
-                        SqlScript.ReleaseAppLockFmt, DatabaseName, LockName);
-                      var internalCmd = new ObjectCommand(this, cmd);
+                      var internalCmd = new ObjectCommand(this,
+                        SqlScript.ReleaseAppLockFmt);
+                      internalCmd.AddInputParameter("@LockName", LockName);
 
                       internalCmd.Exec(rdr =>
                                        {
