@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using CYRIVO.DataGate.Common;
 using CYRIVO.DataGate.DataLink;
 using CYRIVO.DataGate.Providers;
@@ -119,6 +120,25 @@ namespace CYRIVO.DataGate.Client.Tests
                 Assert.True(open.IsCanceledException(e));
                 Assert.False(open.IsCanceledException(new OperationCanceledException(new CancellationTokenSource().Token)));
             }
+        }
+
+        [Fact]
+        public void After_a_cancelled_call_the_next_call_fails_and_the_connection_closes_at_once_and_opens_again()
+        {
+            var cn = new AdgConnection(m_server.Profile("CANCELDB"));
+            cn.Open();
+            var cts = new CancellationTokenSource();
+            cn.Canceler = cts.Token;
+            cts.Cancel();
+            Assert.True(cn.IsCanceledException(Assert.ThrowsAny<Exception>(() => cn.GetDatabaseAttributes())));
+            Thread.Sleep(200); // the cancelled call's reply comes meanwhile
+            cn.Canceler = new CancellationTokenSource().Token;
+            var after = Task.Run(() => { try { return Error(() => cn.GetDatabaseAttributes()); } finally { cn.Close(); } });
+            Assert.True(after.Wait(10000), "the next call or the close hangs");
+            Assert.Equal(dgErrorNumber.dgEiCONNLOST, after.Result);
+            cn.Open();
+            Assert.Equal("CANCELDB", cn.GetDatabaseAttributes().Database);
+            cn.Dispose();
         }
 
         [Fact]

@@ -238,6 +238,12 @@ namespace CYRIVO.DataGate.DataLink
                 m_mplxChannel.Close();
                 throw;
             }
+            catch (OperationCanceledException)
+            {
+                // A cancelled read leaves the rest of the reply unread, so the connection ends too.
+                m_mplxChannel.Abort();
+                throw;
+            }
         }
 
         /// <summary>

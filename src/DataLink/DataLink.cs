@@ -278,6 +278,13 @@ namespace CYRIVO.DataGate.DataLink
             {
                 // ignore
             }
+            catch (OperationCanceledException)
+            {
+                // The cancelled exchange's reply may still come: the connection ends here, so no
+                // later call reads it as its own.
+                Channel.MplxChannel.Abort();
+                throw;
+            }
         }
 
         internal void SndRcvParms(WriterDelegate outParms, ReaderDelegate inParms, HandleExceptionDelegate eHandler = null)

@@ -88,6 +88,22 @@ namespace CYRIVO.DataGate.DataLink
 			}
 		}
 
+		/// <summary>
+		/// Ends the connection as Close does, but raises no Disposed, so the channel's users stay in
+		/// place; what is queued is dropped. It follows a cancelled exchange, whose reply would
+		/// otherwise be read as the next call's: later calls find the queues complete and fail.
+		/// </summary>
+		public void Abort()
+		{
+			var helper = Interlocked.Exchange(ref m_helper, null);
+			StopSendingAndReceiving();
+			if(helper != null)
+				CloseHelpers(helper);
+			foreach(var q in m_bcin)
+				while(q.TryTake(out var mp))
+					MsgPacketPool.Return(ref mp);
+		}
+
 		public void InitialOpen(TcpClient s, ICancelerProvider cp)
 		{
 			InsecureOpen(s, cp);
