@@ -235,7 +235,7 @@ namespace CYRIVO.DataGate.Client.Tests
                 c.ExtendedProperties.Add(props[i], props[i + 1]);
         }
 
-        const string Record = "\u0012\u0034\u0056\u007D" + "1234E" + "\u00FF\u00FF\u00FB\u002E" + "\u00FF\u00FE"
+        const string Record = "\u0012\u0034\u0056\u000D" + "1234E" + "\u00FF\u00FF\u00FB\u002E" + "\u00FF\u00FE"
             + "\u0000\u0001\u00E2\u0040" + "\u0000\u0001" + "\u0000\u00FF\u0010" + "2024-02-29" + "13.45.30"
             + "2024-02-29-13.45.30.123456" + "ABC   " + "XY  ";
 
@@ -253,7 +253,8 @@ namespace CYRIVO.DataGate.Client.Tests
             LocalRecordSet ds = NewRecord();
             var stamp = new DateTime(2024, 2, 29, 13, 45, 30).AddTicks(1234560);
             ds.SetActive("RECFMT", 0);
-            ds.ActiveRow.ItemArray = new object[] { -12345.67m, -123.45m, -12.34m, (short)-2, 123456, true,
+            // The packed value has fewer decimals than its field: it is fitted to the field's scale.
+            ds.ActiveRow.ItemArray = new object[] { -12345.6m, -123.45m, -12.34m, (short)-2, 123456, true,
                 new byte[] { 0x00, 0xFF, 0x10 }, stamp.Date, stamp, stamp, "ABC", "XY" };
 
             Assert.True(RecordAsBuffer.RecordToBuffer(ds, "RECFMT", out string buffer));
@@ -262,10 +263,27 @@ namespace CYRIVO.DataGate.Client.Tests
             LocalRecordSet copy = NewRecord();
             Assert.True(RecordAsBuffer.BufferToRecord(copy, "RECFMT", buffer));
             DataRow row = copy.ActiveRow;
-            Assert.Equal(new object[] { -12345.67m, -123.45m, -12.34m, (short)-2, 123456, true, new byte[] { 0x00, 0xFF, 0x10 },
+            Assert.Equal(new object[] { -12345.6m, -123.45m, -12.34m, (short)-2, 123456, true, new byte[] { 0x00, 0xFF, 0x10 },
                 stamp.Date, new TimeSpan(13, 45, 30), stamp, "ABC   ", "XY  " },
                 new[] { row["PACK"], row["ZONE"], row["BIN"], row["SHORT"], row["INT"], row["FLAG"], row["HEX"],
                 row["DATE"], ((DateTime)row["TIME"]).TimeOfDay, row["STAMP"], row["NAME"], row["PRT"] });
+        }
+
+        [Fact]
+        public void RecordToBufferAndBackTakeTheCurrentRecord()
+        {
+            // Each read adds its record to the data set and makes it the current one.
+            var ds = new LocalRecordSet();
+            string second = Record.Replace("ABC   ", "SECOND");
+            foreach (string buffer in new[] { Record, second })
+            {
+                ds.PrepareRow("RECFMT");
+                ds.AddPreparedRowAndSetActive(0);
+                RecordAsBuffer.BufferToRecord(ds.ActiveRow, buffer);
+            }
+            Assert.Equal(second, RecordAsBuffer.RecordToBuffer(ds, "RECFMT").ToString());
+            RecordAsBuffer.BufferToRecord(ds, "RECFMT", Record);
+            Assert.Equal("ABC   ", ds.GetFormatTable("RECFMT").Rows[1]["NAME"]);
         }
 
         [Fact]

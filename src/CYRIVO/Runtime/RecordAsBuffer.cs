@@ -33,8 +33,8 @@ namespace CYRIVO.Runtime {
         throw new ArgumentNullException("dataSet");
       }
 
-      // Get to the correct row
-      dataSet.SetActive(formatName, 0);
+      // Get to the correct format; an rrn of -1 leaves its active row, the current record
+      dataSet.SetActive(formatName, -1);
 
       // Now pass it to the internal method which would dump the contents of the row.
       return DumpRecord(dataSet.ActiveRow);
@@ -45,8 +45,8 @@ namespace CYRIVO.Runtime {
         throw new ArgumentNullException("dataSet");
       }
 
-      // Get to the correct row
-      dataSet.SetActive(formatIndex, 0);
+      // Get to the correct format; an rrn of -1 leaves its active row, the current record
+      dataSet.SetActive(formatIndex, -1);
 
       // Now pass it to the internal method which would dump the contents of the row.
       return DumpRecord(dataSet.ActiveRow);
@@ -84,13 +84,13 @@ namespace CYRIVO.Runtime {
 
       switch (type) {
         case DataTypes.Packed: {
-            // Culture-dependent parse of the field metadata; scale is read here but the packed
-            // writer takes only precision.
+            // Culture-dependent parse of the field metadata; the value is fitted to the field's
+            // precision and scale, since the packed writer packs the digits as the value has them.
             int precision = int.Parse(props["precision"] as string, culture);
             int scale = int.Parse(props["scale"] as string, culture);
 
             decimal value = (decimal)row[col];
-            return DataConversions.MapFromPacked(value, precision);
+            return DataConversions.MapFromPacked(DataConversions.FixateDecimal(precision, scale, value, false), precision);
           }
         case DataTypes.Zoned: {
             int precision = int.Parse(props["precision"] as string, culture);
@@ -361,7 +361,7 @@ namespace CYRIVO.Runtime {
       }
 
       StringBuilder strBuilder = new StringBuilder(buffer);
-      dataSet.SetActive(formatName, 0);
+      dataSet.SetActive(formatName, -1);
       DataRow row = dataSet.ActiveRow;
 
       foreach (DataColumn column in row.Table.Columns) {
