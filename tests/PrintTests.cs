@@ -3,6 +3,7 @@
 // written per its format, and the pages go to the renderer stand-in (stubs/PrintRenderer), which
 // writes them as text: 6 lines and 10 columns to the inch, pages parted by a form feed line.
 using System;
+using System.Configuration;
 using System.IO;
 using System.Threading;
 using System.Xml;
@@ -136,6 +137,20 @@ namespace CYRIVO.DataGate.Client.Tests
                 }
             }
             Assert.Equal("ITEM2     20   *\nITEM3     30   *\nITEM4     40   *\n\f\nITEM5     50   *\n", Printed(second));
+        }
+
+        [Fact]
+        public void SetRendererPath_writes_the_renderer_into_a_fresh_configuration_file()
+        {
+            var map = new ExeConfigurationFileMap { ExeConfigFilename = TempFile() + ".config" };
+            try
+            {
+                PrintingProps.SetRendererPath("/opt/renderer.exe", ConfigurationManager.OpenMappedExeConfiguration(map, ConfigurationUserLevel.None));
+                var section = (ClientSettingsSection)ConfigurationManager.OpenMappedExeConfiguration(map, ConfigurationUserLevel.None)
+                    .GetSection("applicationSettings/" + typeof(PrintingProps).FullName);
+                Assert.Equal("/opt/renderer.exe", section.Settings.Get("Renderer").Value.ValueXml.InnerText);
+            }
+            finally { File.Delete(map.ExeConfigFilename); }
         }
 
         [Fact]

@@ -79,7 +79,7 @@ namespace CYRIVO.DataGate.Client.Properties {
             string appSettingsSectionGroupName = string.Empty;
             global::System.Configuration.ApplicationSettingsGroup applicationSettingsSectionGroup = config.GetSectionGroup("applicationSettings") as global::System.Configuration.ApplicationSettingsGroup;
             if (applicationSettingsSectionGroup == null) {
-                config.SectionGroups.Add("applicationSettings", config.RootSectionGroup);
+                config.SectionGroups.Add("applicationSettings", new global::System.Configuration.ApplicationSettingsGroup());
                 applicationSettingsSectionGroup = config.GetSectionGroup("applicationSettings") as global::System.Configuration.ApplicationSettingsGroup;
                 appSettingsSectionGroupName = config.RootSectionGroup.SectionGroupName;
             }
