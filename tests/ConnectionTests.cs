@@ -1,15 +1,19 @@
 // Tests of the connection jobs through AdgConnection and AdgFactory against the stand-in server:
 // open and close (pooled or not), session and server properties, cancelling, the synchronized
-// wrappers, server licence information, and browsing libraries, files, members and data areas
-// made from an XML definition.
+// wrappers, server licence information, browsing libraries, files, members and data areas
+// made from an XML definition, connections in an alternate code page, and sessions that wait
+// without stalling the others.
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.IO;
 using System.Linq;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using CYRIVO.DataGate.Common;
 using CYRIVO.DataGate.DataLink;
+using CYRIVO.DataGate.DataLink.Text;
 using CYRIVO.DataGate.Providers;
 using Xunit;
 
@@ -225,6 +229,122 @@ namespace CYRIVO.DataGate.Client.Tests
             using (var root = AdgFactory.NewDirectory(cn, "/"))
                 Assert.Contains("QGPL", root.ChildObjects.Select(o => o.Basename));
             Assert.Equal(ConnectionState.Closed, cn.State);
+        }
+
+        /// <summary>
+        /// A profile in an alternate code page of CodePages, named as a program's .exe.config names
+        /// its encoding factory (the EncodingFactoryImpl setting, which Mono reads from there only).
+        /// </summary>
+        SourceProfile InCodePage(string codePage)
+        {
+            var props = typeof(AdgConnection).Assembly.GetType("CYRIVO.DataGate.Client.Properties.AltEncodingProps").GetProperty("Default").GetValue(null);
+            ((System.Configuration.ApplicationSettingsBase)props)["EncodingFactoryImpl"] = typeof(CodePages).AssemblyQualifiedName;
+            var sp = m_server.Profile();
+            sp.AltEncodingName = codePage;
+            return sp;
+        }
+
+        static bool InTime(Action a) => Task.Run(a).Wait(TimeSpan.FromSeconds(10));
+
+        static string NameOfFirst(AdgConnection cn, string file)
+        {
+            using (var fa = new FileAdapter(cn, file))
+            {
+                fa.OpenNewAdgDataSet(out AdgDataSet ds);
+                fa.ReadSequential(ds, ReadSequentialMode.First, LockRequest.Default);
+                return ds.ActiveRow["NAME"].ToString().TrimEnd();
+            }
+        }
+
+        [Fact]
+        public void A_connection_in_an_alternate_code_page_lists_a_library_and_writes_and_reads_its_text()
+        {
+            var names = new List<string>();
+            Assert.True(InTime(() =>
+            {
+                using (var cn = Open(InCodePage("1252")))
+                {
+                    using (var lib = AdgFactory.NewDirectory(cn, "/ALTCP")) lib.Create();
+                    FileDefs.Create(cn, "/ALTCP/CUST", FileDefs.Physical("none", FileDefs.Customer), 1).Dispose();
+                    using (var lib = AdgFactory.NewDirectory(cn, "/ALTCP")) lib.Enumerate(o => names.Add(o.Basename));
+                    using (var fa = new FileAdapter(cn, "/ALTCP/CUST"))
+                    {
+                        fa.AccessMode = AccessMode.RWCD;
+                        fa.OpenNewAdgDataSet(out AdgDataSet ds);
+                        var row = ds.PrepareRow(ds.GetFormatName(0));
+                        row["CUSTNO"] = 1m; row["NAME"] = "Zoë";
+                        fa.AddRecord(ds);
+                    }
+                    names.Add(NameOfFirst(cn, "/ALTCP/CUST"));
+                }
+            }));
+            using (var plain = m_server.Open()) names.Add(NameOfFirst(plain, "/ALTCP/CUST"));
+            Assert.Equal(new[] { "CUST", "Zoë", "Zoë" }, names);
+        }
+
+        [Fact]
+        public void No_session_stalls_the_others_while_it_waits_for_its_client_or_after_an_open_given_up()
+        {
+            // The server does not offer code page 1250, so the client gives up the open after the server's reply.
+            var given = new AdgConnection(InCodePage("1250"));
+            Assert.Equal(dgErrorNumber.dgEsNOCODEPAGE, Error(() => given.Open()));
+            Assert.True(InTime(() => { using (var other = m_server.Open()) other.GetDatabaseAttributes(); }));
+            Assert.True(InTime(given.Dispose));
+
+            // A host program waits for the client's Open Access handler.
+            var inside = new ManualResetEventSlim();
+            var answer = new ManualResetEventSlim();
+            var cn = new AdgConnection(m_server.Profile());
+            cn.OpenAccessRpg = (rdr, wrt) => { inside.Set(); answer.Wait(); wrt.Prepare(); wrt.Write(new byte[4], 0, 4); wrt.Flush(); };   // answers no text
+            cn.Open();
+            var pgm = new As400Program(cn, "OAECHO");
+            pgm.AppendParm(new ProgParm(new ProgParmType("REQ", 0, FieldType.NewChar(4)), DataDirection.Input));
+            pgm.AppendParm(new ProgParm(new ProgParmType("ANS", 0, FieldType.NewChar(4)), DataDirection.Output));
+            var call = Task.Run(() => pgm.Execute());
+            inside.Wait();
+            bool served = InTime(() => { using (var other = m_server.Open()) other.GetDatabaseAttributes(); });
+            answer.Set();
+            call.Wait();
+            cn.Dispose();
+            Assert.True(served);
+        }
+    }
+
+    /// <summary>Alternate encodings by code page number: Windows code pages of one byte a character.</summary>
+    public sealed class CodePages : IAltEncodingFactory
+    {
+        public AltEncoding GetEncoding(string name) => int.TryParse(name, out int cp) ? new SingleByte(Encoding.GetEncoding(cp)) : null;
+        public IEnumerable<AltEncodingInfo> Encodings => new AltEncodingInfo[0];
+
+        sealed class SingleByte : AltEncoding
+        {
+            readonly Encoding m_e;
+            public SingleByte(Encoding e) { m_e = e; }
+            public override int CodePage => m_e.CodePage;
+            public override int GetByteCount(char[] c, int i, int n) => m_e.GetByteCount(c, i, n);
+            public override int GetBytes(char[] c, int i, int n, byte[] b, int j) => m_e.GetBytes(c, i, n, b, j);
+            public override int GetCharCount(byte[] b, int i, int n) => m_e.GetCharCount(b, i, n);
+            public override int GetChars(byte[] b, int i, int n, char[] c, int j) => m_e.GetChars(b, i, n, c, j);
+            public override int GetMaxByteCount(int n) => n;
+            public override int GetMaxCharCount(int n) => n;
+            protected override AltEncoder GetEncoderImpl() => new ToBytes { E = m_e };
+            protected override AltDecoder GetDecoderImpl() => new ToChars { E = m_e };
+            public override ITransformProperties TransformPropertiesFromStream(BinaryReader br) => null;
+            public override void TransformPropertiesToStream(ITransformProperties t, BinaryWriter bw) { }
+        }
+
+        sealed class ToBytes : AltEncoder
+        {
+            public Encoding E;
+            public override int GetByteCount(char[] c, int i, int n, bool flush) => E.GetByteCount(c, i, n);
+            public override int GetBytes(char[] c, int i, int n, byte[] b, int j, bool flush) => E.GetBytes(c, i, n, b, j);
+        }
+
+        sealed class ToChars : AltDecoder
+        {
+            public Encoding E;
+            public override int GetCharCount(byte[] b, int i, int n) => E.GetCharCount(b, i, n);
+            public override int GetChars(byte[] b, int i, int n, char[] c, int j) => E.GetChars(b, i, n, c, j);
         }
     }
 }

@@ -35,11 +35,11 @@ namespace CYRIVO.DataGate.Client.Tests
             {
                 using (var chr = AdgFactory.NewDataArea(cn, "/QGPL/DACHR", AdgSubTypes.DataAreaChr))
                 {
-                    chr.Length = 10;
+                    chr.Length = 100;
                     chr.SetInitialValue("HELLO");
                     chr.Create();
                     chr.Change("XY", 2, 2);
-                    Assert.Equal("HEXYO     ", chr.Retrieve());
+                    Assert.Equal("HEXYO".PadRight(100), chr.Retrieve());
                     Assert.Equal("XY", chr.Retrieve(2, 2));
                 }
                 using (var dec = AdgFactory.NewDataArea(cn, "/QGPL/DADEC", AdgSubTypes.DataAreaDec))

@@ -181,6 +181,34 @@ namespace CYRIVO.DataGate.Client.Tests
         }
 
         [Fact]
+        public void A_library_and_a_file_give_their_names_on_the_server()
+        {
+            using (var cn = m_server.Open())
+            {
+                Library(cn, "/NAMES");
+                NewFile(cn, "/NAMES/CUST").Dispose();
+                using (var lib = AdgFactory.NewDirectory(cn, "/NAMES")) Assert.Equal("NAMES", lib.NameOnServer);
+                using (var f = AdgFactory.NewFile(cn, "/NAMES/CUST")) Assert.Equal("CUST", f.NameOnServer);
+            }
+        }
+
+        [Fact]
+        public void Files_of_one_layout_share_their_format_id_and_another_layout_differs()
+        {
+            using (var cn = m_server.Open())
+            {
+                Library(cn, "/LEVELS");
+                NewFile(cn, "/LEVELS/ONE").Dispose();
+                NewFile(cn, "/LEVELS/TWO").Dispose();
+                string wider = FileDefs.Field("CUSTNO", "<zonedField precision='5' scale='0'/>") + FileDefs.Field("NAME", "<charField byteLength='30'/>");
+                FileDefs.Create(cn, "/LEVELS/WIDER", FileDefs.Physical("allowed", wider), 1).Dispose();
+                string Id(string file) { using (var f = AdgFactory.NewFile(cn, "/LEVELS/" + file)) return (string)f.FormatIDs["CUSTREC"]; }
+                Assert.Equal(Id("ONE"), Id("TWO"));
+                Assert.NotEqual(Id("ONE"), Id("WIDER"));
+            }
+        }
+
+        [Fact]
         public void A_definition_is_read_back_written_and_turned_into_a_typed_DataSet()
         {
             using (var cn = m_server.Open())

@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text;
 
 namespace DataGateServer
 {
@@ -152,7 +153,10 @@ namespace DataGateServer
         public readonly List<byte> KeyUsage = new List<byte>();
         public int DefFieldsLength, DataLength, FullLength, KeyDataLength, FullKeyLength;
 
-        /// <summary>Lays out the record and key buffers the way the client computes them from the FileAttr.</summary>
+        /// <summary>
+        /// Lays out the record and key buffers the way the client computes them from the FileAttr, and
+        /// makes the format level id from the fields' names, types and lengths.
+        /// </summary>
         public void Layout()
         {
             for (int i = 0; i < Fields.Count; i++)
@@ -175,6 +179,8 @@ namespace DataGateServer
                     Scale = s.Scale, DbLength = s.DbLength, WireLength = s.WireLength });
             }
             KeyDataLength = Lay(KeyFields, out FullKeyLength);
+            FormatId = System.Security.Cryptography.SHA1.Create().ComputeHash(Encoding.UTF8.GetBytes(
+                string.Join(";", Fields.Select(f => f.Name + " " + f.Type + " " + f.DbLength + " " + f.Precision + " " + f.Scale))));
         }
 
         static int Lay(List<Field> fields, out int full)
@@ -196,6 +202,31 @@ namespace DataGateServer
                 case 3: return 2 * (f.Precision - 1) + 1;                          // zoned: digits as chars, sign byte
                 default: return f.DbLength;
             }
+        }
+
+        /// <summary>The characters of a field that travel as UTF-16 here: its text, or a zoned field's digits but the last.</summary>
+        static int Chars(Field f) => f.Type == 3 ? f.Precision - 1 : f.Type == 1 || f.Type == 12 || (f.Type >= 7 && f.Type <= 9) ? f.WireLength / 2 : 0;
+
+        /// <summary>Bytes of a record (or key) buffer in a session of a single-byte alternate code page.</summary>
+        public int AltLength(bool key) => key ? FullKeyLength - KeyFields.Sum(Chars) : FullLength - Fields.Sum(Chars);
+
+        /// <summary>
+        /// A record (or key) buffer of this layout in a session of a single-byte alternate code page,
+        /// whose text takes one byte a character (toAlt), or back from there.
+        /// </summary>
+        public byte[] Recode(byte[] buf, bool key, Encoding alt, bool toAlt)
+        {
+            int data = key ? KeyDataLength : DataLength, full = key ? FullKeyLength : FullLength, a = 0;
+            var o = new byte[toAlt ? AltLength(key) : full];
+            foreach (var f in key ? KeyFields : Fields)
+            {
+                int c = Chars(f), rest = f.WireLength - 2 * c;
+                if (toAlt) { alt.GetBytes(Encoding.Unicode.GetString(buf, f.Offset, 2 * c)).CopyTo(o, a); Buffer.BlockCopy(buf, f.Offset + 2 * c, o, a + c, rest); }
+                else { Encoding.Unicode.GetBytes(alt.GetString(buf, a, c)).CopyTo(o, f.Offset); Buffer.BlockCopy(buf, a + c, o, f.Offset + 2 * c, rest); }
+                a += c + rest;
+            }
+            Buffer.BlockCopy(buf, toAlt ? data : a, o, toAlt ? a : data, full - data);
+            return o;
         }
 
         /// <summary>Builds the key buffer (key layout) of a record buffer.</summary>
@@ -234,6 +265,7 @@ namespace DataGateServer
         public readonly List<Format> Formats = new List<Format>();
         byte[] m_raw;
         readonly List<(int at, Field field)> m_widths = new List<(int, Field)>();
+        readonly List<(int at, Format format)> m_ids = new List<(int, Format)>();
 
         // ---- CreatePhysicalFile: NetFileDefInfo as the client's Net* serializers write it
         public static FileDef Read(Wire w)
@@ -241,6 +273,7 @@ namespace DataGateServer
             var d = new FileDef();
             w.Recording = new System.IO.MemoryStream();
             try { d.Parse(w); } finally { d.m_raw = w.Recording.ToArray(); w.Recording = null; }
+            foreach (var (at, f) in d.m_ids) f.FormatId.CopyTo(d.m_raw, at);   // the ids the server made, not the client's
             return d;
         }
 
@@ -275,8 +308,8 @@ namespace DataGateServer
         }
 
         /// <summary>
-        /// OpenFileDef: the definition as it was created, with the Integer/Float width that the
-        /// client's reader expects in front of their representation byte.
+        /// OpenFileDef: the definition as it was created (with the format ids made here), with the
+        /// Integer/Float width that the client's reader expects in front of their representation byte.
         /// </summary>
         public void WriteDef(Wire w)
         {
@@ -296,7 +329,8 @@ namespace DataGateServer
             w.Skip(20);
             int nFields = w.I16(), nKeys = w.I16();
             f.DefFieldsLength = w.I16(); w.I16(); w.I16();
-            f.FormatId = w.Bytes(20);
+            m_ids.Add(((int)w.Recording.Length, f));
+            w.Skip(20);                                 // the format id: made from the layout
             f.Text = w.Persist();
             if (w.U8() != 0) { w.I32(); w.U8(); w.U8(); }
             w.Skip(28);                                 // print properties

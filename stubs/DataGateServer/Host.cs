@@ -417,7 +417,7 @@ namespace DataGateServer
             decimal value = 0;
             if (sub == 'D' && !decimal.TryParse(init.Trim(), NumberStyles.Number, CultureInfo.InvariantCulture, out value))
                 throw new DgError(Err.INVARG, "The initial value '" + init + "' is not a number.");
-            value = Parm.Fit(value, length, decimals, Err.INVARG);
+            if (sub == 'D') value = Parm.Fit(value, length, decimals, Err.INVARG);
             new DataAreaObj(m_db, path.Substring(cut + 1).Trim('/', '\\'), dir, (byte)sub)
             {
                 Length = length, Decimals = decimals, Value = value,

@@ -145,6 +145,12 @@ namespace DataGateServer
         {
             switch (id)
             {
+                case 190:                                                             // NameOnServer
+                {
+                    var (type, path) = TypeAndPath();
+                    w.Begin(); w.PutStr(Find(type, path).Name, 255); Reply(id);
+                    return true;
+                }
                 case 97:                                                              // RenameObject
                 {
                     var (type, path) = TypeAndPath();

@@ -31,8 +31,8 @@ namespace DataGateServer
 
         public Member(DbFile file, string name) { File = file; Name = name; }
 
-        /// <summary>Set while a record message works on a member opened under commitment control.</summary>
-        public static Action<Member, int, byte[]> Journal;
+        /// <summary>Set while a record message works on a member opened under commitment control (on the connection's thread).</summary>
+        [ThreadStatic] public static Action<Member, int, byte[]> Journal;
 
         public Format Fmt => File.Def.Formats[0];
         public int Active => m_order.Count;
@@ -540,9 +540,19 @@ namespace DataGateServer
             return f;
         }
 
+        /// <summary>
+        /// A record (or key) buffer from the client; in a session of the alternate code page its text
+        /// takes one byte a character, and it is kept here as UTF-16.
+        /// </summary>
+        byte[] In(Format f, bool key = false) =>
+            w.Text.IsSingleByte ? f.Recode(w.Bytes(f.AltLength(key)), key, w.Text, false) : w.Bytes(key ? f.FullKeyLength : f.FullLength);
+
+        /// <summary>A record (or key) buffer to the client, in the session's characters.</summary>
+        byte[] Out(Format f, byte[] buf, bool key = false) => w.Text.IsSingleByte ? f.Recode(buf, key, w.Text, true) : buf;
+
         void PutRecord(OpenFile f, int rrn, int id)
         {
-            w.Begin(); w.PutBytes(f.M.Rec(rrn)); Reply(id, f.M.FormatOf(rrn));
+            w.Begin(); w.PutBytes(Out(f.M.File.Def.Formats[f.M.FormatOf(rrn)], f.M.Rec(rrn))); Reply(id, f.M.FormatOf(rrn));
         }
 
         /// <summary>Reads a block of records (ReadSeqEx, ReadRange) and replies with count, first key, records and RRNs.</summary>
@@ -559,8 +569,8 @@ namespace DataGateServer
             w.Begin();
             w.PutI16(rrns.Count);
             w.PutI16(f.Fmt.KeyFields.Sum(k => k.DbLength));
-            w.PutBytes(f.Fmt.KeyOf(f.M.Rec(rrns[0])));
-            foreach (int r in rrns) w.PutBytes(f.M.Rec(r));
+            w.PutBytes(Out(f.Fmt, f.Fmt.KeyOf(f.M.Rec(rrns[0])), true));
+            foreach (int r in rrns) w.PutBytes(Out(f.M.File.Def.Formats[f.M.FormatOf(r)], f.M.Rec(r)));
             foreach (int r in rrns) w.PutI32(r);
             Reply(id, f.M.FormatOf(first));
         }
@@ -617,7 +627,7 @@ namespace DataGateServer
                 {
                     var f = Open();
                     f.NeedOutput();
-                    f.M.Add(w.Bytes(f.Fmt.FullLength));
+                    f.M.Add(In(f.Fmt));
                     w.Begin(); Reply(id, 0);
                     return true;
                 }
@@ -628,7 +638,7 @@ namespace DataGateServer
                     w.I32();
                     int n = w.I16();
                     var recs = new List<byte[]>();
-                    for (int i = 0; i < n; i++) recs.Add(w.Bytes(f.Fmt.FullLength));
+                    for (int i = 0; i < n; i++) recs.Add(In(f.Fmt));
                     foreach (var r in recs) f.M.Add(r);
                     w.Begin(); w.PutI16(n); Reply(id, 0);
                     return true;
@@ -646,7 +656,7 @@ namespace DataGateServer
                 {
                     var f = Open();
                     int mode = w.U8(), lr = w.U8();
-                    var key = w.Bytes(f.Fmt.FullKeyLength);
+                    var key = In(f.Fmt, true);
                     f.RangeLo = f.RangeHi = null;
                     int rrn = f.Find(mode, key, f.Fmt.PartsOf(w.I16()));
                     if (rrn == 0) throw new DgError(Err.NOTFND, "Record not found.");
@@ -670,9 +680,9 @@ namespace DataGateServer
                 {
                     var f = Open();
                     int mode = w.U8(), lr = w.U8();
-                    var key = w.Bytes(f.Fmt.FullKeyLength);
+                    var key = In(f.Fmt, true);
                     int parts = f.Fmt.PartsOf(w.I16());
-                    var syncKey = w.Bytes(f.Fmt.FullKeyLength);
+                    var syncKey = In(f.Fmt, true);
                     int syncLength = w.I16(), syncRrn = w.I32();
                     if (syncLength > 0 || syncRrn > 0) f.Sync(syncKey, syncLength, syncRrn);
                     int rrn = f.Step(f.Cur, mode != 0x12, false);
@@ -685,8 +695,8 @@ namespace DataGateServer
                 {
                     var f = Open();
                     int mode = w.U8(), lr = w.U8();
-                    var k1 = w.Bytes(f.Fmt.FullKeyLength); int p1 = w.I16(), rf = w.U8();
-                    var k2 = w.Bytes(f.Fmt.FullKeyLength); int p2 = w.I16(), rl = w.U8();
+                    var k1 = In(f.Fmt, true); int p1 = w.I16(), rf = w.U8();
+                    var k2 = In(f.Fmt, true); int p2 = w.I16(), rl = w.U8();
                     if (rl == 8) { k2 = k1; p2 = p1; rl = 1; }
                     int rrn = f.Range(mode, k1, p1, rf, k2, p2, rl);
                     if (id == 177)
@@ -707,7 +717,7 @@ namespace DataGateServer
                     var f = Open();
                     int mode = w.U8(), lr = w.U8(), bytes = w.I32(), capacity = w.I16();
                     bool sync = w.U8() != 0;
-                    var syncKey = w.Bytes(f.Fmt.FullKeyLength);
+                    var syncKey = In(f.Fmt, true);
                     int syncLength = w.I16(), syncRrn = w.I32();
                     if (sync) f.Sync(syncKey, syncLength, syncRrn);
                     int first = f.Seq(mode);
@@ -717,7 +727,7 @@ namespace DataGateServer
                 case 29:                                                              // ChangeCurrent
                 {
                     var f = Open();
-                    var rec = w.Bytes(f.Fmt.FullLength);
+                    var rec = In(f.Fmt);
                     f.NeedOutput();
                     if (f.CurRrn == 0 || f.M.Rec(f.CurRrn) == null) throw new DgError(Err.NOCURR, "No current record.");
                     f.CheckWrite(f.CurRrn);
@@ -730,7 +740,7 @@ namespace DataGateServer
                 {
                     var f = Open();
                     int rrn = w.I32();
-                    var rec = w.Bytes(f.Fmt.FullLength);
+                    var rec = In(f.Fmt);
                     f.NeedOutput();
                     f.CheckWrite(rrn);
                     f.M.Change(rrn, rec);
@@ -752,7 +762,7 @@ namespace DataGateServer
                 case 33:                                                              // DeleteKeyBuf
                 {
                     var f = Open();
-                    var key = w.Bytes(f.Fmt.FullKeyLength);
+                    var key = In(f.Fmt, true);
                     f.NeedOutput();
                     int rrn = f.Find(0x0d, key, f.Fmt.KeyFields.Count);
                     if (rrn == 0) throw new DgError(Err.NOTFND, "Record not found.");
@@ -786,7 +796,7 @@ namespace DataGateServer
                 {
                     var f = Open();
                     int rrn = w.I32();
-                    var rec = w.Bytes(f.Fmt.FullLength);
+                    var rec = In(f.Fmt);
                     f.NeedOutput();
                     if (rrn < 1 || rrn > f.M.Recs.Count) throw new DgError(Err.NOTFND, "Record " + rrn + " not found.");
                     if (f.M.Rec(rrn) != null) throw new DgError(Err.INVARG, "Record " + rrn + " is not deleted.");
@@ -798,8 +808,8 @@ namespace DataGateServer
                 {
                     var f = Open();
                     int mode = id == 178 ? w.U8() : 0;
-                    var k1 = w.Bytes(f.Fmt.FullKeyLength); int p1 = w.I16(), rf = w.U8();
-                    var k2 = w.Bytes(f.Fmt.FullKeyLength); int p2 = w.I16(), rl = w.U8();
+                    var k1 = In(f.Fmt, true); int p1 = w.I16(), rf = w.U8();
+                    var k2 = In(f.Fmt, true); int p2 = w.I16(), rl = w.U8();
                     if (id == 178)
                     {
                         f.Release(); f.CurRrn = 0;
@@ -843,7 +853,7 @@ namespace DataGateServer
                 {
                     var f = Open();
                     int mode = w.U8();
-                    var key = w.Bytes(f.Fmt.FullKeyLength);
+                    var key = In(f.Fmt, true);
                     f.Seek(mode, key, f.Fmt.PartsOf(w.I16()));
                     w.Begin(); Reply(id, 0);
                     return true;
@@ -859,7 +869,7 @@ namespace DataGateServer
                 case 192:                                                             // CheckKeyBuf
                 {
                     var f = Open();
-                    var key = w.Bytes(f.Fmt.FullKeyLength);
+                    var key = In(f.Fmt, true);
                     if (f.Find(0x0d, key, f.Fmt.PartsOf(w.I16())) == 0) throw new DgError(Err.NOTFND, "Record not found.");
                     w.Begin(); Reply(id, 0);
                     return true;

@@ -18,13 +18,14 @@ namespace DataGateServer
         readonly Wire w;
         readonly string m_user, m_password;
         Database m_db;
+        bool m_followUp;                                     // the open's reply is out: its follow-up comes next
         readonly List<string> m_libl = new List<string>();
         readonly Dictionary<int, OpenFile> m_open = new Dictionary<int, OpenFile>();
 
         public Session(TcpClient client, string user, string password)
         {
             m_client = client; m_user = user; m_password = password;
-            w = new Wire(client.GetStream());
+            w = new Wire(client.GetStream()) { Gate = s_gate };
         }
 
         public void Run()
@@ -43,16 +44,20 @@ namespace DataGateServer
                 while (w.Next())
                 {
                     int id = w.MsgId, fmt = w.Format;
+                    // The open's follow-up comes in a reused header: the open reply's (6) or a pooled packet's
+                    // (0); any other message means that the client gave up the open.
+                    bool followUp = m_followUp && w.Left > 0 && (id == 6 || id == 0);
+                    m_followUp = false;
                     if (w.Left == 0 && id == 22 && (w.Status & 0x02) == 0) continue;   // a late end-of-stream
                     if (id == 0 && w.Left == 0) break;                                  // Shutdown
-                    if (id == 0) continue;                                              // rest of a request left unread
+                    if (id == 0 && !followUp) continue;                                 // rest of a request left unread
                     try
                     {
                         lock (s_gate)
                         {
                             if (id != 6 && id != 137 && !IsLabelMessage(id) && m_db == null) throw new DgError(Err.UNKNOWN, "No database is open.");
                             Member.Journal = null;
-                            Handle(id, fmt);
+                            if (followUp) FollowUp(id); else Handle(id, fmt);
                         }
                     }
                     catch (DgError e) { w.SendError(id, fmt, e); }
@@ -333,10 +338,16 @@ namespace DataGateServer
             w.PutU8(1);                                      // supports multiple members
             w.PutI32(1252); w.PutI32(37);                    // alternate (PC) and device (5250) code pages
             Reply(6);
-            if (!w.Next()) throw new IOException();          // the follow-up: file separators, alternate encoding flag
-            int id = w.MsgId;
-            w.Str(); w.I32();
+            m_followUp = true;
+        }
+
+        /// <summary>The open's follow-up: the client's file separators, and whether it now uses the alternate code page.</summary>
+        void FollowUp(int id)
+        {
+            w.Str();
+            bool alt = w.I32() != 0;
             w.Begin(); Reply(id);
+            if (alt) w.Text = System.Text.Encoding.GetEncoding(1252);   // the alternate code page the open's reply offers
         }
 
         void Busy(Member m)

@@ -1,10 +1,12 @@
 // Stands in for the DataGate server: packet framing and field codec of the wire protocol,
 // written from what src/DataLink sends and reads (16-byte header, big-endian length,
-// little-endian integers and UTF-16LE characters once negotiated).
+// little-endian integers and UTF-16LE characters once negotiated, or one byte a character in
+// the alternate code page that the open's follow-up turns on).
 using System;
 using System.IO;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 
 namespace DataGateServer
 {
@@ -39,6 +41,19 @@ namespace DataGateServer
 
         public Wire(Stream stream) { m_stream = stream; }
 
+        /// <summary>The session's characters: UTF-16, or a single-byte alternate code page.</summary>
+        public Encoding Text = Encoding.Unicode;
+
+        /// <summary>The lock all connections share: let go while this one waits for the network.</summary>
+        public object Gate;
+
+        void Unlocked(Action io)
+        {
+            bool held = Gate != null && Monitor.IsEntered(Gate);
+            if (held) Monitor.Exit(Gate);
+            try { io(); } finally { if (held) Monitor.Enter(Gate); }
+        }
+
         /// <summary>Reads the next whole packet; false when the peer closed the socket.</summary>
         public bool Next()
         {
@@ -54,7 +69,8 @@ namespace DataGateServer
         {
             while (count > 0)
             {
-                int n = m_stream.Read(m_in, offset, count);
+                int n = 0;
+                Unlocked(() => n = m_stream.Read(m_in, offset, count));
                 if (n <= 0) return false;
                 offset += n; count -= n;
             }
@@ -83,9 +99,9 @@ namespace DataGateServer
         public short I16() { var b = Bytes(2); return BitConverter.ToInt16(b, 0); }
         public int I32() { var b = Bytes(4); return BitConverter.ToInt32(b, 0); }
         public int BigI32() { var b = Bytes(4); return (b[0] << 24) | (b[1] << 16) | (b[2] << 8) | b[3]; }
-        public string Chars(int n) => n <= 0 ? "" : Encoding.Unicode.GetString(Bytes(2 * n));
+        public string Chars(int n) => n <= 0 ? "" : Text.GetString(Bytes(Text.IsSingleByte ? n : 2 * n));
         /// <summary>DgStringWrap and its Name/Path/Text forms: i32 (n+1), n chars, a NUL char.</summary>
-        public string Str() { int n = I32(); if (n < 1) throw new InvalidDataException("bad string length"); var s = Chars(n - 1); I16(); return s; }
+        public string Str() { int n = I32(); if (n < 1) throw new InvalidDataException("bad string length"); var s = Chars(n - 1); Chars(1); return s; }
         /// <summary>PersistStrWrap: i32 n, n chars.</summary>
         public string Persist() => Chars(I32());
         /// <summary>A fixed char buffer, cut at the first NUL.</summary>
@@ -99,12 +115,12 @@ namespace DataGateServer
         public void PutBigI32(int v) { PutU8(v >> 24); PutU8(v >> 16); PutU8(v >> 8); PutU8(v); }
         public void PutBytes(byte[] b) { m_out.Write(b, 0, b.Length); }
         public void PutBytes(byte[] b, int offset, int count) { m_out.Write(b, offset, count); }
-        public void PutChars(string s) { var b = Encoding.Unicode.GetBytes(s); m_out.Write(b, 0, b.Length); }
+        public void PutChars(string s) { var b = Text.GetBytes(s); m_out.Write(b, 0, b.Length); }
         public void PutStr(string s, int max = -1)
         {
             s = s ?? "";
             if (max >= 0 && s.Length > max) s = s.Substring(0, max);
-            PutI32(s.Length + 1); PutChars(s); PutI16(0);
+            PutI32(s.Length + 1); PutChars(s + "\0");
         }
         public void PutFixed(string s, int n)
         {
@@ -158,7 +174,7 @@ namespace DataGateServer
             p[0] = (byte)(p.Length >> 8); p[1] = (byte)p.Length;
             p[2] = (byte)msgId; p[3] = (byte)status; p[4] = (byte)format;
             Buffer.BlockCopy(data, offset, p, Hdr, count);
-            m_stream.Write(p, 0, p.Length);
+            Unlocked(() => m_stream.Write(p, 0, p.Length));
         }
     }
 }
