@@ -183,6 +183,9 @@ namespace CYRIVO.DataGate.Client.Tests
                     Assert.Equal(dgErrorNumber.dgEaNOFILE,
                         Assert.Throws<dgException>(() => file.CopyFromImportFile(path + ".none", CopyFromImportFileOptions.NewOptions)).Error);
                 }
+                // The member is no longer open after the bad line: another connection may remove the file.
+                using (var other = m_server.Open())
+                using (var theirs = AdgFactory.NewFile(other, "/CFI/CUST")) theirs.Remove();
             }
         }
 

@@ -299,6 +299,26 @@ namespace CYRIVO.DataGate.Client.Tests
             }
         }
 
+        [Fact]
+        public void An_adapter_dropped_open_sends_nothing_when_finalized_so_the_next_calls_get_their_own_replies()
+        {
+            using (var cn = m_server.Open())
+            {
+                string path = NewFile(cn), lib = path.Substring(0, path.LastIndexOf('/'));
+                using (var f = AdgFactory.NewFile(cn, path))
+                {
+                    Assert.Equal(dgErrorNumber.dgEmFNOTFND, Error(() => f.CopyData(lib, "ABSENT", "*FIRST", "X", 0, 0, 0, 0)));
+                    var drop = new Thread(() => Open(cn, path, AccessMode.Read, out _));
+                    drop.Start();
+                    drop.Join();
+                    GC.Collect();
+                    GC.WaitForPendingFinalizers();
+                    Assert.Equal(dgErrorNumber.dgEmFNOTFND, Error(() => f.CopyData(lib, "ABSENT", "*FIRST", "X", 0, 0, 0, 0)));
+                    Assert.Equal(dgErrorNumber.dgEmMNOTFND, Error(() => f.CopyData(lib, "NEW", "NOSUCH", "X", CopyDataOptions.CreateFile, 0, 0, 0)));
+                }
+            }
+        }
+
         // A format of ORDNO and one text field; the logical file's format has the key.
         static string OrderFormat(string name, string text, bool keyed) =>
             FileDefs.Format(name, FileDefs.Field("ORDNO", "<zonedField precision='5' scale='0'/>") + FileDefs.Field(text, "<charField byteLength='10'/>"),

@@ -391,8 +391,7 @@ namespace CYRIVO.DataGate.Client
         /// </summary>
         ~FileAdapter()
         {
-            // On the finalizer path, disposal errors of type SystemException or dgException are
-            // swallowed.
+            // On the finalizer path nothing is sent on the link.
             Dispose(false);
         }
 		#endregion
@@ -446,21 +445,11 @@ namespace CYRIVO.DataGate.Client
 
             m_file = null;
 
+            // As in AccessFile, only an explicit Dispose or Close closes the server file; the
+            // finalizer path must not touch the link.
             if (isDisposing)
             {
                 disposeLocal();
-            }
-            else
-            {
-                // Exceptions must not escape a finalizer, so the expected kinds are caught and
-                // ignored; others still propagate.
-                try
-                {
-                    disposeLocal();
-                }
-                catch (Exception e) when (e is SystemException || e is dgException)
-                {
-                }
             }
         }
         #endregion

@@ -38,7 +38,8 @@ namespace CYRIVO.DataGate.Client.CopyData
 
         public void Copy()
         {
-            FileAdapter FA = new FileAdapter(Connection, File, Member);
+            // Closed on leaving, also after a bad line, so that the member is not left open on the server.
+            using FileAdapter FA = new FileAdapter(Connection, File, Member);
             FA.OpenAttributes.FileLocks = FileLocks.Auto;
             FA.AccessMode = AccessMode.Write;
 
@@ -98,8 +99,6 @@ namespace CYRIVO.DataGate.Client.CopyData
                     ConsumeRecordSeparator(reader);
                 }
             }
-
-            FA.Close();
         }
 
         Dictionary<string, DgDateTimeConverter> DtConverters
