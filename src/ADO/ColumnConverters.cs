@@ -279,7 +279,7 @@ namespace CYRIVO.DataGate.ADO
             /// it maps to DateTime.MaxValue, and DateTime.MaxValue is written back as this value,
             /// so both directions must use the same constant.
             /// </summary>
-            private static readonly DateTime s_smalldatetimeMax = new DateTime(2079, 6, 6, 23, 59, 29).AddMilliseconds(998);
+            private static readonly DateTime s_smalldatetimeMax = new DateTime(2079, 6, 6, 23, 59, 0);
             /// <summary>
             /// The smalldatetime minimum stands for DateTime.MinValue in both directions.
             /// </summary>
