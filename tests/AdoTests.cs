@@ -360,6 +360,7 @@ namespace CYRIVO.DataGate.Client.Tests
 
         [Theory]
         [InlineData("FILE  ", false, true, "*libl", "", "FILE")]
+        [InlineData("A/FILE", false, true, "A", "", "FILE")]
         [InlineData("LIB/[o/x]tab", false, true, "LIB", "o/x", "tab")]
         [InlineData("LIB/[lib:usr]tab", false, true, "LIB", "lib\\:usr", "tab")]
         [InlineData("LIB/tab]x", false, true, "LIB", "", "tab]x")]

@@ -44,9 +44,9 @@ namespace CYRIVO.DataGate.ADO
                 delimPos = pathChars.Length - (pathChars.Reverse().TakeWhile((c) => !FileSeparators.ContainsOrdinal(c)).Count() + 1);
                 // Rereads the unmasked path so the returned names keep their quoted content.
                 pathChars = Path.ToCharArray();
-                // Positions below 2 mean no separator or a container shorter than two characters,
+                // Positions below 1 mean no separator or an empty container,
                 // so the whole path is taken as the object name.
-                if (bContainerStartsWithFileSeparator || delimPos < 2)
+                if (bContainerStartsWithFileSeparator || delimPos < 1)
                     Container = string.Empty;
                 else
                 {
