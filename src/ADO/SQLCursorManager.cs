@@ -467,13 +467,15 @@ namespace CYRIVO.DataGate.ADO
             if (!HasFetchBuffer)
                 throw new InvalidOperationException("Cursor not open/prepared.");
             int cursorRef = m_cursorHandle.Value;
-            // Cleared before the call. If the reopen fails, the manager reports no fetch buffer,
-            // while the prepared handle is still kept.
+            // Cleared before the call. The batch closes the old cursor first, so if the reopen
+            // fails, the prepared handle is released here.
             m_cursorHandle = null;
 
             string paramList = GetParamList(parms);
             string query = string.Format(Culture.Culture, Culture.CursorReopen, (int)Scroll, (int)ActualConcurrency, cursorRef, m_prepHandle, paramList);
 
+            try
+            {
             new SingleCommand<SqlCursorManager>(this, false, query, CommandBehavior.Default, CommandType.Text, null)
             {
                 GeneralParameters = parms == null ? null : parms.Select(p => p.Param).ToArray()
@@ -494,6 +496,27 @@ namespace CYRIVO.DataGate.ADO
                 }
                 m_cursorHandle = rdr.GetInt32(0);
             });
+            }
+            catch
+            {
+                if (!m_cursorHandle.HasValue && m_prepHandle.HasValue)
+                {
+                    var prepHandle = new SqlParameter("@prepHandle", m_prepHandle.Value);
+                    m_prepHandle = null;
+                    try
+                    {
+                        new SingleCommand<SqlCursorManager>(this, false, "EXEC sp_cursorunprepare @prepHandle;", CommandBehavior.Default, CommandType.Text, null)
+                        {
+                            GeneralParameters = new[] { prepHandle }
+                        }.ExecNonQuery();
+                    }
+                    catch (Exception)
+                    {
+                        // The reopen's own error is the one reported.
+                    }
+                }
+                throw;
+            }
         }
 
         public virtual void Close(SqlCursorCloseReason closeReason = SqlCursorCloseReason.Normal)
