@@ -66,15 +66,21 @@ namespace CYRIVO.DataGate.ADO
             {
                 using (var sqlCmd = CommandHelper.GetDatabaseCommand(this.SqlSession, getDatabaseToUse(), Script, Transaction))
                 {
-                    InitCommand(sqlCmd);
-                    // Begins the call asynchronously so the wait can poll the token, not block
-                    // until the server finishes.
-                    var ar = sqlCmd.BeginExecuteReader(this.Behavior);
-                    CancellableWait(ar, ct);
-                    using (var rdr = sqlCmd.EndExecuteReader(ar))
-                        proc(rdr);
-                    // Reached only on success, so an exception leaves the parameters attached.
-                    UninitCommand(sqlCmd);
+                    try
+                    {
+                        InitCommand(sqlCmd);
+                        // Begins the call asynchronously so the wait can poll the token, not block
+                        // until the server finishes.
+                        var ar = sqlCmd.BeginExecuteReader(this.Behavior);
+                        CancellableWait(ar, ct);
+                        using (var rdr = sqlCmd.EndExecuteReader(ar))
+                            proc(rdr);
+                    }
+                    finally
+                    {
+                        // Runs on success and on failure, so the parameters are always detached.
+                        UninitCommand(sqlCmd);
+                    }
                 }
             }
             catch (dgException)
@@ -96,11 +102,18 @@ namespace CYRIVO.DataGate.ADO
             {
                 using (var sqlCmd = CommandHelper.GetDatabaseCommand(this.SqlSession, getDatabaseToUse(), Script, Transaction))
                 {
-                    InitCommand(sqlCmd);
-                    var ar = sqlCmd.BeginExecuteReader(this.Behavior);
-                    CancellableWait(ar, ct);
-                    using (var rdr = sqlCmd.EndExecuteReader(ar))
-                        return proc(rdr);
+                    try
+                    {
+                        InitCommand(sqlCmd);
+                        var ar = sqlCmd.BeginExecuteReader(this.Behavior);
+                        CancellableWait(ar, ct);
+                        using (var rdr = sqlCmd.EndExecuteReader(ar))
+                            return proc(rdr);
+                    }
+                    finally
+                    {
+                        UninitCommand(sqlCmd);
+                    }
                 }
             }
             catch (dgException)
@@ -132,10 +145,17 @@ namespace CYRIVO.DataGate.ADO
             {
                 using (var sqlCmd = CommandHelper.GetDatabaseCommand(this.SqlSession, getDatabaseToUse(), Script, Transaction))
                 {
-                    InitCommand(sqlCmd);
-                    var ar = sqlCmd.BeginExecuteNonQuery();
-                    CancellableWait(ar, ct);
-                    return sqlCmd.EndExecuteNonQuery(ar);
+                    try
+                    {
+                        InitCommand(sqlCmd);
+                        var ar = sqlCmd.BeginExecuteNonQuery();
+                        CancellableWait(ar, ct);
+                        return sqlCmd.EndExecuteNonQuery(ar);
+                    }
+                    finally
+                    {
+                        UninitCommand(sqlCmd);
+                    }
                 }
             }
             catch (dgException)
@@ -154,9 +174,16 @@ namespace CYRIVO.DataGate.ADO
             {
                 using (var sqlCmd = CommandHelper.GetDatabaseCommand(this.SqlSession, getDatabaseToUse(), Script, Transaction))
                 {
-                    InitCommand(sqlCmd);
-                    using (var da = new SqlDataAdapter(sqlCmd))
-                        proc(da);
+                    try
+                    {
+                        InitCommand(sqlCmd);
+                        using (var da = new SqlDataAdapter(sqlCmd))
+                            proc(da);
+                    }
+                    finally
+                    {
+                        UninitCommand(sqlCmd);
+                    }
                 }
             }
             catch (dgException)
