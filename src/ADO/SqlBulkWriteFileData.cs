@@ -59,7 +59,15 @@ namespace CYRIVO.DataGate.ADO
             var sqlSession = sqlFileObj.Source.SqlConnection;
             // The base opens on the member's SQL name before the fields are set, so if that open
             // throws they keep their earlier values.
-            this.Open(openAttr, sqlSession, memberObj.SqlName);
+            try
+            {
+                this.Open(openAttr, sqlSession, memberObj.SqlName);
+            }
+            catch
+            {
+                memberObj.Dispose();
+                throw;
+            }
 
             m_fileObject = sqlFileObj;
             m_memberObject = memberObj;
