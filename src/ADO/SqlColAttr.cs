@@ -207,9 +207,9 @@ namespace CYRIVO.DataGate.ADO
                     : (SqlColAttr)new SqlFloatNonNullColAttr((Byte)precision);
                 break;
 
-            // Both branches build a fixed-length attribute (SqlRealNullColAttr derives from
-            // SqlIntColAttr too), so real values take 4 bytes with no length prefix and 1 byte of
-            // type info whether nullable or not.
+            // Real values take 4 bytes; nullable columns get a 1-byte length prefix and 2 bytes of
+            // type info (SqlRealNullColAttr derives from SqlIntNColAttr), non-null columns none
+            // and 1 byte.
             case SqlDbType.Real:    attr = isNullable ? (SqlColAttr)new SqlRealNullColAttr() : (SqlColAttr)new SqlRealNonNullColAttr();    break;
 
             case SqlDbType.BigInt:      // SQL BIGINT
@@ -414,7 +414,7 @@ namespace CYRIVO.DataGate.ADO
         { param.Size = this.FieldDataLength; }
     }
 
-    internal class SqlRealNullColAttr : SqlIntColAttr
+    internal class SqlRealNullColAttr : SqlIntNColAttr
     {
         public SqlRealNullColAttr()
             : base(SqlDbType.Real)
@@ -703,7 +703,7 @@ namespace CYRIVO.DataGate.ADO
         { param.Size = -1; }
 
         public override string SqlColSpec
-        { get { return base.SqlColSpec + "(max)"; } }
+        { get { return base.SqlColSpec.Substring(0, base.SqlColSpec.IndexOf('(')) + "(max)"; } }
     }
 
     #endregion Byte-vector types
@@ -782,7 +782,7 @@ namespace CYRIVO.DataGate.ADO
         { param.Size = -1; }
 
         public override string SqlColSpec
-        { get { return base.SqlColSpec + "(max)"; } }
+        { get { return base.SqlColSpec.Substring(0, base.SqlColSpec.IndexOf('(')) + "(max)"; } }
     }
 
     #endregion Collated types
