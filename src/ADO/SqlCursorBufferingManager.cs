@@ -20,6 +20,7 @@ namespace CYRIVO.DataGate.ADO
         private SqlFetchBlockReader m_currentReader;
         internal readonly int       m_blockFactor;
         private int?                m_batchSize;
+        private bool                m_fetchedForward;
 
     #endregion
 
@@ -95,6 +96,7 @@ namespace CYRIVO.DataGate.ADO
                     throw new ArgumentOutOfRangeException("verb");
             }
 
+            m_fetchedForward = reqPos == FetchBlockPosition.Top;
             var cmdText = string.Format(SqlScript.Culture, SqlScript.CursorFetch, m_cursorHandle, (int)verb, 1, BatchSize);
             // The old block is released before the new fetch runs on the same session.
             CurrentReader = null;
@@ -135,7 +137,7 @@ namespace CYRIVO.DataGate.ADO
              || (itemValues = CurrentReader.GetNext()) == null)
             {
                 // reached the end of our buffer
-                if (CurrentReader.Block.RowCount < CurrentReader.Block.MaxSize)
+                if (m_fetchedForward && CurrentReader.Block.RowCount < CurrentReader.Block.MaxSize)
                     return false; // end of table
 
                 FetchBatch(FetchType.Next, colConverters);
