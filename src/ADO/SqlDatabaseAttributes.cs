@@ -889,7 +889,7 @@ namespace CYRIVO.DataGate.ADO
         // 7 Ultimate". An unknown SKU leaves index 0, the client name, with no suffix.
         if (versions.Length > 1 && known)
         {
-          if (product.ContainsInvariantIgnoreCase("Server"))
+          if (product != null && product.ContainsInvariantIgnoreCase("Server"))
             version = 1;
           else
           {
