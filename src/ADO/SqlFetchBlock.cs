@@ -50,7 +50,7 @@ namespace CYRIVO.DataGate.ADO
         /// The reader closed before filling the requested capacity, so the end of the table was
         /// reached.
         /// </summary>
-        public bool IsAtEOT      { get { return !Busy && Size > RowCount; } }
+        public bool IsAtEOT      { get { return !Busy && MaxSize > RowCount; } }
 
         /// <returns>
         /// Nore null if something doesnt correctly come back.
