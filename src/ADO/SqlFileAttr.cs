@@ -685,7 +685,7 @@ namespace CYRIVO.DataGate.ADO
 						int t_six = 0;
 						// if we get a mal-formed time, throw the exception
 
-						if (hhmmssffffff.Length > 11)
+						if (hhmmssffffff.Length > 9)
 						{
 							int digits = Math.Min(6, hhmmssffffff.Length - 9);
 							t_six = (int)uint.Parse(hhmmssffffff.Substring(9, digits), NumberStyles.None, CultureInfo.InvariantCulture);

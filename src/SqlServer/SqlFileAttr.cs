@@ -141,7 +141,7 @@ namespace CYRIVO.DataGate.SqlServer {
 
 			FileAttr FileAttrs = new FileAttr();
 
-			cxn.ChangeDatabase(Table.ToString());
+			cxn.ChangeDatabase(PathUtil.TrimSeparators(Table.ToString()));
 
 			IDbCommand qry = cxn.CreateCommand();
 			qry.CommandText = "sp_CYRIVO_GetNetAttr";
