@@ -641,7 +641,10 @@ namespace CYRIVO.DataGate.ADO
 						parentFileDef = GetFileDefFromUserTypes(PathHelper.SsToDgName(DatabaseName));
 					}
 
-					parentFileDef.Formats[0].FieldCollection.HasMatch(fieldDef);
+					if (!parentFileDef.Formats[0].FieldCollection.HasMatch(fieldDef))
+					{
+						throw;
+					}
 				}
 				catch (Exception ex)
 				{
@@ -1752,24 +1755,24 @@ namespace CYRIVO.DataGate.ADO
 				throw new dgException(dgErrorNumber.dgEmINVFOP, new ArgumentException("DG Linear does not support creating target file.", nameof(options)));
 			}
 
-			if (options.HasFlag(CopyDataOptions.MapFieldsByIndex | CopyDataOptions.MapFieldsWithDrop |
-									  CopyDataOptions.MapFields))
+			if ((options & (CopyDataOptions.MapFieldsByIndex | CopyDataOptions.MapFieldsWithDrop |
+									  CopyDataOptions.MapFields)) != 0)
 			{
 				throw new dgException(dgErrorNumber.dgEmINVFOP, new ArgumentException("DG Linear does not support mapping fields.", nameof(options)));
 			}
 
 			targetDir = targetDir.TrimEnd('/', '\\');
 			string newFilePath = targetDir + "/" + newName;
-			var srcMemberObject = new SqlMember(Connection, (m_pathname + "/" + srcMember), this.MemberMode,
-												 Transaction);
-
-			var newFileObject = new SqlFileObject(Connection, newFilePath, Transaction);
-
-			var newMemberObject = new SqlMember(Connection, (newFilePath + "/" + newMember),
-												 newFileObject.MemberMode, Transaction);
-			if (cRecords != 0)
+			using (var srcMemberObject = new SqlMember(Connection, (m_pathname + "/" + srcMember), this.MemberMode,
+												 Transaction))
+			using (var newFileObject = new SqlFileObject(Connection, newFilePath, Transaction))
+			using (var newMemberObject = new SqlMember(Connection, (newFilePath + "/" + newMember),
+												 newFileObject.MemberMode, Transaction))
 			{
-				copyTable(srcMemberObject, newMemberObject, cRecords);
+				if (cRecords != 0)
+				{
+					copyTable(srcMemberObject, newMemberObject, cRecords);
+				}
 			}
 
 			return new FileObject(Connection, newFilePath);
@@ -2111,7 +2114,7 @@ namespace CYRIVO.DataGate.ADO
 						default:
 							continue;
 					}
-					prop.PropsGiven = new BitVector32((int)entry.Key);
+					prop.PropsGiven = new BitVector32(prop.PropsGiven.Data | (int)entry.Key);
 				}
 				formatProps[i] = prop;
 
