@@ -304,9 +304,9 @@ namespace CYRIVO.DataGate.ADO
 
             // This check runs only after the rows are written, so the first cMax names are already
             // stored when the error is raised. For example, 20 non-empty names of System type
-            // store 15 rows and then throw, because 15 < 20 - 0. The libs sequence is enumerated a
+            // store 15 rows and then throw, because 15 < 20. The libs sequence is enumerated a
             // second time here.
-            if (cMax < libs.Count() - emptyLibs)
+            if (cMax < libs.Count(l => l == null || !String.IsNullOrEmpty(l.Trim('/', '\\', ' '))))
                 throw new dgException(dgErrorNumber.dgEdbNOTALLLIBL);
         }
 
@@ -512,8 +512,8 @@ namespace CYRIVO.DataGate.ADO
         // getSystemLibl = false, then we get the USRLIBL
         internal static IEnumerable<string> GetCyrivoLiblLibraryList(SqlObject obj, bool getSystemLibl) {
             LibraryType liblType = getSystemLibl ? LibraryType.System : LibraryType.User;
-            // 15 is the system maximum, but the same cap is applied to the user list as well.
-            Int32 maxEntries = 15;
+            // The cap is the maximum for the requested list type.
+            Int32 maxEntries = s_maxLibs[liblType];
 
             using (SqlLibl libl = new SqlLibl(obj.Connection, obj.Transaction))
                 return libl.UseConnection(cn => libl.GetList(liblType).Take(maxEntries));
