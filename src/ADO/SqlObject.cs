@@ -79,7 +79,7 @@ namespace CYRIVO.DataGate.ADO
         if (m_pathname.StartsWith("*LIBL", StringComparison.OrdinalIgnoreCase))
         {
           // Create a string builder to build the resolved pathname...
-          if (m_pathname[5] == '/' || m_pathname[5] == '\\')
+          if (m_pathname.Length > 5 && (m_pathname[5] == '/' || m_pathname[5] == '\\'))
           {
             // Example: "*LIBL/F" resolved to database LIB with owner s becomes "/LIB/[s]F", or
             // "/LIB/s.F" under the old schema syntax.
@@ -379,7 +379,7 @@ namespace CYRIVO.DataGate.ADO
     public override IEnumerable<string> BaseObjects
     {
       get { return GetBasesInternal(); }
-      set { SetBasesInternal(value?.ToArray() ?? new string[0]); }
+      set { SetBasesInternal(value?.ToArray()); }
     }
 
     internal IEnumerable<string> GetBasesQuery(bool bFullPath, bool bWithOwner)
@@ -544,7 +544,7 @@ namespace CYRIVO.DataGate.ADO
       lock (BasesAccess)
       {
         // if equal, no set needed
-        if (m_bases != null && value.SequenceEqual(m_bases, StringComparer.OrdinalIgnoreCase))
+        if (m_bases != null && value != null && value.SequenceEqual(m_bases, StringComparer.OrdinalIgnoreCase))
           return false;
         m_bases = value;
         // When the bases change, the cached XML is released so the next BasesXml read rebuilds it
@@ -1336,7 +1336,7 @@ namespace CYRIVO.DataGate.ADO
               {
                 if (sb.Length > 0)
                   sb.Append(", ");
-                sb.Append(k.Name);
+                sb.Append(PathHelper.Bracketed(k.Name));
                 if ((k.KeyUsage & KeyUsages.DESCEND) == KeyUsages.DESCEND)
                   sb.Append(" DESC");
                 else
