@@ -282,9 +282,9 @@ class  SqlSource
         // connection opens; cn.Open itself never sees the token.
         cancelProvider?.Canceler.ThrowIfCancellationRequested();
 
+        SqlConnection? cn = null;
         try
         {
-            SqlConnection? cn = null;
             cn = new SqlConnection(connectionString.ToString());
             if (!connectionString.IntegratedSecurity)
                 cn.Credential = credential;
@@ -296,6 +296,7 @@ class  SqlSource
         {
             // Every open failure is rethrown as dgEqNOSQLSERVER, with the original exception kept
             // as the inner exception.
+            cn?.Dispose();
             throw new dgException(dgErrorNumber.dgEqNOSQLSERVER, ex);
         }
         finally
