@@ -196,10 +196,9 @@ namespace CYRIVO.Common
             if (decimals == -1 || length == -1)
             {
                 string numTemp = numeric.ToString(numberFormatInfo);
-                // The search looks for a literal '.', while the text was built with the current
-                // culture. Under a culture whose decimal separator is a comma, no index is found
-                // and the value is treated as having no decimals.
-                int index = numTemp.IndexOf(".", StringComparison.CurrentCulture); ;
+                // The search looks for the current culture's decimal separator, the same one the
+                // text was built with.
+                int index = numTemp.IndexOf(decimalSeparator, StringComparison.Ordinal); ;
 
                 if (index == -1)
                 {
@@ -208,10 +207,14 @@ namespace CYRIVO.Common
                 }
                 else
                 {
-                    // The minus sign of a negative value stays counted in length here; the
-                    // currency overload below takes it off, this one does not.
+                    // The minus sign of a negative value is taken off below, as in the
+                    // currency overload.
                     length = numTemp.Length - 1;
                     decimals = length - index;
+                }
+                if (numeric < 0)
+                {
+                    length--;
                 }
             }
 
@@ -268,7 +271,7 @@ namespace CYRIVO.Common
             {
                 string numericString = numeric.ToString(numberFormatInfo);
 
-                int index = numericString.IndexOf(".", StringComparison.CurrentCulture);
+                int index = numericString.IndexOf(decimalSeparator, StringComparison.Ordinal);
                 if (index == -1)
                 {
                     length = numericString.Length;
