@@ -80,6 +80,7 @@ namespace CYRIVO.DataGate.Client.Tests
         [InlineData("1.239", 2, 3, " 0.  ", " 1.23")]
         [InlineData("123456", 0, 4, "    ", "3456")]
         [InlineData("12", 2, 4, "  0.  ", " 12.00")]
+        [InlineData("-12.34", 2, 4, "\u00ff  0.  ", "-12.34")]
         public void EditWordRules(string value, int decimals, int length, string editWord, string expected)
         {
             Assert.Equal(expected, EditWord.Apply(decimal.Parse(value, CultureInfo.InvariantCulture), decimals, length, editWord));

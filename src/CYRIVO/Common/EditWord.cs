@@ -303,9 +303,15 @@ namespace CYRIVO.Common
                     hasFloatNeg = true;
 
                 // The floating-negative marker is taken out of the template, so every position
-                // after it moves left by one. The indexes worked out earlier are not adjusted for
+                // after it moves left by one. The indexes used below are adjusted for
                 // this.
                 editword.Remove(indexOfFloat, 1);
+                if (floatingEndMax > indexOfFloat)
+                    floatingEndMax--;
+                if (floatingPos > indexOfFloat)
+                    floatingPos--;
+                if (floatingAstLastReplacementChar > indexOfFloat)
+                    floatingAstLastReplacementChar--;
             }
 
             int editwordLength = editword.Length;
