@@ -39,7 +39,7 @@ namespace CYRIVO.Runtime {
 						// If the mapped page is unknown to .NET, the encoding registered under the
 						// name IBM plus the code page number is tried, such as IBM037 for 37; any
 						// other failure is rethrown.
-						MSEncoding = System.Text.Encoding.GetEncoding("IBM" + codePage.ToString());
+						MSEncoding = System.Text.Encoding.GetEncoding("IBM" + codePage.ToString("D3"));
 					}
 					else
 						throw;
