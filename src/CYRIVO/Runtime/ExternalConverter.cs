@@ -93,6 +93,11 @@ namespace CYRIVO.Runtime {
 				// we load up all types including those not fully defined
 				types = ExternalConverter.GetMefTypes<T>(e.Types);
 			}
+			catch (BadImageFormatException)
+			{
+				// not a loadable .NET assembly
+				types = new Type[0];
+			}
 			// A file counts only if it defines at least one type exporting IConverterFactory;
 			// other DLLs are never added to the catalog.
 			return types.Count() > 0;
@@ -104,7 +109,7 @@ namespace CYRIVO.Runtime {
 			foreach (Type type in assyTypes.Where(t => t != null))
 			{
 				// is type an MEF type?
-				ExportAttribute attrib = (ExportAttribute)type.GetCustomAttribute(typeof(ExportAttribute));
+				ExportAttribute attrib = (ExportAttribute)type?.GetCustomAttribute(typeof(ExportAttribute));
 				// if so, check its parameter for being of correct kind
 				if (attrib != null && attrib.ContractType == typeof(T))
 				{
