@@ -62,13 +62,13 @@ internal class AdgAutoTransaction : IAdgTransaction, IDisposable {
 	void BeginNewTransaction() {
         AdgTransaction newTransaction = new AdgTransaction(transaction.Connection, transaction.TransactionLevel, transaction.Name, options);
 		transaction.Dispose();
-		transaction = newTransaction;
+		transaction = (this is SyncAdgAutoTransaction) ? AdgTransaction.Synchronized(newTransaction) : newTransaction;
 	}
 
 	void BeginNewTransaction(String NewName) {
 		AdgTransaction newTransaction = new AdgTransaction(transaction.Connection, transaction.TransactionLevel, NewName, options);
 		transaction.Dispose();
-		transaction = newTransaction;
+		transaction = (this is SyncAdgAutoTransaction) ? AdgTransaction.Synchronized(newTransaction) : newTransaction;
 	}
 
 	/// <summary><see cref="IAdgTransaction"/> Interface implementation. See <A HREF="CYRIVO.DataGate.Client___AdgTransaction_Commit.html">AdgTransaction.Commit</A></summary>
