@@ -681,7 +681,7 @@ namespace CYRIVO.DataGate.Client
         public override int GetHashCode() {
             // The hash comes from the same profile that Equals compares, which keeps the two
             // consistent.
-            return m_sourceProfile.GetHashCode();
+            return m_sourceProfile?.GetHashCode() ?? 0;
         }
         #endregion
 
@@ -746,7 +746,7 @@ namespace CYRIVO.DataGate.Client
             /// original's.
             /// </summary>
             public SyncConnection(AdgConnection cn)
-                : base(cn.m_sourceProfile) {
+                : base(cn.m_sourceProfile ?? cn.m_shadowSourceProfile?.GetNew()) {
             }
             #endregion
 
