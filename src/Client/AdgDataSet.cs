@@ -76,13 +76,14 @@ namespace CYRIVO.DataGate.Client
 
         /// <summary>
         /// Deserialization path: the base constructor has already restored Tables and
-        /// ExtendedProperties, so only the format setup runs, not Initialize. m_adgTables is not
-        /// assigned on this path.
+        /// ExtendedProperties, so only the format setup runs, not Initialize. m_adgTables starts
+        /// empty on this path.
         /// </summary>
         protected AdgDataSet(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context)
             : base(info, context)
         {
             AdgTrace.Line();
+            m_adgTables = new Dictionary<int, AdgTable>(5);
             LocalInitializeFormats();
             InitializeCommon();
         }
@@ -237,10 +238,10 @@ namespace CYRIVO.DataGate.Client
         {
             AdgTrace.Line(strFormat, rrn);
 
-            // Also makes strFormat the current format. If SetActive fails, the row deleted is
-            // whatever adgTable.Row already holds, and an unknown name throws at the dictionary
-            // lookup below.
-            SetActive(strFormat, rrn);
+            // Also makes strFormat the current format. If SetActive fails, nothing is deleted and
+            // dgEaNOCURR is thrown; an unknown name throws at the dictionary lookup.
+            if (!SetActive(strFormat, rrn))
+                throw new dgException(dgErrorNumber.dgEaNOCURR);
             AdgTable adgTable = m_adgTables[CurrentFormatIndex];
             adgTable.Delete(adgTable.Row);
         }
