@@ -42,6 +42,13 @@ namespace CYRIVO.DataGate.Client
         /// Called by the serialization runtime when deserializing, with the base class reading
         /// info.
         /// </summary>
-        protected AdgDataSetGeneratorTypeNotFoundException( SerializationInfo info, StreamingContext context ) : base( info, context ) { }
+        protected AdgDataSetGeneratorTypeNotFoundException( SerializationInfo info, StreamingContext context ) : base( info, context ) {
+            this.TypeName = info.GetString( "TypeName" );
+        }
+
+        public override void GetObjectData( SerializationInfo info, StreamingContext context ) {
+            base.GetObjectData( info, context );
+            info.AddValue( "TypeName", this.TypeName );
+        }
     }
 }
