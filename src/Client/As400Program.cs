@@ -309,12 +309,14 @@ namespace CYRIVO.DataGate.Client
                 throw new ArgumentNullException("parameter");
             AdgTrace.Line(parameter);
 
-            // The duplicate check and the add come before the connection check.
-            AppendParm(parameter, m_aParms);
-
-            //need a trans buffer so that the pARetDB or length is set
+            // The duplicate check and the add come after the connection check.
             using (CheckCx())
+            {
+                AppendParm(parameter, m_aParms);
+
+                //need a trans buffer so that the pARetDB or length is set
                 parameter.NewBuffer(m_dataLink);
+            }
         }
 
         /// <summary>
