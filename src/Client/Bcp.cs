@@ -78,8 +78,11 @@ namespace CYRIVO.DataGate.Client
             // Wait raises an AggregateException if the task fails.
             Task<int> t = RunProcessAsync(programPath, arguments);
             // Wait for the task to complete (or error out) if requested.
-            if (block)
+            if (block || t.IsFaulted)
                 t.Wait();
+            if (block && t.Result != 0)
+                throw new InvalidOperationException(string.Format(CultureInfo.InvariantCulture,
+                    "{0} exited with code {1}.", programPath, t.Result));
         }
         #endregion
 
