@@ -108,7 +108,20 @@ namespace CYRIVO.DataGate.Client.Common
 		/// </summary>
 		protected DgNegotiateException( SerializationInfo info, StreamingContext context )
 			: base( info, context )
-		{ }
+		{
+			ErrorCode = (NegotiateErrorCode) info.GetValue( "ErrorCode", typeof( NegotiateErrorCode ) );
+			m_spn = info.GetString( "Spn" );
+		}
+
+		/// <summary>
+		/// Stores the error code and service principal name with the base exception data.
+		/// </summary>
+		public override void GetObjectData( SerializationInfo info, StreamingContext context )
+		{
+			base.GetObjectData( info, context );
+			info.AddValue( "ErrorCode", ErrorCode, typeof( NegotiateErrorCode ) );
+			info.AddValue( "Spn", m_spn );
+		}
 
 		/// <summary>
 		/// DgNegotiationExceptions *must* contains an error code.
