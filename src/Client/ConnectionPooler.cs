@@ -47,7 +47,7 @@ namespace CYRIVO.DataGate.Client
         /// </summary>
         public bool Connect(AdgConnection ac)
         {
-            if (m_inInnerConnect) return false;
+            if (m_inInnerConnect && Monitor.IsEntered(m_poolLock)) return false;
 
             lock (m_poolLock)
             {
