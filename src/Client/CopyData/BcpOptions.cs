@@ -728,7 +728,7 @@ namespace CYRIVO.DataGate.Client.CopyData
 			{
 				string propname = method.Name.Substring(ClrStringHelpers.IndexOfOrdinal(method.Name, '_') + 1);
 
-				PropertyInfo prop = GetType().GetProperty(propname);
+				PropertyInfo prop = GetType().GetProperty(propname, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
 				if (prop != null)
 					return (prop.GetCustomAttributes(typeof(BcpOptionAttribute), true))[0] as BcpOptionAttribute;
 			}
