@@ -100,19 +100,19 @@ namespace CYRIVO.DataGate.Client.CopyData {
 
         public override int AttributeCount {
             get {
-                // Reports zero while positioned on an attribute.
-                return m_currentAttr != null ? 0 : m_elements.Peek().Attrs.Count;
+                // Reports the element's attribute count, also while positioned on an attribute.
+                return m_elements.Peek().Attrs.Count;
             }
         }
 
         public override string BaseURI {
             get {
-                // The base URI is the concatenation of every stacked element's BaseURI, from the
-                // top element down, plus the current attribute's if there is one.
-                var result = m_elements.Aggregate(new StringBuilder(), (sb, e) => sb.Append(e.BaseURI), sb => sb);
-                if (m_currentAttr != null)
-                    result.Append(m_currentAttr.BaseURI);
-                return result.ToString();
+                // The base URI is the current attribute's if it has one, else the nearest stacked
+                // element's non-empty BaseURI, from the top element down.
+                if (m_currentAttr != null && !string.IsNullOrEmpty(m_currentAttr.BaseURI))
+                    return m_currentAttr.BaseURI;
+                var owner = m_elements.FirstOrDefault(e => !string.IsNullOrEmpty(e.BaseURI));
+                return owner != null ? owner.BaseURI : string.Empty;
             }
         }
 
@@ -147,7 +147,7 @@ namespace CYRIVO.DataGate.Client.CopyData {
         }
 
         public override string GetAttribute(string name, string namespaceURI) {
-            return m_elements.Peek().Attrs.First(e => (e.Name == name) && (e.Namespace == namespaceURI)).Value;
+            return m_elements.Peek().Attrs.FirstOrDefault(e => (e.Name == name) && (e.Namespace == namespaceURI))?.Value;
         }
 
         private void SplitName(string name, out string ns, out string localName) {
@@ -312,6 +312,7 @@ namespace CYRIVO.DataGate.Client.CopyData {
                         currentElement.EndNode();
                         return true;
                     }
+                    m_state = ReadState.EndOfFile;
                 }
 
                 return result;
