@@ -123,7 +123,7 @@ namespace CYRIVO.DataGate.Client.CopyData
 				// Only the first "file" element is renamed; the export holds one file.
 				XmlAttribute target_name = file_node.Attributes[ "name" ];
 				// change the file name if needed
-				if( !string.IsNullOrEmpty( target_library ) )
+				if( !string.IsNullOrEmpty( GetFile( targetPath ) ) )
 				{
 					target_name.Value = GetFile( targetPath );
 				}
@@ -361,8 +361,6 @@ namespace CYRIVO.DataGate.Client.CopyData
 				XmlElement imported = (XmlElement) wrapper.ImportNode( document.DocumentElement, true );
 				// add DGFILE information in the base location for the new wrapper
 				wrapper.DocumentElement.InsertAfter( imported, node1 );
-				string library_path = Environment.GetFolderPath( Environment.SpecialFolder.Desktop );
-				wrapper.Save( library_path + @"\docSchema.xml" );
 
 				modified_temporary_file = Path.GetTempFileName();
 				using( writer = new XmlTextWriter( modified_temporary_file, Encoding.UTF8 ) )
@@ -388,7 +386,7 @@ namespace CYRIVO.DataGate.Client.CopyData
 						.Dispose();
 				}
 				// The logical file goes first in the list whose members are cleared below.
-				base_file_list.Insert( 0, targetPath );
+				base_file_list.Insert( 0, string.IsNullOrEmpty( targetPath ) ? baseFile.PathName : targetPath );
 			}
 			catch( Exception ex ) when( ex is dgException || ex is XmlException || ex is NullReferenceException || ex is UriFormatException || ex is ArgumentException
 										|| ex is InvalidOperationException && ex.Message.Contains( "duplicate" ) || ex is IOException || ex is System.Security.SecurityException
@@ -400,14 +398,10 @@ namespace CYRIVO.DataGate.Client.CopyData
 			{
 				if (string.IsNullOrEmpty(temporary_file) == false)
 				{
-					string file_path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), "tmpsrc.xml");
-					System.IO.File.Copy(temporary_file, file_path, true);
 					System.IO.File.Delete(temporary_file);
 				}
 				if (string.IsNullOrEmpty(modified_temporary_file) == false)
 				{
-					string file_path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), "tmptgt.xml");
-					System.IO.File.Copy(modified_temporary_file, file_path, true);
 					System.IO.File.Delete(modified_temporary_file);
 				}
 			}
