@@ -375,6 +375,10 @@ namespace CYRIVO.DataGate.Client.CopyData
                 var cOption = aParm[1].ToString(CultureInfo.InvariantCulture);
 
                 Option option = (Option)Enum.Parse(typeof(Option), cOption);
+                if (option != Option.h && i + 1 >= args.Length)
+                {
+                    throw new DataCopierParmException(Properties.DataAgentMessages.DataCopierParms_InvalidArgValue);
+                }
                 switch (option)
                 {
                     case Option.o:
