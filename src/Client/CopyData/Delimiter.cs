@@ -57,14 +57,19 @@ namespace CYRIVO.DataGate.Client.CopyData
         public static Delimiter StarLFCR { get { return new MultiCharDelimiter("\n\r"); } }
 
         /// <summary>
-        /// References that are both null are equal, and null is never equal to an instance. Two
-        /// unset delimiters are equal, and an unset delimiter never equals a set one. Otherwise the
+        /// References that are both null are equal, and null is never equal to an instance. Subclass
+        /// instances defer to their own operators. Two other unset delimiters are equal, and an
+        /// unset delimiter never equals a set one. Otherwise the
         /// characters are compared, so new Delimiter('\n') == StartLF.
         /// </summary>
         public static bool operator ==(Delimiter lval, Delimiter rval)
         {
             if ((object)lval == null && (object)rval == null) return true;
             if ((object)lval == null || (object)rval == null) return false;
+            if (lval is NewLineDelimeter) return (NewLineDelimeter)lval == rval;
+            if (rval is NewLineDelimeter) return lval == (NewLineDelimeter)rval;
+            if (lval is MultiCharDelimiter) return (MultiCharDelimiter)lval == rval;
+            if (rval is MultiCharDelimiter) return lval == (MultiCharDelimiter)rval;
             if (lval.IsStarNone && rval.IsStarNone) return true;
             if (lval.IsStarNone || rval.IsStarNone) return false;
 
