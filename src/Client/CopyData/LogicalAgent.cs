@@ -161,7 +161,7 @@ namespace CYRIVO.DataGate.Client.CopyData
             // otherwise, use the DataGate named database passed in CopyLogicalParms
             m_connection[(int)Indices.Source] = m_connection[(int)Indices.Source] != null ? Connect(m_connection[(int)Indices.Source]) : Connect(m_parms.sourceDb);
             // A connection supplied through a profile takes precedence over targetDb. If neither
-            // exists, or opening fails, the slot ends up null.
+            // exists, the slot ends up null; if opening fails, the exception propagates.
             m_connection[(int)Indices.Target] = m_connection[(int)Indices.Target] != null ? Connect(m_connection[(int)Indices.Target]) : Connect(m_parms.targetDb);
         }
 
@@ -174,7 +174,16 @@ namespace CYRIVO.DataGate.Client.CopyData
             if (string.IsNullOrEmpty(dbName))
                 return null;
 
-            return Connect(new AdgConnection(dbName));
+            var cn = new AdgConnection(dbName);
+            try
+            {
+                return Connect(cn);
+            }
+            catch
+            {
+                cn.Dispose();
+                throw;
+            }
         }
 
         /// <summary>
@@ -190,8 +199,7 @@ namespace CYRIVO.DataGate.Client.CopyData
             {
                 try
                 {
-                    // The listed exception types are swallowed and reported as a null return. Any
-                    // other exception propagates to the caller of Run.
+                    // Any exception raised while opening propagates to the caller of Run.
                     cn.Open();
                 }
                 catch (Exception ex) when (ex is dgException || ex is ObjectDisposedException || ex is InvalidOperationException ||
@@ -199,7 +207,7 @@ namespace CYRIVO.DataGate.Client.CopyData
                                            ex is OutOfMemoryException || ex is PlatformNotSupportedException || ex is ArgumentNullException ||
                                            ex is System.IO.IOException || ex is ArgumentException || ex is System.IO.EndOfStreamException ||
                                            ex is ArgumentOutOfRangeException)
-                { return null; }
+                { throw; }
             }
             // At this point the connection is either already open or has just opened successfully.
             return cn;
