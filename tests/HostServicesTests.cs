@@ -1,8 +1,12 @@
 using System;
+using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Reflection.Emit;
 using System.Text;
+using System.Threading;
+using System.Xml;
 using CYRIVO.DataGate.Common;
 using CYRIVO.DataGate.DataLink;
 using CYRIVO.DataGate.Providers;
@@ -60,6 +64,13 @@ namespace CYRIVO.DataGate.Client.Tests
                     dec.Change(-12345.67m);
                     Assert.Equal(-12345.67m, (decimal)dec.Retrieve());
                     Assert.Equal((AdgSubTypes.DataAreaDec, 7, 2), (dec.AdgSubType, dec.Length, dec.Decimals));
+                    // The value is written for XmlConvert to read back, whatever the culture.
+                    var culture = Thread.CurrentThread.CurrentCulture;
+                    var text = new StringWriter();
+                    Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+                    try { using (var xw = XmlWriter.Create(text)) dec.WriteXml(xw, XmlOptions.Default); }
+                    finally { Thread.CurrentThread.CurrentCulture = culture; }
+                    Assert.Contains("value=\"-12345.67\"", text.ToString());
                 }
             }
         }

@@ -341,7 +341,7 @@ namespace CYRIVO.DataGate.Client
                     var nfiDec = NumberFormatInfo.InvariantInfo;
                     writer.WriteAttributeString("precision", HelpedObject.Length.ToString(nfiDec));
                     writer.WriteAttributeString("scale", HelpedObject.Decimals.ToString(nfiDec));
-                    val = HelpedObject.Retrieve().ToString();
+                    val = Convert.ToString(HelpedObject.Retrieve(), CultureInfo.InvariantCulture);
                     break;
 
                 case AdgSubTypes.DataAreaLgl:
