@@ -87,7 +87,8 @@ namespace CYRIVO.DataGate.Client
                     }
                     else if (fieldArray.Length > 0)
                     {
-                        hashCode = fieldArray.GetValue(fieldArray.GetLowerBound(0)).GetHashCode();
+                        object firstElement = fieldArray.GetValue(fieldArray.GetLowerBound(0));
+                        hashCode = firstElement != null ? firstElement.GetHashCode() : 0;
                     }
                 }
                 else
