@@ -45,8 +45,11 @@ namespace CYRIVO.DataGate.Client.DatabaseLabel
             internal string sv100_name;
             public override bool Equals(object obj)
             {
-                // Casting to this struct throws for null or for any other type, instead of
-                // returning false.
+                // Null or any other type is not equal to this struct.
+                if (!(obj is ServerInfo100))
+                {
+                    return false;
+                }
                 return Equals((ServerInfo100)obj);
             }
 
