@@ -60,6 +60,7 @@ namespace CYRIVO.DataGate.Client {
 				catch {
 					// Resets the cache to null so a partly filled list is never returned, and the
 					// next read starts the enumeration over.
+					DisposeCache();
 					m_itemList = null;
 					throw;
 				}
@@ -372,6 +373,7 @@ namespace CYRIVO.DataGate.Client {
 			while (GetAdgObjectType(reader, out type)) {
 
 				IAdgObject confirmedObj = null;
+				IAdgObject createdObj = null;
 				switch (type) {
 
 					case AdgObjectTypes.File: {
@@ -383,6 +385,7 @@ namespace CYRIVO.DataGate.Client {
 						}
 						else {
 							IFileObject obj = AdgFactory.NewFile(cnn, libraryName);
+							createdObj = obj;
 							// An object counts only when it was read and its subtype is known.
 							if ((obj as IXmlObjectStreamer).ReadXmlInternal(reader, null, ctx) &&
 								obj.AdgSubType != AdgSubTypes.Unknown)
@@ -398,6 +401,7 @@ namespace CYRIVO.DataGate.Client {
 						}
 						else {
 							IDataArea obj = AdgFactory.NewDataArea(cnn, libraryName);
+							createdObj = obj;
 							if ((obj as IXmlObjectStreamer).ReadXmlInternal(reader, null, ctx) &&
 								obj.AdgSubType != AdgSubTypes.Unknown)
 								confirmedObj = obj;
@@ -412,6 +416,7 @@ namespace CYRIVO.DataGate.Client {
 						}
 						else {
 							IDirectory obj = AdgFactory.NewDirectory(cnn, libraryName);
+							createdObj = obj;
 							if ((obj as IXmlObjectStreamer).ReadXmlInternal(reader, null, ctx))
 								confirmedObj = obj;
 						}
@@ -427,8 +432,10 @@ namespace CYRIVO.DataGate.Client {
 
 				// Objects are cached only when RetainObjectTree is set; unconfirmed objects are
 				// never added.
-				if (ctx.IsSet(XmlOptions.RetainObjectTree))
-					if (confirmedObj != null) AddListItem(confirmedObj);
+				if (ctx.IsSet(XmlOptions.RetainObjectTree) && confirmedObj != null)
+					AddListItem(confirmedObj);
+				else if (createdObj != null)
+					createdObj.Dispose();
 			}
 
 			ctx.InfoDbg(this.HelpedObject, XmlInfoMsgType.EndReadDirContent);
