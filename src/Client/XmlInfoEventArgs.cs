@@ -60,9 +60,12 @@ namespace CYRIVO.DataGate.Client
                 if (args != null)
                     newArgs = new XmlInfoEventArgs(args.Type, args.Message, args.Exception) { Cancel = args.Cancel };
 
-                // Cancel is only copied into the new args object. Whatever the handler sets there
-                // is not passed back to the caller's XmlCancelEventArgs.
+                // Cancel is copied into the new args object, and whatever the handler sets there
+                // is passed back to the caller's XmlCancelEventArgs.
                 m_hndlr.Invoke(sender, newArgs);
+
+                if (args != null)
+                    args.Cancel = newArgs.Cancel;
             }
         }
 
