@@ -39,7 +39,9 @@ namespace CYRIVO.DataGate.Common {
 				{ TraceSink.SystemTrace.ToString(), String.Empty }
 			};
 			foreach (System.Xml.XmlNode item in items) {
-				// Every child needs the key attribute; without it this throws a
+				if (item.NodeType != System.Xml.XmlNodeType.Element)
+					continue;
+				// Every element child needs the key attribute; without it this throws a
 				// NullReferenceException. The value attribute may be absent.
 				string nm = item.Attributes[m_keyName].Value;
 				string val = item.Attributes[m_valName]?.Value;
@@ -240,10 +242,16 @@ namespace CYRIVO.DataGate.Common {
 	internal class TraceWriterMux : ITraceWriter {
 		readonly ITraceWriter[] m_writers;
 		
+		static void CloseAll(ArrayList list) {
+			foreach (var w in list)
+				(w as TextWriterTrace)?.Close();
+		}
+
 		static void GetWriter(ArrayList writers,TraceSink id, string[] parms) {
 			// Writers are built into a separate list before AddRange, so if a constructor throws,
 			// no partial set from this sink is added.
 			var tmp = new ArrayList();
+			try {
 			switch (id) {
 			case TraceSink.CSVTextWriter:
 				foreach (var p in parms)
@@ -263,6 +271,11 @@ namespace CYRIVO.DataGate.Common {
 			case TraceSink.SystemTrace:
 				tmp.Add(new TrcTextTrace(id));
 				break;
+			}
+			} catch {
+				CloseAll(tmp);
+				CloseAll(writers);
+				throw;
 			}
 			writers.AddRange(tmp);
 		}
