@@ -190,7 +190,7 @@ namespace CYRIVO.DataGate.Common
          if (DecScale(decnum) > cDecimalsAvail)
             throw new ArgumentException("scale of decnum too big");
 
-         char[] chars1 = DecDigits(decnum);
+         char[] chars1 = (new String(DecDigits(decnum)) + new String('0', cDecimalsAvail - DecScale(decnum))).ToCharArray();
          int precision = cIntegralsAvail + cDecimalsAvail;                        // precision of the number overall
          if (chars1.Length > precision)
             throw new ArgumentException("precision of decnum too big");
@@ -228,7 +228,7 @@ namespace CYRIVO.DataGate.Common
          if (DecScale(decnum) > cDecimalsAvail)
             throw new ArgumentException("decnum scale too big for packed");
 
-         char[] chars = DecDigits(decnum);
+         char[] chars = (new String(DecDigits(decnum)) + new String('0', cDecimalsAvail - DecScale(decnum))).ToCharArray();
          if (chars.Length > precision)
             throw new ArgumentException("decnum precision too big for packed");
          
