@@ -1,6 +1,7 @@
 namespace CYRIVO.DataGate.Common
 {
   using System;
+  using System.Linq;
   using System.Xml;
 
   /// <summary>
@@ -55,9 +56,12 @@ namespace CYRIVO.DataGate.Common
           if (Element == null)
             return DerivedType.NOT;
 
-          // Only the first child of the derivation element decides the kind, and it must be an
-          // element: a non-element first child makes the cast yield null and throws here.
-          switch ((Element.FirstChild as XmlElement).LocalName)
+          // Only the first element child of the derivation element decides the kind; without
+          // one this reports NOT.
+          XmlElement firstChild = Element.ChildNodes.OfType<XmlElement>().FirstOrDefault();
+          if (firstChild == null)
+            return DerivedType.NOT;
+          switch (firstChild.LocalName)
           {
             case "copy"   : m_type = DerivedType.COPY; break;
             case "substr" : m_type = DerivedType.SUBSTR; break;
