@@ -348,6 +348,7 @@ internal class Expression : IDisposable {
 					return;
 				}
 			}
+			else bothConst = true;
 		}
 	}
 
@@ -730,7 +731,7 @@ internal class Expression : IDisposable {
 			}
 			// The base reader is read only when nothing came from the queue or more input remains.
 			if ( ctRead == 0 || base.Peek() != -1 ) {
-				if ( count > 0 ) ctRead += base.ReadBlock(buffer, index, count);
+				if ( count > 0 ) ctRead += base.Read(buffer, index, count);
 			}
 
 			return ctRead;
