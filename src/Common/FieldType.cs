@@ -420,9 +420,9 @@ namespace CYRIVO.DataGate.Common {
 
 			switch (DataType) {
 				case DataTypes.DBCS:
-					// Parses "dbcsSubType", which ToColumn writes as the enum name. int.Parse
+					// Parses "subType", which ToColumn writes as the numeric enum value. int.Parse
 					// fails on a name, so this must agree with whichever key holds the number.
-					Dbcs = ParseIntEnum<DbcsFormat, int>(col, "dbcsSubType", int.Parse);
+					Dbcs = ParseIntEnum<DbcsFormat, int>(col, "subType", int.Parse);
 					ByteLength = col.MaxLength;
 					break;
 				case DataTypes.Unicode:
