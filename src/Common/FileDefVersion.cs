@@ -21,7 +21,7 @@ namespace CYRIVO.DataGate.Common
         /// </summary>
         public bool doSqlStatement
         {
-            get { return Version.Major > 1 || Version.Minor > 0 || Version.Build >= 3; }
+            get { return Version.Major > 1 || (Version.Major == 1 && (Version.Minor > 0 || Version.Build >= 3)); }
         }
 
         /// <summary>
