@@ -164,6 +164,7 @@ namespace CYRIVO.DataGate.Common {
 			ResolveEventHandler reh =
 				new ResolveEventHandler(typeResolver.ResolveNestedTypes);
 			currDomain.TypeResolve += reh;
+			try {
 
 			// create the parent's type
 			TypeBuilder dataSetTB = m_mb.DefineType(typeName,
@@ -204,12 +205,11 @@ namespace CYRIVO.DataGate.Common {
 				NestedTypeResolver.CreateNestedType(m_nestedTypes.Pop() as TypeBuilder);
 			}
 
-			// done with the type resolver
-			currDomain.TypeResolve -= reh;
-
-			// The handler is removed only on the normal path; if generation throws earlier, the
-			// resolver stays attached to the AppDomain.
 			return dataSetType;
+			} finally {
+				// done with the type resolver; removed on every path, including when generation throws
+				currDomain.TypeResolve -= reh;
+			}
 		}
 
 		/// <summary>
@@ -640,7 +640,9 @@ namespace CYRIVO.DataGate.Common {
 				// args.Name is matched against the keys the builders were pushed with: a table's
 				// format name or "<TableName>_key". The assembly is returned even when no entry
 				// matched.
-				CreateNestedType(m_nestedTypes[args.Name] as TypeBuilder);
+				TypeBuilder tb = m_nestedTypes[args.Name] as TypeBuilder;
+				if (tb != null)
+					CreateNestedType(tb);
 				m_nestedTypes.Remove(args.Name);
 				return m_mb.Assembly;
 			}
