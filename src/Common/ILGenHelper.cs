@@ -63,7 +63,7 @@ namespace CYRIVO.DataGate.Common
   public void Conv_i4() { Impl.Emit(OpCodes.Conv_I4); }
   public void Conv_i8() { Impl.Emit(OpCodes.Conv_I8); }
   public void Dup() { Impl.Emit(OpCodes.Dup); }
-  public void Ldarg(int iArg) { Impl.Emit(OpCodes.Ldarg, iArg); }
+  public void Ldarg(int iArg) { Impl.Emit(OpCodes.Ldarg, unchecked((short)iArg)); }
   public void Ldarg_0() { Impl.Emit(OpCodes.Ldarg_0); }
   public void Ldarg_1() { Impl.Emit(OpCodes.Ldarg_1); }
   public void Ldarg_2() { Impl.Emit(OpCodes.Ldarg_2); }
