@@ -29,7 +29,7 @@ namespace CYRIVO.DataGate.Common {
                 throw new ArgumentNullException("indicators");
             }
             // With no expression the field always prints.
-            if (m_expressionString == null) {
+            if (string.IsNullOrWhiteSpace(m_expressionString)) {
                 return true;
             }
             string[] orClauses = m_expressionString.Split('|');
@@ -41,7 +41,8 @@ namespace CYRIVO.DataGate.Common {
                 var andClauses = orLine.Trim().Split('&');
                 foreach (var rawIndText in andClauses) {
                     string indText = rawIndText.Trim();
-                    // An empty term, such as from "1 &", throws ArgumentOutOfRangeException here.
+                    // An empty term, such as from "1 &", is skipped.
+                    if (indText.Length == 0) continue;
                     string identifier = indText.Substring(0, 1).ToUpperInvariant();
                     bool negate = "!".Equals(identifier, StringComparison.Ordinal) || "N".Equals(identifier, StringComparison.Ordinal);
                     if (negate) {
