@@ -40,11 +40,12 @@ namespace CYRIVO.DataGate.Common {
 			return m_inner.CreateInstance( context, propertyValues );
 		}
 		/// <summary>
-		/// Equality and hash code follow the inner converter, so a wrapper and its inner converter
+		/// Equality and hash code follow the inner converter, so two wrappers of equal inner converters
 		/// compare as equal.
 		/// </summary>
 		public override bool Equals( object obj ) {
-			return m_inner.Equals( obj );
+			InvariateCultureTypeConverter other = obj as InvariateCultureTypeConverter;
+			return other != null && m_inner.Equals( other.m_inner );
 		}
 		public override bool GetCreateInstanceSupported( ITypeDescriptorContext context ) {
 			return m_inner.GetCreateInstanceSupported( context );
