@@ -95,8 +95,8 @@ namespace CYRIVO.DataGate.Common {
         private static string AsSeparatedValuesImpl(IEnumerable<string> This, string separator, bool compress) {
             bool hasTrailingSeparator = false;
             return This.Aggregate(new StringBuilder(), (sb, t) => {
-                // Reset for every item so the final state reflects only the last item appended.
-                hasTrailingSeparator = false;
+                // Anything already appended ends with a separator, so the state carries over skipped items.
+                hasTrailingSeparator = sb.Length > 0;
                 if (t.Any()) {
 					sb.Append(t);
                     sb.Append(separator);
