@@ -40,7 +40,8 @@ namespace CYRIVO.DataGate.Common {
             Stream sSchema = GetSchemaStream(ResourceName(shortName));
             var xmlReaderSettings = new XmlReaderSettings {
                 XmlResolver = null,
-                DtdProcessing = DtdProcessing.Prohibit
+                DtdProcessing = DtdProcessing.Prohibit,
+                CloseInput = true
             };
             using (XmlReader r = XmlReader.Create(sSchema, xmlReaderSettings))
                 return XmlSchema.Read(r, SchemaError);
