@@ -9,10 +9,11 @@ namespace CYRIVO.DataGate.DataLink {
 	class AsyncResult : IAsyncResult {
 		private readonly Func<WaitHandle> m_getHandle;
 		private static AsyncResult s_setHandle;
+		private static readonly ManualResetEvent s_setEvent = new ManualResetEvent (true);
 		public static AsyncResult CompletedResult {
-			// Lazy creation is not locked, so concurrent first calls may each build an
-			// already-signalled event.
-			get { return s_setHandle ?? (s_setHandle = new AsyncResult (() => new ManualResetEvent (true))); }
+			// Lazy creation is not locked, so concurrent first calls may each build a
+			// result around the shared already-signalled event.
+			get { return s_setHandle ?? (s_setHandle = new AsyncResult (() => s_setEvent)); }
 		}
 
 		public AsyncResult (Func<WaitHandle> getHandle) {
