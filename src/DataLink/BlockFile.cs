@@ -373,8 +373,14 @@ namespace CYRIVO.DataGate.DataLink
 		{
 			lock(Recs)
 			{
-				AccessFile.ReadSequential(xw, ds, mode, lockReq);
-				Recs.Invalidate();
+				try
+				{
+					AccessFile.ReadSequential(xw, ds, mode, lockReq);
+				}
+				finally
+				{
+					Recs.Invalidate();
+				}
 			}
 		}
 		public virtual void ReadSequentialEqual(AdgDataSet ds, ReadEqualMode mode, LockRequest lockReq, AdgKeyTable keyTable)
