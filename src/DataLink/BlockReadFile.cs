@@ -217,7 +217,7 @@ namespace CYRIVO.DataGate.DataLink {
 			curKey.KeyPartCount = m_keyInfo.KeyPartCount(Recs.CurrentFormatIndex);
 
 			// If there is a format-all request and the current record has different format, check the common factors
-			if (FormatRequested == -1 || Recs.CurrentFormatIndex != iKeyFormat) {
+			if (FormatRequested == -1 && Recs.CurrentFormatIndex != iKeyFormat) {
 				// We shall check only common key parts in this condition
 				cKeyParts = Math.Min(cKeyParts, m_keyInfo.CommonKeyPartCount);
 			}
