@@ -103,8 +103,8 @@ namespace CYRIVO.DataGate.DataLink {
 			PutNum(s, ByteOrderer.ByteLengths.Short);
 		}
 		public override Int32 GetShort() {
-            // The 2-byte result is not narrowed to Int16, so FF FE comes back as 65534, not -2.
-            return (Int32)GetNum(ByteOrderer.ByteLengths.Short);
+            // The 2-byte result is narrowed to Int16, so FF FE comes back as -2, not 65534.
+            return (Int16)GetNum(ByteOrderer.ByteLengths.Short);
 		}
 		public override Int32 GetShort(byte[] b, int offset) {
 			// Precedence makes the Int16 cast apply only to the high part: FF FE gives -256 + 254
