@@ -408,8 +408,8 @@ namespace CYRIVO.DataGate.DataLink
 
         /// <summary>
         /// Calls sipper with chunk sizes no larger than what is left in the current packet, pulling
-        /// new packets as needed. The loop stops only when count bytes are taken, so sipper must
-        /// return a positive count.
+        /// new packets as needed. The loop stops when count bytes are taken or at end of data, so
+        /// sipper must return a positive count.
         /// </summary>
         int DrawFromStream(int count, Func<int, int> sipper)
         {
@@ -417,6 +417,8 @@ namespace CYRIVO.DataGate.DataLink
             while (count > bytesCopiedIntoBuffer)
             {
                 int readCount = CurrentInputCopyCount(count);
+                if (readCount == EOFFLAG)
+                    return bytesCopiedIntoBuffer > 0 ? bytesCopiedIntoBuffer : EOFFLAG;
 
                 // Copies the smallest of the Current buffer.
                 readCount = Math.Min(readCount, count - bytesCopiedIntoBuffer);
@@ -541,7 +543,7 @@ namespace CYRIVO.DataGate.DataLink
                 {
                     copyCount = CurrentOutputCopyCount(len);
                 }
-                catch (EndStreamModeException)
+                catch (System.IO.EndOfStreamException)
                 {
                     // Break if the Channel is out of Stream mode.
                     break;
