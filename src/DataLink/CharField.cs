@@ -108,7 +108,7 @@ namespace CYRIVO.DataGate.DataLink
 		internal virtual void FromChars( byte[] aBytes, char[] val, IDataLinkProps dl )
 		{
 			Encoder enc = dl.Translator.Encoder;
-			int origCharLen = val.Length;
+			int origCharLen = Math.Min( val.Length, Length );
 			int offset = Locator.DataOffset;
 			// Characters are dropped from the end until their encoding fits the field's byte
 			// length.
