@@ -126,15 +126,15 @@ namespace CYRIVO.DataGate.DataLink
 		/// Chooses the translator: UTF-16 servers get a Ucs2Translator, unless one is already in
 		/// place. Otherwise a translator is built only when the peer code page is unknown (0) or
 		/// has changed. It is table-driven when the client and peer code pages differ and
-		/// TextEncoding isn't an AltEncoding. That test uses the previous PeerCodePageID, because
-		/// the new one is stored only at the end.
+		/// TextEncoding isn't an AltEncoding. That test uses the new serverCodePageID, because
+		/// PeerCodePageID is stored only at the end.
 		/// </summary>
 		internal		void		ResetCharlator		( int serverCodePageID, byte[] serverToClientTbl, byte[] clientToServerTbl )
 		{	if	( serverCodePageID == Encoding.Unicode.CodePage  &&  ( Translator == null || Translator is Ucs2Translator == false ) )
 			{	Translator	= new Ucs2Translator ( this );
 			}
 			else if	( PeerCodePageID == 0 || serverCodePageID != PeerCodePageID )
-			{	if	( CodePageID != PeerCodePageID  &&  ! ( TextEncoding is CYRIVO.DataGate.DataLink.Text.AltEncoding ) )
+			{	if	( CodePageID != serverCodePageID  &&  ! ( TextEncoding is CYRIVO.DataGate.DataLink.Text.AltEncoding ) )
 				{	Translator = new TrueCharTranslator( this, TextEncoding, serverToClientTbl, clientToServerTbl );
 				}
 				else
