@@ -44,6 +44,8 @@ namespace CYRIVO.DataGate.Client.Tests
         [Fact]
         public void A_connection_opens_on_its_database_closes_and_opens_again()
         {
+            var callers = new SynchronizationContext();
+            SynchronizationContext.SetSynchronizationContext(callers);
             var cn = new AdgConnection(m_server.Profile("OPENDB"));
             Assert.Equal(ConnectionState.Closed, cn.State);
             cn.Open();
@@ -54,6 +56,9 @@ namespace CYRIVO.DataGate.Client.Tests
             cn.Open();
             Assert.Equal("OPENDB", cn.GetDatabaseAttributes().Database);
             cn.Dispose();
+            // The calls leave the caller's synchronization context as they found it.
+            Assert.Same(callers, SynchronizationContext.Current);
+            SynchronizationContext.SetSynchronizationContext(null);
         }
 
         [Fact]

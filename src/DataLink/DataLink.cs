@@ -723,10 +723,9 @@ namespace CYRIVO.DataGate.DataLink
                 // something is wrong if caller already had this link's context in place
                 Context ctx = new Context(m_parent);
 
-                // Keeps whatever context the caller had only if it is one of these Context
-                // objects. Any other caller context becomes null and is not restored on Dispose.
-                m_callerContext = SynchronizationContext.Current as Context;
-                if (m_callerContext != null && m_callerContext.Equals(ctx))
+                // Keeps whatever context the caller had, of any kind, so Dispose can restore it.
+                m_callerContext = SynchronizationContext.Current;
+                if (m_callerContext != null && ctx.Equals(m_callerContext))
                 {
                     // Clearing the parent makes Dispose skip restoring a context, because none was
                     // installed.
