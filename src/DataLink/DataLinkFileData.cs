@@ -50,10 +50,10 @@ namespace CYRIVO.DataGate.DataLink
 
         /// <summary>
         /// Takes the link's monitor only while the guard is built. The guard object then carries
-        /// the protection for the caller's using block. When disposed, m_dl is null, and lock(null)
-        /// throws ArgumentNullException rather than ObjectDisposedException.
+        /// the protection for the caller's using block. When disposed, the DataLink accessor
+        /// throws ObjectDisposedException.
         /// </summary>
-        protected IDisposable Lock { get { lock (this.m_dl) { return new SyncGuard<DataLink>(this.DataLink); } } }
+        protected IDisposable Lock { get { ClientDataLink dl = this.DataLink; lock (dl) { return new SyncGuard<DataLink>(dl); } } }
 
         protected abstract void Dispose(Boolean bIsDisposing);
 
