@@ -228,7 +228,8 @@ namespace CYRIVO.DataGate.DataLink {
 					Prepare();
 					DataLinkSource dataLinkSource = Connection.SourceProvider as DataLinkSource;
 					dataLinkSource.CurrentDataLink.CallOutParms (MsgID.SetObjectText
-						, dl => { WriteObjectTypeAndPath (dl); TextWrap.Put (dl, value); m_text=value; });
+						, dl => { WriteObjectTypeAndPath (dl); TextWrap.Put (dl, value); });
+					m_text=value;
 				} finally { Complete(); }
 			}
 		}
