@@ -51,7 +51,7 @@ namespace CYRIVO.DataGate.DataLink
             int actualSize = Math.Min(m_size, Value.Length);
             dataLink.PutChars(Value, 0, actualSize, false);
             for (int i = actualSize; i < m_size; i++)
-                dataLink.PutChar('\0', (actualSize + 1) == m_size);
+                dataLink.PutChar('\0', (i + 1) == m_size);
         }
 
         internal char[] Value { get; set; }
