@@ -484,7 +484,7 @@ namespace CYRIVO.DataGate.DataLink
                         });
 
                 string to = targetDir;
-                if (!to.EndsWith("/", StringComparison.Ordinal))
+                if (!to.EndsWith("/", StringComparison.Ordinal) && !newName.StartsWith("/", StringComparison.Ordinal))
                     to += "/";
 
                 to += newName;
