@@ -32,6 +32,8 @@ namespace CYRIVO.DataGate.DataLink
                 foreach (string c4EvalElement in andComponents)
                 {
                     string ourC4EvalElement = c4EvalElement.Trim();
+                    if (ourC4EvalElement.Length == 0)
+                        continue;
                     string firstChar = ourC4EvalElement.Substring(0,1).ToUpper();
                     bool shouldBeOff = (firstChar == "!" || firstChar == "N");
 
@@ -52,7 +54,12 @@ namespace CYRIVO.DataGate.DataLink
 							break;
 						}
                     }
-                    catch { /* safe to ignore */}
+                    catch
+                    {
+                        /* an unparsable or out-of-range term never matches */
+                        matchesCurrentOrComponent = false;
+                        break;
+                    }
                 }
                 if (matchesCurrentOrComponent)  // all components in this orComponent match
                     return true;
