@@ -101,6 +101,7 @@ namespace CYRIVO.DataGate.Client.Tests
                     Assert.Equal(3, m.ActiveRecords);
                     Assert.Equal(2, m.DeletedRecords);
                     m.Clear();
+                    Assert.Equal(0, m.ActiveRecords);
                 }
                 Assert.Equal(0, Active(cn, "/MBRS/CUST/SECOND"));
             }

@@ -90,10 +90,10 @@ namespace CYRIVO.DataGate.DataLink {
              (DataLink dlink) => {
                PathWrap.Put(dlink, m_pathname);
                DgStringWrap.Put(dlink, val);
-               // The cache is updated inside the request writer. If attributes were not yet
-               // retrieved, the next read fetches them and overwrites this value.
-               m_extension = val;
              }, null);
+          // The cache is updated once the server has taken the value. If attributes were not
+          // yet retrieved, the next read fetches them and overwrites this value.
+          m_extension = val;
         }
 
         finally {
@@ -142,6 +142,7 @@ namespace CYRIVO.DataGate.DataLink {
         var path = new PathWrap(m_pathname);
         var dl = (Connection.SourceProvider as DataLinkSource).CurrentDataLink;
         dl.CallOutParms(MsgID.ClearMember, path.Write, null);
+        m_memberAttributesRetrieved = false;
       }
 
       finally {
