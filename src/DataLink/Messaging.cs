@@ -122,9 +122,9 @@ namespace CYRIVO.DataGate.DataLink {
                         : new DoubleField(fieldAttr.valOffset, oStatus); break;
                     case DataTypes.Integer: dlfConverter = fieldAttr.fieldType.ByteLength < 4 ? (AdgField) new ShortField(fieldAttr.valOffset, oStatus)
                         : new IntField(fieldAttr.valOffset, oStatus); break;
-                    // This tests the date format on fieldAttr.fieldType but passes fType's format,
-                    // and the two can differ for Print fields.
-                    case DataTypes.Date:    dlfConverter = fieldAttr.fieldType.DateTime != DateTimeFormat.JUL ? (AdgField) new DateField(fieldAttr.valOffset, fType.DateTime, oStatus)
+                    // This tests the date format on fType and passes fType's format, so Print
+                    // fields use the print attributes' format.
+                    case DataTypes.Date:    dlfConverter = fType.DateTime != DateTimeFormat.JUL ? (AdgField) new DateField(fieldAttr.valOffset, fType.DateTime, oStatus)
                                                 : new JulianDateField(fieldAttr.valOffset, oStatus); break;
                     case DataTypes.Time:    dlfConverter = new TimeField(fieldAttr.valOffset, fType.DateTime, oStatus); break;
                     case DataTypes.Timestamp: dlfConverter = new TimestampField(fieldAttr.valOffset, oStatus); break;
