@@ -48,7 +48,7 @@ namespace CYRIVO.DataGate.DataLink
                 dec.GetChars(ucsBytes, 0, ucsBytes.Length, ucsChars, 0);
                 byte[] hostBytes = new byte[enc.GetByteCount(ucsChars, 0, ucsChars.Length, true)];
                 enc.GetBytes(ucsChars, 0, ucsChars.Length, hostBytes, 0, true);
-                for (int i = 0; i < ucsBytes.Length; i++)
+                for (int i = 0; i < Math.Min(ucsBytes.Length, hostBytes.Length); i++)
                 {
                     char[] hexDigits = hostBytes[i].ToString("X2", CultureInfo.InvariantCulture).ToCharArray();
                     aValChars[i * 2 + 2] = hexDigits[0];
