@@ -246,11 +246,12 @@ namespace CYRIVO.DataGate.DataLink
 			//     need to find it in the ARR FldAttrs...
 
 			int pos = 0;
-			// The name search resumes after the previous match, so key fields are expected in the
-			// same order as in Record.Fields. Names compare case-insensitively.
-			for (int f = 0; f < attr.Key.Fields.Length; )
+			// The name search starts again at the first record field for each key field, so key
+			// fields may come in any order. Names compare case-insensitively.
+			for (int f = 0; f < numKeyFields; )
 			{
 				string fieldName = attr.Key.Fields[f].name;
+				pos = 0;
 
 				// Lets find the field location in that one we are about to send
 				for (; !fieldName.Equals(attr.Record.Fields[pos].name, StringComparison.OrdinalIgnoreCase); pos++);
@@ -260,7 +261,7 @@ namespace CYRIVO.DataGate.DataLink
 
 				// Let's step pass the repetative data
 				f++;
-				// This step keeps the next search from matching the same record field again.
+				// This step moves past the matched record field.
 				pos++;
 			}
 
