@@ -585,7 +585,7 @@ namespace CYRIVO.DataGate.DataLink
         case System.Drawing.Printing.Duplex.Vertical:
           return PrintDuplex.Vertical;
         default:
-          return PrintDuplex.Horizontal;
+          return PrintDuplex.Simplex;
       }
     }
   }
