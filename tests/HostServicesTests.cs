@@ -97,6 +97,14 @@ namespace CYRIVO.DataGate.Client.Tests
         }
 
         [Fact]
+        public void AStructureHoldsSeveralStructures()
+        {
+            // Each member added is checked for circularity against the structure's nesting.
+            StructureType Inner(string name) => new StructureType(name, 0, new object[] { new ProgParmType(name + "1", 0, FieldType.NewChar(3)) });
+            Assert.Null(Record.Exception(() => new StructureType("OUTER", 0, new object[] { Inner("A"), Inner("B") })));
+        }
+
+        [Fact]
         public void HostedProgramComputesItsOutputParameters()
         {
             using (var cn = m_server.Open())

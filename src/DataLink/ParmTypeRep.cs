@@ -730,6 +730,7 @@ namespace CYRIVO.DataGate.DataLink
             {
                 set
                 {
+                    m_byteLen = 0;
                     foreach (var mbr in GetMembers())
                     {
                         mbr.DataLink = value;
@@ -737,8 +738,8 @@ namespace CYRIVO.DataGate.DataLink
                         // assigned, because member byte lengths such as Char and Zoned depend on
                         // the link. Until then IntegralByteLength is 0.
                         m_mbrOffs[mbr.name] = m_byteLen;
-                        // m_byteLen is never reset before this loop, so each further assignment
-                        // adds to the earlier total and the earlier offsets.
+                        // m_byteLen is reset before this loop, so each further assignment
+                        // recomputes the total and the offsets from the start.
                         m_byteLen += mbr.DataByteLength;
                     }
                 }
@@ -818,7 +819,7 @@ namespace CYRIVO.DataGate.DataLink
                 if (other.adgType == DataTypes.Structured)
                 {
                     if (other == this) return true;
-                    foreach (ParmTypeRep mbr in m_mbrs)
+                    foreach (ParmTypeRep mbr in other.GetMembers())
                         if (thisIsAMemberOf(mbr))
                             return true;
                 }
