@@ -118,11 +118,16 @@ namespace CYRIVO.DataGate.DataLink
 				return base.EndRead(asyncResult);
 
 			int result = ((ReadAsyncResult)asyncResult).Result;
-			if (m_helper == null && m_buffer.Length - m_buffer.Position < 1)	// helper has been exhausted and there's no more data?
-			{
-				m_buffer.Dispose();		// kill the stream
-				m_buffer = null;
-			}
+			var	buf = m_buffer;
+			if (buf != null)
+				lock (buf)
+				{
+					if (m_helper == null && buf.Length - buf.Position < 1)	// helper has been exhausted and there's no more data?
+					{
+						m_buffer = null;
+						buf.Dispose();		// kill the stream
+					}
+				}
 			return result;
 		}
 
