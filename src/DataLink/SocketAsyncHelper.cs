@@ -184,6 +184,7 @@ namespace CYRIVO.DataGate.DataLink
 				finally
 				{
 					Interlocked.Decrement(ref m_ops);
+					saeaPool.Return(ref saea);
 				}
 			}
 			else
@@ -224,8 +225,11 @@ namespace CYRIVO.DataGate.DataLink
 
 					// socket channel may have been shut down?
 				}
-				catch (System.InvalidOperationException)	// absorb these exceptions
+				catch (System.InvalidOperationException ex)	// report these exceptions
 				{
+					Interlocked.Decrement(ref m_ops);
+					user.IOFailure(this, new MsgPacketEventArgs(newMP, 0, ex));
+					saeaPool.Return(ref saea);
 				}
 			}
 			finally
@@ -239,6 +243,7 @@ namespace CYRIVO.DataGate.DataLink
 		public bool Exhausted	{ get { return Interlocked.CompareExchange(ref m_ops, 0, 0) == 0; } }
 		public void Dispose()
 		{
+			saeaPool.Dispose();
 		}
 	}
 }
