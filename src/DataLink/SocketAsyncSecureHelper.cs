@@ -167,8 +167,11 @@ namespace CYRIVO.DataGate.DataLink {
 					catch (Exception ex) {
 						// With nothing queued there is nobody to notify, so the failure surfaces
 						// through the task.
-						if (!m_waitingForAuth.Any()) throw; // blow like all the OTHER Async failure modes
-						MsgPacket mpFirst = m_waitingForAuth.First().m_waiter;
+						MsgPacket mpFirst;
+						lock (m_authenticationCycleLock) {
+							if (!m_waitingForAuth.Any()) throw; // blow like all the OTHER Async failure modes
+							mpFirst = m_waitingForAuth.First().m_waiter;
+						}
 						User.IOFailure(this, new MsgPacketEventArgs(mpFirst, 0, ex)); // Pump to UI
 						return;
 					}
