@@ -68,7 +68,7 @@ namespace CYRIVO.DataGate.DataLink
 
             RegexOptions options = RegexOptions.None;
 
-            Regex regex = new Regex( @"([A-Za-z][_a-zA-Z0-9]*)[=]{1}(#(?:[0-9A-Fa-f]{2})+|[_a-zA-Z0-9][ _a-zA-Z0-9]+|""(?:[^""\\]|\\[,=\+<>#;\\""]|\\[0-9A-Fa-f]{2})*"")(,|\+|)", options );
+            Regex regex = new Regex( @"([A-Za-z][_a-zA-Z0-9]*)[=]{1}(#(?:[0-9A-Fa-f]{2})+|[_a-zA-Z0-9][ _a-zA-Z0-9.\-]+|""(?:[^""\\]|\\[,=\+<>#;\\""]|\\[0-9A-Fa-f]{2})*"")(,|\+|)", options );
 
             var matches = regex.Matches(input_p);
             List<KeyValuePair<string, string>> current = null;
