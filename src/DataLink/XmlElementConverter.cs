@@ -181,7 +181,10 @@ internal abstract class XmlElementConverter : Serializeable {
 		XmlNodeList nl = Element.SelectNodes("text()");
 		if (nl.Count < 1)
 			return String.Empty;
-		return nl[0].Value;
+		string ret = String.Empty;
+		foreach (XmlNode n in nl)
+			ret += n.Value;
+		return ret;
 	}
 
 	/// <summary>
