@@ -125,9 +125,13 @@ namespace CYRIVO.DataGate.Providers
         public Stream MakeDecoder(Stream istream)
         {
             var iv = new byte[m_algo.BlockSize / 8];
-            // A single Read may return fewer bytes than the IV length, and the count is not
-            // checked.
-            istream.Read(iv, 0, iv.Length);
+            // A single Read may return fewer bytes than the IV length, so read until it is full.
+            for (int read = 0; read < iv.Length;)
+            {
+                int n = istream.Read(iv, read, iv.Length - read);
+                if (n <= 0) { throw new EndOfStreamException(); }
+                read += n;
+            }
 
             var decryptor = m_algo.CreateDecryptor(m_algo.Key, iv);
             var cs = new DisposingCryptoStream(istream, decryptor, CryptoStreamMode.Read);
@@ -137,8 +141,8 @@ namespace CYRIVO.DataGate.Providers
                     var nonceBytesLength = reader.ReadInt32();
                     // A length outside 0..255 means corrupt data or the wrong key.
                     if (0 > nonceBytesLength || nonceBytesLength > MaxNonceSize) { throw new InvalidDataException("nonce too big"); }
-                    var nonceBytes = new byte[nonceBytesLength];
-                    reader.Read(nonceBytes, 0, nonceBytes.Length);
+                    var nonceBytes = reader.ReadBytes(nonceBytesLength);
+                    if (nonceBytes.Length != nonceBytesLength) { throw new EndOfStreamException(); }
                     var nonce = new ArraySegment<byte>(nonceBytes);
                     // The nonce provider receives the nonce that was read, so it can check it.
                     m_nonceProvider(CryptoStreamMode.Read, ref nonce);
