@@ -232,6 +232,7 @@ namespace CYRIVO.DataGate.Providers {
 
 			// <printCreateAttr>
 
+			bool isEmpty = reader.IsEmptyElement;
 			reader.ReadStartElement( SchemaID.LocalName , SchemaID.NamespaceURI );
 
 			// <printDevAttr>
@@ -241,6 +242,8 @@ namespace CYRIVO.DataGate.Providers {
 				// The device attributes are assigned only after a complete read, so a failed
 				// nested read leaves DevAttr unchanged.
 				this.DevAttr = pda;
+			}
+			if( !isEmpty ) {
 				// This consumes the closing printCreateAttr tag. PrintDevAttr.ReadXml has already
 				// read past the child's start tag.
 				reader.ReadEndElement();
