@@ -83,8 +83,8 @@ namespace CYRIVO.DataGate.Providers
         public static bool IsAvailable(ProtectedDataDP.Scope scope)
         {
             bool available;
-            // The check and the insert are not atomic, so two threads can both run the probe; both
-            // store the same result.
+            // The check and the insert run under a lock, so the probe runs once per scope.
+            lock (s_availability)
             if (!s_availability.TryGetValue(scope, out available))
             {
                 available = IsAvailableImpl(scope);
