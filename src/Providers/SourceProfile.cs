@@ -759,7 +759,7 @@ namespace CYRIVO.DataGate.Providers
             set
             {
                 CheckReadOnly();
-                m_text = value;
+                m_text = value ?? String.Empty;
             }
         }
 
