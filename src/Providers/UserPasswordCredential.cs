@@ -109,12 +109,16 @@ namespace CYRIVO.DataGate.Providers
 						unProtPos = (int)umem.Position;
 
 						if (IsStarDomainUser == false)
+						{
+							m_password?.Dispose();
 							m_password = reader.ReadSecureString();
+						}
 					}
 
 					Array.Clear(plainBuf, unProtPos, plainBuf.Length - unProtPos);
 
 					m_password.MakeReadOnly();
+					m_secureHash = null;
 				}
 				catch
 				{
@@ -154,6 +158,7 @@ namespace CYRIVO.DataGate.Providers
 				m_password = reader.ReadSecureString();
 
 				m_password.MakeReadOnly();
+				m_secureHash = null;
 			}
 		}
 
@@ -495,6 +500,8 @@ namespace CYRIVO.DataGate.Providers
 		protected override int GetHashCodeInternal()
 		{
 			int hash = 0;
+			if (IsStarDomainUser)
+				return StringComparer.OrdinalIgnoreCase.GetHashCode(STARDOMAIN);
 			using (var mem = new MemoryStream(SecureHash))
 			using (var reader = new BinaryReader(mem))
 			{
