@@ -183,7 +183,7 @@ namespace CYRIVO.DataGate.Providers
 		{
 			using (SourceProfile sp = GetNew())
 			{
-				return sp.ToString();
+				return sp == null ? string.Empty : sp.ToString();
 			}
 		}
 		public bool Equals(UserSerializedSourceProfile obj)	// We are doing this so that we can support the "==" operator for safe serialization.
@@ -303,11 +303,12 @@ namespace CYRIVO.DataGate.Providers
 				context = new System.Runtime.Serialization.StreamingContext(context.State, DatabaseName.GetNewUserProfileDataProtector());
 			using (SourceProfile sp = DatabaseName.Deserialize(GetInfo(m_databaseName), ser, context))
 			{
-				sp.SetDbName(m_databaseName);
+				if (sp != null)
+					sp.SetDbName(m_databaseName);
 				// Whatever transformer the saved instance used, the loaded one always re-encrypts
 				// with the shared default.
 				m_dp = DefaultTransformer;
-				m_spBlob = Serialize(sp, m_dp);
+				m_spBlob = sp == null ? null : Serialize(sp, m_dp);
 			}
 		}
 	}
