@@ -167,7 +167,7 @@ namespace CYRIVO.DataGate.Providers
 					}
 					else
 					{
-						throw new Win32Exception(Marshal.GetLastWin32Error());
+						throw new Win32Exception(hr.ToInt32());
 					}
 				}
 			}
@@ -318,7 +318,7 @@ namespace CYRIVO.DataGate.Providers
 							{
 								byte[] blob = new byte[outSize.ToInt32()];
 								hr = RegQueryValueEx(hkey, name, IntPtr.Zero, ref type, blob, ref outSize);
-								data = Encoding.Default.GetString(blob, 0, blob.Length - 1);
+								data = Encoding.Default.GetString(blob, 0, Math.Max(0, blob.Length - 1));
 							}
 							else
 							{
@@ -348,7 +348,7 @@ namespace CYRIVO.DataGate.Providers
 							IntPtr data = IntPtr.Zero;
 							hr = RegQueryValueEx(hkey, name, IntPtr.Zero, ref type, ref data, ref outSize);
 
-							result = data.ToInt32();
+							result = unchecked((int)data.ToInt64());
 
 							break;
 						}
@@ -485,12 +485,10 @@ namespace CYRIVO.DataGate.Providers
 
 				if (intPtr == IntPtr.Zero && result != IntPtr.Zero && result != new IntPtr(-1))
 				{
-					return new Win32RegistryKey(root, name, result, isWriteable);
+					return new Win32RegistryKey(root, string.IsNullOrEmpty(keyPath) ? name : keyPath + @"\" + name, result, isWriteable);
 				}
 				else
 				{
-					intPtr = new IntPtr(Marshal.GetLastWin32Error());
-
 					if (intPtr.ToInt32() == ERROR_ACCESS_DENIED || intPtr.ToInt32() == ERROR_BAD_IMPERSONATION_LEVEL)
 					{
 						throw new SecurityException("Permission denied.");
@@ -725,7 +723,7 @@ namespace CYRIVO.DataGate.Providers
 			{
 				if (hr != IntPtr.Zero)
 				{
-					throw new Win32Exception(Marshal.GetLastWin32Error());
+					throw new Win32Exception(hr.ToInt32());
 				}
 			}
 
