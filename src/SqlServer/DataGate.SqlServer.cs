@@ -1,7 +1,7 @@
 /*
  * Backs the data gate's file interface with an ADO.NET connection that the caller supplies and
  * keeps owning. The five-argument Open is the only member that acts: it moves the shared
- * connection to another database and builds a command on it, then throws. Record reads, writes,
+ * connection to another database, builds a command on it and moves it back, then throws. Record reads, writes,
  * seeks, locks and most properties throw a dgException with dgENOTIMPL. Only EOF, CurrentFileAttr
  * and CurrentFormatIndex return values, and those come from fields or constants.
  */
@@ -31,8 +31,8 @@ namespace CYRIVO.DataGate.SqlServer {
 		/// </summary>
 		private bool          eof;
 		/// <summary>
-		/// Built by the five-argument Open after the database switch, so it belongs to the
-		/// connection's new database.
+		/// Built by the five-argument Open while the connection is switched to the requested
+		/// database. Released by Dispose.
 		/// </summary>
 		private IDbCommand    command;
 		/// <summary>
@@ -69,9 +69,13 @@ namespace CYRIVO.DataGate.SqlServer {
 		}
 
 		/// <summary>
-		/// The body is empty, so disposal leaves both the command and the connection as they are.
+		/// Disposal releases the command and leaves the connection as it is.
 		/// </summary>
 		protected virtual void Dispose(bool isDisposing) {
+			if (isDisposing && command != null) {
+				command.Dispose();
+				command = null;
+			}
 		}
 
 		public void AddRecord(AdgDataSet ds) {
@@ -212,12 +216,14 @@ namespace CYRIVO.DataGate.SqlServer {
 			// name.
 			PathUtil.SplitName(filePath, out temp1, out temp2);
 
-			// This switch changes the database on the shared connection and stays in effect after
-			// the exception below. Other users of the same connection will then see the new
-			// database.
-			connection.ChangeDatabase(temp1.ToString());
+			// This switch changes the database on the shared connection; the previous database
+			// is restored before the exception below.
+			string previousDatabase = connection.Database;
+			connection.ChangeDatabase(PathUtil.TrimSeparators(temp1.ToString()));
 			// If ChangeDatabase throws, this line is skipped and command keeps its earlier value.
+			if (command != null) command.Dispose();
 			command = connection.CreateCommand();
+			connection.ChangeDatabase(previousDatabase);
 			// Open always ends with this exception, so callers never get a usable open file from
 			// it.
 			throw new dgException(dgErrorNumber.dgENOTIMPL);
