@@ -138,9 +138,10 @@ namespace CYRIVO.DataGate.SqlServer
             var connection = GetConnection();
             // The shared connection may still point at another writer's database, so it is
             // switched before the table is opened.
-            if (!string.Equals(connection.Database, m_sqlName.Database, StringComparison.OrdinalIgnoreCase))
+            var database = PathUtil.TrimSeparators(m_sqlName.Database);
+            if (!string.Equals(connection.Database, database, StringComparison.OrdinalIgnoreCase))
             {
-                connection.ChangeDatabase(m_sqlName.Database);
+                connection.ChangeDatabase(database);
             }
             // The object name is bracket-quoted with each "]" doubled, so "a]b" becomes "[a]]b]".
             // A null object name gives "[]".
