@@ -143,7 +143,7 @@ namespace CYRIVO.DataGate.SqlServer {
 
 			cxn.ChangeDatabase(PathUtil.TrimSeparators(Table.ToString()));
 
-			IDbCommand qry = cxn.CreateCommand();
+			using (IDbCommand qry = cxn.CreateCommand()) {
 			qry.CommandText = "sp_CYRIVO_GetNetAttr";
 			qry.CommandType = CommandType.StoredProcedure;
 
@@ -154,7 +154,7 @@ namespace CYRIVO.DataGate.SqlServer {
 			parm.Value = File.ToString();
 			qry.Parameters.Add(parm);
 
-			IDataReader rs = qry.ExecuteReader();
+			using (IDataReader rs = qry.ExecuteReader()) {
 
 			if (!rs.Read())
 				throw new dgException(dgErrorNumber.dgEqEXECUTION);
@@ -339,6 +339,8 @@ namespace CYRIVO.DataGate.SqlServer {
 			FileAttrs.cMaxKeyVarlenFields = key.aVarlenFields.Length;
 
 			return FileAttrs;
+			}
+			}
 		} // GetFileAttr
 	} // SqlFileAttr
 }
