@@ -333,10 +333,10 @@ namespace CYRIVO.DataGate.Client {
           reader.Skip();
         } else {
           var mbr = AdgFactory.NewMember(HelpedObject.Connection, HelpedObject.m_pathname) as IXmlObjectStreamer;
-          if (mbr.ReadXmlInternal(reader, null, ctxForMbrs)) {
-            if (retained != null) {
-              retained.Add(mbr);
-            }
+          if (mbr.ReadXmlInternal(reader, null, ctxForMbrs) && retained != null) {
+            retained.Add(mbr);
+          } else {
+            ((IDisposable)mbr).Dispose();
           }
         }
       }
