@@ -290,7 +290,8 @@ namespace CYRIVO.DataGate.Client.CopyData
       if (sp == null) return null;
 
       AdgConnection cx = new AdgConnection(sp);
-      cx.Open();
+      try { cx.Open(); }
+      catch { cx.Dispose(); throw; }
       return cx;
     }
 
