@@ -580,8 +580,12 @@ namespace CYRIVO.DataGate.Providers
 				this.TopMargin = XmlConvert.ToInt32( str );
 			}
 			// Attributes have to be read before this call, because it moves the reader past the
-			// start tag. The caller then reads the end tag.
+			// start tag. A non-empty element's end tag is read here too.
+			bool isEmpty = reader.IsEmptyElement;
 			reader.ReadStartElement( PrintDevAttr.ElementName , PrintDevAttr.NamespaceURI );
+			if( !isEmpty ) {
+				reader.ReadEndElement();
+			}
 		}
 
 		/// <summary>
