@@ -1041,8 +1041,8 @@ namespace CYRIVO.DataGate.ADO
       // Keeps only the leading run of letters, digits and whitespace from the @@VERSION-style
       // header, stopping at the first other character such as '-' or '('. For example, "Microsoft
       // SQL Server 2019 (RTM) ..." becomes "Microsoft SQL Server 2019".
-      char[] appellation = versionHeader.TakeWhile(c => char.IsWhiteSpace(c) || char.IsLetterOrDigit(c)).ToArray();
-      info.Append(new string(appellation).Trim());
+      char[] productName = versionHeader.TakeWhile(c => char.IsWhiteSpace(c) || char.IsLetterOrDigit(c)).ToArray();
+      info.Append(new string(productName).Trim());
 
       string edition = Convert.ToString(reader["ProductEdition"], CultureInfo.InvariantCulture);
       if (!string.IsNullOrWhiteSpace(edition))

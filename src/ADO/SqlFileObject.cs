@@ -629,10 +629,10 @@ namespace CYRIVO.DataGate.ADO
 
 				createUdt.Append("null");
 
-				var typeCreally = new ObjectCommand(this, createUdt.ToString(), CommandBehavior.Default, CommandType.Text);
+				var createTypeCmd = new ObjectCommand(this, createUdt.ToString(), CommandBehavior.Default, CommandType.Text);
 				try
 				{
-					typeCreally.ExecNonQuery();
+					createTypeCmd.ExecNonQuery();
 				}
 				catch (dgException dge) when (dge.Error == dgErrorNumber.dgEqINVUSRTYPE)
 				{
@@ -915,9 +915,9 @@ namespace CYRIVO.DataGate.ADO
 			retVal.AppendLine();
 			retVal.Append("WHERE ");
 
-			foreach (var deck in ssElements)
+			foreach (var ruleInfo in ssElements)
 			{
-				var selOmitTextRule = deck.Rule as SelOmitTextRule;
+				var selOmitTextRule = ruleInfo.Rule as SelOmitTextRule;
 				if (null != selOmitTextRule)
 				{
 					StringBuilder sqlRule;
@@ -926,13 +926,13 @@ namespace CYRIVO.DataGate.ADO
 						sqlRule = CreateSqlRule(eqInst.Root, baseFileList, formatDef);
 					}
 
-					if (deck.Type == SelOmitRuleInfo.SelectType.select)
+					if (ruleInfo.Type == SelOmitRuleInfo.SelectType.select)
 					{
 						retVal.Append(sqlRule);
-						if (deck != ssElements.Last()) retVal.Append(" OR ");
+						if (ruleInfo != ssElements.Last()) retVal.Append(" OR ");
 					}
 
-					if (deck.Type == SelOmitRuleInfo.SelectType.omit)
+					if (ruleInfo.Type == SelOmitRuleInfo.SelectType.omit)
 					{
 						retVal.Append(" (NOT(");
 						retVal.Append(sqlRule);

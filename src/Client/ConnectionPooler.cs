@@ -179,8 +179,8 @@ namespace CYRIVO.DataGate.Client
                     {
                         // For example, a PoolingTimeout of 5 gives 5 * 600,000,000 ticks, which is
                         // 5 minutes.
-                        var toLong = prof.PoolingTimeout * TimeSpan.TicksPerMinute;
-                        sp.IdleTime = new TimeSpan(toLong);
+                        var idleTicks = prof.PoolingTimeout * TimeSpan.TicksPerMinute;
+                        sp.IdleTime = new TimeSpan(idleTicks);
                         if (m_timer != null)
                         {
                             sp.IdleTime += currTime - m_idleSince;

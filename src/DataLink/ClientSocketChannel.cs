@@ -68,14 +68,14 @@ namespace CYRIVO.DataGate.DataLink
             {
                 m_socket.Dispose();
                 m_socket = null;
-                var sex = ex as System.Net.Sockets.SocketException;
-                if (sex != null)
+                var socketEx = ex as System.Net.Sockets.SocketException;
+                if (socketEx != null)
                 {
                     // Codes with no mapping (dgEUNKNOWN) fall back to dgEiSOCKETIO, and the
                     // original exception is kept as the inner one.
-                    var dge = SocketError.GetDgError(sex.ErrorCode);
+                    var dge = SocketError.GetDgError(socketEx.ErrorCode);
                     if (dge == Common.dgErrorNumber.dgEUNKNOWN) dge = Common.dgErrorNumber.dgEiSOCKETIO;
-                    throw new Common.dgException(dge, sex);
+                    throw new Common.dgException(dge, socketEx);
                 }
                 throw;
             }
@@ -123,7 +123,7 @@ namespace CYRIVO.DataGate.DataLink
             //Attempt to determine if the system only supports IPv4
             var trialSocket = new Socket(SocketType.Stream, ProtocolType.Tcp);
 
-            var deliver = trialSocket.DualMode
+            var addressesToTry = trialSocket.DualMode
                 ? ipAddrsV6.Concat(ipAddrsV4)
                 : ipAddrsV6.Where(a => a.IsIPv4MappedToIPv6).Select(a => a.MapToIPv4()).Concat(ipAddrsV4).Distinct();
 
@@ -137,7 +137,7 @@ namespace CYRIVO.DataGate.DataLink
             {
                 // With nothing left to try, the task faults with 10047 instead of attempting a
                 // connect.
-                if (!deliver.Any())
+                if (!addressesToTry.Any())
                 {
                     trialSocket.Dispose();
                     // No "compatible" IP addresses to try.  So we violate the UNIX paradigm and complain....
@@ -149,7 +149,7 @@ namespace CYRIVO.DataGate.DataLink
                 // In the AsyncCallback we take the Socket from the async state and call EndConnect().
                 // If that succeeds, the socket becomes the task result; otherwise the trial socket
                 // is disposed and the task is canceled or faulted with the exception.
-                trialSocket.BeginConnect(deliver.ToArray(), port, iar =>
+                trialSocket.BeginConnect(addressesToTry.ToArray(), port, iar =>
                 {
                     try
                     {

@@ -96,9 +96,9 @@ namespace CYRIVO.DataGate.DataLink
                                 string twoLetSpc = new string(aValChars, (i * 2) + 2, 2);
                                 realByteVal[i] = byte.Parse(twoLetSpc, System.Globalization.NumberStyles.AllowHexSpecifier);
                             }
-                            System.Text.Decoder decider = System.Text.Encoding.Default.GetDecoder();
-                            char[] realCharVal = new char[decider.GetCharCount(realByteVal, 0, realByteVal.Length)];
-                            decider.GetChars(realByteVal, 0, realByteVal.Length, realCharVal, 0);
+                            System.Text.Decoder decoder = System.Text.Encoding.Default.GetDecoder();
+                            char[] realCharVal = new char[decoder.GetCharCount(realByteVal, 0, realByteVal.Length)];
+                            decoder.GetChars(realByteVal, 0, realByteVal.Length, realCharVal, 0);
 
                             StringBuilder normalVal = new StringBuilder(realCharVal.Length + 3);
                             normalVal.Append("X'");

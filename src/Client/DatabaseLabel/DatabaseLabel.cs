@@ -455,7 +455,7 @@ namespace CYRIVO.DataGate.Client.DatabaseLabel
             if ((sp == null) || string.IsNullOrEmpty(creds.User) || string.IsNullOrEmpty(sp.Server) || (sp.Port < 0))
                 throw new dgException(dgErrorNumber.dgEINVARG);
             #endregion
-            var bucket = new List<ILabel>();
+            var labels = new List<ILabel>();
             using (ClientDataLink dLink = new ClientDataLink
                 (System.Text.Encoding.Default, null, sp.SslOptions, sp.SslCertificateName, System.Threading.CancellationToken.None))
             {
@@ -474,7 +474,7 @@ namespace CYRIVO.DataGate.Client.DatabaseLabel
                         security.InitContext();
                     }
                     dLink.Call(MsgID.EnumDatabases);
-                    while (!(dLink.Channel.EOS)) bucket.Add(GetNextLabel(dLink));
+                    while (!(dLink.Channel.EOS)) labels.Add(GetNextLabel(dLink));
                 }
                 catch (Exception contextError) when (security?.GetContextError(contextError) is dgException ce)
                 {
@@ -493,9 +493,9 @@ namespace CYRIVO.DataGate.Client.DatabaseLabel
             }
             // The enumeration can end with one blank label, so an empty last entry is dropped.
             // Only the last element is checked, and at most one entry is removed.
-            if ((bucket.Count > 0) && DgLabel.IsEmpty(bucket[bucket.Count-1])) bucket.Remove(bucket[bucket.Count - 1]);
-            if (bucket.Count < 1) return Array.Empty<ILabel>();
-            else return bucket.ToArray();
+            if ((labels.Count > 0) && DgLabel.IsEmpty(labels[labels.Count-1])) labels.Remove(labels[labels.Count - 1]);
+            if (labels.Count < 1) return Array.Empty<ILabel>();
+            else return labels.ToArray();
         }
 
         /// <summary>
@@ -778,7 +778,7 @@ namespace CYRIVO.DataGate.Client.DatabaseLabel
             remarksText.Read(dLink);
             // The flags from the server go into the constructor, while the character buffers are
             // copied into new strings.
-            var bucket = new DgLabel(
+            var label = new DgLabel(
                 labelFlags.Value // copy from server
             )
             // next move from temporary variables to the label itself
@@ -787,7 +787,7 @@ namespace CYRIVO.DataGate.Client.DatabaseLabel
                 RootPath = new string(path.Value),
                 Text = new string(remarksText.Value)
             };
-            return bucket;
+            return label;
         }
     }
 
