@@ -32,11 +32,11 @@ namespace CYRIVO.DataGate.DataLink
 
       // Older peers on the "up-leg" know no margins
       if (dl.PeerVersion < ProtoLevel.Ver15)
-        bits[options.LEFTMARGIN | options.TOPMARGIN] = false;
+        bits[NetPrintDeviceOptions.LEFTMARGIN | NetPrintDeviceOptions.TOPMARGIN] = false;
 
       dl.PutLong(bits.Data);
 
-      if (bits[options.DEVICE])
+      if (bits[NetPrintDeviceOptions.DEVICE])
       {
         if (this.m_isForNetPrintFile)
           new Name512BufWrap(this.m_data.PrinterName).Write(dl);
@@ -44,12 +44,12 @@ namespace CYRIVO.DataGate.DataLink
           new NameBufWrap(this.m_data.PrinterName).Write(dl);
       }
 
-      if (bits[options.ORIENTATION])
+      if (bits[NetPrintDeviceOptions.ORIENTATION])
       {
         dl.PutByte((int)this.m_data.Orientation);
       }
 
-      if (bits[options.PAPEREZ_SIZE])
+      if (bits[NetPrintDeviceOptions.PAPER_SIZE])
       {
         if (this.m_isForNetPrintFile)
           dl.PutLong((int)this.m_data.Size);
@@ -57,27 +57,27 @@ namespace CYRIVO.DataGate.DataLink
           dl.PutByte((int)this.getDgPaperSize(this.m_data.Size));
       }
 
-      if (bits[options.PAGESIZE_LENGTH])
+      if (bits[NetPrintDeviceOptions.PAGESIZE_LENGTH])
       {
         dl.PutShort(this.m_data.Length);
       }
 
-      if (bits[options.PAGESIZE_WIDTH])
+      if (bits[NetPrintDeviceOptions.PAGESIZE_WIDTH])
       {
         dl.PutShort(this.m_data.Width);
       }
 
-      if (bits[options.SCALE])
+      if (bits[NetPrintDeviceOptions.SCALE])
       {
         dl.PutShort(this.m_data.Scale);
       }
 
-      if (bits[options.COPIES])
+      if (bits[NetPrintDeviceOptions.COPIES])
       {
         dl.PutShort(this.m_data.Copies);
       }
 
-      if (bits[options.PAPER_SOURCE])
+      if (bits[NetPrintDeviceOptions.PAPER_SOURCE])
       {
         if (this.m_isForNetPrintFile)
           dl.PutLong((int)this.m_data.DefaultSource);
@@ -85,7 +85,7 @@ namespace CYRIVO.DataGate.DataLink
           dl.PutByte((int)this.getDgPaperSource(this.m_data.DefaultSource));
       }
 
-      if (bits[options.DEFAULT_RESOLUTION])
+      if (bits[NetPrintDeviceOptions.DEFAULT_RESOLUTION])
       {
         if (this.m_isForNetPrintFile)
           dl.PutLong((int)this.m_data.Quality);
@@ -93,13 +93,13 @@ namespace CYRIVO.DataGate.DataLink
           dl.PutByte((int)this.getDgPrintQuality(this.m_data.Quality));
       }
 
-      if (bits[options.COLOR])
+      if (bits[NetPrintDeviceOptions.COLOR])
       {
         var pc = (DgBoolean)(this.m_data.Color ? 1 : 0);
         dl.PutByte((int)pc);
       }
 
-      if (bits[options.DUPLEX])
+      if (bits[NetPrintDeviceOptions.DUPLEX])
       {
         if (this.m_isForNetPrintFile)
           dl.PutLong((int)this.m_data.Duplex);
@@ -107,33 +107,33 @@ namespace CYRIVO.DataGate.DataLink
           dl.PutByte((int)this.getDgDuplex(this.m_data.Duplex));
       }
 
-      if (bits[options.YRESOLUTION])
+      if (bits[NetPrintDeviceOptions.YRESOLUTION])
       {
         dl.PutShort(this.m_data.YResolution);
       }
 
-      if (bits[options.TODRIVER])
+      if (bits[NetPrintDeviceOptions.TODRIVER])
       {
         dl.PutByte((int)this.m_data.TTOption);
       }
 
-      if (bits[options.COLLATE])
+      if (bits[NetPrintDeviceOptions.COLLATE])
       {
         var pc = (DgBoolean)(this.m_data.Collate ? 1 : 0);
         dl.PutByte((int)pc);
       }
 
-      if (bits[options.FORMSIZE])
+      if (bits[NetPrintDeviceOptions.FORMSIZE])
       {
         new NameBufWrap(this.m_data.FormName).Write(dl);
       }
 
-      if (bits[options.LEFTMARGIN])
+      if (bits[NetPrintDeviceOptions.LEFTMARGIN])
       {
         dl.PutLong((int)this.m_data.LeftMargin);
       }
 
-      if (bits[options.TOPMARGIN])
+      if (bits[NetPrintDeviceOptions.TOPMARGIN])
       {
         dl.PutLong((int)this.m_data.TopMargin);
       }
@@ -145,9 +145,9 @@ namespace CYRIVO.DataGate.DataLink
 
       // Older peers on the "down-leg" know no margins
       if (dl.PeerVersion < ProtoLevel.Ver15)
-        bits[options.LEFTMARGIN | options.TOPMARGIN] = false;
+        bits[NetPrintDeviceOptions.LEFTMARGIN | NetPrintDeviceOptions.TOPMARGIN] = false;
 
-      if (bits[options.DEVICE])
+      if (bits[NetPrintDeviceOptions.DEVICE])
       {
         if (this.m_isForNetPrintFile)
         {
@@ -163,12 +163,12 @@ namespace CYRIVO.DataGate.DataLink
         }
       }
 
-      if (bits[options.ORIENTATION])
+      if (bits[NetPrintDeviceOptions.ORIENTATION])
       {
         this.m_data.Orientation = (PaperOrientation)dl.GetByte();
       }
 
-      if (bits[options.PAPEREZ_SIZE])
+      if (bits[NetPrintDeviceOptions.PAPER_SIZE])
       {
         if (this.m_isForNetPrintFile)
         {
@@ -181,27 +181,27 @@ namespace CYRIVO.DataGate.DataLink
         }
       }
 
-      if (bits[options.PAGESIZE_LENGTH])
+      if (bits[NetPrintDeviceOptions.PAGESIZE_LENGTH])
       {
         this.m_data.Length = (ushort)(dl.GetShort());
       }
 
-      if (bits[options.PAGESIZE_WIDTH])
+      if (bits[NetPrintDeviceOptions.PAGESIZE_WIDTH])
       {
         this.m_data.Width = (ushort)(dl.GetShort());
       }
 
-      if (bits[options.SCALE])
+      if (bits[NetPrintDeviceOptions.SCALE])
       {
         this.m_data.Scale = (short)(dl.GetShort());
       }
 
-      if (bits[options.COPIES])
+      if (bits[NetPrintDeviceOptions.COPIES])
       {
         this.m_data.Copies = (short)(dl.GetShort());
       }
 
-      if (bits[options.PAPER_SOURCE])
+      if (bits[NetPrintDeviceOptions.PAPER_SOURCE])
       {
         if (this.m_isForNetPrintFile)
         {
@@ -214,7 +214,7 @@ namespace CYRIVO.DataGate.DataLink
         }
       }
 
-      if (bits[options.DEFAULT_RESOLUTION])
+      if (bits[NetPrintDeviceOptions.DEFAULT_RESOLUTION])
       {
         if (this.m_isForNetPrintFile)
         {
@@ -227,12 +227,12 @@ namespace CYRIVO.DataGate.DataLink
         }
       }
 
-      if (bits[options.COLOR])
+      if (bits[NetPrintDeviceOptions.COLOR])
       {
         this.m_data.Color = dl.GetByte() != 0;
       }
 
-      if (bits[options.DUPLEX])
+      if (bits[NetPrintDeviceOptions.DUPLEX])
       {
         if (this.m_isForNetPrintFile)
         {
@@ -244,34 +244,34 @@ namespace CYRIVO.DataGate.DataLink
         }
       }
 
-      if (bits[options.YRESOLUTION])
+      if (bits[NetPrintDeviceOptions.YRESOLUTION])
       {
         this.m_data.YResolution = dl.GetShort();
       }
 
-      if (bits[options.TODRIVER])
+      if (bits[NetPrintDeviceOptions.TODRIVER])
       {
         this.m_data.TTOption = (PrintTrueType)dl.GetByte();
       }
 
-      if (bits[options.COLLATE])
+      if (bits[NetPrintDeviceOptions.COLLATE])
       {
         this.m_data.Collate = dl.GetByte() != 0;
       }
 
-      if (bits[options.FORMSIZE])
+      if (bits[NetPrintDeviceOptions.FORMSIZE])
       {
         var name = new NameBufWrap();
         name.Read(dl);
         this.m_data.FormName = name.ToString();
       }
 
-      if (bits[options.LEFTMARGIN])
+      if (bits[NetPrintDeviceOptions.LEFTMARGIN])
       {
         this.m_data.LeftMargin = dl.GetLong();
       }
 
-      if (bits[options.TOPMARGIN])
+      if (bits[NetPrintDeviceOptions.TOPMARGIN])
       {
         this.m_data.TopMargin = dl.GetLong();
       }

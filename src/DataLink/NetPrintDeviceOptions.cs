@@ -6,11 +6,11 @@ namespace CYRIVO.DataGate.DataLink
   /// The bits of the print device attributes' "given" mask on the wire, as BitVector32 masks for
   /// NetPrintDeviceAttr. They are the PrintDeviceAttrGiven values.
   /// </summary>
-  internal static class options
+  internal static class NetPrintDeviceOptions
   {
     public const int DEVICE             = unchecked((int)PrintDeviceAttrGiven.PrinterName);
     public const int ORIENTATION        = (int)PrintDeviceAttrGiven.Orientation;
-    public const int PAPEREZ_SIZE       = (int)PrintDeviceAttrGiven.PaperSize;
+    public const int PAPER_SIZE         = (int)PrintDeviceAttrGiven.PaperSize;
     public const int PAGESIZE_LENGTH    = (int)PrintDeviceAttrGiven.PaperLength;
     public const int PAGESIZE_WIDTH     = (int)PrintDeviceAttrGiven.PaperWidth;
     public const int SCALE              = (int)PrintDeviceAttrGiven.Scale;
