@@ -89,7 +89,7 @@ namespace CYRIVO.DataGate.Client.Tests
         {
             using (var cn = m_server.Open())
             {
-                Assert.Equal((ProtoLevel)0x08030200, cn.GetPeerVersion());
+                Assert.Equal(ProtoLevel.Ver8_3_2, cn.GetPeerVersion());
                 var attrs = cn.GetDatabaseAttributes();
                 Assert.Equal(new object[] { "*DEFAULT", "8.3.2", false }, new object[] { attrs.Database, attrs.ProxyVersion, attrs.Secure });
                 var channel = cn.ChannelInfo;

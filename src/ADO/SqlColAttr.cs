@@ -231,7 +231,7 @@ namespace CYRIVO.DataGate.ADO
             // This value is handled as Decimal and sqlType is rewritten, so SqlType holds Decimal
             // and SqlColSpec finds the decimal entry; the type map has no key for the raw value.
             // Precision and scale come from ft, not from the precision and scale arguments.
-            case (SqlDbType)257:
+            case (SqlDbType)SqlDbType_Extended.Numeric:
             case SqlDbType.Decimal:     sqlType = SqlDbType.Decimal;
                                         attr = new SqlDecimalColAttr(ft.Precision, ft.Scale); break;
 

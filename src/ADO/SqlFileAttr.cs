@@ -21,7 +21,7 @@ namespace CYRIVO.DataGate.ADO
 		/// Lies outside the named SqlDbType values so that "numeric" stays separate from "decimal"
 		/// in the switch of MapDmoTypeToAdbType: decimal becomes Packed, numeric becomes Zoned.
 		/// </summary>
-		private const SqlDbType NumericDbType = (SqlDbType)257;
+		private const SqlDbType NumericDbType = (SqlDbType)SqlDbType_Extended.Numeric;
 
 		/// <summary>
 		/// Case-insensitive, so "INT" and "int" both resolve. Both "rowversion" and "timestamp" map

@@ -135,13 +135,13 @@ namespace CYRIVO.DataGate.DataLink
 
             try
             {
-                // With nothing left to try, the task faults with 10047 instead of attempting a
-                // connect.
+                // With nothing left to try, the task faults with AddressFamilyNotSupported instead of
+                // attempting a connect.
                 if (!addressesToTry.Any())
                 {
                     trialSocket.Dispose();
                     // No "compatible" IP addresses to try.  So we violate the UNIX paradigm and complain....
-                    tcs.TrySetException(new SocketException(10047 /* WSAEAFNOSUPPORT */));
+                    tcs.TrySetException(new SocketException((int)System.Net.Sockets.SocketError.AddressFamilyNotSupported));
                     return tcs.Task;
                 }
                 // OK.  We got our IP Addresses all tidily organized for the connection call,

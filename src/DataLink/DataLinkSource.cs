@@ -211,7 +211,7 @@ namespace CYRIVO.DataGate.DataLink
 
 					// Rejects peers below this version threshold, apart from Ver34. SQL OLE DB
 					// sources further need Ver38_SqlOleDb.
-					if (m_dataLink.PeerVersion < (ProtoLevel)0x05000000 && m_dataLink.PeerVersion != ProtoLevel.Ver34)
+					if (m_dataLink.PeerVersion < ProtoLevel.Ver7_0 && m_dataLink.PeerVersion != ProtoLevel.Ver34)
 					{
 						throw new dgException(dgErrorNumber.dgEOLDSERVER);
 					}
@@ -378,7 +378,7 @@ namespace CYRIVO.DataGate.DataLink
 						var featureFlags = (ServerFlagsEx)scMulti.Value;
 						m_dataLink.SupportsMultiMember = (featureFlags & ServerFlagsEx.SupportsMultiMember) == ServerFlagsEx.SupportsMultiMember;
 					}
-					else if (palType != dgPalType.SqlOleDb || m_dataLink.PeerVersion >= (ProtoLevel)0x08010900)
+					else if (palType != dgPalType.SqlOleDb || m_dataLink.PeerVersion >= ProtoLevel.Ver8_1_9)
                         m_dataLink.SupportsMultiMember = true;
 
 					// Translation tables are read only when the server code page is not Unicode.
@@ -487,7 +487,7 @@ namespace CYRIVO.DataGate.DataLink
 		public bool ResetConnection()
 		{
 			bool closedSomething = false;
-			if (IsOpen && m_dataLink.PeerVersion > (ProtoLevel)0x06090000)
+			if (IsOpen && m_dataLink.PeerVersion > ProtoLevel.Ver6_9)
 			{
 				try
 				{
@@ -668,7 +668,7 @@ namespace CYRIVO.DataGate.DataLink
 						// Otherwise the server-side name is parsed; on older peers or a parse
 						// failure, the resolved path is split into catalog and object, with no
 						// schema.
-						if (!useMember && (PeerVersion < (ProtoLevel)0x08010500 || !SqlObjectName.TryParse(fileObj.NameOnServer, out sqlObjectName)))
+						if (!useMember && (PeerVersion < ProtoLevel.Ver8_1_5 || !SqlObjectName.TryParse(fileObj.NameOnServer, out sqlObjectName)))
 						{
 							StringBuilder catalog, id;
 							PathUtil.SplitName(fileObj.ResolvePathName(), out catalog, out id);

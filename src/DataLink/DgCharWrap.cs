@@ -1,3 +1,4 @@
+using CYRIVO.DataGate.Common;
 using CYRIVO.DataGate.Common.Util;
 using System;
 using System.IO;
@@ -146,11 +147,11 @@ namespace CYRIVO.DataGate.DataLink
     internal class NameBufWrap : DgCharWrap
     {
         internal NameBufWrap()
-            : base(32)
+            : base(Constants.NameSize)
         {
         }
         internal NameBufWrap(string dgname)
-            : base(dgname.ToCharArray(), 32)
+            : base(dgname.ToCharArray(), Constants.NameSize)
         {
         }
     }
@@ -158,11 +159,11 @@ namespace CYRIVO.DataGate.DataLink
     internal class Name512BufWrap : DgCharWrap
     {
         internal Name512BufWrap()
-            : base(512)
+            : base(Constants.Name512Size)
         {
         }
         internal Name512BufWrap(string dgname)
-            : base(dgname.ToCharArray(), 512)
+            : base(dgname.ToCharArray(), Constants.Name512Size)
         {
         }
 

@@ -15,7 +15,7 @@ namespace CYRIVO.DataGate.DataLink
 		{
 			// Two ints: the record number, then a flag word holding ExactSeek.
 			m_buf = new int[2];
-			m_formatName = new char[32];
+			m_formatName = new char[Constants.NameSize];
 		}
 
 		public int    RRN  { get { return m_buf[0]; } }

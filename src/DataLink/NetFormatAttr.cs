@@ -69,7 +69,7 @@ namespace CYRIVO.DataGate.DataLink
 			// Only peers newer than v171 send the 20-byte FormatID. For older peers it is neither
 			// read nor written, and the field keeps whatever value it already had.
 			if (dl.PeerVersion > ProtoLevel.v171)
-			{ attr.FormatID = new byte[20]; dl.GetBytes(attr.FormatID, 0, 20); }
+			{ attr.FormatID = new byte[Constants.FormatIDLength]; dl.GetBytes(attr.FormatID, 0, Constants.FormatIDLength); }
 
 			// Process Fields
 			for (int f = 0; f < attr.Record.Fields.Length; f++)
@@ -225,7 +225,7 @@ namespace CYRIVO.DataGate.DataLink
 			// This must use the same version test as Materialize, or every byte after it is
 			// misaligned.
 			if (dl.PeerVersion > ProtoLevel.v171)
-			{ dl.PutBytes(attr.FormatID, 0, 20); }
+			{ dl.PutBytes(attr.FormatID, 0, Constants.FormatIDLength); }
 
 			// -- Record Field section
 			

@@ -336,7 +336,7 @@ namespace CYRIVO.DataGate.DataLink {
     public void Read (DataLink dl) {
       // The format ID always occupies 20 bytes on the wire. Write sends AsBytes as is, so it must
       // also be 20 bytes long.
-      byte[] buf = new byte[20];
+      byte[] buf = new byte[Constants.FormatIDLength];
       dl.GetBytes (buf, 0, buf.Length);
       AsBytes = buf;
     }

@@ -236,8 +236,8 @@ namespace CYRIVO.DataGate.DataLink
                 byte[][] formats = new byte[dataLink.GetShort()][];
                 for (int i = 0; i < formats.Length; ++i)
                 {
-                    formats[i] = new byte[20];
-                    dataLink.GetBytes(formats[i], 0, 20);
+                    formats[i] = new byte[Constants.FormatIDLength];
+                    dataLink.GetBytes(formats[i], 0, Constants.FormatIDLength);
                 }
                 m_ht["FormatIDs"] = formats;
             }
