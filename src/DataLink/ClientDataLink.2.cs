@@ -258,7 +258,7 @@ namespace CYRIVO.DataGate.DataLink {
             for (int i = 0; i < m_val.Length; i++) {
                 // Any nonzero byte counts as a group account.
                 int isGrp = dataLink.GetByte();
-                int authType = (int) dataLink.GetLong();
+                int authType = dataLink.GetLong();
                 sWrap.Read(dataLink);
 
                 m_val[i] = new AuthorityEntry(new string(sWrap.Value), 

@@ -31,19 +31,19 @@ namespace CYRIVO.DataGate.DataLink
 			switch(dtype)
 			{
 				case DataTypes.Hex:
-					attr.fieldType = FieldType.NewHex((int) dl.GetShort());
+					attr.fieldType = FieldType.NewHex(dl.GetShort());
 					break;
 				case DataTypes.Integer:
-					attr.fieldType = FieldType.NewInteger((int) dl.GetShort());
+					attr.fieldType = FieldType.NewInteger(dl.GetShort());
 					break;
 				case DataTypes.Float:
-					attr.fieldType = FieldType.NewFloat((int) dl.GetShort());
+					attr.fieldType = FieldType.NewFloat(dl.GetShort());
 					break;
 				case DataTypes.DBCS:
-					attr.fieldType = FieldType.NewDBCS((int) dl.GetShort(), DbcsFormat.Open);
+					attr.fieldType = FieldType.NewDBCS(dl.GetShort(), DbcsFormat.Open);
 					break;
 				case DataTypes.Char:
-					attr.fieldType = FieldType.NewChar((int) dl.GetShort());
+					attr.fieldType = FieldType.NewChar(dl.GetShort());
 					break;
 				case DataTypes.Binary:
 					attr.fieldType = FieldType.NewBinary(dl.GetByte(), dl.GetByte());
@@ -112,7 +112,7 @@ namespace CYRIVO.DataGate.DataLink
 			}
 			attr.valOffset = dl.GetShort();
 
-			attr.fieldUsage = new BitVector32((int) dl.GetByte());
+			attr.fieldUsage = new BitVector32(dl.GetByte());
 			NameBufWrap name = new NameBufWrap();
 			name.Read(dl);
 			attr.name = new string(name.Value);

@@ -93,7 +93,7 @@ namespace CYRIVO.DataGate.DataLink
 			this.m_data.DocumentName = docName.ToString();
 
 			// flag set
-			BitVector32 flagSet = new BitVector32(dl.PeerVersion < ProtoLevel.Ver14 ? dl.GetByte() : (int)dl.GetLong());
+			BitVector32 flagSet = new BitVector32(dl.PeerVersion < ProtoLevel.Ver14 ? dl.GetByte() : dl.GetLong());
 			// Only set bits are applied; a clear bit leaves the current value in m_data as it was.
 			// Bits other than ProcessMacros and Prompt are ignored on read.
 			if (flagSet[(int)PrintAttrFlagSet.ProcessMacros])

@@ -791,10 +791,10 @@ namespace CYRIVO.DataGate.DataLink {
       var tmpProps = new Dictionary<PropsBits, object> {
         { PropsBits.startPage, dl.GetLong() != 0 ? XsdTrue : XsdFalse },
         { PropsBits.endPage, dl.GetLong() != 0 ? XsdTrue : XsdFalse },
-        { PropsBits.height, (int)dl.GetLong() },
-        { PropsBits.width, (int)dl.GetLong() },
-        { PropsBits.skipToBefore, (int)dl.GetLong() },
-        { PropsBits.skipToAfter, (int)dl.GetLong() }
+        { PropsBits.height, dl.GetLong() },
+        { PropsBits.width, dl.GetLong() },
+        { PropsBits.skipToBefore, dl.GetLong() },
+        { PropsBits.skipToAfter, dl.GetLong() }
       };
 
       // A zero flag word means no properties were given, so every value just read is discarded.

@@ -240,7 +240,7 @@ namespace CYRIVO.DataGate.Providers
 
 				while (true)
 				{
-					IntPtr len = new IntPtr((int)subkeyName.Capacity);
+					IntPtr len = new IntPtr(subkeyName.Capacity);
 					hr = RegEnumKeyEx(hkey,
 					new IntPtr(subkeys.Count),
 					subkeyName, out len,
@@ -301,7 +301,7 @@ namespace CYRIVO.DataGate.Providers
 							}
 							else
 							{
-								System.Text.StringBuilder blob = new StringBuilder((int)outSize.ToInt32() / 2);
+								System.Text.StringBuilder blob = new StringBuilder(outSize.ToInt32() / 2);
 								hr = RegQueryValueEx(hkey, name, IntPtr.Zero, ref type, blob, ref outSize);
 								data = blob.ToString();
 							}
@@ -322,7 +322,7 @@ namespace CYRIVO.DataGate.Providers
 							}
 							else
 							{
-								System.Text.StringBuilder blob = new StringBuilder((int)outSize.ToInt32() / 2);
+								System.Text.StringBuilder blob = new StringBuilder(outSize.ToInt32() / 2);
 								hr = RegQueryValueEx(hkey, name, IntPtr.Zero, ref type, blob, ref outSize);
 								data = blob.ToString();
 							}
