@@ -477,8 +477,7 @@ namespace CYRIVO.DataGate.ADO
 			dateArray[13] = ':';
 			dateArray[16] = ':';
 
-			var retVal = SingleQuoted(new string(dateArray, 0, 26));
-			return retVal;
+			return SingleQuoted(new string(dateArray, 0, 26));
 		}
 
 
@@ -1553,8 +1552,7 @@ namespace CYRIVO.DataGate.ADO
 
 		public PrintCreateAttr ConstructEmptyPrintCreateAttr()
 		{
-			PrintCreateAttr toBeReturned = NewEmptyPrintCreateAttr();
-			return toBeReturned;
+			return NewEmptyPrintCreateAttr();
 		}
 
 		public PrintCreateAttr PrintCreationAttr

@@ -474,8 +474,7 @@ namespace CYRIVO.DataGate.Client
             if (parameter.m_meta.adgType == DataTypes.Structured)
                 throw new ArgumentException(Properties.MiscMessages.DataAreaHelper_StructNotExpected, "parameter");
 
-            object retVal = parameter.ToObject(dl, returnType, new SubParmName(String.Empty, new int[] { element }));
-            return retVal;
+            return parameter.ToObject(dl, returnType, new SubParmName(String.Empty, new int[] { element }));
         }
 
         public object ParmToObject(ProgParm parameter, Type returnType, IDataLinkProps dl)
@@ -492,8 +491,7 @@ namespace CYRIVO.DataGate.Client
             if (parameter == null)
                 throw new ArgumentException(Properties.MiscMessages.DataAreaHelper_ParmNotFound, "parameterName");
 
-            object retVal = parameter.ToObject(dl, returnType, sParmName.ConsumeName());
-            return retVal;
+            return parameter.ToObject(dl, returnType, sParmName.ConsumeName());
         }
 
         public object ParmToObject(Type returnType, string parameterName, IDataLinkProps dl)

@@ -790,7 +790,7 @@ namespace CYRIVO.DataGate.DataLink
 
             public override ParmTypeRep[] GetMembers() 
             {
-                return (ParmTypeRep[])(m_mbrs.ToArray(typeof(ParmTypeRep)) as ParmTypeRep[]); 
+                return (ParmTypeRep[])m_mbrs.ToArray(typeof(ParmTypeRep)); 
             }
 
             public override void AppendMember(ParmTypeRep ptr) 
