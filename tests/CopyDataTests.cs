@@ -240,16 +240,9 @@ namespace CYRIVO.DataGate.Client.Tests
                 NewFile(src, "LGL", "CUST", s_customers);
                 FileDefs.Create(src, "/LGL/BYNAME", FileDefs.Logical(s_fields), 5, "/LGL/CUST").Dispose();
             }
-            // The copy finds the base file, named relative to its library, without a library list, and
-            // writes its documents to the desktop folder, which must exist (here a temporary one).
-            string desktop = Environment.GetEnvironmentVariable("XDG_DESKTOP_DIR");
-            Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", m_dir);
-            try
-            {
-                using (var agent = new LogicalAgent(new CopyLogicalParms("-sf", "/LGL/BYNAME", "-df", "/LGL/*SAME"), source, m_server.Profile("LGLTGT")))
-                    agent.Run();
-            }
-            finally { Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", desktop); }
+            // The copy finds the base file, named relative to its library, without a library list.
+            using (var agent = new LogicalAgent(new CopyLogicalParms("-sf", "/LGL/BYNAME", "-df", "/LGL/*SAME"), source, m_server.Profile("LGLTGT")))
+                agent.Run();
             using (var tgt = new AdgConnection(m_server.Profile("LGLTGT")))
             {
                 tgt.Open();

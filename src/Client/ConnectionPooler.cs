@@ -42,8 +42,8 @@ namespace CYRIVO.DataGate.Client
         }
 
         /// <summary>
-        /// Returns false while a pooled reopen is in progress, so a reentrant Connect from Open
-        /// falls through to a normal connect instead of recursing into the pool.
+        /// Returns false for the reentrant Connect that Open makes on the thread doing a pooled
+        /// reopen, so it falls through to a normal connect instead of recursing into the pool.
         /// </summary>
         public bool Connect(AdgConnection ac)
         {

@@ -40,8 +40,8 @@ namespace CYRIVO.DataGate.Common {
             container = new StringBuilder();
             baseName = new StringBuilder();
 
-            // A leading double separator, as in a UNC name, is dropped first so it is never taken
-            // as the container's separator run.
+            // Meant to drop a leading double separator, as in a UNC name; IndexOfAny from index 1
+            // never gives 0, so the name is kept whole and the container stays a prefix of it.
             if (pathName.Length > 1 && pathName.IndexOfAny(FileSeparators, 0, 1) == 0 && pathName.IndexOfAny(FileSeparators, 1, 1) == 0) {
                 pathName = pathName.Substring(2);
             }

@@ -102,7 +102,7 @@ namespace CYRIVO.DataGate.DataLink {
 		}
 
 		public override Int32 GetShort() {
-			// Unlike the big-endian orderer this narrows to Int16, so bytes FE FF come back as -2.
+			// Narrowed to Int16, as in the big-endian orderer, so bytes FE FF come back as -2.
 			return (Int16) GetNum(ByteOrderer.ByteLengths.Short);
 		}
 

@@ -321,10 +321,9 @@ namespace CYRIVO.DataGate.DataLink
         {
             int ret = -1;
 
-            // CurrentInputCopyCount returns -1 at end of data, which is passed through as the
-            // return value.
+            // At end of data DrawFromStream returns before calling this, so ret keeps its -1.
             DrawFromStream(1, (c) => {
-                ret = (c > 0) // -1 value means there was no data, exit early (which is how method reports EOF).
+                ret = (c > 0)
                     ? m_msgStream.ReadByte()
                     : c;
                 return 1;

@@ -2,9 +2,9 @@
  * Member wraps one server file member and turns each operation into a request on the connection's
  * current DataLink. Public operations bracket each call with Prepare and a Complete in finally, so
  * Complete runs even when the call throws. Record counts and the extension are fetched together
- * once and cached behind a flag, and the extension setter updates that cache. XML reading and
- * writing, the schema identifier and disposal pass through a MemberHelper created in the
- * constructor.
+ * and cached behind a flag that Clear resets, and the extension setter updates that cache. XML
+ * reading and writing, the schema identifier and disposal pass through a MemberHelper created in
+ * the constructor.
  */
 using System;
 using System.Xml;

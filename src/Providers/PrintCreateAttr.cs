@@ -245,7 +245,7 @@ namespace CYRIVO.DataGate.Providers {
 			}
 			if( !isEmpty ) {
 				// This consumes the closing printCreateAttr tag. PrintDevAttr.ReadXml has already
-				// read past the child's start tag.
+				// read the whole child element.
 				reader.ReadEndElement();
 			}
 		}

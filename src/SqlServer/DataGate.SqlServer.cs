@@ -1,8 +1,9 @@
 /*
  * Backs the data gate's file interface with an ADO.NET connection that the caller supplies and
  * keeps owning. The five-argument Open is the only member that acts: it moves the shared
- * connection to another database, builds a command on it and moves it back, then throws. Record reads, writes,
- * seeks, locks and most properties throw a dgException with dgENOTIMPL. Only EOF, CurrentFileAttr
+ * connection to another database, builds a command on it and moves it back, then throws; Dispose
+ * releases that command. Record reads, writes, seeks, locks and most properties throw a dgException
+ * with dgENOTIMPL. Only EOF, CurrentFileAttr
  * and CurrentFormatIndex return values, and those come from fields or constants.
  */
 using System;

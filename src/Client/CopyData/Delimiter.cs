@@ -2,9 +2,9 @@
  * Represents the separator that record copy routines place between fields or records: a single
  * character, the platform line break, a character sequence, or nothing. Delimiter holds one
  * optional character, and an unset character means no delimiter. The two subclasses replace that
- * character with their own text through ToString. Equality goes through overloaded operators,
- * which the compiler picks from the static types of the operands. Implicit conversions let callers
- * pass plain chars and receive chars or strings back.
+ * character with their own text through ToString. Equality goes through overloaded operators; the
+ * base operator hands a subclass operand to that subclass's own operator. Implicit conversions let
+ * callers pass plain chars and receive chars or strings back.
  */
 using System;
 using CYRIVO.DataGate.Client.Properties;
