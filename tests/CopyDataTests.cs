@@ -142,6 +142,17 @@ namespace CYRIVO.DataGate.Client.Tests
                     Assert.Contains("Adding a record failed after 1 records were added.", messages);
                     Assert.Equal(new[] { "1|Anna|1.00" }, Records(cn, "/BAD/CUST"));
 
+                    // An XML import whose first record fails while the rest is still being transformed reports the add's error.
+                    string xml = Path.Combine(m_dir, "bad.xml");
+                    Run(Export.With(new ExportToXmlOptions(target, xml, true)));
+                    var doc = new XmlDocument(); doc.Load(xml);
+                    var rec = doc.DocumentElement.SelectSingleNode("CUSTREC");
+                    for (int i = 0; i < 2000; i++) doc.DocumentElement.AppendChild(rec.CloneNode(true));
+                    rec.SelectSingleNode("BALANCE").InnerText = "not a number";
+                    doc.Save(xml);
+                    var xmlError = Assert.Throws<AggregateException>(() => Run(Import.With(new ImportOptions(target, xml, false, true))));
+                    Assert.IsType<FormatException>(xmlError.InnerException);
+
                     // Cancelled at its first log message, before the member is cleared or a record added.
                     File.WriteAllText(csv, "4,\"Dora\",4.00\n");
                     options = new ImportFromCsvOptions(target, csv);

@@ -146,7 +146,10 @@ namespace CYRIVO.DataGate.Client.CopyData
             };
 
             using (memStream)
-                using (var transformerTask = new Task( () =>
+            {
+                // Not disposed: a task still running when the reader fails cannot be, and the
+                // attempt would hide the reader's error.
+                var transformerTask = new Task( () =>
                 {
                     using (opts.OpenSource)
                     {
@@ -179,8 +182,8 @@ namespace CYRIVO.DataGate.Client.CopyData
                             }
                         }
                     }
-                }, cancellationToken))
-                {
+                }, cancellationToken);
+
                     // The transform must run while this thread reads; reading the buffer first on
                     // the same thread would wait for output that never comes.
                     transformerTask.Start();
