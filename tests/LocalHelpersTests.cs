@@ -268,6 +268,19 @@ namespace CYRIVO.DataGate.Client.Tests
                 stamp.Date, new TimeSpan(13, 45, 30), stamp, "ABC   ", "XY  " },
                 new[] { row["PACK"], row["ZONE"], row["BIN"], row["SHORT"], row["INT"], row["FLAG"], row["HEX"],
                 row["DATE"], ((DateTime)row["TIME"]).TimeOfDay, row["STAMP"], row["NAME"], row["PRT"] });
+
+            // A USA date keeps its '/' under a culture whose date separator is '.', as the reader expects.
+            CultureInfo saved = CultureInfo.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                foreach (LocalRecordSet set in new[] { ds, copy })
+                    set.GetFormatTable("RECFMT").Columns["DATE"].ExtendedProperties["subType"] = "3";
+                Assert.True(RecordAsBuffer.RecordToBuffer(ds, "RECFMT", out buffer));
+                Assert.Contains("02/29/2024", buffer);
+                Assert.True(RecordAsBuffer.BufferToRecord(copy, "RECFMT", buffer));
+            }
+            finally { Thread.CurrentThread.CurrentCulture = saved; }
         }
 
         [Fact]

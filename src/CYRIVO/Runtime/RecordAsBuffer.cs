@@ -127,9 +127,8 @@ namespace CYRIVO.Runtime {
                 break;
             }
 
-            // The format strings contain quoted separators, but the culture still decides how ':'
-            // and '/' are rendered.
-            return value.ToString(format, System.Globalization.CultureInfo.CurrentCulture);
+            // Invariant, as the reader parses it, so ':' and '/' are written as they stand.
+            return value.ToString(format, System.Globalization.CultureInfo.InvariantCulture);
           }
 
         case DataTypes.Char: {
