@@ -128,6 +128,10 @@ namespace CYRIVO.DataGate.Client.Tests
                     Assert.Equal(1, DatabaseName.GetNames(false).Count(n => n == name));
                     var e = Assert.Throws<dgException>(() => DatabaseName.ToSourceProfile(name, true, true));
                     Assert.Equal(dgErrorNumber.dgEdbDUPDB, e.Error);
+
+                    // Unregistering removes the name from both stores.
+                    DatabaseName.Unregister(name);
+                    Assert.Null(hive.OpenSubKey(keyBase + name));
                 }
                 finally { hive.DeleteSubKeyTree(keyBase + name, false); }
             }

@@ -1180,9 +1180,9 @@ namespace CYRIVO.DataGate.Providers
                     var ordinal = StringComparison.Ordinal;
 
                     // A subtree is deleted only when the key path lies under one of the two known
-                    // base paths.
-                    if ((m_hive == acceler8 && m_keyPath.StartsWith(SubKeyConst ,ordinal))
-                        || (m_hive == publicSources && m_keyPath.StartsWith(SubPublicKeyConst, ordinal)))
+                    // base paths. The hives are compared by name, as each open gives a new key object.
+                    if ((m_hive.Name == acceler8.Name && m_keyPath.StartsWith(SubKeyConst ,ordinal))
+                        || (m_hive.Name == publicSources.Name && m_keyPath.StartsWith(SubPublicKeyConst, ordinal)))
                     {
                         m_hive.DeleteSubKeyTree(m_keyPath);
                         this.DisposeKeys();
