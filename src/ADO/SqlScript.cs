@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
@@ -17,7 +18,7 @@ namespace CYRIVO.DataGate.ADO
         /// Held by weak reference, so text no one is using can be collected and is re-read from the
         /// assembly on the next request.
         /// </summary>
-        private static readonly Dictionary<string, WeakReference<string>> s_scripts = new Dictionary<string, WeakReference<string>>();
+        private static readonly ConcurrentDictionary<string, WeakReference<string>> s_scripts = new ConcurrentDictionary<string, WeakReference<string>>();
 
         private static string Get(string scriptBase)
         {
@@ -29,8 +30,6 @@ namespace CYRIVO.DataGate.ADO
             {
                 lock (s_locker)
                 {
-                    // The dictionary is also read here outside the lock while other threads may
-                    // write it under the lock.
                     if (!s_scripts.TryGetValue(scriptBase, out wr) || !wr.TryGetTarget(out s))
                     {
                         var assembly = typeof(SqlScript).Assembly;

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Xml;
 using System.Xml.Schema;
@@ -8,7 +9,7 @@ namespace CYRIVO.DataGate.Common {
         /// <summary>
         /// Schema sets are weakly cached, so an unreferenced set may be rebuilt on a later call.
         /// </summary>
-        private static readonly Dictionary<string, WeakReference<XmlSchemaSet>> s_schema = new Dictionary<string, WeakReference<XmlSchemaSet>>();
+        private static readonly ConcurrentDictionary<string, WeakReference<XmlSchemaSet>> s_schema = new ConcurrentDictionary<string, WeakReference<XmlSchemaSet>>();
         private static readonly XmlUrlResolver s_resolver = new SchemaResolver();
         /// <summary>
         /// One shared NameTable lets cached sets share atomised names while it stays alive.
@@ -29,8 +30,8 @@ namespace CYRIVO.DataGate.Common {
         public static XmlSchemaSet Get(string name) {
             WeakReference<XmlSchemaSet> creference;
             XmlSchemaSet schemaSet;
-            // Double-checked lookup keeps the lock off the hit path; the Dictionary is read
-            // without the lock, so outside reads assume no concurrent write.
+            // Double-checked lookup keeps the lock off the hit path; the concurrent dictionary may
+            // be read there while another thread writes it under the lock.
             if (!s_schema.TryGetValue(name, out creference) || !creference.TryGetTarget(out schemaSet)) {
                 lock (s_schema) {
                     if (!s_schema.TryGetValue(name, out creference) || !creference.TryGetTarget(out schemaSet)) {
