@@ -37,9 +37,10 @@ namespace CYRIVO.DataGate.Common
             for(;;)
             {
                m_signal.WaitOne();
+               // Reset before the drain, so a trace queued during it signals the next round.
+               m_signal.Reset();
                while (Queue.Count > 0)
                   m_tw.WriteTrace(Queue.Dequeue());
-               m_signal.Reset();
                m_tw.Flush(); 
             }
          }
