@@ -7,6 +7,7 @@ namespace CYRIVO.DataGate.Client.CopyData
 	using System.Diagnostics;
 	using System.Linq;
 	using System.Reflection;
+	using System.Runtime.CompilerServices;
 
 	using CYRIVO.DataGate.Common.Util;
 
@@ -720,33 +721,21 @@ namespace CYRIVO.DataGate.Client.CopyData
 			}
 		}
 
-		private BcpOptionAttribute GetArgsOption()
+		// The property name comes from the compiler, as a stack frame would name the caller once
+		// an accessor is inlined.
+		private BcpOptionAttribute GetArgsOption([CallerMemberName] string propname = null)
 		{
-			StackTrace stacktrace = new StackTrace();
-			MethodBase method = stacktrace.GetFrame(1).GetMethod();
-			if (method != null)
-			{
-				string propname = method.Name.Substring(ClrStringHelpers.IndexOfOrdinal(method.Name, '_') + 1);
-
-				PropertyInfo prop = GetType().GetProperty(propname, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-				if (prop != null)
-					return (prop.GetCustomAttributes(typeof(BcpOptionAttribute), true))[0] as BcpOptionAttribute;
-			}
+			PropertyInfo prop = GetType().GetProperty(propname, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+			if (prop != null)
+				return (prop.GetCustomAttributes(typeof(BcpOptionAttribute), true))[0] as BcpOptionAttribute;
 			return null;
 		}
 
-		private object GetAttribute(Type attrType)
+		private object GetAttribute(Type attrType, [CallerMemberName] string propname = null)
 		{
-			StackTrace stacktrace = new StackTrace();
-			MethodBase method = stacktrace.GetFrame(1).GetMethod();
-			if (method != null)
-			{
-				string propname = method.Name.Substring(ClrStringHelpers.IndexOfOrdinal(method.Name, '_') + 1);
-
-				PropertyInfo prop = GetType().GetProperty(propname);
-				if (prop != null)
-					return (prop.GetCustomAttributes(attrType, true))[0];
-			}
+			PropertyInfo prop = GetType().GetProperty(propname);
+			if (prop != null)
+				return (prop.GetCustomAttributes(attrType, true))[0];
 			return null;
 		}
 
