@@ -167,6 +167,17 @@ namespace CYRIVO.DataGate.Client.Tests
                             .Select(_ => dir.ChildObjects.Select(o => o.Basename).ToArray()).ToArray();
                         Assert.All(names, n => Assert.Contains("SYNC", n));
                     }
+
+                    // A call through the AdgConnection type waits while another thread holds the wrapper's lock.
+                    object wrapperLock = sync.GetType().GetField("m_myLock", System.Reflection.BindingFlags.NonPublic
+                        | System.Reflection.BindingFlags.Instance).GetValue(sync);
+                    Task<ProtoLevel> peer;
+                    lock (wrapperLock)
+                    {
+                        peer = Task.Run(() => sync.GetPeerVersion());
+                        Assert.False(peer.Wait(300));
+                    }
+                    Assert.Equal(cn.GetPeerVersion(), peer.Result);
                 }
                 Assert.Equal(ConnectionState.Open, cn.State);
                 Assert.Equal(dgErrorNumber.dgEINVARG, Error(() => AdgConnection.Synchronized(null)));

@@ -217,7 +217,7 @@ namespace CYRIVO.DataGate.Client
         #region Server Property Getters
 
         /// <include file='CodeDocDataObjects.xml' path='CodeDocDataObjects/Connection/Method[@name="GetDeviceCodePageID"]/*' />
-        public int GetDeviceCodePageID() {
+        public virtual int GetDeviceCodePageID() {
             // Needs an open connection; the value comes from the provider viewed as a
             // DataLinkSource.
             if (SourceProvider == null || State != ConnectionState.Open)
@@ -226,14 +226,14 @@ namespace CYRIVO.DataGate.Client
         }
 
         /// <include file='CodeDocDataObjects.xml' path='CodeDocDataObjects/Connection/Method[@name="GetPeerAltCodePageID"]/*' />
-        public int GetPeerAltCodePageID() {
+        public virtual int GetPeerAltCodePageID() {
             if (SourceProvider == null || State != ConnectionState.Open)
                 throw new ApplicationException(Properties.MiscMessages.AdgConnection_DatabaseNotOpen);
             return (SourceProvider as DataLinkSource).PeerAltCodePageID;
         }
 
         /// <include file='CodeDocDataObjects.xml' path='CodeDocDataObjects/Connection/Method[@name="GetSupportsMultiMember"]/*' />
-        public bool GetSupportsMultiMember() {
+        public virtual bool GetSupportsMultiMember() {
             // The lambda defers the provider query, so the server is asked only while the cache is
             // still empty.
             return GetSupportsMultiMemberCached(() => GetSupportsMultiMemberFromProvider());
@@ -264,7 +264,7 @@ namespace CYRIVO.DataGate.Client
         }
 
         /// <include file='CodeDocDataObjects.xml' path='CodeDocDataObjects/Connection/Method[@name="GetPeerVersion"]/*' />
-        public ProtoLevel GetPeerVersion() {
+        public virtual ProtoLevel GetPeerVersion() {
             // Like the other server getters, this throws ApplicationException unless a provider is
             // assigned and open.
             if (SourceProvider == null || State != ConnectionState.Open)
@@ -287,7 +287,7 @@ namespace CYRIVO.DataGate.Client
 
 
         /// <include file='CodeDocDataObjects.xml' path='CodeDocDataObjects/Connection/Property[@name="State"]/*' />
-        public ConnectionState State {
+        public virtual ConnectionState State {
             get {
                 // Only two states are ever reported: Closed when there is no provider or the
                 // provider is not open, and Open otherwise.
@@ -298,7 +298,7 @@ namespace CYRIVO.DataGate.Client
         }
 
 
-        internal bool Reset() {
+        internal virtual bool Reset() {
             // A closed connection counts as successfully reset; otherwise the provider's result is
             // returned.
             if (State == ConnectionState.Closed)
@@ -397,7 +397,7 @@ namespace CYRIVO.DataGate.Client
         }
 
         /// <include file='CodeDocDataObjects.xml' path='CodeDocDataObjects/Connection/Method[@name="BeginAutoTransaction(TransactionLevel, String, String)"]/*' />
-        public IAdgTransaction BeginAutoTransaction(TransactionLevel tl, string Name, string Options) {
+        public virtual IAdgTransaction BeginAutoTransaction(TransactionLevel tl, string Name, string Options) {
             // Combines the commit-and-restart and rollback-and-restart attributes; plain
             // BeginTransaction passes None instead.
             TransactionAttributes attrs = TransactionAttributes.RollbackAndRestart | TransactionAttributes.CommitAndRestart;
@@ -423,13 +423,13 @@ namespace CYRIVO.DataGate.Client
         }
 
         /// <include file='CodeDocDataObjects.xml' path='CodeDocDataObjects/Connection/Method[@name="BeginTransaction(TransactionLevel, String, String)"]/*' />
-        public IAdgTransaction BeginTransaction(TransactionLevel tl, string Name, string Options) {
+        public virtual IAdgTransaction BeginTransaction(TransactionLevel tl, string Name, string Options) {
             return new AdgTransaction(this, tl, TransactionAttributes.None, Name, Options);
         }
 
 
         /// <include file='CodeDocDataObjects.xml' path='CodeDocDataObjects/Connection/Method[@name="GetDatabaseAttributes"]/*' />
-        public DatabaseAttributes GetDatabaseAttributes() {
+        public virtual DatabaseAttributes GetDatabaseAttributes() {
             // Needs an open connection, like the other server getters.
             if (SourceProvider == null || State != ConnectionState.Open)
                 throw new ApplicationException(Properties.MiscMessages.AdgConnection_DatabaseNotOpen);
@@ -494,7 +494,7 @@ namespace CYRIVO.DataGate.Client
         /// <exception cref="OperationCanceledException">
         /// If the open was canceled.
         /// </exception>
-        public void Open(OpenOptions openOptions, CancellationToken cancellationToken) {
+        public virtual void Open(OpenOptions openOptions, CancellationToken cancellationToken) {
 
             AdgTrace.Line(State);
 
@@ -632,7 +632,7 @@ namespace CYRIVO.DataGate.Client
         #region ICloneable Members
 
         /// <include file='CodeDocDataObjects.xml' path='CodeDocDataObjects/Connection/Method[@name="Clone"]/*' />
-        public object Clone() {
+        public virtual object Clone() {
 
             AdgTrace.Line();
 
@@ -686,12 +686,12 @@ namespace CYRIVO.DataGate.Client
         #endregion
 
         #region Decoder and Encoder properties
-        public System.Text.Decoder Decoder {
+        public virtual System.Text.Decoder Decoder {
             // Both coders come from the provider, so they need an assigned provider.
             get { return SourceProvider.Decoder; }
         }
 
-        public System.Text.Encoder Encoder {
+        public virtual System.Text.Encoder Encoder {
             get { return SourceProvider.Encoder; }
         }
         #endregion
@@ -753,15 +753,15 @@ namespace CYRIVO.DataGate.Client
             #region overridden Methods
 
             /// <summary>
-            /// Each hiding member takes m_myLock and then calls the base member, so calls made
-            /// through the wrapper type on one instance run one at a time.
+            /// Each member takes m_myLock and then calls the base member. The base members are
+            /// virtual, so calls on one instance run one at a time through either type.
             /// </summary>
-            new public object Clone() {
+            public override object Clone() {
                 lock (m_myLock)
                     return base.Clone();
             }
 
-            public new void Open(OpenOptions options, CancellationToken ct = default) {
+            public override void Open(OpenOptions options, CancellationToken ct = default) {
                 lock (m_myLock) base.Open(options, ct);
             }
 
@@ -769,42 +769,42 @@ namespace CYRIVO.DataGate.Client
                 lock (m_myLock) base.Open(ct);
             }
 
-            new public int GetDeviceCodePageID() {
+            public override int GetDeviceCodePageID() {
                 lock (m_myLock)
                     return base.GetDeviceCodePageID();
             }
 
-            new public int GetPeerAltCodePageID() {
+            public override int GetPeerAltCodePageID() {
                 lock (m_myLock)
                     return base.GetPeerAltCodePageID();
             }
 
-            new public bool GetSupportsMultiMember() {
+            public override bool GetSupportsMultiMember() {
                 lock (m_myLock)
                     return base.GetSupportsMultiMember();
             }
 
-            new public ProtoLevel GetPeerVersion() {
+            public override ProtoLevel GetPeerVersion() {
                 lock (m_myLock)
                     return base.GetPeerVersion();
             }
 
-            new public DatabaseAttributes GetDatabaseAttributes() {
+            public override DatabaseAttributes GetDatabaseAttributes() {
                 lock (m_myLock)
                     return base.GetDatabaseAttributes();
             }
 
-            new public IAdgTransaction BeginTransaction(TransactionLevel tl, string Name, string Options) {
+            public override IAdgTransaction BeginTransaction(TransactionLevel tl, string Name, string Options) {
                 lock (m_myLock)
                     return base.BeginTransaction(tl, Name, Options);
             }
 
-            new public IAdgTransaction BeginAutoTransaction(TransactionLevel tl, string Name, string Options) {
+            public override IAdgTransaction BeginAutoTransaction(TransactionLevel tl, string Name, string Options) {
                 lock (m_myLock)
                     return base.BeginAutoTransaction(tl, Name, Options);
             }
 
-            new internal bool Reset() {
+            internal override bool Reset() {
                 lock (m_myLock)
                     return base.Reset();
             }
@@ -812,7 +812,7 @@ namespace CYRIVO.DataGate.Client
             #endregion
 
             #region Overridden Properties
-            new public ConnectionState State {
+            public override ConnectionState State {
                 // State is read under the lock so it agrees with a concurrent Open or Dispose on
                 // the same wrapper.
                 get { lock (m_myLock) return base.State; }
@@ -831,14 +831,14 @@ namespace CYRIVO.DataGate.Client
             #endregion
 
             #region Decoder and Encoder properties
-            new public System.Text.Decoder Decoder {
+            public override System.Text.Decoder Decoder {
                 get {
                     lock (m_myLock) 
                         return base.Decoder;
                 }
             }
 
-            new public System.Text.Encoder Encoder {
+            public override System.Text.Encoder Encoder {
                 get {
                     lock (m_myLock) 
                         return base.Encoder;
