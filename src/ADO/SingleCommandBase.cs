@@ -72,7 +72,7 @@ namespace CYRIVO.DataGate.ADO
                         // Begins the call asynchronously so the wait can poll the token, not block
                         // until the server finishes.
                         var ar = sqlCmd.BeginExecuteReader(this.Behavior);
-                        CancellableWait(ar, ct);
+                        CancellableWait(ar, ct, sqlCmd, a => sqlCmd.EndExecuteReader(a).Dispose());
                         using (var rdr = sqlCmd.EndExecuteReader(ar))
                             proc(rdr);
                     }
@@ -106,7 +106,7 @@ namespace CYRIVO.DataGate.ADO
                     {
                         InitCommand(sqlCmd);
                         var ar = sqlCmd.BeginExecuteReader(this.Behavior);
-                        CancellableWait(ar, ct);
+                        CancellableWait(ar, ct, sqlCmd, a => sqlCmd.EndExecuteReader(a).Dispose());
                         using (var rdr = sqlCmd.EndExecuteReader(ar))
                             return proc(rdr);
                     }
@@ -125,7 +125,7 @@ namespace CYRIVO.DataGate.ADO
                 throw CommandHelper.GetErrorFromSqlClient(e);
             }
         }
-        protected void CancellableWait(IAsyncResult ar, CancellationToken ct)
+        protected void CancellableWait(IAsyncResult ar, CancellationToken ct, SqlCommand sqlCmd, Action<IAsyncResult> end)
         {
             // With no token, or an operation already done, End* is left to block or return
             // directly.
@@ -133,10 +133,15 @@ namespace CYRIVO.DataGate.ADO
                 return;
 
             // Polls every 150 ms, so cancellation is noticed within that interval. On cancellation
-            // the command is left running and is not ended here.
+            // the command is cancelled on the server and its call ended, which frees the connection.
             using (var waitHandle = ar.AsyncWaitHandle)
                 while (!waitHandle.WaitOne(150))
-                    ct.ThrowIfCancellationRequested();
+                    if (ct.IsCancellationRequested)
+                    {
+                        sqlCmd.Cancel();
+                        try { end(ar); } catch (SqlException) { }
+                        ct.ThrowIfCancellationRequested();
+                    }
         }
 
         public int ExecNonQuery(CancellationToken ct)
@@ -149,7 +154,7 @@ namespace CYRIVO.DataGate.ADO
                     {
                         InitCommand(sqlCmd);
                         var ar = sqlCmd.BeginExecuteNonQuery();
-                        CancellableWait(ar, ct);
+                        CancellableWait(ar, ct, sqlCmd, a => sqlCmd.EndExecuteNonQuery(a));
                         return sqlCmd.EndExecuteNonQuery(ar);
                     }
                     finally
