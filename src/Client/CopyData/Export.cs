@@ -143,7 +143,9 @@ namespace CYRIVO.DataGate.Client.CopyData
                 // The writer's CloseOutput closes memStream when the producer finishes, which the
                 // reader sees as end of document. An ObjectDisposedException here means the
                 // consumer side tore the buffer down first.
-                using (var wTask = new Task (() =>
+                // Not disposed: a task still running when the reader fails or is cancelled cannot
+                // be, and the attempt would hide the reader's error.
+                var wTask = new Task (() =>
                     {
                         try
                         {
@@ -165,7 +167,7 @@ namespace CYRIVO.DataGate.Client.CopyData
                             throw;
                         }
                     }
-                    , token))
+                    , token);
                 {
                     wTask.Start();
 
@@ -249,7 +251,9 @@ namespace CYRIVO.DataGate.Client.CopyData
                     Encoding = Encoding.UTF8,
                     NamespaceHandling = NamespaceHandling.OmitDuplicates
                 };
-                using (var wTask = new Task(() =>
+                // Not disposed: a task still running when the reader fails or is cancelled cannot
+                // be, and the attempt would hide the reader's error.
+                var wTask = new Task(() =>
                 {
                     try
                     {
@@ -271,7 +275,7 @@ namespace CYRIVO.DataGate.Client.CopyData
                         throw;
                     }
                     }
-                    , token))
+                    , token);
                 {
                     wTask.Start();
 
